@@ -1,0 +1,25 @@
+/*
+ * Holds the service's access token, refresh token and lifetime in seconds; only the access token
+ * is public, and ToString returns a fixed label so tokens never appear in text.
+ */
+namespace Torveto.Local.Online;
+
+/// <summary>
+/// Токены доступа к сервису. Строковое представление не раскрывает их значения.
+/// </summary>
+public sealed class JusticeCredentials
+{
+	public JusticeCredentials(string accessToken, string refreshToken, int expiresInSeconds)
+	{
+		AccessToken = accessToken;
+		RefreshToken = refreshToken;
+		ExpiresInSeconds = expiresInSeconds;
+	}
+
+	public string AccessToken { get; }
+	internal string RefreshToken { get; }
+	internal int ExpiresInSeconds { get; }
+
+	public override string ToString()
+		=> "[Justice credentials]";
+}

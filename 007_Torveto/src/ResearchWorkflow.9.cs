@@ -1,0 +1,4 @@
+internal static partial class ResearchWorkflow
+{
+    private sealed partial record WholeSnapshot;
+}

@@ -1,0 +1,10 @@
+/*
+ * Chat and job operation codes and job kinds, all numbered from one.
+ */
+namespace Torveto.Local.Identity;
+
+public enum ChatOperation { Read = 1, Update = 2, StartQuestion = 3 }
+
+public enum JobOperation { Read = 1, Cancel = 2 }
+
+public enum JobKind { PrivateChat = 1, ProjectKnowledge = 2 }
