@@ -221,7 +221,7 @@ public sealed class IdentityStore
         ValidateExternal(issuer, nameof(issuer)); ValidateExternal(subject, nameof(subject));
         // Windows identities enter only through the pairing methods, which attach them to a user
         // that already exists.
-        if (string.Equals(issuer, ExternalIdentity.WindowsIssuer, StringComparison.Ordinal))
+        if (string.Equals(issuer, ExternalIdentityKinds.WindowsSidIssuer, StringComparison.Ordinal))
             throw new ArgumentException("A Windows identity must be linked to an existing activated user.", nameof(issuer));
         Guid id = Guid.NewGuid();
         using var connection = Connect();
@@ -398,7 +398,7 @@ public sealed class IdentityStore
         RequireId(actorId); RequireId(projectId); RequireId(userId);
         // Rejects any enum value outside the three named roles before it reaches the role CHECK
         // constraint.
-        if (role is not (ProjectRole.Reader or ProjectRole.Collaborator or ProjectRole.Owner))
+        if (role is not (ProjectRole.Member or ProjectRole.Manager or ProjectRole.Owner))
             throw new ArgumentOutOfRangeException(nameof(role));
         using var connection = Connect();
         using var transaction = connection.BeginTransaction();
@@ -730,7 +730,7 @@ public sealed class IdentityStore
         ArgumentNullException.ThrowIfNull(torveto); ArgumentNullException.ThrowIfNull(windows);
         ValidateExternal(torveto.Issuer, nameof(torveto)); ValidateExternal(torveto.Subject, nameof(torveto));
         ValidateExternal(windows.Subject, nameof(windows));
-        if (torveto.Issuer == ExternalIdentity.WindowsIssuer || windows.Issuer != ExternalIdentity.WindowsIssuer)
+        if (torveto.Issuer == ExternalIdentityKinds.WindowsSidIssuer || windows.Issuer != ExternalIdentityKinds.WindowsSidIssuer)
             throw new ArgumentException("A verified Torveto and Windows identity are required.");
     }
 
@@ -932,7 +932,7 @@ public sealed class IdentityStore
             if (linkedProject is { } owned)
             {
                 RequireProjectOwner(connection, transaction, owned, actorId);
-                if (targetProjectId is { } aimed && aimed != owned)
+                if (targetProjectId is { } other && other != owned)
                     throw new InvalidOperationException("Spis už je prepojený s projektom.");
                 transaction.Commit();
                 return new EssProjectLink(owned, caseId, storedLabel!);

@@ -45,7 +45,7 @@ public sealed record ExpectedEntitlement(
 public sealed record TimeEvidence(
     DateTimeOffset LocalUtc,
     DateTimeOffset? LastKnownUtc,
-    DateTimeOffset? ServerUtc);
+    DateTimeOffset? ServerUtc = null);
 
 /// <summary>
 /// Claims and both times default to null, so a decision can carry a status alone.

@@ -3,7 +3,7 @@
  */
 namespace Torveto.Local.Identity;
 
-public enum ChatOperation { Read = 1, Update = 2, StartQuestion = 3 }
+public enum ChatOperation { Read = 1, Append = 2, Compact = 3 }
 
 public enum JobOperation { Read = 1, Cancel = 2 }
 

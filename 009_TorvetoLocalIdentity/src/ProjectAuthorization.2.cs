@@ -3,7 +3,7 @@
  */
 namespace Torveto.Local.Identity;
 
-public enum ProjectRole { Reader = 1, Contributor = 2, Owner = 3 }
+public enum ProjectRole { Member = 1, Manager = 2, Owner = 3 }
 
 public enum ProjectOperation
 {
