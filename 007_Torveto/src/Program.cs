@@ -52,14 +52,4 @@ internal static partial class ResearchWorkflow
         List<LocalWholeUnit> Units,
         IReadOnlyDictionary<string, LocalResearchSection[]> SectionsByDocument,
         IReadOnlyDictionary<string, LocalSectionCheckpoint> Checkpoints);
-
-    private sealed partial record TimelineSources(
-        string ProjectId,
-        IReadOnlyList<ProjectDocument> Documents,
-        bool WholeProject,
-        int WithFindings,
-        int WithErrors,
-        int PendingPreparation,
-        IReadOnlyList<ResearchTimelineEvent> Events,
-        string Fingerprint);
 }

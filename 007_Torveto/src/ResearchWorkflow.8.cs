@@ -5,7 +5,6 @@
  */
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using DocSharp.Binary.Doc;
 using ExcelNumberFormat;
 using HtmlAgilityPack;
 using MimeKit;

@@ -14,8 +14,6 @@ using System.Text.Json.Serialization;
 using RtfPipe;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;
-using TorvetoForge.Desktop;
-namespace TorvetoForge.Desktop;
 internal static partial class ResearchWorkflow
 {
     /// <summary>

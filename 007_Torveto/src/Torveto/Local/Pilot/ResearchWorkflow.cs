@@ -3,7 +3,6 @@
  * definitions, per-document state, and work units that pair documents with parts, gathered into
  * one project snapshot.
  */
-namespace Torveto.Local.Pilot;
 
 internal static partial class ResearchWorkflow
 {

@@ -4,16 +4,6 @@
  */
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Torveto.Local.Pilot.Attachments;
-using Torveto.Local.Pilot.Benchmarking;
-using Torveto.Local.Pilot.Chunking;
-using Torveto.Local.Pilot.Context;
-using Torveto.Local.Pilot.Cases;
-using Torveto.Local.Pilot.Extractors;
-using Torveto.Local.Pilot.Indexing;
-using Torveto.Local.Pilot.Llm;
-using Torveto.Local.Pilot.Retrieval;
-using Torveto.Local.Pilot.Sources;
 
 namespace Torveto.Local.Pilot.Commands;
 

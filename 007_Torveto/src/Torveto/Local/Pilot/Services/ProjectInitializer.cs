@@ -12,7 +12,6 @@ using System.Security.Cryptography;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Unicode;
-using Torveto.Local.Pilot.Models;
 namespace Torveto.Local.Pilot.Services;
 
 // Explicitný project-local ZIP/ASiC adapter.
