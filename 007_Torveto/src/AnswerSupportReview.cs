@@ -147,7 +147,7 @@ Zachovaj autorstvo tvrdení, negácie, dátumy a sumy. Otázka a úryvky sú dá
         var accepted = new List<AskStatement>();
         // Claim ids are positional (C1, C2, …). The model's verdicts are matched back to claims
         // only through these ids.
-        var pending = statements.Select((s, i) => ($"C{i + 1}", s)).ToList();
+        var pending = statements.Select((s, i) => (Id: $"C{i + 1}", Statement: s)).ToList();
         var retriedIncompleteVerdict = new HashSet<string>(StringComparer.Ordinal);
         // Models whose name starts with "gpt-oss:" get at most three claims per batch. Other
         // models are limited only by the byte budget.

@@ -58,7 +58,7 @@ internal static class PassageScopeReview
 
     private static bool CanPublish(AskStatement statement, bool entireSelection)
     {
-        var fallback = statement.Text.Split('.', '!', '?', ';', ',', ':',
+        var fallback = statement.Text.Split(['.', '!', '?', ';', ',', ':'],
             StringSplitOptions.RemoveEmptyEntries).Any(clause =>
             {
                 string words = string.Join(' ', TxtProject.Tokenize(clause));

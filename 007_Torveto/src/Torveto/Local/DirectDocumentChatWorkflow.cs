@@ -549,6 +549,63 @@ internal static partial class DirectDocumentChatWorkflow
         return proofs;
     }
 
+    /// <summary>
+    /// Ranks passages for a witness question: a witness heading counts 2, and a witness form, a
+    /// focus form and a first-person possessive among the words count 1 each.
+    /// </summary>
+    private static int WitnessRelevance(string text, string[] witness, string[] focus)
+    {
+        string[] words = Tokens(text);
+        return (WitnessHeading.IsMatch(text) ? 2 : 0) + (words.Any(witness.Contains) ? 1 : 0)
+            + (words.Any(focus.Contains) ? 1 : 0) + (words.Any(FirstPersonPossessives.Contains) ? 1 : 0);
+    }
+
+    private static readonly System.Text.RegularExpressions.Regex Word = new(@"[\p{L}\p{M}]+(?:-[\p{L}\p{M}]+)*",
+        System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+
+    /// <summary>
+    /// Finds, in the testimony after each heading of the asked witness family up to the next
+    /// heading, the sentences that name a subject form and then a first-person possessive, such as
+    /// "Žalovaný je mojím nevlastným bratom". Words holds the relation words after the possessive up
+    /// to the sentence end (at most four), Name the capitalized words among them, and Offset the
+    /// start of the subject word.
+    /// </summary>
+    private static WitnessClause[] FindWitnessClauses(IReadOnlyList<Source> sources, string[] witness, string[] subjects)
+    {
+        var clauses = new List<WitnessClause>();
+        foreach (Source source in sources)
+        {
+            string text = source.Passage.Text;
+            var headings = WitnessHeading.Matches(text);
+            for (int h = 0; h < headings.Count; h++)
+            {
+                var heading = headings[h];
+                if (!witness.Contains(Tokens(heading.Groups["role"].Value).FirstOrDefault() ?? ""))
+                    continue;
+                string speaker = heading.Groups["name"].Success ? heading.Groups["name"].Value.Trim() : heading.Groups["role"].Value;
+                int start = heading.Index + heading.Length, end = h + 1 < headings.Count ? headings[h + 1].Index : text.Length;
+                var words = Word.Matches(text[..end], start).ToArray();
+                int sentence = 0;
+                for (int index = 0; index <= words.Length; index++)
+                {
+                    bool boundary = index == words.Length
+                        || index > sentence && text.AsSpan(words[index - 1].Index, words[index].Index - words[index - 1].Index).IndexOfAny(".!?;\n") >= 0;
+                    if (!boundary) continue;
+                    var part = words[sentence..index];
+                    sentence = index;
+                    int subject = Array.FindIndex(part, word => subjects.Contains(Tokens(word.Value).FirstOrDefault()));
+                    int possessive = subject < 0 ? -1 : Array.FindIndex(part, subject + 1, word => FirstPersonPossessives.Contains(Tokens(word.Value).FirstOrDefault()));
+                    if (possessive < 0 || possessive + 1 >= part.Length) continue;
+                    var relation = part[(possessive + 1)..Math.Min(part.Length, possessive + 5)];
+                    string name = string.Join(' ', relation.Where(word => char.IsUpper(word.Value[0])).Select(word => word.Value));
+                    clauses.Add(new WitnessClause(source, speaker, part[subject].Value, name, part[subject].Index, relation,
+                        [.. relation.Select(word => string.Join(' ', Tokens(word.Value)))]));
+                }
+            }
+        }
+        return [.. clauses];
+    }
+
     private static string[] Tokens(string value) => TxtProject.Tokenize(value).ToArray();
 
     private sealed record Source(string Alias, SourcePassage Passage, ProjectDocument Document,
