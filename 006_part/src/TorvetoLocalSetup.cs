@@ -31,10 +31,10 @@ internal static class TorvetoLocalSetup {
     private const string InstalledMarker = ".torveto-local-installed";
     private const string ZipTag = "TORVETO-LOCAL-ZIP1";
     /// <summary>
-    /// Bytes of the trailer that sits just before the payload end: ZipTag.Length (16 ASCII
-    /// characters) plus an 8-byte archive length plus a 32-byte SHA-256 hash, 16 + 8 + 32 = 56.
+    /// Bytes of the trailer that sits just before the payload end: ZipTag.Length (18 ASCII
+    /// characters) plus an 8-byte archive length plus a 32-byte SHA-256 hash, 18 + 8 + 32 = 58.
     /// </summary>
-    private const int FooterLength = 56;
+    private const int FooterLength = 58;
     /// <summary>
     /// Limits are 512 MiB for the compressed archive and 2 GiB for the sum of its expanded entry
     /// lengths.
@@ -561,7 +561,7 @@ internal static class TorvetoLocalSetup {
         using (FileStream archive = new FileStream(archivePath, FileMode.CreateNew, FileAccess.ReadWrite,
                    FileShare.None, 65536, FileOptions.DeleteOnClose)) {
             // The payload ends where the signature table begins, or at the end of the file if
-            // there is none. The trailer is the last 56 bytes before that point.
+            // there is none. The trailer is the last 58 bytes before that point.
             long payloadEnd = ReadPayloadEnd(reader);
             if (payloadEnd < FooterLength) {
                 throw new InvalidDataException("Inštalátor neobsahuje dáta.");
@@ -573,8 +573,8 @@ internal static class TorvetoLocalSetup {
             }
             long archiveLength = reader.ReadInt64();
             byte[] expectedHash = reader.ReadBytes(32);
-            // Requiring archiveLength < payloadEnd − 56 keeps the zip start at a positive offset.
-            // For payloadEnd 10,000,056 the length must stay below 10,000,000.
+            // Requiring archiveLength < payloadEnd − 58 keeps the zip start at a positive offset.
+            // For payloadEnd 10,000,058 the length must stay below 10,000,000.
             if (archiveLength < 1 || archiveLength > MaxZipSize || archiveLength >= payloadEnd - FooterLength) {
                 throw new InvalidDataException("Neplatná veľkosť inštalačného balíka.");
             }
