@@ -12,7 +12,7 @@ using System.Data.Common;
 
 namespace Torveto.Local.Access;
 
-public sealed class OfflineProductAccess : Torveto.Local.Identity.IProductAccess
+public sealed class OfflineProductAccess : IProductAccess
 {
     private readonly IdentityStore identities;
     private readonly IStoredEntitlements entitlements;
@@ -48,12 +48,12 @@ public sealed class OfflineProductAccess : Torveto.Local.Identity.IProductAccess
         return claims is not null && claims.AllowsEss && Guid.TryParseExact(claims.Subject, "N", out var account) && account != Guid.Empty
             ? account : null;
     }
-    public Identity.EssAccessMode EssMode(Guid userId)
+    public EssAccessMode EssMode(Guid userId)
     {
         var claims = ReadVerifiedClaims(userId);
         // No claims or no ESS give None; otherwise the first-page flag chooses FirstPage over
         // Full.
-        return claims is null || !claims.AllowsEss ? Identity.EssAccessMode.None : claims.EssFirstPageOnly ? Identity.EssAccessMode.FirstPage : Identity.EssAccessMode.Full;
+        return claims is null || !claims.AllowsEss ? EssAccessMode.None : claims.EssFirstPageOnly ? EssAccessMode.FirstPage : EssAccessMode.Full;
     }
     private EntitlementClaims? ReadVerifiedClaims(Guid userId)
     {

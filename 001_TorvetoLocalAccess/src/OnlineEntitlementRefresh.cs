@@ -71,7 +71,7 @@ public sealed class OnlineEntitlementRefresh
             Guid attempt = cache.BeginRefresh(userId);
             OnlineEntitlementResult result = await client.IssueAsync(verifiedProof, expected,
                 keys, checkpoint, cancellationToken);
-            if (result.Status == OnlineEntitlementStatus.Issued && result.Entitlement is not null)
+            if (result.Status == OnlineEntitlementStatus.Verified && result.Entitlement is not null)
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 // The subject may have changed or been deactivated during the call; in that case
@@ -83,7 +83,7 @@ public sealed class OnlineEntitlementRefresh
                 // False means the stamp was replaced or the row removed, for example by
                 // InvalidateForRecovery, so nothing was written.
                 return cache.CompleteRefresh(userId, attempt, result.Entitlement)
-                    ? EntitlementRefreshStatus.Success : EntitlementRefreshStatus.CacheWriteFailure;
+                    ? EntitlementRefreshStatus.Saved : EntitlementRefreshStatus.CacheWriteFailure;
             }
             // Verification failures map to specific statuses; for example Expired becomes
             // LicenseExpired, and an unlisted verification status becomes InvalidEntitlement.
@@ -134,10 +134,10 @@ public sealed class OnlineEntitlementRefresh
         TorvetoProfileResult result = await client.ReadProfileAsync(verifiedProof,
             new ExpectedEntitlement(issuer, subject, "TorvetoLocal", installation),
             cancellationToken);
-        if (result.Status != TorvetoIdentityStatus.Success) return result.Status;
+        if (result.Status != TorvetoIdentityStatus.Resolved) return result.Status;
         // Only a successful read is saved, and the profile's last field is always null here.
         identities.SaveVerifiedAccountProfile(userId, issuer, subject,
             new TorvetoAccountProfile(result.DisplayName, result.Email, result.Plan, result.ValidUntilUtc, null));
-        return TorvetoIdentityStatus.Success;
+        return TorvetoIdentityStatus.Resolved;
     }
 }

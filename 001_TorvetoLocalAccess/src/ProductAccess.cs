@@ -17,7 +17,7 @@ public enum EssAccessMode {
 }
 
 public interface IStoredEntitlements {
-    byte[] Read(Guid userId);
+    byte[]? Read(Guid userId);
 }
 
 public interface IProductAccess {

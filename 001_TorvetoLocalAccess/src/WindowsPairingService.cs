@@ -114,7 +114,7 @@ public sealed class WindowsPairingService {
             if (legacy.Status == LegacyDesktopPairingStatus.Pending) return new(WindowsPairingStatus.Pending);
             // Any status other than Pending, Expired or Authorized, or an authorized reply without
             // a token, counts as Denied.
-            if (legacy.Status != LegacyDesktopPairingStatus.Authorized || legacy.AccessToken is null) {
+            if (legacy.Status != LegacyDesktopPairingStatus.Confirmed || legacy.AccessToken is null) {
                 return new(WindowsPairingStatus.Denied);
             }
             // The token's expiry is separate from the attempt's; a missing token expiry is treated
@@ -126,7 +126,7 @@ public sealed class WindowsPairingService {
                 refresh.Issuer, cancellationToken).ConfigureAwait(false);
             // Legacy polls carry no identity, so it is resolved from the token; only a verified
             // identity from the configured issuer with a subject continues.
-            if (identity.Status != TorvetoIdentityStatus.Verified || identity.Issuer != refresh.Issuer ||
+            if (identity.Status != TorvetoIdentityStatus.Resolved || identity.Issuer != refresh.Issuer ||
                 identity.Subject is null) return new(WindowsPairingStatus.IdentityUnavailable);
             // Checked again because the identity lookup is another await during which either
             // deadline may pass.
@@ -177,8 +177,8 @@ public sealed class WindowsPairingService {
         // Any status other than Saved, for example LicenseExpired, is returned to the caller with
         // whatever profile status was obtained, and the link is not committed.
         if (entitlements != EntitlementRefreshStatus.Saved) {
-            return new(WindowsPairingStatus.EntitlementUnavailable, EntitlementRefreshStatus: entitlements,
-                ProfileRefreshStatus: profileStatus);
+            return new(WindowsPairingStatus.EntitlementUnavailable, entitlementStatus: entitlements,
+                profileStatus: profileStatus);
         }
         cancellationToken.ThrowIfCancellationRequested();
         // A false commit is reported as IdentityConflict, the same as a failed preparation.
@@ -212,8 +212,8 @@ public sealed class WindowsPairingService {
         // this user with product access; if not, it throws UnauthorizedAccessException instead of
         // returning a result.
         var protect = sessions.StartFromVerifiedIdentity(windows, userId.Value);
-        return new(WindowsPairingStatus.SignedIn, protect, ProfileRefreshStatus: profileStatus,
-            UsageCount: usage);
+        return new(WindowsPairingStatus.SignedIn, protect, profileStatus: profileStatus,
+            usageStatusCode: usage);
     }
 
     /// <summary>
@@ -267,6 +267,7 @@ public enum EntitlementRefreshStatus {
     IdentityUnavailable,
     Conflict,
     StorageFailure,
+    CacheWriteFailure,
     UnknownSigningKey,
     InvalidSignature,
     LicenseClockRollback,

@@ -18,7 +18,7 @@ namespace Torveto.Local.Online;
 internal static partial class JusticeBrowserLogin
 {
     const string Portal = "https://obcan.justice.sk/sudny-spis/spisy";
-    const string TokenEndpoint = "/pilot/prihlasenie/realms/RESS_DMZ/protocol/openid-connect/token";
+    internal const string TokenEndpoint = "/pilot/prihlasenie/realms/RESS_DMZ/protocol/openid-connect/token";
     /// <summary>
     /// Caps a token response body at 65,536 bytes; empty or larger bodies are ignored.
     /// </summary>

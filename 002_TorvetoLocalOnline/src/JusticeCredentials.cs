@@ -9,7 +9,10 @@ namespace Torveto.Local.Online;
 /// </summary>
 public sealed class JusticeCredentials
 {
-	public JusticeCredentials(string accessToken, string refreshToken, int expiresInSeconds)
+	/// <summary>
+	/// A bare access token has no refresh token and the 240-second lifetime JusticeClient assumes.
+	/// </summary>
+	public JusticeCredentials(string accessToken, string? refreshToken = null, int expiresInSeconds = 240)
 	{
 		AccessToken = accessToken;
 		RefreshToken = refreshToken;
@@ -17,7 +20,7 @@ public sealed class JusticeCredentials
 	}
 
 	public string AccessToken { get; }
-	internal string RefreshToken { get; }
+	internal string? RefreshToken { get; }
 	internal int ExpiresInSeconds { get; }
 
 	public override string ToString()

@@ -19,4 +19,4 @@ public sealed record LocalUsageApp(
     string Id,
     string Version,
     Guid SessionId,
-    Guid? UiSessionId);
+    Guid? UiSessionId = null);
