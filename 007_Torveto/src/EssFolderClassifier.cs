@@ -7,8 +7,36 @@
 using System.IO.Compression;
 using System.Text.Json;
 using System.Xml;
+/// <summary>
+/// What Inspect found in a folder: its kind and, when confirmed, the one document list.
+/// </summary>
+internal sealed record EssFolderInspection(EssFolderKind Kind, FileInfo? DocumentList);
+
 internal static class EssFolderClassifier
 {
+    /// <summary>
+    /// A court-portal case folder keeps its document list in a "zoznam" subfolder. Exactly one
+    /// list there (a workbook with a "dokumenty" sheet or JSON with a "dokumenty" array) confirms
+    /// the folder; candidate files of which none or several qualify make it ambiguous; a folder
+    /// without "zoznam", or a redirected one, is no export.
+    /// </summary>
+    internal static EssFolderInspection Inspect(DirectoryInfo directory)
+    {
+        var list = new DirectoryInfo(Path.Combine(directory.FullName, "zoznam"));
+        if (!list.Exists || list.Attributes.HasFlag(FileAttributes.ReparsePoint))
+            return new(EssFolderKind.None, null);
+        var candidates = list.EnumerateFiles()
+            .Where(f => !f.Attributes.HasFlag(FileAttributes.ReparsePoint)
+                && f.Extension.ToLowerInvariant() is ".xlsx" or ".json")
+            .ToArray();
+        if (candidates.Length == 0)
+            return new(EssFolderKind.None, null);
+        var lists = candidates
+            .Where(f => f.Extension.Equals(".xlsx", StringComparison.OrdinalIgnoreCase) ? HasDocumentSheet(f) : HasDocumentsArray(f))
+            .Take(2).ToArray();
+        return lists.Length == 1 ? new(EssFolderKind.Confirmed, lists[0]) : new(EssFolderKind.Ambiguous, null);
+    }
+
     private static bool HasDocumentSheet(FileInfo workbook)
     {
         try

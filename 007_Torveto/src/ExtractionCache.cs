@@ -90,6 +90,32 @@ internal static class ExtractionCache
     }
 
     /// <summary>
+    /// Stores a cacheable result under the same key TryRead looks up, through a temporary file
+    /// moved into place. A write that fails leaves no entry; the next preparation extracts again.
+    /// </summary>
+    internal static void Write(ProjectPaths paths, byte[] bytes, string extension, DocumentExtractionResult result)
+    {
+        if (!result.Cacheable) return;
+        var sourceHash = Convert.ToHexStringLower(SHA256.HashData(bytes));
+        extension = extension.ToLowerInvariant();
+        var version = DocumentExtractor.VersionFor(extension);
+        try
+        {
+            var file = FileFor(paths, sourceHash, extension, version);
+            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+            var payload = JsonSerializer.SerializeToUtf8Bytes(new Payload(sourceHash, extension, version, result.Text, result.Status, [.. result.Warnings]));
+            var envelope = JsonSerializer.SerializeToUtf8Bytes(new Envelope(Convert.ToBase64String(payload), Convert.ToHexStringLower(SHA256.HashData(payload))));
+            if (envelope.Length > MaxCacheBytes) return;
+            var temporary = file + "." + Guid.NewGuid().ToString("N") + ".tmp";
+            File.WriteAllBytes(temporary, envelope);
+            File.Move(temporary, file, true);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+        }
+    }
+
+    /// <summary>
     /// The key is the lowercase hex SHA-256 of "1:{version}:{extension}:{sourceHash}". The name is
     /// therefore 64 hex characters plus ".json", and it changes when any part changes.
     /// </summary>

@@ -31,7 +31,7 @@ internal static class LegacyWordExtractor
             Converter.Convert(document, openXml);
         }
         var inner = DocumentExtractor.Extract(output.ToArray(), ".docx");
-        if (inner.Status is not (DocumentExtractionStatus.Complete or DocumentExtractionStatus.Partial))
+        if (inner.Status is not (DocumentExtractionStatus.Success or DocumentExtractionStatus.Partial))
             return inner;
         return new DocumentExtractionResult(
             inner.Text, inner.Pages, DocumentExtractionStatus.Partial,

@@ -106,7 +106,7 @@ internal sealed class PdfOcr : IDisposable
             // yields Complete.
             bool lowConfidence = page.GetMeanConfidence() < 0.65f;
             return new DocumentExtractionResult(text, Array.Empty<ExtractedPage>(),
-                lowConfidence ? DocumentExtractionStatus.Partial : DocumentExtractionStatus.Complete,
+                lowConfidence ? DocumentExtractionStatus.Partial : DocumentExtractionStatus.Success,
                 new[] { lowConfidence
                     ? "Text bol rozpoznaný pomocou OCR s nízkou istotou; overte ho podľa originálu."
                     : "Text bol rozpoznaný pomocou OCR; overte ho podľa originálu." },

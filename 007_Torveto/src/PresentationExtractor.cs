@@ -71,7 +71,7 @@ internal static class PresentationExtractor
         if (textualSlides == 0)
             return new DocumentExtractionResult("", Array.Empty<ExtractedPage>(), DocumentExtractionStatus.Empty, notes, true);
         return new DocumentExtractionResult(text.ToString(), Array.Empty<ExtractedPage>(),
-            slidesWithoutText > 0 ? DocumentExtractionStatus.Partial : DocumentExtractionStatus.Complete,
+            slidesWithoutText > 0 ? DocumentExtractionStatus.Partial : DocumentExtractionStatus.Success,
             notes, SupportsPageReferences: true);
     }
 

@@ -5,11 +5,179 @@
  * files and public research notes are read as size-capped JSON and rejected with ArgumentException
  * unless every rule holds, and a note's topic must exist in the catalog from LoadResearchCatalog.
  */
+using System.Globalization;
 using System.Text;
 using System.Text.Json;
 
 internal class Program
 {
+    private const string Usage = """
+        Torveto – lokálny asistent k spisu
+
+        Použitie: Torveto <príkaz> [parametre]   (alebo: dotnet run --project 007_Torveto -- <príkaz> …)
+
+          project  --folder F [--summary]         načíta priečinok, vytvorí alebo obnoví pamäť projektu
+          list     [--folder F] [--summary]       zoznam pripravených dokumentov a preskočených súborov
+          memory   [--folder F] [--findings]      dokumenty v pamäti projektu, prípadne uložené zistenia
+          search   [--folder F] --query Q [--top N]   vyhľadá pasáže (N od 1 do 20, predvolene 8)
+          source   [--folder F] --id P [--open]   zobrazí pasáž; --open celý pripravený dokument
+          timeline [--folder F] --target T [--summary] [--query Q] [--top N] [--out F.md]
+                                                  zaradí podanie medzi ostatné podľa dátumu yyyyMMdd v názve
+          research-draft --topic T [--out F.json] návrh poznámky verejnej rešerše k téme z katalógu
+
+        --folder je predvolene aktuálny priečinok. --out musí byť nový súbor.
+        """;
+
+    /// <summary>
+    /// Dispatches the command in args[0]. Bad input and state problems print their Slovak message
+    /// to stderr: exit code 2 for bad arguments, 1 for anything else that fails.
+    /// </summary>
+    internal static int Main(string[] args)
+    {
+        Console.OutputEncoding = Encoding.UTF8;
+        if (args.Length == 0 || args[0] is "--help" or "-h" or "help")
+        {
+            (args.Length == 0 ? Console.Error : Console.Out).WriteLine(Usage);
+            return args.Length == 0 ? 2 : 0;
+        }
+        try
+        {
+            var options = ParseOptions(args, args[0]);
+            var folder = options.GetValueOrDefault("--folder") ?? ".";
+            switch (args[0])
+            {
+                case "project": RunProject(folder, options.ContainsKey("--summary")); break;
+                case "list": RunList(folder, options.ContainsKey("--summary")); break;
+                case "memory": RunMemory(folder, options.ContainsKey("--findings")); break;
+                case "search": RunSearch(folder, Require(options, "--query"), ParseTop(options)); break;
+                case "source": RunSource(folder, Require(options, "--id"), options.ContainsKey("--open")); break;
+                case "timeline": RunTimeline(folder, options); break;
+                case "research-draft": RunResearchDraft(options); break;
+                default: throw new ArgumentException("Neznámy príkaz. Použi --help.");
+            }
+            return 0;
+        }
+        catch (Exception exception) when (exception is ArgumentException or IOException or UnauthorizedAccessException
+            or InvalidOperationException or KeyNotFoundException or JsonException or InvalidDataException)
+        {
+            Console.Error.WriteLine(exception.Message);
+            return exception is ArgumentException ? 2 : 1;
+        }
+    }
+
+    private static void RunProject(string folder, bool summary)
+    {
+        // Archives are unpacked first, so their entries join this scan as documents.
+        var archives = ProjectInitializer.Initialize(folder);
+        var memory = ProjectMemory.Open(folder, out var project);
+        var unreadable = project.Files.Where(f => f.Status is ProjectFileStatus.Unreadable or ProjectFileStatus.Failed)
+            .Select(f => f.RelativePath + " — " + f.Reason)
+            .Concat(project.ScanIssues.Select(i => i.RelativePath + " — " + i.Reason))
+            .Concat(archives.Issues.Select(i => i.RelativePath + " — " + i.Reason)).Distinct().ToArray();
+        var text = new StringBuilder()
+            .AppendLine("Projekt: " + memory.ProjectId)
+            .AppendLine("Pamäť: " + memory.DirectoryPath)
+            .AppendLine($"Dokumenty: {project.Documents.Count}, pasáže: {project.PassageCount}");
+        void Section(string title, IReadOnlyList<string> items)
+        {
+            text.AppendLine($"{title}: {items.Count}");
+            if (!summary) foreach (var item in items) text.AppendLine("  " + item);
+        }
+        Section("Pridané", memory.Changes.Added);
+        Section("Zmenené", memory.Changes.Changed);
+        Section("Odstránené", memory.Changes.Removed);
+        Section("Preskočené", project.SkippedFiles);
+        Section("Nedá sa načítať", unreadable);
+        if (memory.PreviousSnapshotPreserved) text.AppendLine("Kontrola bola neúplná; predchádzajúci stav pamäte zostal zachovaný.");
+        Console.Write(text);
+    }
+
+    private static void RunList(string folder, bool summary)
+    {
+        var project = TxtProject.Open(folder);
+        var text = new StringBuilder().AppendLine($"Dokumenty: {project.Documents.Count}");
+        if (!summary)
+            foreach (var d in project.Documents)
+                text.AppendLine($"  {d.Id}\t{d.RelativePath}\t{d.LineCount} riadkov\t{d.Sha256}");
+        text.AppendLine($"Preskočené: {project.SkippedFiles.Count}");
+        if (!summary) foreach (var s in project.SkippedFiles) text.AppendLine("  " + s);
+        Console.Write(text);
+    }
+
+    private static void RunMemory(string folder, bool findings)
+    {
+        var memory = ProjectMemory.Open(folder, out _);
+        var text = new StringBuilder().AppendLine("Projekt: " + memory.ProjectId).AppendLine($"Dokumenty: {memory.Documents.Count}");
+        foreach (var d in memory.Documents)
+            text.AppendLine($"  {d.Id}\t{d.RelativePath}\t{d.LineCount} riadkov\t{(d.InsertedOn is { } date ? date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : "bez dátumu")}");
+        if (findings)
+        {
+            var stored = memory.GetFindings();
+            text.AppendLine($"Zistenia: {stored.Count}");
+            foreach (var f in stored)
+                text.AppendLine($"  [{f.Kind}] {f.Text} ({string.Join(", ", f.Sources.Select(s => s.PassageId))})");
+        }
+        Console.Write(text);
+    }
+
+    private static void RunSearch(string folder, string query, int top)
+    {
+        var hits = TxtProject.Open(folder).Search(query, top);
+        if (hits.Count == 0) { Console.WriteLine("Nenašli sa žiadne pasáže."); return; }
+        foreach (var p in hits) Console.Write(FormatPassage(p));
+    }
+
+    private static void RunSource(string folder, string id, bool open)
+    {
+        var project = TxtProject.Open(folder);
+        var passage = project.GetPassage(id);
+        Console.Write(open
+            ? $"{passage.RelativePath} ({passage.DocumentId})\n{project.ReadFullText(passage.DocumentId)}\n"
+            : FormatPassage(passage));
+    }
+
+    private static void RunTimeline(string folder, Dictionary<string, string> options)
+    {
+        var output = ParseOutput(options, ".md");
+        var top = ParseTop(options);
+        var project = TxtProject.Open(folder);
+        var timeline = FilingTimeline.Create(project, ResolveDocument(project.Documents, Require(options, "--target")));
+        bool summary = options.ContainsKey("--summary");
+        var text = new StringBuilder().AppendLine($"# Časová os podania ({timeline.TargetDate:yyyy-MM-dd})");
+        void Section(string title, IEnumerable<string> items)
+        {
+            var list = items.ToArray();
+            text.AppendLine().AppendLine($"## {title}: {list.Length}");
+            if (!summary) foreach (var item in list) text.AppendLine("- " + item);
+        }
+        static string Dated(TimelineDocument entry) => $"{entry.Date:yyyy-MM-dd} {entry.Document.RelativePath} ({entry.Document.Id})";
+        Section("Pred podaním", timeline.Before.Select(Dated));
+        Section("V ten istý deň", timeline.SameDay.Select(Dated));
+        Section("Po podaní", timeline.After.Select(Dated));
+        Section("Bez dátumu", timeline.Undated.Select(d => $"{d.RelativePath} ({d.Id})"));
+        if (options.GetValueOrDefault("--query") is { } query)
+        {
+            Section("Pasáže pred podaním", timeline.SearchBefore(query, top).Select(p => FormatPassage(p).TrimEnd()));
+            Section("Pasáže po podaní", timeline.SearchAfter(query, top).Select(p => FormatPassage(p).TrimEnd()));
+        }
+        WriteOutput(text.ToString(), output);
+    }
+
+    /// <summary>
+    /// Writes the note that draft --research reads back: the topic's question as the note, and no
+    /// sources yet. ReadPublicResearch accepts it once 1 to 5 HTTPS sources are added.
+    /// </summary>
+    private static void RunResearchDraft(Dictionary<string, string> options)
+    {
+        var output = ParseOutput(options, ".json");
+        var topic = Require(options, "--topic");
+        using var catalog = LoadResearchCatalog();
+        var note = new Dictionary<string, object> { ["topicId"] = topic, ["note"] = GetResearchTopic(catalog, topic), ["sourceUrls"] = Array.Empty<string>() };
+        WriteOutput(JsonSerializer.Serialize(note, new JsonSerializerOptions { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }), output);
+    }
+
+    private static string FormatPassage(SourcePassage p) => $"[{p.Id}] {p.RelativePath}:{p.StartLine}-{p.EndLine}\n{p.Text}\n\n";
+
     /// <summary>
     /// Index 0 is skipped as the command itself. Every other token must be allowed for that command
     /// and may appear only once. Flags map to an empty string, while other options take the next

@@ -11,7 +11,8 @@ internal enum ResponsePointOutcome { NoCandidates, PromptLimit, NoExcerpts, Mode
 /// Stores this status as its member name in JSON rather than as a number.
 /// </summary>
 [JsonConverter(typeof(JsonStringEnumConverter<ProjectFileStatus>))]
-internal enum ProjectFileStatus { Ready, PendingExtraction, EmptyText, InvalidText, Unreadable, SkippedLink }
+internal enum ProjectFileStatus { Ready, PendingExtraction, EmptyText, InvalidText, Unreadable, SkippedLink, NotSupported, Failed, Oversized, Excluded, Ocr, Transcribing,
+    Text = Ready, Indexed = Ready, Supported = Ready, RecognizedDocument = Ready, UnchangedDocument = Ready, Pending = PendingExtraction, Scan = PendingExtraction, Queued = PendingExtraction }
 internal enum EssFolderKind { None, Ambiguous, Confirmed }
 internal interface IResearchUnitScope { void SetResearchUnit(string scope); }
 

@@ -329,15 +329,16 @@ internal sealed partial class TxtProject
     /// BM25 ranking over the indexed passages. It returns at most top passages with a positive
     /// score, best first. Without includedDocumentIds it uses the statistics cached at
     /// construction; a filter or file-name matching makes it recompute them over the reduced or
-    /// retokenized corpus.
+    /// retokenized corpus. linkedDocuments keeps one passage per document; linkedDocumentsRequired
+    /// also matches the query against each document's file name.
     /// </summary>
     public IReadOnlyList<SourcePassage> Search(
         string query,
         int top,
         string? excludeDocumentId = null,
         IReadOnlySet<string>? includedDocumentIds = null,
-        bool onePassagePerDocument = false,
-        bool includeFileNames = false)
+        bool linkedDocuments = false,
+        bool linkedDocumentsRequired = false)
     {
         if (!_hasSearchIndex)
         {
@@ -360,7 +361,7 @@ internal sealed partial class TxtProject
         {
             return [];
         }
-        if (includeFileNames)
+        if (linkedDocumentsRequired)
         {
             corpus = corpus
                 .Select(item =>
@@ -376,7 +377,7 @@ internal sealed partial class TxtProject
                 })
                 .ToArray();
         }
-        bool useCachedStats = includedDocumentIds is null && !includeFileNames;
+        bool useCachedStats = includedDocumentIds is null && !linkedDocumentsRequired;
         var averageLength = useCachedStats
             ? _averageLength
             : Math.Max(1, corpus.Average(item => item.Length));
@@ -399,7 +400,7 @@ internal sealed partial class TxtProject
             .Where(item => item.Score > 0)
             .OrderByDescending(item => item.Score)
             .Select(item => item.Passage);
-        if (onePassagePerDocument)
+        if (linkedDocuments)
         {
             // DistinctBy keeps the first passage seen per document, which after sorting is that
             // document's best-scoring one.

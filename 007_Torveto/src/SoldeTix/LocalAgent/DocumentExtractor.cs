@@ -26,7 +26,8 @@ internal sealed record DocumentExtractionResult(
     IReadOnlyList<ExtractedPage> Pages,
     DocumentExtractionStatus Status,
     IReadOnlyList<string> Warnings,
-    bool Cacheable = true);
+    bool Cacheable = true,
+    bool SupportsPageReferences = false);
 
 internal static class DocumentExtractor
 {

@@ -8,7 +8,13 @@ internal sealed record ProjectDocument(
     string Id,
     string RelativePath,
     string Sha256,
-    int LineCount);
+    int LineCount)
+{
+    /// <summary>Every listed document has prepared text; the open leaves the others as files only.</summary>
+    public DocumentLifecycle Lifecycle { get; init; } = DocumentLifecycle.Prepared;
+}
+
+internal enum DocumentLifecycle { Prepared }
 
 internal sealed record SourcePassage(
     string Id,

@@ -19,6 +19,12 @@ internal sealed class ProjectPaths(
 
     public string SourceRoot { get; } = Path.GetFullPath(sourceRoot);
 
+    /// <summary>The source root under the name the research logs use.</summary>
+    public string RootPath => SourceRoot;
+
+    /// <summary>Folder for the project's run logs, inside the state folder.</summary>
+    public string LogDirectory => Path.Combine(StateDirectory, "logs");
+
     public static ProjectPaths InSource(string sourceRoot)
     {
         string fullSourceRoot = Path.GetFullPath(sourceRoot);

@@ -26,7 +26,7 @@ internal static class RtfExtractor
         var html = RtfPipe.Rtf.ToHtml(stream, settings);
         var extracted = HtmlExtractor.Extract(Encoding.UTF8.GetBytes(html));
         // Failure statuses from the HTML pass are returned unchanged.
-        if (extracted.Status is not (DocumentExtractionStatus.Ok or DocumentExtractionStatus.Warning)) return extracted;
+        if (extracted.Status is not (DocumentExtractionStatus.Success or DocumentExtractionStatus.Partial)) return extracted;
         return new DocumentExtractionResult(extracted.Text, Array.Empty<ExtractedPage>(),
             DocumentExtractionStatus.Partial, [
             "Text RTF bol automaticky pripravený; obrázky a vložené objekty nie sú zahrnuté. Skrytý text a sledované zmeny nemusia zodpovedať zobrazeniu v editore."

@@ -13,6 +13,7 @@ using NPOI.HSSF.UserModel;
 using NPOI.HPSF;
 using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
+using System.Text;
 
 namespace Torveto.Local.Pilot;
 
@@ -35,6 +36,62 @@ internal static class SpreadsheetExtractor
     static readonly XNamespace S="http://schemas.openxmlformats.org/spreadsheetml/2006/main";
     static readonly XNamespace R="http://schemas.openxmlformats.org/officeDocument/2006/relationships";
     static readonly XNamespace P="http://schemas.openxmlformats.org/package/2006/relationships";
+
+    /// <summary>
+    /// Reads every worksheet of an .xlsx package in workbook order: a "Hárok:" line, then each row
+    /// as tab-separated values. Numbers are shown through their number formats beside the stored
+    /// value; formula cells show their cached result.
+    /// </summary>
+    public static DocumentExtractionResult Extract(byte[] bytes)
+    {
+        using var input = new MemoryStream(bytes, writable: false);
+        using var zip = new ZipArchive(input, ZipArchiveMode.Read);
+        var workbook = ReadXml(zip, "xl/workbook.xml", true);
+        var rels = ReadXml(zip, "xl/_rels/workbook.xml.rels", true).Descendants(P + "Relationship")
+            .ToDictionary(r => (string?)r.Attribute("Id") ?? "", r => (string?)r.Attribute("Target") ?? "", StringComparer.Ordinal);
+        var strings = ReadXml(zip, "xl/sharedStrings.xml", false)?.Root?.Elements(S + "si")
+            .Select(si => string.Concat(si.Descendants(S + "t").Select(t => t.Value))).ToArray() ?? [];
+        var date1904 = (string?)workbook.Root?.Element(S + "workbookPr")?.Attribute("date1904") is "1" or "true";
+        var formatting = SpreadsheetFormatting.From(ReadXml(zip, "xl/styles.xml", false), date1904);
+        var text = new StringBuilder();
+        bool unsupported = false, values = false;
+        foreach (var sheet in workbook.Descendants(S + "sheet"))
+        {
+            // Targets are relative to xl/ unless rooted; parent segments are refused.
+            var target = rels.GetValueOrDefault((string?)sheet.Attribute(R + "id") ?? "") ?? throw new InvalidDataException();
+            target = target.StartsWith('/') ? target.TrimStart('/') : "xl/" + target;
+            if (target.Split('/').Any(part => part is "" or "." or "..")) throw new InvalidDataException();
+            text.Append("Hárok: ").AppendLine((string?)sheet.Attribute("name"));
+            foreach (var row in ReadXml(zip, target, true).Descendants(S + "row"))
+            {
+                var cells = row.Elements(S + "c").Select(cell =>
+                {
+                    var raw = cell.Element(S + "v")?.Value;
+                    switch ((string?)cell.Attribute("t"))
+                    {
+                        case "s": return int.TryParse(raw, NumberStyles.None, CultureInfo.InvariantCulture, out var i) && i < strings.Length ? strings[i] : "";
+                        case "inlineStr": return string.Concat(cell.Descendants(S + "t").Select(t => t.Value));
+                        case "b": return raw == "1" ? "PRAVDA" : raw == null ? "" : "NEPRAVDA";
+                        case "str" or "e": return raw ?? "";
+                        default:
+                            if (raw is null) return "";
+                            var shown = formatting.Display(raw, (string?)cell.Attribute("s"));
+                            unsupported |= shown.Unsupported;
+                            return shown.Value;
+                    }
+                }).ToArray();
+                var line = string.Join('\t', cells).TrimEnd();
+                if (line.Length == 0) continue;
+                values = true;
+                text.AppendLine(line);
+                if (text.Length > MaxText) throw new InvalidDataException();
+            }
+        }
+        if (!values) return new("", [], DocumentExtractionStatus.Empty, ["Zošit XLSX neobsahuje hodnoty buniek."]);
+        List<string> warnings = ["Zo zošita XLSX sa čítajú uložené hodnoty buniek; vzorce sa neprepočítavajú a grafy nie sú zahrnuté."];
+        if (unsupported) warnings.Add("Niektoré formáty čísel sa nedali použiť; zobrazená je uložená hodnota.");
+        return new(text.ToString(), [], DocumentExtractionStatus.Success, warnings);
+    }
 }
 
 // Cached values remain the extraction fallback.
@@ -50,6 +107,26 @@ internal sealed class SpreadsheetFormatting
     /// </summary>
     public static SpreadsheetFormatting Unavailable()
         => new([(false,null)],null);
+    /// <summary>
+    /// Builds the style table from xl/styles.xml: each cellXfs entry takes its custom or built-in
+    /// number format; format 0 (General) shows the raw value, and an unknown or invalid format is
+    /// flagged unsupported. Without a styles part, every value is shown raw.
+    /// </summary>
+    public static SpreadsheetFormatting From(XDocument? stylesPart,bool? date1904)
+    {
+        if (stylesPart?.Root is not { } root) return new([(true,null)],date1904);
+        var custom = root.Element(S+"numFmts")?.Elements(S+"numFmt")
+            .GroupBy(f => (string?)f.Attribute("numFmtId") ?? "").ToDictionary(g => g.Key,g => (string?)g.First().Attribute("formatCode"),StringComparer.Ordinal) ?? [];
+        var styles = (root.Element(S+"cellXfs")?.Elements(S+"xf") ?? []).Select(xf =>
+        {
+            var id = (string?)xf.Attribute("numFmtId") ?? "0";
+            if (id == "0") return (true,(ExcelNumberFormat.NumberFormat)null!);
+            var code = custom.GetValueOrDefault(id) ?? (int.TryParse(id,NumberStyles.None,CultureInfo.InvariantCulture,out var n) ? BuiltIn.GetValueOrDefault(n) : null);
+            var format = code is null ? null : new ExcelNumberFormat.NumberFormat(code);
+            return (format?.IsValid == true,format!);
+        }).ToArray();
+        return new(styles.Length == 0 ? [(true,null!)] : styles,date1904);
+    }
     public (string Value,bool Unsupported) Display(string raw,string styleAttribute)
     {
         // A missing attribute means style 0. NumberStyles.None rejects signs and spaces, so "-1"
