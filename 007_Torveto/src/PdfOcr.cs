@@ -20,6 +20,17 @@ internal sealed class PdfOcr : IDisposable
     private readonly TesseractEngine engine;
     private readonly IDocReader pdf;
 
+    /// <summary>
+    /// Tesseract's own loader imports "libdl", which glibc only provides as libdl.so.2; the
+    /// libraries it then loads are Debian's, copied into x64/ by the build.
+    /// </summary>
+    static PdfOcr()
+    {
+        if (OperatingSystem.IsLinux())
+            System.Runtime.InteropServices.NativeLibrary.SetDllImportResolver(typeof(TesseractEngine).Assembly, (name, _, _) =>
+                name == "libdl" && System.Runtime.InteropServices.NativeLibrary.TryLoad("libdl.so.2", out var handle) ? handle : IntPtr.Zero);
+    }
+
     private PdfOcr(TesseractEngine engine, IDocReader pdf)
     {
         this.engine = engine;
