@@ -24,6 +24,13 @@ internal class Program
           timeline [--folder F] --target T [--summary] [--query Q] [--top N] [--out F.md]
                                                   zaradí podanie medzi ostatné podľa dátumu yyyyMMdd v názve
           research-draft --topic T [--out F.json] návrh poznámky verejnej rešerše k téme z katalógu
+          ask      [--folder F] --question Q --model M [--top N] [--json] [--diagnostics] [--out F.md|F.json]
+                                                  odpoveď lokálneho modelu s doslovnými citáciami
+          draft    [--folder F] --target T --party P --task K --model M [--before yyyy-MM-dd]
+                   [--focus citaty.json] [--research poznamka.json] [--diagnostics] [--out F.md]
+                                                  pracovný návrh vyjadrenia k podaniu protistrany
+
+        Lokálny model: Ollama na 127.0.0.1:11434 (TORVETO_LOCAL_OLLAMA_URL, TORVETO_LOCAL_OLLAMA_PORT).
 
         --folder je predvolene aktuálny priečinok. --out musí byť nový súbor.
         """;
@@ -53,12 +60,15 @@ internal class Program
                 case "source": RunSource(folder, Require(options, "--id"), options.ContainsKey("--open")); break;
                 case "timeline": RunTimeline(folder, options); break;
                 case "research-draft": RunResearchDraft(options); break;
+                case "ask": RunAsk(folder, options); break;
+                case "draft": RunDraft(folder, options); break;
                 default: throw new ArgumentException("Neznámy príkaz. Použi --help.");
             }
             return 0;
         }
         catch (Exception exception) when (exception is ArgumentException or IOException or UnauthorizedAccessException
-            or InvalidOperationException or KeyNotFoundException or JsonException or InvalidDataException)
+            or InvalidOperationException or KeyNotFoundException or JsonException or InvalidDataException
+            or HttpRequestException or ModelOutputException or TaskCanceledException)
         {
             Console.Error.WriteLine(exception.Message);
             return exception is ArgumentException ? 2 : 1;
@@ -134,6 +144,53 @@ internal class Program
         Console.Write(open
             ? $"{passage.RelativePath} ({passage.DocumentId})\n{project.ReadFullText(passage.DocumentId)}\n"
             : FormatPassage(passage));
+    }
+
+    /// <summary>
+    /// Asks the local model one question about the folder: the memory is refreshed first, and the
+    /// answer is written as JSON (--json) or Markdown.
+    /// </summary>
+    private static void RunAsk(string folder, Dictionary<string, string> options)
+    {
+        var question = Require(options, "--question");
+        AskWorkflow.ValidateQuestion(question);
+        var json = options.ContainsKey("--json");
+        var output = ParseOutput(options, json ? ".json" : ".md");
+        var top = ParseTop(options);
+        var model = Require(options, "--model");
+        var scan = System.Diagnostics.Stopwatch.StartNew();
+        var memory = ProjectMemory.Open(folder, out var project);
+        using var client = new OllamaClient(OllamaConnection.ReadEnvironment(), model);
+        var result = AskWorkflow.RunAsync(project, memory.ProjectId, question, client, top, CancellationToken.None,
+            Console.Error.WriteLine, scan.Elapsed.TotalMilliseconds).GetAwaiter().GetResult();
+        WriteOutput(json ? JsonSerializer.Serialize(result, WholeDocumentChatWorkflow.Json)
+            : AskWorkflow.RenderMarkdown(result, options.ContainsKey("--diagnostics")), output);
+    }
+
+    /// <summary>
+    /// Drafts a reply to one filing: evidence comes from the filings dated before the target, or
+    /// before --before, and the draft is written as Markdown.
+    /// </summary>
+    private static void RunDraft(string folder, Dictionary<string, string> options)
+    {
+        var output = ParseOutput(options, ".md");
+        var party = Require(options, "--party");
+        var task = Require(options, "--task");
+        var model = Require(options, "--model");
+        DateOnly? before = null;
+        if (options.GetValueOrDefault("--before") is { } raw)
+            before = DateOnly.TryParseExact(raw, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var cutoff)
+                ? cutoff : throw new ArgumentException("--before musí byť dátum v tvare yyyy-MM-dd.");
+        var focus = options.GetValueOrDefault("--focus") is { } focusPath ? ReadFocusedQuotes(focusPath) : null;
+        var research = options.GetValueOrDefault("--research") is { } researchPath ? ReadPublicResearch(researchPath) : null;
+        var memory = ProjectMemory.Open(folder, out var project);
+        var target = ResolveDocument(project.Documents, Require(options, "--target"));
+        var timeline = FilingTimeline.Create(project, target);
+        using var client = new OllamaClient(OllamaConnection.ReadEnvironment(), model);
+        var draft = ResponseWorkflow.RunAsync(project, target, party, task, client, research, CancellationToken.None,
+            Console.Error.WriteLine, before is { } date ? timeline.IdsBefore(date) : timeline.BeforeIds, memory, focus)
+            .GetAwaiter().GetResult();
+        WriteOutput(ResponseWorkflow.RenderMarkdown(draft, before ?? timeline.TargetDate, options.ContainsKey("--diagnostics")), output);
     }
 
     private static void RunTimeline(string folder, Dictionary<string, string> options)
