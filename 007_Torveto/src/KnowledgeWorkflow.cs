@@ -197,14 +197,13 @@ internal static class KnowledgeWorkflow
                     memory.ProjectId,
                     WholeQuestion,
                     model,
-                    topPassages: 1,
+                    top: 1,
                     cancellationToken: cancellationToken,
                     progress: Forward,
-                    requestTimeoutSeconds: 0,
-                    selectedStatement: reviewed.Add,
+                    onAttributionReview: reviewed.Add,
                     selectedDocuments: [new(document.Id, document.Sha256)],
-                    selectedPassages: [fullPassage],
-                    rebuildKnowledge: true);
+                    exactPassages: [fullPassage],
+                    wholeDocument: true);
                 // Counts accepted and reviewed statements whose evidence could not be pinned to
                 // exactly one passage. Those statements are dropped rather than stored.
                 int rejected = 0;
@@ -275,14 +274,13 @@ internal static class KnowledgeWorkflow
                     memory.ProjectId,
                     Question,
                     model,
-                    topPassages: 1,
+                    top: 1,
                     cancellationToken: cancellationToken,
                     progress: Forward,
-                    requestTimeoutSeconds: 0,
-                    selectedStatement: statements.Add,
+                    onAttributionReview: statements.Add,
                     selectedDocuments: [new(document.Id, document.Sha256)],
-                    selectedPassages: [passage],
-                    rebuildKnowledge: false);
+                    exactPassages: [passage],
+                    wholeDocument: false);
                 // Evidence offsets from AskWorkflow are used directly as passage-local citations.
                 // Facts that fail ValidFact, for example because a quote does not match at its
                 // offset, are dropped without affecting the status.

@@ -36,7 +36,7 @@ static partial class ResearchWorkflow
     /// <summary>
     /// Pairs the prepared text and its hash with the stored summary record, kept in Saved.
     /// </summary>
-    private sealed record WholeDocument(
+    private sealed partial record WholeDocument(
         ProjectDocument Document,
         string Text,
         string PreparedHash,
@@ -49,7 +49,7 @@ static partial class ResearchWorkflow
     /// Holds several documents combined into one Input string, along with its byte size and
     /// estimated token count.
     /// </summary>
-    private sealed record WholeUnit(
+    private sealed partial record WholeUnit(
         string Id,
         WholeDocument[] Documents,
         string Input,

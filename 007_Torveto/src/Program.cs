@@ -30,7 +30,7 @@ internal static partial class ResearchWorkflow
     /// <summary>
     /// Section defaults to null, so a unit can be built from only a document and its plan entry.
     /// </summary>
-    private sealed record LocalWholeUnit(
+    private sealed partial record LocalWholeUnit(
         WholeDocument Document,
         ResearchPlanUnit Plan,
         LocalResearchSection? Section = null);

@@ -40,6 +40,10 @@ internal sealed record ResearchPlan(
 {
     public string EstimateNote { get; set; } = EstimateNote;
     public ResearchCloudEstimate? Cloud { get; set; } = Cloud;
+    /// <summary>The plan's fingerprint under the name the passage build compares.</summary>
+    [JsonIgnore] public string PlanFingerprint => Fingerprint;
+    /// <summary>Model calls still to run; with none, a stale fingerprint is not refused.</summary>
+    [JsonIgnore] public int ReadyComputeTasks => GenerationCalls;
 }
 
 /// <summary>The summary a local model wrote for one whole document, with only the facts whose quotes were found.</summary>
@@ -55,12 +59,23 @@ internal sealed record WholeResearchSummary(
     string? ModelDigest,
     string? ErrorMessage,
     IReadOnlyList<WholeResearchFact>? KeyFacts,
-    int EvidenceReviewVersion,
-    int SectionCount = 0,
-    long ReviewedSectionTextBytes = 0);
+    int? EvidenceReviewVersion,
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] int? SectionCount = null,
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] long? ReviewedSectionTextBytes = null);
 
 /// <summary>Limits and comparisons every research step shares.</summary>
 internal static class ResearchIntegrity
 {
+    /// <summary>Longest quote a synthesized fact may keep, the same bound the review applies.</summary>
+    internal const int MaximumQuoteCharacters = 1200;
+    /// <summary>Longest summary kept when no fact survived; a longer one is replaced by a notice.</summary>
+    internal const int MaximumSummaryCharacters = 4000;
+    /// <summary>UTF-8 bytes of fact text shown in a group-reduction prompt.</summary>
+    internal const int SynthesisPreviewBytes = 480;
+
+    /// <summary>Two facts cite the same place when quote, offset and lines are equal.</summary>
+    internal static bool SameCitation(WholeResearchFact first, WholeResearchFact second) =>
+        first.Quote == second.Quote && first.StartOffset == second.StartOffset &&
+        first.FirstLine == second.FirstLine && first.LastLine == second.LastLine;
 }
 internal sealed record ResearchLocalContext(int ContextTokens, int OutputTokens);

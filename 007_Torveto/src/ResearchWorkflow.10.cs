@@ -10,9 +10,6 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
 
-/// <summary>Reports a generation phase with an optional detail.</summary>
-internal sealed record ResearchProgress(string Phase, string? Detail = null);
-
 internal static partial class ResearchWorkflow {
   /// <summary>
   /// Returns the reread research state, not the parts produced in memory, so the caller sees
@@ -98,8 +95,8 @@ internal static partial class ResearchWorkflow {
         // Profiles are looked up by document id, so a reply must cover every item in the unit.
         var profile = profiles[item.Document.Document.Id];
         var statements = await AnswerSupportReview.ReviewAsync(profile, input.Sources, model, cancellationToken, "Čo obsahuje každý dodaný dokument alebo jeho označená časť?");
-        var knowledge = statements.Select(s => new KnowledgeFact(s.StatementId, s.Text, s.Kind == AskFactKind.LegalSubsumption ? KnowledgeFactKind.LegalIssue : KnowledgeFactKind.Source, s.Quote,
-          s.Citations.Select(c => new KnowledgeCitation(c.PassageId, c.StartCharacter, c.EndCharacter, c.Quote)).ToArray())).ToArray();
+        var knowledge = statements.Select(s => new KnowledgeFact(s.Text,
+          (s.Evidence ?? []).Select(c => new KnowledgeCitation(input.Sources[c.SourceId].Id, c.StartIndex, c.Text)).ToArray())).ToArray();
         // This counts points that did not survive support review. For example, 3 drafted points
         // with 2 supported statements gives omitted = 1.
         var omitted = profile.Count - knowledge.Length;
@@ -116,7 +113,7 @@ internal static partial class ResearchWorkflow {
       ValidateCurrent(paths, snapshot, selection, cancellationToken);
       foreach (var item in unit.Items) {
         cancellationToken.ThrowIfCancellationRequested();
-        var directory = DocumentDirectory(paths, item.Document.Document.Id);
+        var directory = DocumentDirectory(paths, item.Document.Document.Id, true);
         // The stored file is reread under the lock, so parts written by another run since loading
         // are kept.
         using var documentLock = Lock(directory, cancellationToken);
@@ -166,7 +163,7 @@ internal static partial class ResearchWorkflow {
       var citation = ResolveWholeCitation(statement, text);
       if (!ResearchEventDates.MatchesFinding(item, statement.Text, new[] { citation })) continue;
       // Summary references carry a character offset but no passage id or part id.
-      yield return Reference(statement.Text, new ResearchFindingCitationReference(statement.Quote, statement.StartOffset, null, null), null);
+      yield return Reference(profile, statement.Text, new ResearchFindingCitationReference(statement.Quote, statement.StartOffset, null, null), null);
     }
     // Without parts the method stops here and skips locating the chat passages.
     if (profile.Parts.Count == 0) yield break;
@@ -175,7 +172,7 @@ internal static partial class ResearchWorkflow {
       foreach (var statement in part.Points) {
         ct.ThrowIfCancellationRequested();
         if (!ResearchEventDates.MatchesFindingText(item, statement.Text)) continue;
-        var citations = statement.Citations.Select(ChatCitation).ToArray();
+        var citations = statement.Citations.Select(c => ResolveProfilePassageCitation(project, text, ranges, c)).ToArray();
         // Each citation is tried on its own, in order. The first one that matches yields a
         // reference, and the break stops any further references for the same point.
         for (int index = 0; index < citations.Length; index++) {
@@ -183,7 +180,7 @@ internal static partial class ResearchWorkflow {
           var source = statement.Citations[index];
           // Part references keep the passage id, the start index inside that passage, and the
           // owning part id.
-          yield return Reference(statement.Text, new ResearchFindingCitationReference(source.Quote, null, source.PassageId, source.StartIndex), part.Id);
+          yield return Reference(profile, statement.Text, new ResearchFindingCitationReference(source.Quote, null, source.PassageId, source.StartIndex), part.Id);
           break;
         }
       }

@@ -214,7 +214,7 @@ internal static partial class ResearchWorkflow
         var parts = Partition(
             document, preparedHash, project.ReadDocument(document.Id), cancellationToken);
         ValidateStored(stored, projectId, new DocumentState(
-            document, preparedHash, parts, [], Whole: false, StoredWhole: false));
+            document, preparedHash, parts, [], Historical: false, Small: false));
         var ranges = LocateChatPassages(project, document.Id, cancellationToken);
         var findings = new List<ResearchChatFinding>();
         foreach (KnowledgeFact fact in stored.Parts.SelectMany(part => part.Points))

@@ -314,10 +314,10 @@ static partial class ResearchWorkflow
         {
             foreach (var assignment in edit.Assignments)
             {
-                if (assignment.After is { Hidden: true } || laterAssignments.Contains(assignment.Key)) return true;
                 var current = entries.GetValueOrDefault(assignment.Key);
+                if (current is { Hidden: true } || laterAssignments.Contains(assignment.Key)) return true;
                 if ((current is not null && current.Group != assignment.After) ||
-                    (current is null && assignment.Fallback != assignment.After))
+                    (current is null && assignment.After is not null))
                     return true;
             }
             return false;
@@ -386,15 +386,15 @@ static partial class ResearchWorkflow
                 !IsRecordedGroupOperation(edit.Operation) ||
                 edit.ChangedUtc == default ||
                 edit.UndoneUtc.HasValue && edit.UndoneUtc.Value < edit.ChangedUtc ||
-                !ManualFieldValid(edit.GroupName) ||
-                !ManualFieldValid(edit.PreviousGroupName) ||
+                !ValidOptionalLabel(edit.GroupName) ||
+                !ValidOptionalLabel(edit.PreviousGroupName) ||
                 !ValidDefinitionChange(edit) ||
                 edit.Assignments is null || edit.Assignments.Count > MaxGroupsPerChange ||
                 edit.EventLabels is null ||
                 edit.EventLabels.Count != Math.Min(edit.Assignments.Count, 5) ||
                 edit.EventLabels.Any(label => string.IsNullOrWhiteSpace(label) ||
                     label.Length > ReviewSurroundingCharacters || label.Any(char.IsControl)) ||
-                edit.Assignments.Any(assignment => !ValidTimelineAssignment(assignment)) ||
+                edit.Assignments.Any(assignment => !ValidAssignmentEdit(assignment)) ||
                 edit.Assignments.DistinctBy(assignment => assignment.Key).Count() != edit.Assignments.Count ||
                 ((edit.Operation == "group-rename") != (edit.Assignments.Count == 0)))
                 return false;

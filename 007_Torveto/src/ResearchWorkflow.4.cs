@@ -551,7 +551,7 @@ internal static partial class ResearchWorkflow
             // the string returned by ReadDocument. The total only feeds the ETA inputs until the
             // first unit finishes.
             var totalTextBytes = snapshot.Units.Sum(unit => unit.Segments.Sum(
-                segment => System.Text.Encoding.UTF8.GetByteCount(snapshot.Project.ReadDocument(
+                segment => System.Text.Encoding.UTF8.GetByteCount(snapshot.Project.ReadFullText(
                     documents[segment.Item.Document.Document.Id].Document.Id)[segment.Offset..segment.End])));
             // In retry mode, only units with at least one segment under review are run or counted;
             // this uses the same filter as the task list below.
@@ -587,7 +587,7 @@ internal static partial class ResearchWorkflow
                     var unit = snapshot.Units[index];
                     var prompt = snapshot.UnitPrompts[index];
                     var unitTextBytes = unit.Segments.Sum(
-                        segment => System.Text.Encoding.UTF8.GetByteCount(snapshot.Project.ReadDocument(
+                        segment => System.Text.Encoding.UTF8.GetByteCount(snapshot.Project.ReadFullText(
                             documents[segment.Item.Document.Document.Id].Document.Id)[segment.Offset..segment.End]));
                     using var timer = ContentionTolerantStopwatch.StartNew();
                     // Units containing a TotalInput item bypass the per-item retry loop and are
@@ -629,7 +629,7 @@ internal static partial class ResearchWorkflow
                                     unit.Items[index].StartOffset,
                                     unit.Items[index].EndOffset,
                                     response.Extraction,
-                                    unit.Items[index].Review!.AttemptCount + 1,
+                                    (unit.Items[index].Review?.AttemptCount ?? 0) + 1,
                                     DateTimeOffset.UtcNow);
                             }).ToArray();
                             // The write is passed as a delegate instead of being done here; the
@@ -834,14 +834,14 @@ internal static partial class ResearchWorkflow
         var included = DocumentFiltering.ValidateSelection(project, selection);
         var states = new List<DocumentState>();
         foreach (var document in project.Documents
-            .Where(d => d.Lifecycle == DocumentLifecycle.Prepared && included.Contains(d.Id))
+            .Where(d => included is null || included.Contains(d.Id))
             .OrderBy(d => d.Id, StringComparer.Ordinal))
         {
             cancellationToken.ThrowIfCancellationRequested();
             var text = project.ReadFullText(document.Id);
             states.Add(LoadPassageProfile(project, projectId, document,
                 Hash(text),
-                System.Text.Encoding.UTF8.GetByteCount(text), cancellationToken));
+                System.Text.Encoding.UTF8.GetByteCount(text), cancellationToken) with { RetryNeedsReview = retryNeedsReview });
         }
         var units = new List<WorkUnit>();
         var smallPending = new List<WorkItem>();
@@ -883,7 +883,7 @@ internal static partial class ResearchWorkflow
         {
             if (smallPending.Count > 0)
             {
-                units.Add(Unit("passage_batch", [.. smallPending]));
+                units.Add(Unit("grouped", [.. smallPending]));
                 smallPending.Clear();
             }
         }
@@ -902,6 +902,7 @@ internal static partial class ResearchWorkflow
         CancellationToken cancellationToken)
     {
         var definitions = Partition(document, preparedHash, project.ReadDocument(document.Id), cancellationToken);
+        definitions = WithOffsets(project, document.Id, definitions, cancellationToken);
         var state = new DocumentState(document, preparedHash, definitions, [],
             false, definitions.Count == 1 && textBytes <= 2000);
         var directory = DocumentDirectory(project.Paths, document.Id, false, "v1");

@@ -169,12 +169,12 @@ internal static partial class ResearchWorkflow {
     /// Every step of the state/research/version/id path is checked for links and for plain files.
     /// When create is set, the link check is repeated after each directory is made.
     /// </summary>
-    private static string DocumentDirectory(ProjectPaths paths, string documentId, bool create, string version = "v1") {
+    private static string DocumentDirectory(ProjectPaths paths, string documentId, bool create = false, string storageVersion = "v1") {
         // The id must be "d-" followed by 64 characters that pass ValidHash, for 66 characters in
         // total.
         if (documentId.Length != 66 || !documentId.StartsWith("d-", StringComparison.Ordinal) || !ValidHash(documentId[2..])) throw new IOException("Neplatná identita dokumentu rešerše.");
         string directory = paths.StateDirectory;
-        foreach (string part in new[] { "research", version, documentId }) {
+        foreach (string part in new[] { "research", storageVersion, documentId }) {
             directory = Path.Combine(directory, part);
             RejectLink(directory);
             if (File.Exists(directory)) throw new IOException("Úložisko rešerše nie je priečinok.");

@@ -147,7 +147,7 @@ internal static partial class ResearchWorkflow
     }
 
     private static ResearchProfile WholeProfile(WholeStoredSummary saved,
-        string? source, string? prepared)
+        string? source = null, string? prepared = null)
     {
         // Both the source hash and the prepared-text hash must match, so a change to either makes
         // the summary stale.
@@ -244,7 +244,7 @@ internal static partial class ResearchWorkflow
     }
 
     private static ResearchProfile? LatestLegacy(ProjectPaths paths, string projectId, string documentId,
-        string? source, string? prepared)
+        string? source = null, string? prepared = null)
     {
         var directory = DocumentDirectory(paths, documentId, false, "v1");
         if (!Directory.Exists(directory)) return null;

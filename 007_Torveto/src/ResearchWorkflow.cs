@@ -117,9 +117,9 @@ internal static partial class ResearchWorkflow
             }
             // The rejected count is written as an invariant-culture string, so the digits do not
             // depend on the machine's locale.
-            return new(subject, summary, facts, rejected.ToString(CultureInfo.InvariantCulture),
-                SchemaConflict.Conflicted, DateOnly.MaxValue, DateOnly.MinValue,
-                document.Document.RelativePath, true, false, reviewedBytes, document.TextBytes);
+            return new(subject, summary, facts, model.ModelName, DateTime.UtcNow,
+                LocalSectionSynthesisVersion, rejected, document.SourceWarning,
+                context.ModelDigest, null, facts, 3, checkpoints.Count, reviewedBytes);
         }
         // Facts repeated across overlapping checkpoints collapse when text, start location and
         // quote all match.

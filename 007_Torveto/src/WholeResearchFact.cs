@@ -10,4 +10,16 @@ internal sealed record WholeResearchFact(
     int FirstLine,
     int LastLine,
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    int? StartOffset = null);
+    int? StartOffset = null)
+{
+    /// <summary>The outcome of the driver's check, stamped on facts a synthesis keeps.</summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public DriverQualityReview? QualityReview { get; init; }
+    /// <summary>First line of the quote, as a synthesis reads a fact's location.</summary>
+    [JsonIgnore] public int? LocationStart => FirstLine;
+    /// <summary>Last line of the quote.</summary>
+    [JsonIgnore] public int? LocationEnd => LastLine;
+}
+
+/// <summary>Outcome ("accepted" or "rejected"), the reason shown and the problems found.</summary>
+internal sealed record DriverQualityReview(string Outcome, string Reason, IReadOnlyList<string> Issues);

@@ -176,8 +176,8 @@ internal static partial class ResearchWorkflow
             planFingerprint, memory.ProjectId, context.ModelName, documents.Length,
             plans.Count(static item => item.Status == "ready"),
             units.Select(static value => value.Document.Document.Id).Distinct(StringComparer.Ordinal).Count(),
-            documents.Count(static value => IsInputSizeError(
-                value.Saved?.Summary.ErrorMessage ?? value.Saved?.Meta.Status,
+            documents.Count(value => IsInputSizeError(
+                value.Saved?.Summary.ErrorMessage,
                 context.ModelName.StartsWith("gpt-oss:", StringComparison.OrdinalIgnoreCase)
                     ? "whole_attempts"
                     : "prepared_chunk_size")), 0,
@@ -189,8 +189,8 @@ internal static partial class ResearchWorkflow
             "Odhad zahŕňa spracovanie textu a kontrolu citácií. Pri nadlimitnom dokumente sa výsledky sekcií spoja do jedného profilu. Počet volaní syntézy závisí od počtu overených zistení.",
             plans,
             plannedUnits, realModelCalls,
-            documents.Sum(static value => (long)value.Saved!.PreparedTextBytes),
-            documents.Sum(static value => value.Saved!.Meta.TotalEstimatedInputTokens),
+            documents.Sum(static value => (long)value.TextBytes),
+            documents.Sum(static value => (long)value.TextBytes),
             units.Where(static value => value.Unit.Kind == "section")
                  .Sum(static value => (long)value.Unit.EstimatedOutputTokens),
             null,

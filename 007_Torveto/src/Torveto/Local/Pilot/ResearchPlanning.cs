@@ -40,7 +40,22 @@ internal sealed record ResearchPlanDocument(
     string ProcessingMode,
     int TotalUnits,
     int CompletedUnits,
-    string? Reason = null);
+    string? Reason = null)
+{
+    /// <summary>
+    /// A batched whole-document entry: a ready saved summary, a complete one that needs review, or
+    /// none yet; one pass per document.
+    /// </summary>
+    internal ResearchPlanDocument(string documentId, string relativePath, bool ready, bool complete,
+        long textBytes)
+        : this(documentId, relativePath, ready ? "ready" : complete ? "needs_review" : "missing",
+            "whole_document", 1, complete ? 1 : 0)
+    {
+        TextBytes = textBytes;
+    }
+
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)] public long TextBytes { get; init; }
+}
 
 /// <summary>
 /// FirstLine and LastLine are left out of JSON only when null, so a value of 0 is still written.
@@ -52,4 +67,19 @@ internal sealed record ResearchPlanUnit(
     int InputBytes,
     int EstimatedInputTokens,
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] int? FirstLine = null,
-    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] int? LastLine = null);
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] int? LastLine = null)
+{
+    /// <summary>A batched whole-document unit: one document alone, several grouped.</summary>
+    internal ResearchPlanUnit(string id, IReadOnlyList<string> documentIds, int estimatedInputTokens,
+        int reservedOutputTokens)
+        : this(id, documentIds.Count == 1 ? "whole_document" : "grouped", documentIds, 0,
+            estimatedInputTokens)
+    {
+        EstimatedOutputTokens = reservedOutputTokens;
+    }
+
+    /// <summary>The unit's mode under the name the local plan counts by.</summary>
+    [JsonIgnore] public string Kind => Mode;
+    /// <summary>Output tokens reserved for the unit's answer.</summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)] public int EstimatedOutputTokens { get; init; }
+}
