@@ -377,7 +377,7 @@ internal static partial class ResearchWorkflow
         // Enumerate and read from the same inspected project state so inventory
         // reasons and document hashes cannot come from different refreshes.
         var memory = ProjectMemory.OpenPreparedForValidation(paths, out var project, ct);
-        var files = project.Files.ToDictionary(file => file.RelativePath, StringComparer.Ordinal);
+        var files = project.Files.ToDictionary(file => file.Id, StringComparer.Ordinal);
         var documents = WholeDocuments(project, memory.ProjectId, selection, files, ct);
         var units = new List<WholeUnit>();
         var blocked = new HashSet<string>(StringComparer.Ordinal);

@@ -36,7 +36,7 @@ internal static partial class ResearchWorkflow
         string Key,
         TimelineGroupAssignment? Before,
         TimelineGroupAssignment? After,
-        TimelineEntry Fallback);
+        TimelineEntry? Fallback);
 
     /// <summary>
     /// UndoneUtc defaults to null, so a newly created edit counts as not undone.
@@ -49,11 +49,11 @@ internal static partial class ResearchWorkflow
         string? PreviousGroupName,
         IReadOnlyList<TimelineAssignmentEdit> Assignments,
         IReadOnlyList<string> EventLabels,
-        TimelineTermGroup DefinitionBefore,
-        TimelineTermGroup DefinitionAfter,
+        TimelineTermGroup? DefinitionBefore,
+        TimelineTermGroup? DefinitionAfter,
         DateTimeOffset? UndoneUtc = null);
 
-    private sealed record TimelineGroupAssignment(string GroupId);
+    private sealed record TimelineGroupAssignment(string? GroupId);
 
     /// <summary>
     /// Group defaults to null, so an entry built without one has no group assignment.
@@ -65,7 +65,7 @@ internal static partial class ResearchWorkflow
         string RelativePath,
         string SourceSha256,
         TimelineValue Source,
-        TimelineValue Correction,
+        TimelineValue? Correction,
         bool Hidden,
         string? EssSource = null,
         TimelineGroupAssignment? Group = null);
