@@ -2,7 +2,7 @@
 /// Records who reviewed a proposed fact and what they did, and ReviewRecord ties one proposal to
 /// its source document and its list of actions.
 /// </summary>
-internal sealed record ReviewActor(string Kind, string UserId);
+internal sealed record ReviewActor(string Kind, string? UserId);
 
 internal sealed record ReviewAction(
     string Id,
