@@ -15,7 +15,7 @@ public sealed class ResearchTests(ModelStandIn stub) : IClassFixture<ModelStandI
         var plan = ResearchWorkflow.Plan(paths, null, model.ModelName);
         Assert.Equal(1, plan.GenerationCalls);
 
-        var result = await ResearchWorkflow.EnsureAsync(model, paths, null, null, default, plan.Fingerprint);
+        var result = await ResearchWorkflow.BuildAsync(paths, null, model, plan.Fingerprint, default);
 
         var profile = Assert.Single(result.Documents);
         Assert.Equal(1, profile.CompletedUnits);
