@@ -840,7 +840,9 @@ internal static class AskWorkflow
     {
         // Text can contain encoded entities, pre-existing Markdown, tags, and table delimiters.  Encode the
         // value first and then neutralize every Markdown control independently so such content remains inert prose.
-        var output = WebUtility.HtmlEncode(value);
+        // Only &, < and > are encoded: WebUtility.HtmlEncode also turns letters such as í into numeric
+        // entities, whose # the Markdown escaping below would break.
+        var output = value.Replace("&", "&amp;", StringComparison.Ordinal).Replace("<", "&lt;", StringComparison.Ordinal).Replace(">", "&gt;", StringComparison.Ordinal);
         // The backslash comes first in the list, so the backslashes added for later characters are
         // not escaped again: "[x](y)" becomes "\[x\]\(y\)".
         foreach (var c in "\\`*_{}[]()#+!|~") output = output.Replace(c.ToString(), "\\" + c, StringComparison.Ordinal);

@@ -1,9 +1,9 @@
 /*
  * Withholds answer statements when the passages supplied for answering did not cover the whole
  * project. Filter returns the statements unchanged when coverage was full and unaltered. Otherwise
- * it works out whether the explicit selection was supplied whole. CanPublish then keeps a
- * statement only if one of its clauses scopes an absence claim in a way the regexes accept, or if
- * it attributes a claim whose words appear verbatim in its evidence.
+ * it works out whether the explicit selection was supplied whole. CanPublish then withholds a
+ * statement when one of its clauses scopes an absence claim beyond what was supplied, unless it
+ * attributes that claim to someone whose words appear verbatim in its evidence.
  */
 using System.Text.RegularExpressions;
 
@@ -66,7 +66,8 @@ internal static class PassageScopeReview
                     NoDocuments.Matches(words).Any(match => !(match.Groups["selected"].Success && entireSelection)) ||
                     !entireSelection && SelectedDocuments.IsMatch(words));
             });
-        if (fallback) return true;
+        // Only an absence claim is at risk from partial coverage; any other statement stands.
+        if (!fallback) return true;
 
         var match = Reported.Match(statement.Text);
         if (!match.Success) return false;
