@@ -26,8 +26,6 @@ using Torveto.Local.Pilot;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
-using Torveto.Local.Online.Knowledge;
-using Torveto.Local.Web.Knowledge;
 
 [SupportedOSPlatform("windows")]
 internal static partial class WindowsWebHost

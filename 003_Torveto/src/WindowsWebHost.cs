@@ -8,7 +8,6 @@ using Torveto.Local.Pilot;
 using Torveto.Local.Identity;
 using Torveto.Local.Identity.Windows;
 using Torveto.Local.Online;
-using Torveto.Local.Windows;
 
 [System.Runtime.Versioning.SupportedOSPlatform("windows")]
 internal static partial class WindowsWebHost

@@ -4,10 +4,7 @@
  * case. ProjectEssOrigin.Valid checks the origin's shape before any store is opened, and the
  * Justice factory builds origins in the form that check accepts.
  */
-using Torveto.Local.Knowledge;
 using Torveto.Local.Online;
-using LocalAi.Runtime;
-using LocalAi.Storage;
 using System.Collections.Concurrent;
 using System.Collections.Frozen;
 using System.IO.Compression;
