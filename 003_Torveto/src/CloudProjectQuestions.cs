@@ -324,7 +324,7 @@ sealed class CloudProjectQuestions(LocalStore projects, JobQueue jobs, LocalClou
                 // The summary is subject and overview cut to 1,600 chars. At most 3 facts are
                 // kept, with quotes up to 500 chars and a last line within the document's line
                 // count, each fact text cut to 400.
-                var enriched = document with { Summary = Short(summary.Subject + "\n" + summary.Overview, 1_600), Facts = [.. summary.Facts.Where(fact => fact.Quote.Length <= 500 && fact.LastLine <= document.LineCount).Take(3).Select(fact => new LocalCloudAnswerFact(Short(fact.Text, 400), fact.Quote, fact.FirstLine, fact.LastLine))] };
+                var enriched = document with { Summary = Short(summary.Subject + "\n" + summary.Summary, 1_600), Facts = [.. summary.Facts.Where(fact => fact.Quote.Length <= 500 && fact.LastLine <= document.LineCount).Take(3).Select(fact => new LocalCloudAnswerFact(Short(fact.Text, 400), fact.Quote, fact.FirstLine, fact.LastLine))] };
                 var delta = JsonSerializer.SerializeToUtf8Bytes(enriched, WireJson).Length - JsonSerializer.SerializeToUtf8Bytes(document, WireJson).Length;
                 if (delta <= remaining) { documents[i] = enriched; remaining -= delta; }
             }

@@ -56,7 +56,7 @@ internal sealed class CloudProjectResearch(LocalStore store,JobQueue jobs,CloudR
  /// other exception passes through unchanged.
  /// </summary>
  async Task<CloudResearchPolicy> LoadPolicyAsync(LocalCloudSession session,CancellationToken ct)
- {try{return await client.GetPolicyAsync(session,ct);}
+ {try{return await client.PolicyAsync(session,ct);}
   catch(Exception error)when(error is InvalidDataException or InvalidOperationException or JsonException or HttpRequestException or TaskCanceledException or UriFormatException or NotSupportedException or FormatException)
   {throw new CloudResearchPolicyException("Cloudové parametre sa nepodarilo overiť. Skúste to znova.",error);}}
  /// <summary>

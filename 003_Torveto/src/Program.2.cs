@@ -122,6 +122,23 @@ app.Use(async (context, next) =>
     }
     await next();
 });
+// Bad input, state conflicts and unknown ids thrown by any API route become 400, 409 and 404 with
+// the message, as the project routes' filter does.
+app.Use(async (context, next) =>
+{
+    try { await next(); }
+    catch (Exception ex) when (!context.Response.HasStarted
+        && ex is ArgumentException or InvalidOperationException or KeyNotFoundException)
+    {
+        context.Response.StatusCode = ex switch
+        {
+            ArgumentException => StatusCodes.Status400BadRequest,
+            KeyNotFoundException => StatusCodes.Status404NotFound,
+            _ => StatusCodes.Status409Conflict
+        };
+        await context.Response.WriteAsJsonAsync(new { error = ex is KeyNotFoundException ? "Nenašlo sa." : ex.Message });
+    }
+});
 app.UseDefaultFiles();
 app.UseStaticFiles();
 app.MapGet("/api/session", () => new { token, mode = "local" });
@@ -140,7 +157,7 @@ SupportFeedbackEndpoints.Map(app, supportClient, async (ctx, receiverVersion, ct
     {
         using var identityClient = new OnlineEntitlementClient(new Uri("https://identity.example"), TimeSpan.FromSeconds(8));
         var identity = await identityClient.ResolveIdentityAsync(proof, "https://identity.example", ct);
-        if (identity.Status != TorvetoIdentityStatus.Verified || !Guid.TryParse(identity.Subject, out var subject)
+        if (identity.Status != TorvetoIdentityStatus.Resolved || !Guid.TryParse(identity.Subject, out var subject)
             || subject != login!.Account.UserId)
         { proof = null; }
     }

@@ -195,13 +195,13 @@ internal sealed class TestAccountSession : IDisposable
                 poll = await pairing.PollAsync(attempt, pending.Token);
                 // Polling waits 2.5 s between tries, so the three-minute timeout allows about 72
                 // polls before cancellation ends the loop.
-                if (poll.Status == LegacyDesktopPairingStatus.WaitingForArtifact)
+                if (poll.Status == LegacyDesktopPairingStatus.Pending)
                     await Task.Delay(2500, pending.Token);
             }
-            while (poll.Status == LegacyDesktopPairingStatus.WaitingForArtifact);
+            while (poll.Status == LegacyDesktopPairingStatus.Pending);
             // Any final status other than Approved, or an approval without a token, is reported as
             // a timeout.
-            if (poll.Status != LegacyDesktopPairingStatus.Approved || string.IsNullOrEmpty(poll.AccessToken))
+            if (poll.Status != LegacyDesktopPairingStatus.Confirmed || string.IsNullOrEmpty(poll.AccessToken))
             {
                 Finish(current, new AccountView("error", "Čas na prihlásenie vypršal. Skús to znova."));
                 return;

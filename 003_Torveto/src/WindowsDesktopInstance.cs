@@ -25,6 +25,30 @@ internal static class WindowsDesktopInstance
         return new EventWaitHandle(false, EventResetMode.ManualReset, "Local\\TorvetoAILocal-" + scope, out firstInstance);
     }
 
+    /// <summary>
+    /// Held while the ready event is set or reset, so a start and a stop never interleave.
+    /// </summary>
+    public static readonly object SignalLock = new();
+
+    /// <summary>
+    /// Name of the event a stopping server sets, scoped to the current Windows user's session.
+    /// </summary>
+    public static string End
+    {
+        get
+        {
+            using var identity = WindowsIdentity.GetCurrent();
+            var sid = identity.User?.Value ?? throw new InvalidOperationException("Windows účet sa nepodarilo zistiť.");
+            return "Local\\TorvetoAILocal-End-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(sid)));
+        }
+    }
+
+    /// <summary>
+    /// The end event when some process already created it; otherwise null.
+    /// </summary>
+    public static EventWaitHandle? EndReadySignal() =>
+        EventWaitHandle.TryOpenExisting(End, out var existing) ? existing : null;
+
     public static void OpenBrowser(int port)
     {
         var url = $"http://localhost:{port}/";

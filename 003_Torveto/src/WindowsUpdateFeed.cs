@@ -108,6 +108,25 @@ internal static class WindowsUpdateFeed
   }
 
   /// <summary>
+  /// The update public key from PublicKeyFile in `directory`; null when the file is absent (updates
+  /// stay disabled). A file that is too large, holds a private key or no RSA key of 2048 bits or
+  /// more is an InvalidDataException.
+  /// </summary>
+  internal static RSAParameters? ReadPublicKey(string directory)
+  {
+    var file = new FileInfo(Path.Combine(directory, PublicKeyFile));
+    if (!file.Exists) return null;
+    if (file.Length is <= 0 or > 32 * 1024) throw new InvalidDataException("Update public key file is invalid.");
+    var pem = File.ReadAllText(file.FullName);
+    if (pem.Contains("PRIVATE KEY", StringComparison.Ordinal)) throw new InvalidDataException("Update public key file holds a private key.");
+    using var rsa = RSA.Create();
+    try { rsa.ImportFromPem(pem); }
+    catch (ArgumentException) { throw new InvalidDataException("Update public key file is invalid."); }
+    if (rsa.KeySize < 2048) throw new InvalidDataException("Update public key is too short.");
+    return rsa.ExportParameters(false);
+  }
+
+  /// <summary>
   /// Only lowercase hex is accepted, so FromHexString always yields 32 bytes here.
   /// </summary>
   private static bool ValidDigest(string value) => value.Length == 64 && value.All(character => character is >= '0' and <= '9' or >= 'a' and <= 'f');

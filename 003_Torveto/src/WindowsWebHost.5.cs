@@ -25,7 +25,7 @@ using static System.Text.Json.JsonSerializer;
 
 internal static partial class WindowsWebHost
 {
-    private sealed partial class HostState
+    private sealed partial class HostScope
     {
         /// <summary>
         /// Returns 400 for a non-archive document, 422 when initialization did not produce a
@@ -271,7 +271,7 @@ internal static partial class WindowsWebHost
                             else
                             {
                                 var identity = await online.ResolveIdentityAsync(current, issuer, attempt.Token);
-                                if (identity.Status == TorvetoIdentityStatus.Valid && Guid.TryParse(identity.Subject, out var subject) && subject == account.UserId)
+                                if (identity.Status == TorvetoIdentityStatus.Resolved && Guid.TryParse(identity.Subject, out var subject) && subject == account.UserId)
                                     proof = current;
                             }
                         }

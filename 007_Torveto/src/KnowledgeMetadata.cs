@@ -25,7 +25,8 @@ internal static class KnowledgeMetadata
     public static IReadOnlyDictionary<string, KnowledgeDocumentMetadata> Collect(
         TxtProject project,
         IReadOnlyList<SelectedDocument> selection,
-        bool preparedOnly = false)
+        bool preparedOnly = false,
+        bool failIfUnsupported = false)
     {
         // A null result keeps every file, as the check in the loop shows.
         var selected = DocumentFiltering.ValidateSelection(project, selection);
@@ -40,6 +41,9 @@ internal static class KnowledgeMetadata
                 continue;
             if (preparedIds is not null && !preparedIds.Contains(file.Id))
                 continue;
+            // With failIfUnsupported, a selected file of an unsupported type stops the collection.
+            if (failIfUnsupported && file.Status == ProjectFileStatus.NotSupported)
+                throw new ArgumentException("Vybraný dokument má nepodporovaný formát.");
             // An archive entry takes its parent's path and a top-level file is its own source, but
             // a parent id missing from the project yields null.
             var parentRelativePath = file.ParentId is not null && projectFilesById.TryGetValue(file.ParentId, out var parent)

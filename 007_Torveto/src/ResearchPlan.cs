@@ -44,6 +44,8 @@ internal sealed record ResearchPlan(
     [JsonIgnore] public string PlanFingerprint => Fingerprint;
     /// <summary>Model calls still to run; with none, a stale fingerprint is not refused.</summary>
     [JsonIgnore] public int ReadyComputeTasks => GenerationCalls;
+    /// <summary>The most generation calls the plan may make: first calls plus retries.</summary>
+    [JsonIgnore] public int GenerationCallsMax => GenerationCalls + RetryCalls;
 }
 
 /// <summary>The summary a local model wrote for one whole document, with only the facts whose quotes were found.</summary>

@@ -24,7 +24,8 @@ internal sealed partial class TxtProject
         CancellationToken cancellationToken = default,
         bool buildSearchIndex = true,
         bool explicitPreparation = false,
-        Action<DocumentPreparationProgress>? progress = null)
+        Action<DocumentPreparationProgress>? progress = null,
+        bool preparedOnly = false)
     {
         var root = ValidateRoot(paths.SourceRoot);
         var issues = new List<ProjectScanIssue>();
@@ -65,7 +66,7 @@ internal sealed partial class TxtProject
         {
             PreparationIssues = state.PreparationIssues,
             EssFilingDates = FilingDates(root, essFolders, state, metadata, paths.EssRegistrations),
-            PreparedOnly = !buildSearchIndex
+            PreparedOnly = preparedOnly || !buildSearchIndex
         };
 
         // "a/TXT/x.pdf.txt" belongs to "a/x.pdf" when a belongs to a confirmed ESS folder.

@@ -184,7 +184,8 @@ internal sealed partial class TxtProject
     }
     internal static TxtProject OpenPrepared(ProjectPaths paths, CancellationToken cancellationToken = default)
     {
-        return OpenCore(paths, extract: true, onlyFiles: null, cancellationToken, buildSearchIndex: false);
+        // The prepared project is worked on (search, metadata), so it gets the search index.
+        return OpenCore(paths, extract: true, onlyFiles: null, cancellationToken, buildSearchIndex: true, preparedOnly: true);
     }
     internal static TxtProject OpenPreparedForValidation(ProjectPaths paths, CancellationToken cancellationToken = default)
     {

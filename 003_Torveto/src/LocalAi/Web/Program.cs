@@ -36,6 +36,10 @@ using Microsoft.AspNetCore.Http;
 namespace LocalAi.Web;
 internal sealed record KnowledgeMetadataRequest(SelectedDocument[]? Documents = null);
 internal sealed record KnowledgeRequest(string Model, SelectedDocument[]? Documents = null, bool RebuildWhole = false);
+/// <summary>A new chat; a null or blank Title becomes the default title.</summary>
+internal sealed record CreateChat(string? Title = null);
+/// <summary>The documents whose research profiles or timeline are read; null means all.</summary>
+internal sealed record ResearchReadRequest(SelectedDocument[]? Documents = null);
 /// <summary>
 /// ExpectedRevision may be null, and Action is a plain string that nothing in this record limits to
 /// particular values.

@@ -34,7 +34,7 @@ internal sealed partial class JusticeWebLogins : IDisposable
     public IResult Start(string verifiedSession, WindowsIdentity identity,
         EssAccessMode mode, Func<bool> stillAuthorized)
     {
-        if (mode is not (EssAccessMode.Json or EssAccessMode.Full))
+        if (mode is not (EssAccessMode.FirstPage or EssAccessMode.Full))
             return Results.Forbid();
         // Users are compared by SID, so a verified session that belongs to another Windows account
         // still gets 403.
@@ -64,7 +64,7 @@ internal sealed partial class JusticeWebLogins : IDisposable
 
     public object Status(string verifiedSession, EssAccessMode currentMode)
     {
-        if (currentMode is not (EssAccessMode.Json or EssAccessMode.Full))
+        if (currentMode is not (EssAccessMode.FirstPage or EssAccessMode.Full))
         {
             Disconnect(verifiedSession);
             return new { state = "denied", message = "Prístup k ESS nie je povolený." };
@@ -98,7 +98,7 @@ internal sealed partial class JusticeWebLogins : IDisposable
                 state = "ready",
                 id = user.Id.ToString(CultureInfo.InvariantCulture),
                 name = user.Name,
-                firstPageOnly = currentMode == EssAccessMode.Json
+                firstPageOnly = currentMode == EssAccessMode.FirstPage
             };
     }
 

@@ -27,7 +27,7 @@ internal sealed partial class CloudAccountConnection(Func<DateTimeOffset>? clock
     /// </summary>
     DateTimeOffset lastAttempt;
 
-    internal Guid OwnerId { get; } = LoadOrCreateCloudOwner().Id;
+    internal Guid OwnerId { get; }
     internal LocalCloudSession? Session { get; private set; }
     internal CloudConnectionStatus Status { get; private set; }
     internal string? CurrentPairingProof

@@ -114,7 +114,7 @@ internal sealed class EssProjectChats
 
                 reauthorize();
                 var result = await AskWorkflow.RunAsync(
-                    projectRoot, project.ToString("N"), question, model, passageCount: 8, ct, conversation: continuity);
+                    projectRoot, project.ToString("N"), question, model, top: 8, ct, conversation: continuity);
                 var answer = ToChatAnswer(result);
                 var json = JsonSerializer.Serialize(answer, LocalStore.Json);
                 lock (sessionGate)

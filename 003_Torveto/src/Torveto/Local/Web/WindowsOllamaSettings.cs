@@ -14,7 +14,7 @@ using Torveto.Local.Online;
 
 namespace Torveto.Local.Web;
 
-internal sealed class WindowsOllamaSettings
+internal sealed partial class WindowsOllamaSettings
 {
     /// <summary>
     /// Size limit of 32 KiB handed to the protection transform when the settings file is written.

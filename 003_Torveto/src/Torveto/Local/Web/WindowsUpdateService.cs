@@ -24,7 +24,7 @@ internal sealed partial class WindowsUpdateService : Microsoft.Extensions.Hostin
     private const string ApplicationFile = "Torveto.Local.Web.exe";
     private const string InstallMarker = ".torveto-local-installed";
     private const string StagingPrefix = "setup-";
-    private const string StagedInstaller = "QuariRia-Local-Setup.exe";
+    private const string StagedInstaller = "TorvetoAI-Local-Setup.exe";
     private static readonly Version CurrentVersion = typeof(WindowsUpdateService).Assembly.GetName().Version!;
     private static readonly Version InstalledVersion = new Version(CurrentVersion.Major, CurrentVersion.Minor, CurrentVersion.Build);
     private static readonly TimeSpan AutomaticInterval = TimeSpan.FromHours(6);
@@ -73,7 +73,7 @@ internal sealed partial class WindowsUpdateService : Microsoft.Extensions.Hostin
         var applicationDirectory = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "Programs",
-            "QuariRia Local",
+            "TorvetoAI Local",
             "App");
         // Needs both a case-insensitive path match and the marker file, so a copied exe or an
         // unmarked folder returns false.

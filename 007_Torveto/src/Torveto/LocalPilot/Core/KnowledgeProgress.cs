@@ -26,4 +26,8 @@ internal sealed record KnowledgeProgress(
     /// Per-document passage counts have no remaining value.
     /// </summary>
     public int PassagesRemaining => Math.Max(0, PassagesTotal - PassagesCompleted);
+    /// <summary>
+    /// The record itself, for callers that hold it as a nullable value.
+    /// </summary>
+    internal KnowledgeProgress Value => this;
 }
