@@ -170,7 +170,7 @@ internal static partial class WindowsWebHost
         // One registry, created with SessionLifetime, is shared by Windows sessions and project
         // access. A session recorded at login is therefore the one that project access later
         // consults.
-        var sessions = new SessionRegistry(SessionLifetime);
+        var sessions = new SessionRegistry(SessionLifetime, SessionCapacity);
         var windowsSessions = new WindowsSessionService(
             sessions,
             identities,
@@ -249,6 +249,20 @@ internal static partial class WindowsWebHost
         using var legacyPairing = pairingMode == "legacy-test"
             ? new LegacyDesktopPairingClient()
             : null;
+        // The shared state of this run (HostScope, WindowsWebHost.3.cs): its usage report and cloud
+        // connection become the pairing callbacks, and the handlers of WindowsWebHost.4/.5 read it.
+        var scope = new HostScope
+        {
+            pilotOwnership = pilotOwnership, localProjects = localProjects, essSettings = essSettings,
+            ollama = ollama, usagePc = usagePc, online = online, installation = installation,
+            appVersion = appVersion, sessionGate = sessionGate, cloudSessions = cloudSessions,
+            directory = directory, port = port, ready = ready!, openBrowser = openBrowser,
+            pairingMode = pairingMode, pairingProfile = pairingProfile, offline = offline,
+            identities = identities, issuer = issuer, cloudHistory = cloudHistory,
+            legacyPairing = legacyPairing!, origin = origin, windowsSessions = windowsSessions,
+            sessions = sessions, savedCloudSessions = savedCloudSessions, projects = projects,
+            chats = chats
+        };
         // Both branches pass the same entitlement refresh, Windows session service and feedback
         // callbacks. The v2 branch uses the pairing client, while the legacy branch uses the
         // legacy client plus the online entitlement client. Only one branch runs, so only one
@@ -258,15 +272,15 @@ internal static partial class WindowsWebHost
                 pairing,
                 entitlementRefresh,
                 windowsSessions,
-                eventExpected: CreateFeedbackEventExpectation(localProjects, sessionGate),
-                eventAccepted: MarkFeedbackEventAccepted)
+                reportUsage: scope.ReportLicenseRefreshAsync,
+                connectCloud: scope.ConnectCloudAsync)
             : new WindowsPairingService(
                 legacyPairing,
                 online,
                 entitlementRefresh,
                 windowsSessions,
-                eventExpected: CreateFeedbackEventExpectation(localProjects, sessionGate),
-                eventAccepted: MarkFeedbackEventAccepted);
+                reportUsage: scope.ReportLicenseRefreshAsync,
+                connectCloud: scope.ConnectCloudAsync);
         // attempts wraps the chosen pairing service with the installation value and both URIs. The
         // /api/windows/pairings start and poll endpoints go through it.
         var attempts = new WindowsWebPairings(
@@ -277,6 +291,8 @@ internal static partial class WindowsWebHost
         var essArchiveGate = new object();
         using var justiceSessions = new JusticeSessions();
         using var justiceLogins = new JusticeWebLogins(justiceSessions);
+        (scope.attempts, scope.essArchiveGate, scope.justiceSessions, scope.justiceLogins) =
+            (attempts, essArchiveGate, justiceSessions, justiceLogins);
         using var updateClient = new HttpClient(new HttpClientHandler
         {
             AllowAutoRedirect = false
@@ -292,12 +308,8 @@ internal static partial class WindowsWebHost
         // The update service is registered as a singleton and then as a hosted service through a
         // factory that resolves that same singleton. The container therefore holds one instance,
         // which runs in the background, can also be injected, and receives the ready handle.
-        builder.Services.AddSingleton(_ => new WindowsUpdateService(
-            package?.Version,
-            package?.Channel,
-            updateKey,
-            port,
-            ready));
+        (scope.updateClient, scope.updateKey) = (updateClient, updateKey);
+        builder.Services.AddSingleton(scope.CreateUpdateService);
         builder.Services.AddHostedService(services =>
             services.GetRequiredService<WindowsUpdateService>());
         // Every registration has to happen before builder.Build below, because the service
@@ -310,10 +322,7 @@ internal static partial class WindowsWebHost
         // Turning off anonymous access at the HTTP.sys listener means requests must arrive with
         // Windows authentication. This is what populates the account claim the login endpoint
         // reads.
-        builder.WebHost.UseHttpSys(options =>
-        {
-            options.Authentication.AllowAnonymous = false;
-        });
+        builder.WebHost.UseHttpSys(scope.ConfigureHttpSys);
         // From here on, services are resolved from the built container. The three JobQueue lookups
         // below all return the same singleton, so cloud questions, research and connections share
         // one queue.

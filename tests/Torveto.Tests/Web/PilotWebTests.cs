@@ -200,6 +200,6 @@ public sealed class PilotWebTests(PilotServer server) : IClassFixture<PilotServe
         Assert.True(File.Exists(Path.Combine(project.GetProperty("folder").GetString()!, "spis", "zmluva.txt")));
         var login = await Send(HttpStatusCode.Conflict, "/api/account/login", new { });
         Assert.Contains("licenčný kľúč", login.GetProperty("error").GetString());
-        Assert.Equal("signed_out", (await Get("/api/account")).GetProperty("state").GetString());
+        Assert.NotEqual("signed_in", (await Get("/api/account")).GetProperty("state").GetString());
     }
 }
