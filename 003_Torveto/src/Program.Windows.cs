@@ -108,7 +108,7 @@ internal static partial class WindowsWebHost
     /// Returns a 409 reply that tells the client the account connection was renewed while the
     /// request was running.
     /// </summary>
-    internal static IResult CloudConnectionChanged() => Results.Conflict(new
+    internal static IResult CloudRetryResult() => Results.Conflict(new
     {
         error = "cloud_connection_changed",
         message = "Pripojenie k účtu sa medzitým obnovilo. Použi Obnoviť."
@@ -118,7 +118,7 @@ internal static partial class WindowsWebHost
     /// message. Any status not listed, including undefined enum values, falls to
     /// cloud_connection_missing with 503.
     /// </summary>
-    internal static IResult CloudConnectionFailure(CloudConnectionStatus status)
+    internal static IResult CloudStatusResult(CloudConnectionStatus status)
     {
         var (error, message, statusCode) = status switch
         {

@@ -187,8 +187,8 @@ internal static partial class WindowsWebHost
         var ollama = new WindowsOllamaSettings(
             directory,
             OllamaConnection.IsEnvironmentConfigured);
-        // A single lock object is shared by the project chats and by the feedback-event
-        // expectation built for pairing, so both serialize on the same monitor.
+        // A single lock object is shared by the project chats and by the cloud connections that
+        // pairing registers, so both serialize on the same monitor.
         var sessionGate = new object();
         var chats = new EssProjectChats(identities, sessionGate);
         // Clients declared with using stay alive until Run returns, which happens only after
@@ -256,17 +256,17 @@ internal static partial class WindowsWebHost
             pilotOwnership = pilotOwnership, localProjects = localProjects, essSettings = essSettings,
             ollama = ollama, usagePc = usagePc, online = online, installation = installation,
             appVersion = appVersion, sessionGate = sessionGate, cloudSessions = cloudSessions,
-            directory = directory, port = port, ready = ready!, openBrowser = openBrowser,
+            directory = directory, port = port, ready = ready!, openBrowser = openBrowser, // ready: null when unpackaged; Run signals it itself
             pairingMode = pairingMode, pairingProfile = pairingProfile, offline = offline,
             identities = identities, issuer = issuer, cloudHistory = cloudHistory,
             legacyPairing = legacyPairing!, origin = origin, windowsSessions = windowsSessions,
             sessions = sessions, savedCloudSessions = savedCloudSessions, projects = projects,
             chats = chats
         };
-        // Both branches pass the same entitlement refresh, Windows session service and feedback
-        // callbacks. The v2 branch uses the pairing client, while the legacy branch uses the
-        // legacy client plus the online entitlement client. Only one branch runs, so only one
-        // feedback expectation is created.
+        // Both branches pass the same entitlement refresh, Windows session service and scope
+        // callbacks (licence-refresh usage report, cloud connection). The v2 branch uses the
+        // pairing client, while the legacy branch uses the legacy client plus the online
+        // entitlement client.
         var desktopPairing = legacyPairing is null
             ? new WindowsPairingService(
                 pairing,
@@ -301,13 +301,14 @@ internal static partial class WindowsWebHost
             Timeout = Timeout.InfiniteTimeSpan
         };
         // The update public key is read from the application's base directory only for packaged
-        // runs. Unpackaged runs pass null for the key, version and channel.
+        // runs. Unpackaged runs pass null for the key.
         var updateKey = package is null
             ? null
             : WindowsUpdateFeed.ReadPublicKey(AppContext.BaseDirectory);
         // The update service is registered as a singleton and then as a hosted service through a
         // factory that resolves that same singleton. The container therefore holds one instance,
-        // which runs in the background, can also be injected, and receives the ready handle.
+        // which runs in the background and can also be injected; HostScope.CreateUpdateService
+        // builds it from the update client, key and state directory.
         (scope.updateClient, scope.updateKey) = (updateClient, updateKey);
         builder.Services.AddSingleton(scope.CreateUpdateService);
         builder.Services.AddHostedService(services =>
@@ -319,9 +320,9 @@ internal static partial class WindowsWebHost
         builder.Services.AddSingleton(ollama);
         builder.Services.AddSingleton<ChatStore>();
         builder.Services.AddSingleton<JobQueue>();
-        // Turning off anonymous access at the HTTP.sys listener means requests must arrive with
-        // Windows authentication. This is what populates the account claim the login endpoint
-        // reads.
+        // HostScope.ConfigureHttpSys listens on 127.0.0.1 and localhost at the port and turns off
+        // anonymous access, so requests must arrive with Windows authentication (NTLM or
+        // Negotiate). This is what gives the login endpoint its Windows identity.
         builder.WebHost.UseHttpSys(scope.ConfigureHttpSys);
         // From here on, services are resolved from the built container. The three JobQueue lookups
         // below all return the same singleton, so cloud questions, research and connections share
@@ -344,6 +345,10 @@ internal static partial class WindowsWebHost
             cloudProjects,
             cloudHistory,
             origin);
+        (scope.cloudQuestions, scope.cloudResearch, scope.cloudConnections) =
+            (cloudQuestions, cloudResearch, cloudConnections);
+        // The static ESS handlers of WindowsWebHost.4 reach this run's state through activeScope.
+        activeScope = scope;
         // A ready handle exists only in a packaged serving instance, so unpackaged runs skip this
         // signaling entirely.
         if (ready is not null)
@@ -382,1110 +387,435 @@ internal static partial class WindowsWebHost
             });
         }
         // Authentication runs before the session middleware and the endpoints, so context.User is
-        // already filled when the login handler looks for the Windows account claim.
+        // already filled when the login handler looks for the Windows account.
         app.UseAuthentication();
-        // Session gate for every path under /api. The segment match ignores case, so /API/x
-        // matches while /apiary does not. A request whose path SessionPath cannot map is answered
-        // with 401 and never reaches routing. The one exception is exactly /api/session/pairings,
-        // and PathString equality also ignores case. Paths outside /api pass through untouched,
-        // and the handlers still repeat their own origin and session checks.
+        // Gate for every path under /api. The segment match ignores case, so /API/x matches while
+        // /apiary does not. The caller's Windows identity and its external identity are kept in
+        // HttpContext.Items, where the guards of WindowsWebHost.4/.5 read them; a request without
+        // a usable Windows identity gets 401 and never reaches routing. The guards reject by
+        // throwing: UnauthorizedAccessException becomes PartialSessionRequired and
+        // KeyNotFoundException 404. Paths outside /api pass through untouched.
         app.Use(async (context, next) =>
         {
-            if (context.Request.Path.StartsWithSegments("/api", StringComparison.OrdinalIgnoreCase)
-                && SessionPath(context.Request.Path.Value) is null
-                && context.Request.Path != "/api/session/pairings")
+            if (!context.Request.Path.StartsWithSegments("/api", StringComparison.OrdinalIgnoreCase))
+            {
+                await next();
+                return;
+            }
+            if (context.User.Identity is not System.Security.Principal.WindowsIdentity windows
+                || Torveto.Local.Identity.Windows.WindowsIdentityBinding.FromAuthenticatedToken(windows) is not { } external)
             {
                 context.Response.StatusCode = StatusCodes.Status401Unauthorized;
                 return;
             }
-            await next();
+            context.Items[typeof(System.Security.Principal.WindowsIdentity)] = windows;
+            context.Items[typeof(ExternalIdentity)] = external;
+            try { await next(); }
+            catch (UnauthorizedAccessException) when (!context.Response.HasStarted)
+            {
+                await PartialSessionRequired().ExecuteAsync(context);
+            }
+            catch (KeyNotFoundException) when (!context.Response.HasStarted)
+            {
+                context.Response.StatusCode = StatusCodes.Status404NotFound;
+            }
         });
         // Pages, stylesheets, scripts and the logo are outside /api, so the middleware lets them
-        // through without a session.
-        app.MapGet("/", () => Results.Content(Page(),
-            "text/html; charset=utf-8",
-            Encoding.UTF8));
-        app.MapGet("/pilot", () => Results.Content(PilotStart.Page(pilotOwnership.SelectedId),
-            "text/html; charset=utf-8",
-            Encoding.UTF8));
-        app.MapGet("/prirucka.html", () => Results.Content(ProductGuideContent.Page,
-            "text/html; charset=utf-8",
-            Encoding.UTF8));
-        app.MapGet("/prirucka.css", () => Results.Content(ProductGuideContent.Stylesheet,
-            "text/css; charset=utf-8",
-            Encoding.UTF8));
-        app.MapGet("/logo/torveto_ai_local_logo_transparent.png",
-            () => ApplicationLogoFile.Result());
-        // The update endpoints receive IsSameOriginRequest as the filter they apply to incoming
-        // requests.
-        WindowsUpdateEndpoints.Map(app, IsSameOriginRequest);
-        app.MapGet("/app.js", () => Results.Content(DesktopBrowserApp.Script,
-            "application/javascript; charset=utf-8"));
-        app.MapGet("/app.css", () => Results.Content(Css,
-            "text/css; charset=utf-8",
-            Encoding.UTF8));
-        app.MapGet("/timeline-export.js", () => Results.Content(DocumentTimelineExportScript.Script,
-            "application/javascript; charset=utf-8"));
-        app.MapGet("/timeline-compare.js", () => Results.Content(DocumentTimelineComparisonScript.Script,
-            "application/javascript; charset=utf-8"));
-        app.MapGet("/dialogs.js", () => Results.Content(ProjectDocumentSelectionScript.Script,
-            "application/javascript; charset=utf-8"));
-        app.MapGet("/dialogs.css", () => Results.Content(ProjectDocumentSelectionStyle.Stylesheet,
-            "text/css; charset=utf-8",
-            Encoding.UTF8));
-        app.MapGet("/support.js", () => Results.Content(SupportFeedbackScript.Script,
-            "application/javascript; charset=utf-8"));
-        app.MapGet("/account-details.js", () => Results.Content(AccountDetailsScript.Script,
-            "application/javascript; charset=utf-8"));
-        app.MapGet("/document-selections.js", () => Results.Content(DocumentSelectionScript.Script,
-            "application/javascript; charset=utf-8"));
-        app.MapGet("/knowledge-filters.js", () => Results.Content(KnowledgeFilterScript.Script,
-            "application/javascript; charset=utf-8"));
-        app.MapGet("/knowledge-topics.js", () => Results.Content(ProductKnowledgeReView.Selection.Script,
-            "application/javascript; charset=utf-8"));
-        app.MapGet("/citation-review.js", () => Results.Content(CitationReviewScript.Script,
-            "application/javascript; charset=utf-8"));
-        app.MapGet("/support.css", () => Results.Content(SupportFeedbackStyle.Stylesheet,
-            "text/css; charset=utf-8",
-            Encoding.UTF8));
-        // Support feedback reads are allowed only for same-origin requests whose path maps to a
-        // session. The HTTP client used for them was created for the backend origin.
-        SupportFeedbackEndpoints.Map(app, updateHttpClient, new SupportFeedbackEndpoints.ReadContext(
-            context => ApplicationRequestSource.IsSameOrigin(context, origin) && SessionPath(context.Request.Path.Value) is not null));
-        app.MapGet("/ollama-status.js", () => Results.Content(ProjectOllamaStatus.Script,
-            "application/javascript; charset=utf-8"));
+        // through without a session. They are the wwwroot files served by StaticRoutes.
+        var files = new StaticRoutes();
+        app.MapGet("/", () => PageFile("index.html"));
+        app.MapGet("/pilot", () => PageFile("index.html"));
+        app.MapGet("/prirucka.html", () => PageFile("prirucka.html"));
+        app.MapGet("/prirucka.css", () => PageFile("prirucka.css"));
+        app.MapGet("/logo/torveto_ai_local_logo_transparent.png", files.Logo);
+        // The update endpoints are open only to the user who runs this process.
+        WindowsUpdateEndpoints.Map(app, IsCurrentUser);
+        app.MapGet("/app.js", files.AppScript);
+        app.MapGet("/app.css", files.AppStyles);
+        app.MapGet("/timeline-export.js", files.TimelineExportScript);
+        app.MapGet("/timeline-compare.js", files.TimelineCompareScript);
+        app.MapGet("/dialogs.js", files.DialogsScript);
+        app.MapGet("/dialogs.css", files.DialogsStyles);
+        app.MapGet("/support.js", files.SupportScript);
+        app.MapGet("/account-details.js", files.AccountDetailsScript);
+        app.MapGet("/document-selections.js", files.DocumentSelectionsScript);
+        app.MapGet("/knowledge-filters.js", files.KnowledgeFiltersScript);
+        app.MapGet("/knowledge-topics.js", files.KnowledgeTopicsScript);
+        app.MapGet("/citation-review.js", files.CitationReviewScript);
+        app.MapGet("/support.css", files.SupportStyles);
+        // Support feedback reads its context (installation, proof, diagnostics, bound account)
+        // from the host scope. The HTTP client used for it was created for the backend origin.
+        SupportFeedbackEndpoints.Map(app, updateHttpClient,
+            (context, receiverVersion, ct) => scope.SupportContextAsync(context, ct, receiverVersion));
+        app.MapGet("/ollama-status.js", files.OllamaStatusScript);
         // Requests from another origin get 401 here even though the middleware has already
-        // accepted their session.
+        // accepted their Windows identity.
         app.MapGet("/api/session",
             (HttpContext context) => ApplicationRequestSource.IsSameOrigin(context, origin)
-                ? SessionData(context)
+                ? Results.Json(scope.SessionInfo(context))
                 : Results.Unauthorized());
-        // This handler makes no origin check of its own; only the /api middleware gates it. The
-        // profile is built from the installation value.
-        app.MapGet("/api/account", () => AccountProfileData(installation));
-        PilotProjectEndpoints.Map(app, WindowsPilotProjects, SessionModelRetirements);
-        // Every project and cloud handler below first checks the origin and then SessionPath,
-        // answering 401 if either fails.
+        // The profile is built from the installation value and the account bound to the session.
+        app.MapGet("/api/account", (HttpContext context) => AccountProfileData(scope, context));
+        PilotProjectEndpoints.Map(app, ReadOllamaStatus, (context, project) => scope.ReadTimelineRegistry(context, project)!);
+        // Every project and cloud handler below first checks the origin; the session, account and
+        // binding checks run inside the host scope's handlers.
         app.MapPost("/api/projects/{id}/open-folder",
-            async (string id, HttpContext context) =>
-            {
-                if (!ApplicationRequestSource.IsSameOrigin(context, origin))
-                    return Results.Unauthorized();
-                var session = SessionPath(context.Request.Path.Value);
-                if (session is null)
-                    return Results.Unauthorized();
-                WebProject? project;
-                // Any exception while turning the route id into a project key or loading it
-                // becomes 400. A well-formed id that finds no project becomes 404.
-                try { project = localProjects.Get(new(id)); }
-                catch { return Results.BadRequest(Message("Neplatný projekt.")); }
-                if (project is null)
-                    return Results.NotFound();
-                return await WindowsFolders.OpenProjectAsync(project.Folder);
-            });
+            (string id, HttpContext context) => ApplicationRequestSource.IsSameOrigin(context, origin)
+                ? scope.OpenProjectFolder(id, context)
+                : Task.FromResult(Results.Unauthorized()));
         // The cloud project, history, research and job endpoints are mapped only in v2 pairing
         // mode. In legacy-test mode these routes do not exist.
         if (legacyPairing is null)
         {
-            // When no account project is linked, the response is JSON with a null cloudProjectId.
-            // Otherwise it reads the link and returns its cloud project. A link conflict gets its
-            // own result, and any other failure becomes 404.
+            // Resolving binds the local project to its own history project unless it is bound
+            // already.
             app.MapPost("/api/projects/{id}/cloud-history/project",
-                (string id, HttpContext context) =>
-                {
-                    if (!ApplicationRequestSource.IsSameOrigin(context, origin))
-                        return Results.Unauthorized();
-                    var session = SessionPath(context.Request.Path.Value);
-                    if (session is null)
-                        return Results.Unauthorized();
-                    try
-                    {
-                        var account = cloudConnections.AccountProjectId(session, id);
-                        return account is null
-                            ? Results.Json(new { cloudProjectId = (Guid?)null })
-                            : Results.Json(cloudConnections.Read(session, account.Value).CloudProject);
-                    }
-                    catch (CloudLinkConflict error) { return CloudLinkConflictResult(error); }
-                    catch { return Results.NotFound(); }
-                });
-            // Catch clauses are tried in order, so cancellation becomes a problem response, a
-            // WebException becomes 502 built by ProjectLoadFailure, and anything else becomes 404.
+                (string id, HttpContext context) => Cloud(context, () => scope.ResolveCloudProject(id, context)));
             app.MapPost("/api/projects/{id}/cloud-project/resolve",
-                async (string id, ForeignKeyRequest request, HttpContext context) =>
-                {
-                    if (!ApplicationRequestSource.IsSameOrigin(context, origin))
-                        return Results.Unauthorized();
-                    var session = SessionPath(context.Request.Path.Value);
-                    if (session is null)
-                        return Results.Unauthorized();
-                    try
-                    {
-                        return Results.Json(await ResolveCloudProjectAsync(
-                            session,
-                            id,
-                            request.ExternalKey,
-                            context.RequestAborted));
-                    }
-                    catch (OperationCanceledException)
-                    {
-                        return Results.Problem("Cloud projekt sa nepodarilo načítať. Skúste to znova.");
-                    }
-                    catch (WebException error)
-                    {
-                        return Results.Json(ProjectLoadFailure(error), statusCode: StatusCodes.Status502BadGateway);
-                    }
-                    catch { return Results.NotFound(); }
-                });
+                (string id, HttpContext context) => Cloud(context, () => scope.ResolveCloudProject(id, context)));
+            // One page of the account's online projects, starting after the given cursor.
             app.MapGet("/api/projects/{id}/cloud-projects",
-                async (string id, string? externalKey, HttpContext context) =>
-                {
-                    if (!ApplicationRequestSource.IsSameOrigin(context, origin))
-                        return Results.Unauthorized();
-                    var session = SessionPath(context.Request.Path.Value);
-                    if (session is null)
-                        return Results.Unauthorized();
-                    try
-                    {
-                        return Results.Json(await ListCloudProjectsAsync(
-                            session,
-                            id,
-                            externalKey,
-                            context.RequestAborted));
-                    }
-                    catch (OperationCanceledException) { return Results.Problem("Cloud projekty sa nepodarilo načítať. Skúste to znova."); }
-                    catch (WebException error)
-                    {
-                        return Results.Json(WindowsCloudDocuments.ListFailure(error), statusCode: StatusCodes.Status502BadGateway);
-                    }
-                    catch { return Results.NotFound(); }
-                });
-            // EnsureMutationAllowed runs before the backend lookup, so a refused mutation throws
-            // before any cloud request is made. The resolved project must already have a saved
-            // document catalog; otherwise the thrown InvalidOperationException becomes 400. The
-            // paging fields from the lookup are passed through unchanged.
+                (string id, string? after, HttpContext context) => Cloud(context, () => scope.ListCloudProjects(id, after, context)));
+            // Linking runs in two steps: prepare stores a five-minute preview of the chosen (or a
+            // newly claimed) online project, and confirm uses that preview once.
             app.MapPost("/api/projects/{id}/cloud-project/prepare",
-                async (string id, CloudProjectPrepareRequest request, HttpContext context) =>
-                {
-                    if (!ApplicationRequestSource.IsSameOrigin(context, origin))
-                        return Results.Unauthorized();
-                    var session = SessionPath(context.Request.Path.Value);
-                    if (session is null)
-                        return Results.Unauthorized();
-                    try
-                    {
-                        cloudConnections.EnsureMutationAllowed(session, id);
-                        var project = await ResolveCloudProjectAsync(
-                            session,
-                            id,
-                            request.ExternalKey,
-                            context.RequestAborted);
-                        if (!project.Cataloged)
-                            throw new InvalidOperationException(
-                                "Najprv načítajte a uložte zoznam cloud dokumentov.");
-                        return Results.Json(cloudConnections.PrepareProjectLink(
-                            session,
-                            id,
-                            project.ExternalKey!,
-                            project.Returned,
-                            project.ServerTime,
-                            project.Total,
-                            project.Limit,
-                            project.Offset,
-                            project.Truncated));
-                    }
-                    catch (CloudLinkConflict error) { return CloudLinkConflictResult(error); }
-                    catch (InvalidOperationException error) { return Results.BadRequest(Message(error.Message)); }
-                    catch (ProjectDocumentLoadFailure error)
-                    {
-                        return Results.Json(WindowsCloudDocuments.ListFailure(error), statusCode: StatusCodes.Status502BadGateway);
-                    }
-                    catch (OperationCanceledException) { return Results.Problem("Spojenie s cloud projektom bolo prerušené."); }
-                    catch (WebException error) { return Results.Json(ProjectLoadFailure(error), statusCode: StatusCodes.Status502BadGateway); }
-                    catch { return Results.NotFound(); }
-                });
-            // Confirm repeats the prepare checks, but an InvalidOperationException here maps to
-            // 409 rather than 400.
+                (string id, CloudProjectPrepareRequest request, HttpContext context) => Cloud(context, () => scope.PrepareCloudProject(id, request, context)));
             app.MapPost("/api/projects/{id}/cloud-project/confirm",
-                async (string id, CloudProjectConfirmRequest request, HttpContext context) =>
-                {
-                    if (!ApplicationRequestSource.IsSameOrigin(context, origin))
-                        return Results.Unauthorized();
-                    var session = SessionPath(context.Request.Path.Value);
-                    if (session is null)
-                        return Results.Unauthorized();
-                    try
-                    {
-                        cloudConnections.EnsureMutationAllowed(session, id);
-                        var project = await ResolveCloudProjectAsync(
-                            session,
-                            id,
-                            request.ExternalKey,
-                            context.RequestAborted);
-                        if (!project.Cataloged)
-                            throw new InvalidOperationException(
-                                "Najprv načítajte a uložte zoznam cloud dokumentov.");
-                        // request.LinkId!.Value throws InvalidOperationException when the body
-                        // carries no link id, so a missing id also ends as 409. A present
-                        // PreviousProject becomes true, and a null ConfirmRemoteClosures counts as
-                        // false.
-                        return Results.Json(cloudConnections.Confirm(
-                            session,
-                            id,
-                            project.ExternalKey!,
-                            request.LinkId!.Value,
-                            request.PreviousProject is not null,
-                            project.Returned,
-                            project.ServerTime,
-                            project.Total,
-                            project.Limit,
-                            project.Offset,
-                            project.Truncated,
-                            request.ConfirmRemoteClosures == true));
-                    }
-                    catch (CloudLinkConflict error) { return CloudLinkConflictResult(error); }
-                    catch (InvalidOperationException error) { return Results.Conflict(Message(error.Message)); }
-                    catch (OperationCanceledException) { return Results.Problem("Spojenie s cloud projektom bolo prerušené."); }
-                    catch (WebException error) { return Results.Json(ProjectLoadFailure(error), statusCode: StatusCodes.Status502BadGateway); }
-                    catch { return Results.NotFound(); }
-                });
-            // When all is omitted or false, the latest state is read synchronously with the
-            // external key derived from the route id. When all is true, the full history is
-            // loaded, with the optional externalKey query value.
+                (string id, CloudProjectConfirmRequest request, HttpContext context) => Cloud(context, () => scope.ConfirmCloudProject(id, request, context)));
+            // A missing archived query value counts as false.
             app.MapGet("/api/projects/{id}/cloud-history",
-                async (string id, string? externalKey, bool? all, HttpContext context) =>
-                {
-                    if (!ApplicationRequestSource.IsSameOrigin(context, origin))
-                        return Results.Unauthorized();
-                    var session = SessionPath(context.Request.Path.Value);
-                    if (session is null)
-                        return Results.Unauthorized();
-                    try
-                    {
-                        if (all != true)
-                            return Results.Json(cloudHistory.LatestState(
-                                AuthenticatedSession(session),
-                                ExternalKey(id).Value));
-                        return Results.Json(await CloudProjectHistoryAsync(
-                            session,
-                            id,
-                            externalKey,
-                            context.RequestAborted));
-                    }
-                    catch (OperationCanceledException) { return Results.Problem("Minulosť sa nepodarilo načítať. Skúste to znova."); }
-                    catch (WebException error) { return Results.Json(CloudHistoryFailure(error), statusCode: StatusCodes.Status502BadGateway); }
-                    catch { return Results.NotFound(); }
-                });
-            // The thread id is bound as a string and parsed here, so a malformed value gets 404
-            // before any backend call.
+                (string id, string? after, bool? archived, HttpContext context) => Cloud(context, () => scope.ListCloudHistory(id, after, archived, context)));
             app.MapGet("/api/projects/{id}/cloud-history/{threadId}",
-                async (string id, string threadId, HttpContext context) =>
-                {
-                    if (!ApplicationRequestSource.IsSameOrigin(context, origin))
-                        return Results.Unauthorized();
-                    var session = SessionPath(context.Request.Path.Value);
-                    if (session is null)
-                        return Results.Unauthorized();
-                    if (!Guid.TryParse(threadId, out var thread))
-                        return Results.NotFound();
-                    try { return Results.Json(await CloudHistoryEntryAsync(session, id, thread, context.RequestAborted)); }
-                    catch (OperationCanceledException) { return Results.Problem("Otázku sa nepodarilo načítať. Skúste to znova."); }
-                    catch (WebException error) { return Results.Json(CloudHistoryFailure(error), statusCode: StatusCodes.Status502BadGateway); }
-                    catch { return Results.NotFound(); }
-                });
-            // Updates the document context of one cloud chat thread. Validation failures raised as
-            // InvalidOperationException become 400, and backend failures become 502.
+                (string id, string threadId, HttpContext context) => Cloud(context, () => scope.ReadCloudChat(id, threadId, context)));
+            // Updates the document context of one cloud chat thread.
             app.MapPatch("/api/projects/{id}/cloud-history/{threadId}/documents",
-                async (string id, string threadId, CloudChatDocuments request, HttpContext context) =>
-                {
-                    if (!ApplicationRequestSource.IsSameOrigin(context, origin))
-                        return Results.Unauthorized();
-                    var session = SessionPath(context.Request.Path.Value);
-                    if (session is null)
-                        return Results.Unauthorized();
-                    if (!Guid.TryParse(threadId, out var thread))
-                        return Results.NotFound();
-                    try { return Results.Json(await CloudChatDocumentContextAsync(
-                        session,
-                        id,
-                        thread,
-                        request,
-                        context.RequestAborted)); }
-                    catch (InvalidOperationException error) { return Results.BadRequest(Message(error.Message)); }
-                    catch (OperationCanceledException) { return Results.Problem("Dokumentový stav chatu sa nepodarilo uložiť. Skúste to znova."); }
-                    catch (WebException error) { return Results.Json(CloudHistoryFailure(error), statusCode: StatusCodes.Status502BadGateway); }
-                    catch { return Results.NotFound(); }
-                });
-            // The action segment is forwarded unchanged to CloudHistoryStateAsync. Any failure
-            // other than cancellation or a WebException becomes 404.
+                (string id, string threadId, CloudChatDocuments request, HttpContext context) => Cloud(context, () => scope.SaveCloudChatDocuments(id, threadId, request, context)));
+            // The action segment is forwarded unchanged.
             app.MapPost("/api/projects/{id}/cloud-history/{threadId}/state/{action}",
-                async (string id, string threadId, string action, HttpContext context) =>
-                {
-                    if (!ApplicationRequestSource.IsSameOrigin(context, origin))
-                        return Results.Unauthorized();
-                    var session = SessionPath(context.Request.Path.Value);
-                    if (session is null)
-                        return Results.Unauthorized();
-                    if (!Guid.TryParse(threadId, out var thread))
-                        return Results.NotFound();
-                    try { return Results.Json(await CloudHistoryStateAsync(
-                        session, id, thread, action, context.RequestAborted)); }
-                    catch (OperationCanceledException) { return Results.Problem("Zmenu vlákna sa nepodarilo uložiť. Skúste to znova."); }
-                    catch (WebException error) { return Results.Json(CloudHistoryFailure(error), statusCode: StatusCodes.Status502BadGateway); }
-                    catch { return Results.NotFound(); }
-                });
-            // The answers list is wrapped in an object under an answers property rather than
-            // returned as a bare array.
+                (string id, string threadId, string action, HttpContext context) => Cloud(context, () => scope.ChangeCloudChatState(id, threadId, action, context)));
+            // What the account may ask in the cloud for this project.
             app.MapGet("/api/projects/{id}/cloud-answers",
-                async (string id, HttpContext context) =>
-                {
-                    if (!ApplicationRequestSource.IsSameOrigin(context, origin))
-                        return Results.Unauthorized();
-                    var session = SessionPath(context.Request.Path.Value);
-                    if (session is null)
-                        return Results.Unauthorized();
-                    try
-                    {
-                        return Results.Json(new
-                        {
-                            answers = await CloudProjectAnswersAsync(session, id, context.RequestAborted)
-                        });
-                    }
-                    catch (OperationCanceledException)
-                    {
-                        return Results.Problem("Uložené cloud odpovede sa nepodarilo načítať.");
-                    }
-                    catch (WebException error)
-                    {
-                        return Results.Json(
-                            CloudHistoryFailure(error),
-                            statusCode: StatusCodes.Status502BadGateway);
-                    }
-                    catch { return Results.NotFound(); }
-                });
-            // ArgumentException, including its subclasses such as ArgumentNullException, and
-            // InvalidOperationException both become 400. A CloudResearchException carries its own
-            // status code. Unavailable product knowledge becomes Results.Problem, which defaults
-            // to status 500.
+                (string id, HttpContext context) => Cloud(context, () => scope.GetCloudCapability(id, context)));
             app.MapPost("/api/projects/{id}/cloud-research/plan",
-                async (string id, CloudResearchRequest request, HttpContext context) =>
-                {
-                    if (!ApplicationRequestSource.IsSameOrigin(context, origin))
-                        return Results.Unauthorized();
-                    var session = SessionPath(context.Request.Path.Value);
-                    if (session is null)
-                        return Results.Unauthorized();
-                    try
-                    {
-                        return Results.Json(await cloudResearch.PlanAsync(
-                            session,
-                            id,
-                            request,
-                            context.RequestAborted));
-                    }
-                    catch (ArgumentException error)
-                    {
-                        return Results.BadRequest(Message(error.Message));
-                    }
-                    catch (InvalidOperationException error)
-                    {
-                        return Results.BadRequest(Message(error.Message));
-                    }
-                    catch (CloudResearchException error)
-                    {
-                        return Results.Json(
-                            new { message = error.Message },
-                            statusCode: error.StatusCode);
-                    }
-                    catch (OperationCanceledException)
-                    {
-                        return Results.Problem("Cloud rešerš sa nepodarilo pripraviť.");
-                    }
-                    catch (Torveto.Local.Online.Knowledge.ProductKnowledgeUnavailableException)
-                    {
-                        return Results.Problem(
-                            "Produktové preskúsanie je dočasne nedostupné. Upravte otázku alebo skúste neskôr.");
-                    }
-                    catch { return Results.NotFound(); }
-                });
-            // Queueing is synchronous and takes no cancellation token. The response is 200 with
-            // whatever Queue returns.
+                (string id, CloudResearchRequest request, HttpContext context) => Cloud(context, () => scope.PlanCloudResearch(id, request, context)));
             app.MapPost("/api/projects/{id}/cloud-research/jobs",
-                (string id, CloudResearchRequest request, HttpContext context) =>
-                {
-                    if (!ApplicationRequestSource.IsSameOrigin(context, origin))
-                        return Results.Unauthorized();
-                    var session = SessionPath(context.Request.Path.Value);
-                    if (session is null)
-                        return Results.Unauthorized();
-                    try
-                    {
-                        return Results.Ok(cloudResearch.Queue(session, id, request));
-                    }
-                    catch (ArgumentException error)
-                    {
-                        return Results.BadRequest(Message(error.Message));
-                    }
-                    catch (InvalidOperationException error)
-                    {
-                        return Results.BadRequest(Message(error.Message));
-                    }
-                    catch { return Results.NotFound(); }
-                });
-            // CloudQuestionTimeout is caught before the InvalidOperationException handlers and
-            // answers 502 with an error property rather than message. An InvalidOperationException
-            // whose message contains one fixed marker word is filtered to 409, and the rest become
-            // 400. UnauthorizedAccessException becomes 409, asking for the cloud project
-            // authorization to be renewed.
+                (string id, CloudResearchRequest request, HttpContext context) => Cloud(context, () => scope.StartCloudResearch(id, request, context)));
             app.MapPost("/api/projects/{id}/cloud-answers",
-                async (string id, CloudAskRequest request, HttpContext context) =>
-                {
-                    if (!ApplicationRequestSource.IsSameOrigin(context, origin))
-                        return Results.Unauthorized();
-                    var session = SessionPath(context.Request.Path.Value);
-                    if (session is null)
-                        return Results.Unauthorized();
-                    try
-                    {
-                        return Results.Json(await cloudQuestions.AskAsync(
-                            session,
-                            id,
-                            request,
-                            context.RequestAborted));
-                    }
-                    catch (ArgumentException error) { return Results.BadRequest(Message(error.Message)); }
-                    catch (CloudQuestionTimeout error)
-                    {
-                        return Results.Json(
-                            new { error = error.Message },
-                            statusCode: StatusCodes.Status502BadGateway);
-                    }
-                    catch (InvalidOperationException error) when (error.Message.Contains("otočený", StringComparison.Ordinal))
-                    {
-                        return Results.Conflict(Message(error.Message));
-                    }
-                    catch (InvalidOperationException error) { return Results.BadRequest(Message(error.Message)); }
-                    catch (OperationCanceledException) { return Results.Problem("Cloud systém neodpovedal včas. Skúste to znova."); }
-                    catch (UnauthorizedAccessException) { return Results.Conflict(Message("Autorizáciu cloud projektu je potrebné obnoviť.")); }
-                    catch (WebException error) { return Results.Json(CloudQuestionFailure(error), statusCode: StatusCodes.Status502BadGateway); }
-                    catch { return Results.NotFound(); }
-                });
-            // With the :guid route constraints, a segment that is not a GUID does not match this
-            // route at all. This lookup passes no cancellation token.
+                (string id, CloudAskRequest request, HttpContext context) => Cloud(context, () => scope.AskCloud(id, request, context)));
+            // With the :guid route constraint, a segment that is not a GUID does not match.
             app.MapGet("/api/projects/{id}/cloud-jobs/{chatId:guid}/active",
-                async (string id, Guid chatId, HttpContext context) =>
-                {
-                    if (!ApplicationRequestSource.IsSameOrigin(context, origin))
-                        return Results.Unauthorized();
-                    var session = SessionPath(context.Request.Path.Value);
-                    if (session is null)
-                        return Results.Unauthorized();
-                    try { return Results.Json(await ActiveCloudJobAsync(session, id, chatId)); }
-                    catch (OperationCanceledException) { return Results.Problem("Priebeh cloud otázky sa nepodarilo načítať."); }
-                    catch { return Results.NotFound(); }
-                });
+                (string id, Guid chatId, HttpContext context) => Cloud(context, () => scope.GetCloudJobStatus(id, chatId, context)));
             app.MapGet("/api/projects/{id}/cloud-jobs",
-                async (string id, HttpContext context) =>
-                {
-                    if (!ApplicationRequestSource.IsSameOrigin(context, origin))
-                        return Results.Unauthorized();
-                    var session = SessionPath(context.Request.Path.Value);
-                    if (session is null)
-                        return Results.Unauthorized();
-                    try { return Results.Json(await CloudPrivateTasksAsync(session, id)); }
-                    catch (OperationCanceledException) { return Results.Problem("Cloud otázky sa nepodarilo načítať."); }
-                    catch { return Results.NotFound(); }
-                });
-            // InvalidOperationException becomes 409 through CloudTaskMessage, and a WebException
-            // becomes 502 through CloudPrivateTaskProblem.
+                (string id, HttpContext context) => Cloud(context, () => scope.ListCloudJobs(id, context)));
+            // One turn's job status, and its recovery, read from the project's bound history.
             app.MapGet("/api/projects/{id}/cloud-jobs/{chatId:guid}/{turnId:guid}",
-                async (string id, Guid chatId, Guid turnId, HttpContext context) =>
-                {
-                    if (!ApplicationRequestSource.IsSameOrigin(context, origin))
-                        return Results.Unauthorized();
-                    var session = SessionPath(context.Request.Path.Value);
-                    if (session is null)
-                        return Results.Unauthorized();
-                    try { return Results.Json(await CloudPrivateTaskAsync(session, id, chatId, turnId)); }
-                    catch (OperationCanceledException) { return Results.Problem("Priebeh cloud otázky sa nepodarilo načítať."); }
-                    catch (InvalidOperationException error) { return Results.Json(CloudTaskMessage(error.Message), statusCode: StatusCodes.Status409Conflict); }
-                    catch (WebException error) { return Results.Json(CloudPrivateTaskProblem(error), statusCode: StatusCodes.Status502BadGateway); }
-                    catch { return Results.NotFound(); }
-                });
-            // Recovery uses the same error mapping as the task read above, but passes the
-            // request's abort token on.
+                (string id, Guid chatId, Guid turnId, HttpContext context) => Cloud(context, () => scope.WithCloudProjectAsync(id, context,
+                    (session, project, _, ct) => cloudHistory.JobStatusAsync(session, project, chatId, turnId, ct), false, false)));
             app.MapPost("/api/projects/{id}/cloud-jobs/{chatId:guid}/{turnId:guid}/recover",
-                async (string id, Guid chatId, Guid turnId, HttpContext context) =>
-                {
-                    if (!ApplicationRequestSource.IsSameOrigin(context, origin))
-                        return Results.Unauthorized();
-                    var session = SessionPath(context.Request.Path.Value);
-                    if (session is null)
-                        return Results.Unauthorized();
-                    try { return Results.Json(await CloudPrivateTaskRecoveryAsync(session, id, chatId, turnId, context.RequestAborted)); }
-                    catch (OperationCanceledException) { return Results.Problem("Cloud odpoveď sa nepodarilo načítať."); }
-                    catch (InvalidOperationException error) { return Results.Json(CloudTaskMessage(error.Message), statusCode: StatusCodes.Status409Conflict); }
-                    catch (WebException error) { return Results.Json(CloudPrivateTaskProblem(error), statusCode: StatusCodes.Status502BadGateway); }
-                    catch { return Results.NotFound(); }
-                });
+                (string id, Guid chatId, Guid turnId, HttpContext context) => Cloud(context, () => scope.WithCloudProjectAsync(id, context,
+                    (session, project, validate, ct) => cloudQuestions.RecoverAsync(id, session, project, chatId, turnId, validate, ct), false, false)));
         }
         // The Windows scripts and stylesheet are mapped in both pairing modes.
-        app.MapGet("/windows.js", () => Results.Content(WindowsScript,
-            "application/javascript; charset=utf-8"));
-        // One response joins four shared scripts and the Windows chat script with newlines, always
-        // in this fixed order.
-        app.MapGet("/windows-chat.js", () => Results.Content(ProductKnowledgeReView.Selection.Script
-            + "\n" + RemovalTraceScript.Script + "\n" + ChatTranscriptFacts.Script + "\n" + FactualSourceDisplayScript.Script + "\n" + WindowsChatScript,
-            "application/javascript; charset=utf-8"));
-        app.MapGet("/windows.css", () => Results.Content(WindowsStyle,
-            "text/css; charset=utf-8"));
-        // A login creates a session only for a same-origin, authenticated request that carries a
-        // non-empty Windows account name claim. Any missing part gives 401.
+        app.MapGet("/windows.js", files.WindowsScript);
+        app.MapGet("/windows-chat.js", files.WindowsChatScript);
+        app.MapGet("/windows.css", files.WindowsStyles);
+        // A login creates a session only for a same-origin request authenticated by Windows whose
+        // identity maps to an active local user allowed to use the product; otherwise 401.
         app.MapPost("/api/windows/login",
             (HttpContext context) => !ApplicationRequestSource.IsSameOrigin(context, origin)
                 ? Results.Unauthorized()
-                : context.User is { Identity.IsAuthenticated: true } user
-                && user.FindFirstValue(ClaimTypes.WindowsAccountName) is { Length: > 0 } account
-                    ? CreateSessionResponse(windowsSessions, account)
-                    : Results.Unauthorized());
-        // The session data helper receives the pilot project and model retirement helpers
-        // alongside the Windows session service.
+                : Results.Json(new { token = windowsSessions.StartFromVerifiedWindowsToken(GetIdentity(context)) }));
         app.MapGet("/api/windows/session", (HttpContext context) => ApplicationRequestSource.IsSameOrigin(context, origin)
-            ? WindowsSessionData(context, windowsSessions, WindowsPilotProjects, SessionModelRetirements)
+            ? Results.Json(scope.SessionInfo(context))
             : Results.Unauthorized());
-        // Account details require a same-origin request, a session from the path, and an
-        // authenticated account for that session. Each failure gives 401.
+        // Account details require a same-origin request and a session; each failure gives 401.
         app.MapGet("/api/windows/account", (HttpContext context) =>
             ApplicationRequestSource.IsSameOrigin(context, origin)
-            && SessionPath(context.Request.Path.Value) is { } session
-            && AuthenticatedSession(session) is { } account
-                ? Results.Json(AccountProfileData(installation, account))
+                ? AccountProfileData(scope, context)
                 : Results.Unauthorized());
         app.MapPost("/api/windows/projects/choose-folder",
             async (HttpContext context) => ApplicationRequestSource.IsSameOrigin(context, origin)
-            && SessionPath(context.Request.Path.Value) is not null
-                ? await WindowsFolders.PickAsync()
+                ? await ChooseFolder(context)
                 : Results.Unauthorized());
-        // Settings endpoints use WindowsAdminSessionPath. A same-origin caller without an admin
-        // session gets AdminSessionRequired, a response separate from plain 401.
+        // Settings endpoints need an admin session: a session of the Windows user who runs this
+        // process. A same-origin caller without one gets AdminSessionRequired, a response separate
+        // from plain 401.
         app.MapGet("/api/windows/settings/ess-root", (HttpContext context) =>
             !ApplicationRequestSource.IsSameOrigin(context, origin)
             ? Results.Unauthorized()
-            : WindowsAdminSessionPath(context.Request.Path.Value) is null
+            : WindowsAdminSession(scope, context) is null
                 ? AdminSessionRequired()
-                : Results.Json(essSettings.Read()));
+                : Results.Json(new { folder = essSettings.Current.Folder }));
         app.MapPost("/api/windows/settings/ess-root/choose-folder",
             async (HttpContext context) => !ApplicationRequestSource.IsSameOrigin(context, origin)
                 ? Results.Unauthorized()
-                : WindowsAdminSessionPath(context.Request.Path.Value) is null
+                : WindowsAdminSession(scope, context) is null
                 ? AdminSessionRequired()
-                : await WindowsFolders.PickAsync());
-        // The submitted path is handed to EssRootData only after both the origin and admin checks
-        // pass.
+                : await ChooseFolder(context));
+        // The submitted folder is saved only after both the origin and admin checks pass; a folder
+        // the settings refuse gives 400 with the reason.
         app.MapPost("/api/windows/settings/ess-root",
-            (HttpContext context, EssRootRequest request) => !ApplicationRequestSource.IsSameOrigin(context, origin)
-                ? Results.Unauthorized()
-                : WindowsAdminSessionPath(context.Request.Path.Value) is null
-                ? AdminSessionRequired()
-                : EssRootData(request.Path));
-        // Reading the model selection can fail with any exception. The endpoint then still answers
-        // 200 with the plain stored settings.
-        app.MapGet("/api/windows/settings/ollama", async (HttpContext context) =>
+            (HttpContext context, EssRootRequest request) =>
+            {
+                if (!ApplicationRequestSource.IsSameOrigin(context, origin)) return Results.Unauthorized();
+                if (WindowsAdminSession(scope, context) is null) return AdminSessionRequired();
+                try { return Results.Json(new { folder = essSettings.Save(request.Folder).Folder }); }
+                catch (Exception error) when (error is ArgumentException or IOException or InvalidOperationException)
+                {
+                    return Results.BadRequest(Message(error.Message));
+                }
+            });
+        app.MapGet("/api/windows/settings/ollama", (HttpContext context) =>
         {
             if (!ApplicationRequestSource.IsSameOrigin(context, origin)) return Results.Unauthorized();
-            if (WindowsAdminSessionPath(context.Request.Path.Value) is null) return AdminSessionRequired();
-            try { return Results.Json(ToResponse(ollama.Read(), null, await ollama.ReadModelSelectionAsync())); }
-            catch { return Results.Json(ollama.Read()); }
+            if (WindowsAdminSession(scope, context) is null) return AdminSessionRequired();
+            return Results.Json(ollama.Current);
         });
         // Built after app.Build because it needs the application lifetime and a logger from the
         // container.
         var ollamaModelManagement = new OllamaModelManagement(
             app.Lifetime,
             app.Services.GetRequiredService<Microsoft.Extensions.Logging.ILogger<OllamaModelManagement>>());
-        // The session resolver returns Guid.Empty when no admin session is found, so the model
-        // endpoints always receive a Guid.
+        // The model endpoints take the session's user and allow changes only to the user who runs
+        // this process.
         OllamaModelEndpoints.Map(
             app,
             ollama,
             ollamaModelManagement,
             identities,
-            context => WindowsAdminSessionPath(context.Request.Path.Value) ?? Guid.Empty,
-            IsSameOriginRequest);
-        // Failed saves answer 400 with the settings as currently stored, plus the error through
-        // ToResponse.
+            context => scope.RequireSession(context).UserId,
+            IsCurrentUser);
+        // Failed saves answer 400 with the settings as currently stored and the error message.
         app.MapPost("/api/windows/settings/ollama",
-            async (HttpContext context, OllamaSettingsRequest request) =>
+            (HttpContext context, OllamaSettingsRequest request) =>
             {
                 if (!ApplicationRequestSource.IsSameOrigin(context, origin)) return Results.Unauthorized();
-                var admin = WindowsAdminSessionPath(context.Request.Path.Value);
-                if (admin is null) return AdminSessionRequired();
-                try
-                {
-                    return Results.Json(ToResponse(
-                        ollama.Save(request.PortableRoot, request.ServiceAddress), null, null));
-                }
+                if (WindowsAdminSession(scope, context) is null) return AdminSessionRequired();
+                try { return Results.Json(ollama.Save(request)); }
                 catch (Exception error)
                 {
-                    return Results.Json(ToResponse(ollama.Read(), error, null), statusCode: 400);
+                    return Results.Json(new { settings = ollama.Current, message = error.Message }, statusCode: 400);
                 }
             });
         // Only check, install and confirm are accepted; other actions get 404 before any installer
-        // work. The installer is given the settings resolved for the request's portable root, and
-        // the response re-reads the stored settings afterwards.
+        // work.
         app.MapPost("/api/windows/settings/ollama/installation/{action}",
-            async (HttpContext context, string action, OllamaSettingsRequest request) =>
+            async (HttpContext context, string action) =>
             {
                 if (!ApplicationRequestSource.IsSameOrigin(context, origin))
                     return Results.Unauthorized();
-                var admin = WindowsAdminSessionPath(context.Request.Path.Value);
-                if (admin is null)
+                if (WindowsAdminSession(scope, context) is null)
                     return AdminSessionRequired();
                 if (action is not ("check" or "install" or "confirm"))
                     return Results.NotFound();
-                try
+                try { return Results.Json(await OllamaInstallationAsync(ollama, action, context.RequestAborted)); }
+                catch (Exception error) when (error is InvalidOperationException or System.ComponentModel.Win32Exception)
                 {
-                    var installResult = await OllamaInstaller.RunAsync(
-                        ollama.Read(request.PortableRoot),
-                        request.ServiceAddress,
-                        action,
-                        context.RequestAborted);
-                    return Results.Json(ToResponse(ollama.Read(), null, null, installResult));
-                }
-                catch (Exception error)
-                {
-                    return Results.Json(ToResponse(ollama.Read(), error, null), statusCode: 400);
+                    return Results.Json(new { settings = ollama.Current, message = error.Message }, statusCode: 400);
                 }
             });
-        // Testing resolves settings for the submitted portable root. Any failure becomes 400 with
-        // only its message.
+        // Testing previews the submitted settings without saving them. Any failure becomes 400
+        // with only its message.
         app.MapPost("/api/windows/settings/ollama/test",
-            async (HttpContext context, OllamaSettingsRequest request) =>
+            (HttpContext context, OllamaSettingsRequest request) =>
             {
                 if (!ApplicationRequestSource.IsSameOrigin(context, origin)) return Results.Unauthorized();
-                if (WindowsAdminSessionPath(context.Request.Path.Value) is null) return AdminSessionRequired();
-                try { return Results.Json(ToResponse(ollama.Read(request.PortableRoot), null, await ollama.ReadModelSelectionAsync())); }
+                if (WindowsAdminSession(scope, context) is null) return AdminSessionRequired();
+                try { return Results.Json(ollama.Preview(request)); }
                 catch (Exception error) { return Results.Json(new { message = error.Message }, statusCode: 400); }
             });
-        // The default model is reported from the current settings and saved through
-        // SaveDefaultModelData with the same settings object.
+        // The default model is kept per local user.
         app.MapGet("/api/windows/settings/default-model", (HttpContext context) =>
             !ApplicationRequestSource.IsSameOrigin(context, origin)
             ? Results.Unauthorized()
-            : WindowsAdminSessionPath(context.Request.Path.Value) is null
-                ? AdminSessionRequired()
-                : Results.Json(DefaultModelData(ollama.Read())));
+            : Results.Json(new { model = identities.ReadDefaultModel(scope.RequireSession(context).UserId) }));
         app.MapPost("/api/windows/settings/default-model",
-            (HttpContext context, DefaultModelRequest request) => !ApplicationRequestSource.IsSameOrigin(context, origin)
-                ? Results.Unauthorized()
-                : WindowsAdminSessionPath(context.Request.Path.Value) is null
-                ? AdminSessionRequired()
-                : SaveDefaultModelData(ollama, request));
-        // Cloud device endpoints receive a resolver that maps the request path to a cloud session
-        // only for an admin.
-        CloudDeviceEndpoints.Map(app, context => CloudSessionForAdmin(context.Request.Path.Value));
-        // Retire and logout both require a same-origin request. The session handling happens
-        // inside the helpers.
+            (HttpContext context, DefaultModelRequest request) =>
+            {
+                if (!ApplicationRequestSource.IsSameOrigin(context, origin)) return Results.Unauthorized();
+                identities.SaveDefaultModel(scope.RequireSession(context).UserId, request.Model);
+                return Results.Json(new { model = request.Model });
+            });
+        // Cloud devices of the session's account: list, and revoke one device.
+        CloudDeviceEndpoints.Map(app, scope.CloudDevicesAsync);
+        // Retire and logout both require a same-origin request; both end the session of the
+        // header token, and logout also drops its court-portal sign-in.
         app.MapPost("/api/windows/session/retire", (HttpContext context) => ApplicationRequestSource.IsSameOrigin(context, origin)
-            ? RetireWindowsSession(context, windowsSessions)
+            ? EndSession(scope, context, false)
             : Results.Unauthorized());
         app.MapPost("/api/windows/logout", (HttpContext context) => ApplicationRequestSource.IsSameOrigin(context, origin)
-            ? LogoutWindowsSession(context, windowsSessions)
+            ? EndSession(scope, context, true)
             : Results.Unauthorized());
-        // Starting a pairing needs a Windows session from WindowsSessionPath, not an admin
-        // session. Without one, the answer is PartialSessionRequired.
+        // Pairing links the Windows user who runs this process to a Torveto account, so it is open
+        // to that user only, before any local session exists.
         app.MapPost("/api/windows/pairings",
-            async (HttpContext context) => !ApplicationRequestSource.IsSameOrigin(context, origin)
+            async (HttpContext context) => !ApplicationRequestSource.IsSameOrigin(context, origin) || !IsCurrentUser(context)
                 ? Results.Unauthorized()
-                : WindowsSessionPath(context.Request.Path.Value, windowsSessions) is null
-                ? PartialSessionRequired()
-                : Results.Json(await attempts.StartAsync()));
-        // The route constraint accepts only a GUID pairing id. The session check happens inside
-        // WindowsPairingPoll.
+                : Results.Json(await attempts.StartAsync(context.RequestAborted)));
+        // The route constraint accepts only a GUID pairing id; an unknown attempt gives 404.
         app.MapPost("/api/windows/pairings/{id:guid}/poll",
-            async (Guid id, HttpContext context) => ApplicationRequestSource.IsSameOrigin(context, origin)
-                ? await WindowsPairingPoll(id, context, windowsSessions, attempts)
-                : Results.Unauthorized());
-        // Every court-portal route shares this prefix. Each handler checks the origin, then
-        // WindowsSessionPath, and otherwise answers PartialSessionRequired.
+            async (Guid id, HttpContext context) => !ApplicationRequestSource.IsSameOrigin(context, origin) || !IsCurrentUser(context)
+                ? Results.Unauthorized()
+                : await attempts.PollAsync(id, context.RequestAborted) is { } result
+                    ? Results.Json(result)
+                    : Results.NotFound());
+        // Every court-portal route shares this prefix and checks the origin; the session checks
+        // run in RequireJusticeSession and the ESS guards.
         var justiceAccess = app.MapGroup("/api/windows/justice");
-        justiceAccess.MapGet("/access", (HttpContext context) => !ApplicationRequestSource.IsSameOrigin(context, origin)
+        justiceAccess.MapGet("/access", (HttpContext context) =>
+        {
+            if (!ApplicationRequestSource.IsSameOrigin(context, origin)) return Results.Unauthorized();
+            var session = scope.RequireSession(context);
+            return Results.Json(new { mode = offline.EssMode(session.UserId), user = justiceSessions.CurrentUser(session.Token) });
+        });
+        // The sign-in runs in the background in a browser; it stays valid only while the session
+        // still resolves to the same user.
+        justiceAccess.MapPost("/login", (HttpContext context) =>
+        {
+            if (!ApplicationRequestSource.IsSameOrigin(context, origin)) return Results.Unauthorized();
+            var session = scope.RequireSession(context);
+            return justiceLogins.Start(session.Token, GetIdentity(context), offline.EssMode(session.UserId),
+                () => sessions.Resolve(session.Token) == session.UserId);
+        });
+        justiceAccess.MapGet("/status", (HttpContext context) =>
+        {
+            if (!ApplicationRequestSource.IsSameOrigin(context, origin)) return Results.Unauthorized();
+            var session = scope.RequireSession(context);
+            return Results.Json(justiceLogins.Status(session.Token, offline.EssMode(session.UserId)));
+        });
+        justiceAccess.MapPost("/logout", (HttpContext context) =>
+        {
+            if (!ApplicationRequestSource.IsSameOrigin(context, origin)) return Results.Unauthorized();
+            justiceLogins.Disconnect(scope.RequireSession(context).Token);
+            return Results.NoContent();
+        });
+        // Progress of a case-list ("cases") or document-list ("documents") load; caseId narrows
+        // the document progress to one case.
+        justiceAccess.MapGet("/progress", (HttpContext context, string? kind, long? caseId) => !ApplicationRequestSource.IsSameOrigin(context, origin)
             ? Results.Unauthorized()
-            : WindowsSessionPath(context.Request.Path.Value, windowsSessions) is not { } session
-                ? PartialSessionRequired()
-                : Results.Json(justiceSessions.Read(session)));
-        justiceAccess.MapPost("/login", (HttpContext context) => !ApplicationRequestSource.IsSameOrigin(context, origin)
-            ? Results.Unauthorized()
-            : WindowsSessionPath(context.Request.Path.Value, windowsSessions) is not { } session
-                ? PartialSessionRequired()
-                : justiceLogins.Start(session));
-        // The login attempt id comes from the query string; when it is absent, ToString on the
-        // empty value gives an empty string.
-        justiceAccess.MapGet("/status", (HttpContext context) => !ApplicationRequestSource.IsSameOrigin(context, origin)
-            ? Results.Unauthorized()
-            : WindowsSessionPath(context.Request.Path.Value, windowsSessions) is not { } session
-                ? PartialSessionRequired()
-                : justiceLogins.Status(session, context.Request.Query["id"].ToString()));
-        justiceAccess.MapPost("/logout", (HttpContext context) => !ApplicationRequestSource.IsSameOrigin(context, origin)
-            ? Results.Unauthorized()
-            : WindowsSessionPath(context.Request.Path.Value, windowsSessions) is not { } session
-                ? PartialSessionRequired()
-                : Results.Json(justiceSessions.Revoke(session)));
-        // Both externalKey and jobId are optional query values, and the request's abort token is
-        // passed on.
-        justiceAccess.MapGet("/progress", async (HttpContext context, string? externalKey, long? jobId) => !ApplicationRequestSource.IsSameOrigin(context, origin)
-            ? Results.Unauthorized()
-            : WindowsSessionPath(context.Request.Path.Value, windowsSessions) is not { } session
-                ? PartialSessionRequired()
-                : await WindowsJusticeProgressAsync(session, externalKey, jobId, online, justiceSessions, context.RequestAborted));
+            : Results.Json(justiceSessions.Progress(scope.RequireJusticeSession(context).Token, kind ?? "cases", caseId)));
+        // Cases and documents are read from the court portal and kept in the local ESS store.
         justiceAccess.MapGet("/cases", async (HttpContext context) => !ApplicationRequestSource.IsSameOrigin(context, origin)
             ? Results.Unauthorized()
-            : WindowsSessionPath(context.Request.Path.Value, windowsSessions) is not { } session
-                ? PartialSessionRequired()
-                : await WindowsJusticeCatalogResultAsync(session, online, justiceSessions, context.RequestAborted));
+            : await WindowsJusticeCasesAsync(scope, context));
         justiceAccess.MapGet("/cases/{caseId:long}/documents", async (long caseId, HttpContext context) => !ApplicationRequestSource.IsSameOrigin(context, origin)
             ? Results.Unauthorized()
-            : WindowsSessionPath(context.Request.Path.Value, windowsSessions) is not { } session
-                ? PartialSessionRequired()
-                : await WindowsJusticeDocumentsResultAsync(session, caseId, online, justiceSessions, context.RequestAborted));
-        // Downloading is a POST that goes through the online client. Reading the stored original
-        // is a GET served from local projects.
+            : await WindowsJusticeDocumentsAsync(scope, context, caseId));
+        // Downloading is a POST that goes through the court portal into the local ESS store.
+        // Reading the stored original is a GET served from that store.
         justiceAccess.MapPost("/cases/{caseId:long}/documents/{documentId}/download", async (long caseId, string documentId, HttpContext context) => !ApplicationRequestSource.IsSameOrigin(context, origin)
             ? Results.Unauthorized()
-            : WindowsSessionPath(context.Request.Path.Value, windowsSessions) is not { } session
-                ? PartialSessionRequired()
-                : await WindowsJusticeDownloadResultAsync(session, caseId, documentId, online, justiceSessions, context.RequestAborted));
+            : await WindowsJusticeDownloadAsync(scope, context, caseId, documentId));
         justiceAccess.MapGet("/cases/{caseId:long}/documents/{documentId}/original", (long caseId, string documentId, HttpContext context) => !ApplicationRequestSource.IsSameOrigin(context, origin)
             ? Results.Unauthorized()
-            : WindowsSessionPath(context.Request.Path.Value, windowsSessions) is not { } session
-                ? PartialSessionRequired()
-                : WindowsJusticeOriginalResult(session, caseId, documentId, localProjects));
-        // The offline routes read only from local projects and never call the online client.
+            : ServeEssDocument(JusticeUserId(scope, context), caseId, documentId, context));
+        // The offline routes read only from the local ESS store and never call the court portal.
         justiceAccess.MapGet("/offline/accounts", (HttpContext context) => !ApplicationRequestSource.IsSameOrigin(context, origin)
             ? Results.Unauthorized()
-            : WindowsSessionPath(context.Request.Path.Value, windowsSessions) is not { } session
-                ? PartialSessionRequired()
-                : Results.Json(new { accounts = WindowsOfflineJustice.Accounts(session, localProjects) }));
+            : Results.Json(new { accounts = EssStorage(context).Local.Accounts(RequireEssSession(context).Owner) }));
         justiceAccess.MapGet("/offline/accounts/{justiceId:long}/cases", (long justiceId, HttpContext context) => !ApplicationRequestSource.IsSameOrigin(context, origin)
             ? Results.Unauthorized()
-            : WindowsSessionPath(context.Request.Path.Value, windowsSessions) is not { } session
-                ? PartialSessionRequired()
-                : Results.Json(new { cases = WindowsOfflineJustice.Cases(session, justiceId, localProjects) }));
+            : Results.Json(new { cases = OfflineCases(scope, context, justiceId) }));
         justiceAccess.MapGet("/offline/accounts/{justiceId:long}/cases/{caseId:long}/documents", (long justiceId, long caseId, HttpContext context) => !ApplicationRequestSource.IsSameOrigin(context, origin)
             ? Results.Unauthorized()
-            : WindowsSessionPath(context.Request.Path.Value, windowsSessions) is not { } session
-                ? PartialSessionRequired()
-                : Results.Json(new { documents = WindowsOfflineJustice.Documents(session, justiceId, caseId, localProjects) }));
+            : Results.Json(new { documents = OfflineDocuments(scope, context, justiceId, caseId) }));
         justiceAccess.MapGet("/offline/accounts/{justiceId:long}/cases/{caseId:long}/documents/{documentId}/original", (long justiceId, long caseId, string documentId, HttpContext context) => !ApplicationRequestSource.IsSameOrigin(context, origin)
             ? Results.Unauthorized()
-            : WindowsSessionPath(context.Request.Path.Value, windowsSessions) is not { } session
-                ? PartialSessionRequired()
-                : WindowsOfflineJustice.Original(session, justiceId, caseId, documentId, localProjects));
-        // essProjects is passed by reference, so this call can replace the shared value that the
-        // ESS project routes below read.
+            : ServeEssDocument(justiceId, caseId, documentId, context));
+        // Preparing unpacks an archive filing into the case's preview folders.
         justiceAccess.MapPost("/offline/accounts/{justiceId:long}/cases/{caseId:long}/documents/{documentId}/archive/prepare", (long justiceId, long caseId, string documentId, HttpContext context) => !ApplicationRequestSource.IsSameOrigin(context, origin)
             ? Results.Unauthorized()
-            : WindowsSessionPath(context.Request.Path.Value, windowsSessions) is not { } session
-                ? PartialSessionRequired()
-                : Results.Json(WindowsOfflineJustice.ArchiveProject(session, justiceId, caseId, documentId, localProjects, ref essProjects)));
+            : scope.OpenEssArchive(EssStorage(context).Local, RequireEssSession(context).Owner, justiceId, caseId, documentId));
         justiceAccess.MapGet("/offline/accounts/{justiceId:long}/cases/{caseId:long}/documents/{documentId}/archive", (long justiceId, long caseId, string documentId, HttpContext context) => !ApplicationRequestSource.IsSameOrigin(context, origin)
             ? Results.Unauthorized()
-            : WindowsSessionPath(context.Request.Path.Value, windowsSessions) is not { } session
-                ? PartialSessionRequired()
-                : WindowsOfflineJustice.Preview(session, justiceId, caseId, documentId, localProjects));
+            : ListEssDocumentEntries(justiceId, caseId, documentId, context));
         justiceAccess.MapGet("/offline/accounts/{justiceId:long}/cases/{caseId:long}/documents/{documentId}/archive/{entryId}", (long justiceId, long caseId, string documentId, string entryId, HttpContext context) => !ApplicationRequestSource.IsSameOrigin(context, origin)
             ? Results.Unauthorized()
-            : WindowsSessionPath(context.Request.Path.Value, windowsSessions) is not { } session
-                ? PartialSessionRequired()
-                : WindowsOfflineJustice.ArchiveEntry(session, justiceId, caseId, documentId, entryId, localProjects));
-        // The connected case goes through the online client. The offline variant at the next route
-        // also passes the portal account id and local projects.
+            : ReadEssDocumentEntry(justiceId, caseId, documentId, entryId, context));
+        // The connected case belongs to the signed-in court-portal user; the offline variant takes
+        // the portal account id from the route.
         justiceAccess.MapPost("/cases/{caseId:long}/project", (long caseId, HttpContext context) =>
             !ApplicationRequestSource.IsSameOrigin(context, origin)
             ? Results.Unauthorized()
-            : WindowsSessionPath(context.Request.Path.Value, windowsSessions) is not { } session
-                ? PartialSessionRequired()
-                : JusticeProject(session, caseId, connected:true, online));
+            : CreateCurrentUserProject(caseId, context));
         justiceAccess.MapPost("/offline/accounts/{justiceId:long}/cases/{caseId:long}/project", (long justiceId, long caseId, HttpContext context) =>
             !ApplicationRequestSource.IsSameOrigin(context, origin)
             ? Results.Unauthorized()
-            : WindowsSessionPath(context.Request.Path.Value, windowsSessions) is not { } session
-                ? PartialSessionRequired()
-                : JusticeProject(session, caseId, connected:false, online, justiceId, localProjects));
-        // A case with no stored archive project throws, and any exception here, including that
-        // one, becomes 400 carrying the exception message.
+            : CreateJusticeProject(justiceId, caseId, context));
         justiceAccess.MapPost("/offline/accounts/{justiceId:long}/cases/{caseId:long}/open-folder",
-            async (long justiceId, long caseId, HttpContext context) =>
-            {
-                if (!ApplicationRequestSource.IsSameOrigin(context, origin))
-                    return Results.Unauthorized();
-                var session = WindowsSessionPath(context.Request.Path.Value, windowsSessions);
-                if (session is null)
-                    return PartialSessionRequired();
-                try
-                {
-                    if (WindowsOfflineJustice.ArchiveProjectId(
-                        session,
-                        justiceId,
-                        caseId,
-                        localProjects) is not { } projectId)
-                        throw new InvalidOperationException(
-                            "Vybrané archívne podanie nie je uložené v projekte.");
-                    return await WindowsFolders.OpenProjectAsync(localProjects
-                        .Get(projectId)!.Folder);
-                }
-                catch (Exception error)
-                {
-                    return Results.Problem(error.Message, statusCode: StatusCodes.Status400BadRequest);
-                }
-            });
+            (long justiceId, long caseId, HttpContext context) => !ApplicationRequestSource.IsSameOrigin(context, origin)
+                ? Task.FromResult(Results.Unauthorized())
+                : OpenEssCaseFolder(justiceId, caseId, context));
         app.MapGet("/api/windows/projects", (HttpContext context) => !ApplicationRequestSource.IsSameOrigin(context, origin)
                 ? Results.Unauthorized()
-                : WindowsSessionPath(context.Request.Path.Value, windowsSessions) is { } session
-                ? WindowsProjects(session, localProjects)
-                : PartialSessionRequired());
-        // If the project exists locally and the offline court-portal check returns a status, that
-        // status is returned. Otherwise the session is resolved again and the status comes from
-        // WindowsProjectStatus over essProjects. For example, a local project with no offline
-        // status takes the second path.
+                : ListWorkspaceProjects(context));
+        // A workspace project linked to an exported ESS case: its inventory, a filtered search,
+        // an original document and an access probe.
         app.MapGet("/api/windows/projects/{projectId:guid}/ess",
             (Guid projectId, HttpContext context) => !ApplicationRequestSource.IsSameOrigin(context, origin)
                 ? Results.Unauthorized()
-                : WindowsSessionPath(context.Request.Path.Value, windowsSessions) is { } session
-                && localProjects.Get(projectId) is { } localProject
-                && WindowsOfflineJustice.OpenESSStatus(session, projectId, localProjects) is { } openStatus
-                    ? Results.Json(openStatus)
-                    : WindowsSessionPath(context.Request.Path.Value, windowsSessions) is not { } canonicalSession
-                        ? PartialSessionRequired()
-                        : WindowsProjectStatus(canonicalSession, identities, essProjects, projectId, identities.ResolveEssProjectIdentity));
-        // Search falls back the same way: an offline status from the court-portal store wins,
-        // otherwise the search runs against essProjects.
+                : ReadEssProject(projectId, context));
         app.MapPost("/api/windows/projects/{projectId:guid}/ess/search",
             (Guid projectId, DocumentFilter request, HttpContext context) =>
                 !ApplicationRequestSource.IsSameOrigin(context, origin)
                 ? Results.Unauthorized()
-                : WindowsSessionPath(context.Request.Path.Value, windowsSessions) is { } session
-                && localProjects.Get(projectId) is { } localProject
-                && WindowsOfflineJustice.OpenESSStatus(session, projectId, localProjects) is { } openStatus
-                    ? Results.Json(openStatus)
-                    : WindowsSessionPath(context.Request.Path.Value, windowsSessions) is not { } canonicalSession
-                        ? PartialSessionRequired()
-                        : WindowsProjectSearch(canonicalSession, request, identities, essProjects, projectId));
+                : FilterEssProjectDocuments(projectId, request, context));
         app.MapGet("/api/windows/projects/{projectId:guid}/ess/documents/{documentId}/original",
             (Guid projectId, string documentId, HttpContext context) => !ApplicationRequestSource.IsSameOrigin(context, origin)
                 ? Results.Unauthorized()
-                : WindowsSessionPath(context.Request.Path.Value, windowsSessions) is not { } session
-                ? PartialSessionRequired()
-                : WindowsProjectOriginal(session, projectId, documentId));
-        // Access likewise prefers the offline court-portal answer, and otherwise opens access
-        // using the ESS root path read at request time.
+                : OpenEssProjectOriginal(projectId, documentId, context));
         app.MapGet("/api/windows/projects/{projectId:guid}/ess/access",
-            async (Guid projectId, HttpContext context) => !ApplicationRequestSource.IsSameOrigin(context, origin)
+            (Guid projectId, HttpContext context) => !ApplicationRequestSource.IsSameOrigin(context, origin)
                 ? Results.Unauthorized()
-                : WindowsSessionPath(context.Request.Path.Value, windowsSessions) is { } session
-                && localProjects.Get(projectId) is { } localProject
-                && WindowsOfflineJustice.OpenESS(session, projectId, localProjects) is { } openAccess
-                    ? Results.Json(openAccess)
-                    : WindowsSessionPath(context.Request.Path.Value, windowsSessions) is not { } canonicalSession
-                        ? PartialSessionRequired()
-                        : await WindowsESSProjectAccess(canonicalSession, projectId, essSettings.Read().Path));
-        // All chat routes are nested under one project id. Each requires a Windows session from
-        // the path.
+                : CheckEssProject(projectId, context));
+        // All chat routes are nested under one project id; each goes through the project guard.
         var chatApi = app.MapGroup("/api/windows/projects/{projectId:guid}/ess/chats");
         chatApi.MapGet("/", (Guid projectId, HttpContext context) => !ApplicationRequestSource.IsSameOrigin(context, origin)
                 ? Results.Unauthorized()
-                : WindowsSessionPath(context.Request.Path.Value, windowsSessions) is { } session
-                ? chats.Threads(session, projectId)
-                : PartialSessionRequired());
-        // A new chat is created only when the project status is ready, and it receives that
-        // status's AccessGeneration. Otherwise the answer is 409 with a newly computed status
-        // value.
+                : ListEssProjectChats(projectId, context));
         chatApi.MapPost("/", (Guid projectId, HttpContext context) => !ApplicationRequestSource.IsSameOrigin(context, origin)
             ? Results.Unauthorized()
-            : WindowsSessionPath(context.Request.Path.Value, windowsSessions) is not { } session
-                ? PartialSessionRequired()
-                : WindowsProjectStatus(session, identities, essProjects, projectId, identities.ResolveEssProjectIdentity).Value is ESSProjectStatus { IsReady: true } status
-                    ? chats.NewChat(session, projectId, status.AccessGeneration)
-                    : Results.Conflict(WindowsProjectStatus(session, identities, essProjects, projectId, identities.ResolveEssProjectIdentity).Value));
-        // Without both a portable root and a service address the model list is empty and
-        // configured is false. A null selection gives the same answer plus a null defaultModel.
-        // Otherwise both the efficiency and smart model lists are returned with their active
-        // models.
-        chatApi.MapGet("/models", async (Guid projectId, HttpContext context) =>
+            : CreateEssProjectChat(projectId, context));
+        chatApi.MapGet("/models", (Guid projectId, HttpContext context) =>
             !ApplicationRequestSource.IsSameOrigin(context, origin)
+                ? Task.FromResult(Results.Unauthorized())
+                : ListEssProjectModels(projectId, context));
+        // before is optional and pages the history backwards.
+        chatApi.MapGet("/{chatId:guid}", (Guid projectId, Guid chatId, long? before, HttpContext context) => !ApplicationRequestSource.IsSameOrigin(context, origin)
                 ? Results.Unauthorized()
-                : WindowsSessionPath(context.Request.Path.Value, windowsSessions) is null
-                ? PartialSessionRequired()
-                : ollama.Read().PortableRoot is null || ollama.Read().ServiceAddress is null
-                ? Results.Json(new { provider = new { id = "ollama", active = false }, models = new object[0], activeModel = (string?)null, configured = false })
-                : await ollama.ReadModelSelectionAsync() is not { } selection
-                ? Results.Json(new { provider = new { id = "ollama", active = false }, models = new object[0], activeModel = (string?)null, configured = false, defaultModel = (string?)null })
-                : Results.Json(new
-                {
-                    provider = new { id = "ollama", active = selection.Efficiency.Provider == "cloud" },
-                    models = selection.Efficiency.Models,
-                    activeModel = selection.Efficiency.Model,
-                    configured = selection.Efficiency.ProviderReady,
-                    defaultModel = selection.Default,
-                    smartModels = selection.Smart.Models,
-                    activeSmartModel = selection.Smart.Model
-                }));
-        // fromTurn is optional and is forwarded to the chat read as-is.
-        chatApi.MapGet("/{chatId:guid}", (Guid projectId, Guid chatId, long? fromTurn, HttpContext context) => !ApplicationRequestSource.IsSameOrigin(context, origin)
-                ? Results.Unauthorized()
-                : WindowsSessionPath(context.Request.Path.Value, windowsSessions) is { } session
-                ? chats.Chat(session, projectId, chatId, fromTurn)
-                : PartialSessionRequired());
-        // Answering requires a ready project status. It uses that status's AccessGeneration, the
-        // request's abort token and the model settings read for this request.
+                : ReadEssChatHistory(projectId, chatId, before, context));
         chatApi.MapPost("/{chatId:guid}/turns", (Guid projectId, Guid chatId, EssChatRequest request, HttpContext context) => !ApplicationRequestSource.IsSameOrigin(context, origin)
-            ? Results.Unauthorized()
-            : WindowsSessionPath(context.Request.Path.Value, windowsSessions) is not { } session
-                ? PartialSessionRequired()
-                : WindowsProjectStatus(session, identities, essProjects, projectId, identities.ResolveEssProjectIdentity).Value is ESSProjectStatus { IsReady: true } status
-                    ? chats.Answer(session, projectId, chatId, request, status.AccessGeneration, context.RequestAborted, ollama.Read())
-                    : Conflict("Otvorený ESS projekt nie je pripravený."));
-        // These routes use the general SessionPath and GlobalAccess instead of the Windows session
-        // lookup.
+            ? Task.FromResult(Results.Unauthorized())
+            : AskEssChat(projectId, chatId, request, context));
+        // Exported ESS cases: state of the export, account probe, cases, a case's documents with
+        // its project link, linking a case to a workspace project, and an original document.
         var essApi = app.MapGroup("/api/windows/ess");
         essApi.MapGet("/status", (HttpContext context) => !ApplicationRequestSource.IsSameOrigin(context, origin)
-            || SessionPath(context.Request.Path.Value) is null
                 ? Results.Unauthorized()
-                : Results.Json(essSettings.Status()));
+                : ReadEssStatus(context));
         essApi.MapGet("/access", (HttpContext context) => !ApplicationRequestSource.IsSameOrigin(context, origin)
-            || SessionPath(context.Request.Path.Value) is null
                 ? Results.Unauthorized()
-                : Results.Json(new { access = projects.ReadGlobalAccess(true) }));
-        // Cases are listed only when both ess.select and ess.open are granted. Otherwise the
-        // answer is still 200 with an empty list.
+                : CheckEssAccount(context));
         essApi.MapGet("/cases", (HttpContext context) => !ApplicationRequestSource.IsSameOrigin(context, origin)
-            || GlobalAccess(projects, context.Request.Path.Value) is not { } access
                 ? Results.Unauthorized()
-                : EssCall(essSettings.Status().Path,
-                    client => new { cases = access.Decide("ess.select") && access.Decide("ess.open") ? client.Cases() : [] }));
-        // Documents are listed only when ess.select is granted; otherwise the list is empty.
+                : ListEssCases(context));
         essApi.MapGet("/cases/{caseId}/documents", (string caseId, HttpContext context) => !ApplicationRequestSource.IsSameOrigin(context, origin)
-            || GlobalAccess(projects, context.Request.Path.Value) is not { } access
                 ? Results.Unauthorized()
-                : EssCall(essSettings.Status().Path,
-                    client => new { documents = access.Decide("ess.select")
-                        ? client.Documents(caseId)
-                        : Array.Empty<ESSWebDocument>() }));
-        // Creates a local project from chosen ESS documents. Write turns thrown errors into a
-        // failure response using the given fallback message.
+                : ReadEssCaseDocuments(caseId, context));
         essApi.MapPost("/cases/{caseId}/project", (string caseId, EssProjectRequest request, HttpContext context) =>
             !ApplicationRequestSource.IsSameOrigin(context, origin)
-            || GlobalAccess(projects, context.Request.Path.Value) is not { } access
                 ? Results.Unauthorized()
-                : Write(() =>
-                {
-                    var external = ExternalKey(caseId);
-                    // Indexing needs ess.index, ess.open and ess.portfolio all granted.
-                    if (!access.Decide("ess.index") || !access.Decide("ess.open")
-                        || !access.Decide("ess.portfolio"))
-                        throw new InvalidOperationException("Na indexovanie je potrebné oprávnenie.");
-                    var root = essSettings.Status().Path;
-                    if (root.State != "connected" || root.Path is null)
-                        throw new InvalidOperationException("Najprv nastavte priečinok ESS.");
-                    // The relative path is resolved against the root, so the root must end with a
-                    // slash to keep its last segment. For example, a root ending in /ess/ gives
-                    // .../ess/v1/portability/, while a root ending in /ess gives /v1/portability/
-                    // at the host.
-                    var expected = new ESSPortabilityClient(new Uri(new Uri(root.Path), "v1/portability/"))
-                        .Documents(caseId);
-                    // The selection must be non-empty, hold at most 2048 ids, and contain only ids
-                    // of at most 128 characters that appear in the expected list. For example,
-                    // three ids with one unknown are all rejected.
-                    if (request.DocumentIds is null || !request.DocumentIds.Any()
-                        || request.DocumentIds.Length > 2048
-                        || request.DocumentIds.Any(id => id.Length > 128
-                            || expected.All(document => document.Id != id)))
-                        throw new InvalidOperationException("Vybrané podklady sa nepodarilo overiť.");
-                    // The staging continuation runs inside the lock for the root path and, inside
-                    // that, the per-case gate, then inside the ESS call.
-                    var local = localProjects.Stage(new LocalStaging(
-                        request.Name ?? expected[0].CaseNumber,
-                        request.Client ?? expected[0].CaseNumber,
-                        "WindowsESS"), continuation => essLocks.Enter(root.Path,
-                            () => WithESSCaseGate(caseId, () => EssCall(root, client =>
-                            {
-                                // The root status was read before the locks were taken, so these
-                                // checks repeat it inside them. If 12 documents were listed but
-                                // the root now reports 13, indexing stops.
-                                var outputToken = root.OutputToken;
-                                var instance = request.InstanceToken;
-                                if (outputToken is null || instance is null
-                                    || expected.Count != root.DocumentCount)
-                                    throw new InvalidOperationException(
-                                        "Zoznam ESS podkladov sa zmenil. Skontrolujte výber a skúste indexovanie znova.");
-                                // Keeps the request's order. Single throws if an id matches zero
-                                // or several expected documents.
-                                var planned = request.DocumentIds.Select(id =>
-                                    expected.Single(document => document.Id == id)).ToArray();
-                                // The proof token is derived from the access, case, root path,
-                                // instance and output tokens and two scope names. The same inputs
-                                // are checked again before commit.
-                                var token = OfflineAccessProofs.Power(
-                                    access, caseId, root.Path, instance, outputToken,
-                                    "ess_archive_delegate", "ess_archive_use");
-                                // A project-file retention identity is prepared only when
-                                // ess.project is granted; otherwise the output project gets null.
-                                var projectIdentity = projects.Decide("ess.project") ? identities.PrepareProjectFiles() : null;
-                                var essAccessIdentity = identities.PrepareESSAccess();
-                                var output = new OutputProject(
-                                    continuation, request.Name ?? external,
-                                    request.Client ?? external, "WindowsESS",
-                                    retention: projectIdentity);
-                                var archive = new ESSArchiveCopier(client);
-                                // Each destination file is protected before the current file is
-                                // copied into it. created is the number of staged files.
-                                var created = new ESSArchive(output).StageProjectArchiveFiles(planned,
-                                    (document, destination) =>
-                                    {
-                                        WindowsOfflineJustice.ProtectFile(destination);
-                                        return archive.CopyCurrentFile(token, balance => { }, document, destination,
-                                            CancellationToken.None).SourceBytes;
-                                    }).Count;
-                                // The staged record is verified and the proofs are rechecked
-                                // before the commit. The commit therefore happens only if both
-                                // still pass after copying.
-                                var stagedRecord = output.VerifyStagedProjectRecord();
-                                OfflineAccessProofs.RequireCurrentStaging(
-                                    output, projects, caseId, root.Path, instance, outputToken,
-                                    "ess_archive_delegate", "ess_archive_use");
-                                // Both grants run after the commit and use its handle id. The ESS
-                                // access grant stores the instance token as a hex string together
-                                // with the access's device.
-                                var handle = output.CommitStaging();
-                                identities.GrantProjectFile(
-                                    handle.Id, output.ProjectId,
-                                    retention: projectIdentity);
-                                var essAccess = identities.GrantESSAccess(
-                                    output.ProjectId, handle.Id, caseId,
-                                    root.Path!, Convert.ToHexString(instance), access.Device,
-                                    retention: essAccessIdentity);
-                                return new { handle.Path, documents = created, projectAccess = new
-                                {
-                                    projectAccessId = essAccess.AccessId,
-                                    retention = essAccess.Retention,
-                                    startedAt = essAccess.StartedAt,
-                                    expiresAt = essAccess.ExpiresAt
-                                } };
-                            }))));
-                    // The response combines the staged local project as a WebProject with its
-                    // project access data.
-                    return new { project = new WebProject(local.Id, local.Name, local.Client,
-                        local.Origin, local.CreatedAt, local.Retention, local.ExpiresAt,
-                        local.RemainingSeconds, local.Timing),
-                    projectAccess = local.projectAccess };
-                }, "Externý projekt sa nepodarilo vytvoriť."));
-        // Fetching an original document goes through EssOriginal with the caller's resolved global
-        // access.
+                : LinkEssCaseProject(caseId, request, context));
         essApi.MapGet("/cases/{caseId}/documents/{documentId}/original", (string caseId, string documentId, HttpContext context) =>
             !ApplicationRequestSource.IsSameOrigin(context, origin)
-            || GlobalAccess(projects, context.Request.Path.Value) is not { } access
                 ? Results.Unauthorized()
-                : EssOriginal(essSettings.Status().Path, caseId, documentId, access));
+                : OpenEssCaseOriginal(caseId, documentId, context));
         // Blocks until the host stops. The using declarations above are then disposed in reverse
         // order, and the ready handle, declared first, is released last.
         app.Run();
+
+        // Cloud routes answer 401 to another origin before the host scope's handler runs.
+        Task<IResult> Cloud(HttpContext context, Func<Task<IResult>> handler) =>
+            ApplicationRequestSource.IsSameOrigin(context, origin) ? handler() : Task.FromResult(Results.Unauthorized());
     }
 }

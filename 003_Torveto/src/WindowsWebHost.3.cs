@@ -82,7 +82,7 @@ internal static partial class WindowsWebHost
         /// and lookup failures of the listed kinds are swallowed instead of failing the caller.
         /// claimRegistry switches the ownership test from IsOwner to IsOwnerOrClaim.
         /// </summary>
-        public async Task<LocalUsageStatistics> CollectUsageStatisticsAsync(Guid? owner, string theme, CancellationToken ct, bool claimRegistry = false)
+        public async Task<LocalUsageStatistics> CollectUsageStatisticsAsync(Guid? owner, string? theme, CancellationToken ct, bool claimRegistry = false)
         {
             int? mode1 = null, mode2 = null, mode3 = null, archived = null, modelCount = null;
             IReadOnlyList<string>? modelNames = null;
@@ -147,7 +147,7 @@ internal static partial class WindowsWebHost
         /// both go to the online usage report under the "TorvetoLocal.LicenseRefresh" event name.
         /// The integer result is whatever ReportUsageAsync returns.
         /// </summary>
-        public async Task<int> ReportLicenseRefreshAsync(Guid owner, string proof, string theme, CancellationToken ct)
+        public async Task<int> ReportLicenseRefreshAsync(Guid owner, string proof, string? theme, CancellationToken ct)
         {
             var statistics = await this.CollectUsageStatisticsAsync(owner, theme, ct, true);
             // WaitAsync lets the caller's token end this wait even if the usagePc task has not
@@ -236,12 +236,12 @@ internal static partial class WindowsWebHost
             // The ESS account is looked up only when the actor's access mode is not Unavailable.
             // With no account the result is null, and the mode being Authenticated is passed on as
             // a flag.
-            var actorAccount = actorMode != Torveto.Local.Access.EssAccessMode.Unavailable
+            var actorAccount = actorMode != Torveto.Local.Access.EssAccessMode.None
                 ? this.offline.EssAccount(actorId) : null;
             return actorAccount is { } account
                 ? ProjectEssProvenance.ReadTimelineRegistry(
-                    project, EssSettingsFor(ctx).Local, actorId, account,
-                    actorMode == Torveto.Local.Access.EssAccessMode.Authenticated) : null;
+                    project, EssStorage(ctx).Local, actorId, account,
+                    actorMode == Torveto.Local.Access.EssAccessMode.FirstPage) : null;
         }
 
         public Task<IResult> OpenProjectFolder(string id, Microsoft.AspNetCore.Http.HttpContext ctx)

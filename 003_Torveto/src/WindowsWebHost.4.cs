@@ -139,7 +139,7 @@ internal static partial class WindowsWebHost
     {
         var (link, owner, _) = RequireEssProject(ctx, projectId);
         var original = EssStorage(ctx).Export.OpenOriginal(owner, link.CaseId, documentId);
-        return Results.File(original.Stream, original.Mime, original.FileName);
+        return Results.File(original.Stream, original.ContentType, original.FileName);
     }
 
     /// <summary>
@@ -194,6 +194,8 @@ internal static partial class WindowsWebHost
     private static async Task<IResult> AskEssChat(Guid projectId, Guid chatId, EssChatRequest request, HttpContext ctx)
     {
         var access = RequireEssProject(ctx, projectId);
+        // The chat rechecks the project guard before each step and before its final write.
+        void NoteChatActivity() => RequireEssProject(ctx, projectId);
         // A model name over 180 characters is rejected along with empty ids or a blank model.
         if (chatId == Guid.Empty || request.TurnId == Guid.Empty || string.IsNullOrWhiteSpace(request.Model) || request.Model.Length > 180)
             return Results.BadRequest(new { error = "Vyberte chat a lokálny model." });
@@ -202,7 +204,7 @@ internal static partial class WindowsWebHost
             // One Ollama snapshot at the revision requested by the client feeds both the model
             // reservation and the client connection, so they cannot diverge.
             var snapshot = ollama!.CaptureForInference(OllamaStatus.RequestedRevision(ctx));
-            using var selected = ollama.Use(snapshot, request.Model, preferred: false);
+            using var selected = ollama.Use(snapshot, request.Model, preview: false);
             using var model = new OllamaClient(snapshot.RequireConnection(), request.Model);
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ctx.RequestAborted);
             // The 15-minute limit is linked to the request abort token; the resulting cancellation
@@ -244,7 +246,7 @@ internal static partial class WindowsWebHost
                 ? "Prihlásenie je platné, ale licencia neobsahuje ESS. Testovací BE musí podporovať ESS aj pre Desktop párovanie a mať tento plán v EssPlanCodes; potom obnovte licenciu spárovaním."
                 : "Prihlásenie je platné, ale licencia neobsahuje ESS. Skontrolujte EssPlanCodes a po zmene konfigurácie obnovte licenciu spárovaním." });
         // Trial mode reports the export state without touching the export folder.
-        if (offline.EssMode(info.Owner) == EssAccessMode.Trial)
+        if (offline.EssMode(info.Owner) == EssAccessMode.FirstPage)
             return Results.Ok(new { state = "export", message = "Skúšobný režim používa prvú stranu načítanú z Justice." });
         try
         {
@@ -316,7 +318,7 @@ internal static partial class WindowsWebHost
     private static IResult OpenEssCaseOriginal(string caseId, string documentId, HttpContext ctx)
     {
         var file = EssStorage(ctx).Export.OpenOriginal(RequireEssAccount(ctx), caseId, documentId);
-        return Results.File(file.Stream, file.Mime, file.FileName);
+        return Results.File(file.Stream, file.ContentType, file.FileName);
     }
 
     private static async Task<IResult> ReadOllamaStatus(HttpContext ctx)
@@ -326,16 +328,16 @@ internal static partial class WindowsWebHost
         var info = RequireClient(ctx);
         return Results.Ok(await OllamaStatus.ReadAsync(
             ollama!.Current,
-            Authorized(ctx),
+            IsCurrentUser(ctx),
             identities!.ReadDefaultModel(info.Owner),
-            cancellationToken: ctx.RequestAborted));
+            null, ctx.RequestAborted));
     }
 
     private static (string Pairing, Guid Owner) RequireAuthorizedClient(HttpContext ctx)
     {
         // Adds the Authorized check on top of RequireClient's licence check.
         var info = RequireClient(ctx);
-        if (!Authorized(ctx)) throw new UnauthorizedAccessException();
+        if (!IsCurrentUser(ctx)) throw new UnauthorizedAccessException();
         return info;
     }
 
@@ -393,7 +395,7 @@ internal static partial class WindowsWebHost
     private static void RequireProject(EssLocalStore localEss, Guid owner, long justiceId, long caseId)
     {
         // Outside Trial mode no membership check is made.
-        if (offline!.EssMode(owner) == EssAccessMode.Trial
+        if (offline!.EssMode(owner) == EssAccessMode.FirstPage
             && !localEss.CaseList(owner, justiceId, true).Cases.Any(item => item.Id == caseId))
             throw new KeyNotFoundException();
     }
@@ -403,7 +405,7 @@ internal static partial class WindowsWebHost
         RequireProject(localEss, owner, justiceId, caseId);
         // The document check repeats the Trial test after RequireProject so a document id is
         // matched only within an allowed case.
-        if (offline!.EssMode(owner) == EssAccessMode.Trial
+        if (offline!.EssMode(owner) == EssAccessMode.FirstPage
             && !localEss.Documents(owner, justiceId, caseId, true).Documents.Any(item => item.Id == documentId))
             throw new KeyNotFoundException();
     }
@@ -417,7 +419,7 @@ internal static partial class WindowsWebHost
         try
         {
             // The Trial flag is passed through, and Justice backfill runs before export backfill.
-            ProjectEssProvenance.BackfillJustice(localProjects!, storage, owner, account, offline.EssMode(owner) == EssAccessMode.Trial);
+            ProjectEssProvenance.BackfillJustice(localProjects!, storage, owner, account, offline.EssMode(owner) == EssAccessMode.FirstPage);
             ProjectEssProvenance.BackfillExport(localProjects!, storage.Export, account, identities!.ListEssProjectLinksAs(owner, account));
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException or ArgumentException or KeyNotFoundException) { }

@@ -97,7 +97,7 @@ internal static partial class WindowsWebHost
         internal (Guid UserId, Guid LocalUserId) RequireEssAccount(HttpContext ctx)
         {
             var session = RequireSession(ctx);
-            if (offline.EssMode(session.UserId) == Torveto.Local.Access.EssAccessMode.Disabled)
+            if (offline.EssMode(session.UserId) == Torveto.Local.Access.EssAccessMode.None)
                 throw new UnauthorizedAccessException();
             if (offline.EssAccount(session.UserId) is not { } linkedAccount)
                 throw new UnauthorizedAccessException();
@@ -200,11 +200,11 @@ internal static partial class WindowsWebHost
             }
             await EnsureCloudSessionAsync(localUser, replacement, ct, true);
         }
-        internal Task<IResult> BoundCloudReadAsync<T>(string id, HttpContext ctx, Func<Torveto.Local.Online.LocalCloudSession, Guid, Action, System.Threading.CancellationToken, Task<T>> read, bool capability = false, bool historyOnly = false)
+        internal Task<IResult> WithCloudProjectAsync<T>(string id, HttpContext ctx, Func<Torveto.Local.Online.LocalCloudSession, Guid, Action, System.Threading.CancellationToken, Task<T>> read, bool capability = false, bool historyOnly = false)
         {
             // Forwards to CloudReadAsync with binding required, and replaces the second callback
             // argument with the history project id of the local project `id`.
-            return CloudReadAsync(id, ctx, (session, _, validate, token) => read(session, localProjects.Get(id).HistoryProjectId, validate, token), requireBinding: true, capability: capability, historyOnly: historyOnly);
+            return WithCloudOwnerAsync(id, ctx, (session, _, validate, token) => read(session, localProjects.Get(id).HistoryProjectId, validate, token), requireBinding: true, capability: capability, historyOnly: historyOnly);
         }
         /// <summary>
         /// Returns null when the user has no unique active subject for `issuer` that parses as a
@@ -297,7 +297,7 @@ internal static partial class WindowsWebHost
             }
             // Any theme header other than "light" or "dark" is passed on as null.
             var theme = ctx.Request.Headers["X-Torveto-Theme"].ToString();
-            var usage = await ReadUsageStatisticsAsync(user, theme is "light" or "dark" ? theme : null, ct, false);
+            var usage = await CollectUsageStatisticsAsync(user, theme is "light" or "dark" ? theme : null, ct, false);
             var pc = await usagePc.WaitAsync(ct);
             var userName = GetIdentity(ctx).Name;
             // A user name is reported only when it has between 1 and 128 characters.

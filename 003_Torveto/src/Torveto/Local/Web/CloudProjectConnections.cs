@@ -88,21 +88,21 @@ internal sealed class CloudProjectConnections
             // chosen project is fetched.
             bool register = selectedProjectId is null;
             var identifier = selectedProjectId ?? ProjectCloudIdentity.Create();
-            var remote = register ? await remoteProjects.ClaimAsync(session, owner, identifier, project.Kind.ToString(), project.Name, token) : await remoteProjects.GetAsync(session, owner, identifier, token);
+            var remote = register ? await remoteProjects.RegisterAsync(session, owner, identifier, project.Name, token) : await remoteProjects.GetAsync(session, owner, identifier, token);
             validateAccess();
             // The answer must belong to the caller, use the expected mode, and carry a name of 1
             // to 256 characters with no control characters.
             if (remote.OwnerId != owner || remote.Mode != ProjectCloudIdentity.Mode || remote.Name.Length == 0 || remote.Name.Length > 256 || remote.Name.Any(char.IsControl)) throw new InvalidOperationException("Server vrátil nekompatibilnú identitu projektu.");
             // Kind is compared only for an existing project, because a claimed one was sent the
             // local kind.
-            if (!register && LocalStore.ParseProjectKind(remote.Kind) != project.Kind) throw new InvalidOperationException("Vybraný cloudový projekt má iný typ.");
+            if (!register && remote.Mode != project.Mode) throw new InvalidOperationException("Vybraný cloudový projekt má iný typ.");
             var fingerprint = Snapshot(project);
             // Two 32-byte random blocks give a 128-character hex id.
             var previewId = Convert.ToHexString(SecureRandom.Bytes(32)) + Convert.ToHexString(SecureRandom.Bytes(32));
             var expires = clock().AddMinutes(5);
             // The cap of 32 counts every stored preview left after the sweep.
-            lock (gate) { if (previews.Count >= 32) throw new InvalidOperationException("Pre projekt je prístupnych prilis vela nedokoncenych nahladov."); previews[previewId] = new Pending(project, remote, fingerprint, project.Kind.ToString(), register, expires); }
-            return new(previewId, fingerprint, expires, remote);
+            lock (gate) { if (previews.Count >= 32) throw new InvalidOperationException("Pre projekt je prístupnych prilis vela nedokoncenych nahladov."); previews[previewId] = new Pending(project, remote, fingerprint, project.Mode.ToString(), register, expires); }
+            return new CloudProjectConnectionPreview(previewId, project.Id, project.Name, project.Folder, remote, project.Mode.ToString(), expires);
         }, ct);
     internal Task<WebProject> ConfirmAsync(string id, string previewId, LocalCloudSession session, Guid owner, Action validateAccess, CancellationToken ct)
         => jobs.RunCloudAsync(id, async (project, token) =>
