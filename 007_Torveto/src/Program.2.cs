@@ -70,7 +70,15 @@ internal class Program
             or InvalidOperationException or KeyNotFoundException or JsonException or InvalidDataException
             or HttpRequestException or ModelOutputException or TaskCanceledException)
         {
-            Console.Error.WriteLine(exception.Message);
+            // The framework's own texts are not shown: a missing file and broken JSON get Slovak
+            // lines, and an argument's message loses its " (Parameter '…')" suffix.
+            Console.Error.WriteLine(exception switch
+            {
+                FileNotFoundException { FileName: { } file } => "Súbor neexistuje: " + file,
+                JsonException => "Súbor nie je platný JSON.",
+                ArgumentException { ParamName: { } name } => exception.Message.Replace($" (Parameter '{name}')", "", StringComparison.Ordinal),
+                _ => exception.Message
+            });
             return exception is ArgumentException ? 2 : 1;
         }
     }
