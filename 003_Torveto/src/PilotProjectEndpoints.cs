@@ -307,13 +307,13 @@ static class PilotProjectEndpoints
                 throw new InvalidOperationException("Projekt najprv inicializuj alebo znovu inicializuj dokumenty.");
             ValidateStoredModelName(request.Model);
             var read = KnowledgeWorkflow.Read(paths, request.Documents, request.Model,
-                request.RebuildWhole, failOnScopeMarkerForPreview: true);
+                request.RebuildWhole);
             return Results.Ok(new
             {
                 read.ProjectId,
                 read.Documents,
                 read.DocumentMetadata,
-                reviews = KnowledgeDecisions.Read(paths, read, sanitizeForPreview: true)
+                reviews = KnowledgeDecisions.Read(paths, read)
             });
         });
         app.MapPost("/api/projects/{id}/knowledge/decisions", (string id, KnowledgeDecisionRequest request,
@@ -336,8 +336,7 @@ static class PilotProjectEndpoints
                 request.ProposalId,
                 expectedRevision,
                 request.Action,
-                request.EditedText,
-                sanitizeForPreview: true));
+                request.EditedText));
         });
         app.MapPost("/api/projects/{id}/knowledge/rebuild-plan", (
             string id,
@@ -353,8 +352,7 @@ static class PilotProjectEndpoints
             var plan = KnowledgeWorkflow.PlanWhole(
                 paths,
                 request.Documents,
-                request.Model,
-                failOnScopeMarkerForPreview: true);
+                request.Model);
             // The project may have been reinitialized while planning; recheck
             // before returning the plan for confirmation.
             if (queue.IsInitializing(id)

@@ -113,10 +113,8 @@ internal static class KnowledgeDecisions
     /// Refuses to build a view unless the project identity and every listed document's hash still
     /// match the opened project, so stored decisions are never shown against stale sources.
     /// </summary>
-    /// <param name="sanitizeForPreview">Accepted from the web preview routes; the view holds only
-    /// checked quotes and texts, so the value changes nothing.</param>
     public static ReviewView Read(ProjectPaths paths,
-        KnowledgeResult knowledge, bool preparedOnly = false, bool sanitizeForPreview = false)
+        KnowledgeResult knowledge, bool preparedOnly = false)
     {
         var memory = OpenMemory(paths, out var project, preparedOnly);
         if (memory.ProjectId != knowledge.ProjectId)
@@ -175,7 +173,7 @@ internal static class KnowledgeDecisions
     public static ReviewView Decide(ProjectPaths paths, string model,
         IReadOnlyList<SelectedDocument> selection, bool rebuildWhole,
         string proposalId, int expectedRevision, string action,
-        string? editedText, bool preparedOnly = false, bool sanitizeForPreview = false)
+        string? editedText, bool preparedOnly = false)
     {
         // Accepts only the exact shape Id produces: "r-" followed by 64 lowercase hex digits.
         if (proposalId is null || proposalId.Length != 66

@@ -386,15 +386,12 @@ internal static class KnowledgeWorkflow
     /// <summary>
     /// Opens project memory without validation mode and reads the knowledge for the selection.
     /// </summary>
-    /// <param name="failOnScopeMarkerForPreview">Accepted from the web preview routes; the read
-    /// keeps no scope markers, so the value changes nothing.</param>
     public static KnowledgeResult Read(
         ProjectPaths paths,
         IReadOnlyList<SelectedDocument> selection,
         string modelName,
         bool rebuildWhole = false,
-        bool preparedOnly = false,
-        bool failOnScopeMarkerForPreview = false)
+        bool preparedOnly = false)
     {
         var memory = OpenMemory(paths, out var project, preparedOnly);
         return Read(paths, project, memory.ProjectId, selection, modelName, rebuildWhole);
@@ -626,8 +623,7 @@ internal static class KnowledgeWorkflow
     /// directory, so planning leaves nothing on disk.
     /// </summary>
     public static KnowledgeRebuildPlan PlanWhole(
-        ProjectPaths paths, IReadOnlyList<SelectedDocument> selection, string modelName, bool preparedOnly = false,
-        bool failOnScopeMarkerForPreview = false)
+        ProjectPaths paths, IReadOnlyList<SelectedDocument> selection, string modelName, bool preparedOnly = false)
     {
         var memory = OpenMemory(paths, out var project, preparedOnly, true);
         var selected = DocumentFiltering.ValidateSelection(project, selection);

@@ -3,10 +3,13 @@
  * licence public key it names) is validated before the host starts, and an update release is
  * accepted only with a valid signature over its exact fields.
  */
+extern alias web;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
-using Torveto.Local.Web;
+using web::Torveto.Local.Web;
+using WindowsUpdateFeed = web::WindowsUpdateFeed;
+using WindowsUpdateRelease = web::WindowsUpdateRelease;
 
 namespace Torveto.Tests.Web;
 
