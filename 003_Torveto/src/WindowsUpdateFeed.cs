@@ -116,13 +116,13 @@ internal static class WindowsUpdateFeed
   {
     var file = new FileInfo(Path.Combine(directory, PublicKeyFile));
     if (!file.Exists) return null;
-    if (file.Length is <= 0 or > 32 * 1024) throw new InvalidDataException("Update public key file is invalid.");
+    if (file.Length is <= 0 or > 32 * 1024) throw new InvalidDataException("Verejný kľúč aktualizácií je neplatný.");
     var pem = File.ReadAllText(file.FullName);
-    if (pem.Contains("PRIVATE KEY", StringComparison.Ordinal)) throw new InvalidDataException("Update public key file holds a private key.");
+    if (pem.Contains("PRIVATE KEY", StringComparison.Ordinal)) throw new InvalidDataException("Súbor verejného kľúča aktualizácií obsahuje súkromný kľúč.");
     using var rsa = RSA.Create();
     try { rsa.ImportFromPem(pem); }
-    catch (ArgumentException) { throw new InvalidDataException("Update public key file is invalid."); }
-    if (rsa.KeySize < 2048) throw new InvalidDataException("Update public key is too short.");
+    catch (ArgumentException) { throw new InvalidDataException("Verejný kľúč aktualizácií je neplatný."); }
+    if (rsa.KeySize < 2048) throw new InvalidDataException("Verejný kľúč aktualizácií je príliš krátky.");
     return rsa.ExportParameters(false);
   }
 

@@ -628,12 +628,15 @@ internal static partial class WindowsWebHost
         app.MapGet("/api/windows/settings/default-model", (HttpContext context) =>
             !ApplicationRequestSource.IsSameOrigin(context, origin)
             ? Results.Unauthorized()
-            : Results.Json(new { model = identities.ReadDefaultModel(scope.RequireSession(context).UserId) }));
+            : WindowsAdminSession(scope, context) is not { } admin
+                ? AdminSessionRequired()
+                : Results.Json(new { model = identities.ReadDefaultModel(admin) }));
         app.MapPost("/api/windows/settings/default-model",
             (HttpContext context, DefaultModelRequest request) =>
             {
                 if (!ApplicationRequestSource.IsSameOrigin(context, origin)) return Results.Unauthorized();
-                identities.SaveDefaultModel(scope.RequireSession(context).UserId, request.Model);
+                if (WindowsAdminSession(scope, context) is not { } admin) return AdminSessionRequired();
+                identities.SaveDefaultModel(admin, request.Model);
                 return Results.Json(new { model = request.Model });
             });
         // Cloud devices of the session's account: list, and revoke one device.

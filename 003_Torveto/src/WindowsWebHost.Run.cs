@@ -186,6 +186,8 @@ internal static class ApplicationRequestSource
         if (site is "cross-site" or "same-site")
             return false;
         var origin = context.Request.Headers.Origin.ToString();
+        if (string.Equals(origin, backend.GetLeftPart(UriPartial.Authority), StringComparison.OrdinalIgnoreCase))
+            return false;
         return origin.Length == 0
             || string.Equals(origin, $"{context.Request.Scheme}://{context.Request.Host.Value}", StringComparison.OrdinalIgnoreCase);
     }

@@ -92,8 +92,9 @@ $("add").onsubmit = async event => {
 
 $("prepare").onclick = async () => {
   try {
-    await follow(await post(`/api/projects/${current.id}/preparation`));
+    const job = await follow(await post(`/api/projects/${current.id}/preparation`));
     await openProject(current);
+    show($("job"), job.message, job.status !== "completed");
   } catch (e) { show($("job"), e.message, true); }
 };
 

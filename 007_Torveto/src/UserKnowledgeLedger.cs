@@ -25,7 +25,7 @@ internal sealed record UserKnowledgeRevision(
     string Text,
     bool Archived,
     UserKnowledgeActor Actor,
-    UserKnowledgeLink Link);
+    UserKnowledgeLink? Link);
 
 internal sealed record UserKnowledgeFactView(
     string Id,
@@ -35,7 +35,7 @@ internal sealed record UserKnowledgeFactView(
     DateTime CreatedUtc,
     DateTime UpdatedUtc,
     UserKnowledgeActor Actor,
-    UserKnowledgeLink Link,
+    UserKnowledgeLink? Link,
     bool SourceCurrent,
     IReadOnlyList<UserKnowledgeRevision> History)
 {

@@ -180,6 +180,8 @@ public sealed class PilotWebTests(PilotServer server) : IClassFixture<PilotServe
         var read = await Send(HttpStatusCode.OK, $"/api/projects/{id}/knowledge/read", new { model = "qwen3:4b" });
         Assert.Equal(2, read.GetProperty("documents").GetArrayLength());
         Assert.Equal(0, (await Get($"/api/projects/{id}/knowledge/user-facts")).GetProperty("facts").GetArrayLength());
+        await Send(HttpStatusCode.OK, $"/api/projects/{id}/knowledge/user-facts", new { text = "Nájomca sľúbil doplatiť nájomné." });
+        Assert.Equal(1, (await Get($"/api/projects/{id}/knowledge/user-facts")).GetProperty("facts").GetArrayLength());
         Assert.Equal(0, (await Get($"/api/projects/{id}/knowledge/filters")).GetArrayLength());
     }
 

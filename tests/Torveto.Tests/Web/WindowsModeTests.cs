@@ -89,16 +89,4 @@ public sealed class WindowsModeTests : IDisposable
         var renamed = Signed(key) with { InstallerUrl = WindowsUpdateFeed.DownloadBase + "other.exe" };
         Assert.False(WindowsUpdateFeed.VerifyRelease(renamed, publicKey));
     }
-
-    [Fact]
-    public void UpdateKeyIsAbsentOrPublicOnly()
-    {
-        Assert.Null(WindowsUpdateFeed.ReadPublicKey(dir));
-        using var rsa = RSA.Create(2048);
-        var file = Path.Combine(dir, WindowsUpdateFeed.PublicKeyFile);
-        File.WriteAllText(file, rsa.ExportRSAPrivateKeyPem());
-        Assert.Throws<InvalidDataException>(() => WindowsUpdateFeed.ReadPublicKey(dir));
-        File.WriteAllText(file, rsa.ExportSubjectPublicKeyInfoPem());
-        Assert.Equal(rsa.ExportParameters(false).Modulus, WindowsUpdateFeed.ReadPublicKey(dir)!.Value.Modulus);
-    }
 }

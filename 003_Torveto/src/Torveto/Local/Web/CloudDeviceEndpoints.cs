@@ -16,7 +16,7 @@ internal static class CloudDeviceEndpoints
         IEndpointRouteBuilder routes,
         Func<HttpContext, Guid?, Task<IResult>> manage)
     {
-        routes.MapGet("/api/windows/cloud-devices", (HttpContext ctx) => manage(ctx, null));
+        routes.MapGet("/api/windows/cloud-devices", (Delegate)((HttpContext ctx) => manage(ctx, null)));
         routes.MapPost(
             "/api/windows/cloud-devices/{deviceId:guid}/revoke",
             (HttpContext ctx, Guid deviceId) => manage(ctx, deviceId));
