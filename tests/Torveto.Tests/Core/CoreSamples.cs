@@ -151,6 +151,19 @@ internal static class CoreSamples
         return output.ToArray();
     }
 
+    /// <summary>A court-portal export: one filing, its document list and its transcript.</summary>
+    internal static string EssFolder()
+    {
+        var folder = NewFolder();
+        Directory.CreateDirectory(Path.Combine(folder, "zoznam"));
+        Directory.CreateDirectory(Path.Combine(folder, "TXT"));
+        File.WriteAllBytes(Path.Combine(folder, "zoznam", "documents-5C_1_2024.xlsx"), EssList(
+            ["filename", "nazov", "datumZaevidovane"], ["20240102_navrh.pdf", "Návrh na začatie konania", "03.01.2024"]));
+        File.WriteAllBytes(Path.Combine(folder, "20240102_navrh.pdf"), [1, 2, 3]);
+        File.WriteAllText(Path.Combine(folder, "TXT", "20240102_navrh.pdf.txt"), "Navrhovateľ žiada zaplatiť.");
+        return folder;
+    }
+
     private static byte[] Email(string text)
     {
         var message = new MimeMessage();

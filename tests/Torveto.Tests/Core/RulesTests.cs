@@ -144,14 +144,7 @@ public sealed class RulesTests
     [Fact]
     public void Court_portal_folder_takes_transcripts_and_list_metadata()
     {
-        var folder = CoreSamples.NewFolder();
-        Directory.CreateDirectory(Path.Combine(folder, "zoznam"));
-        Directory.CreateDirectory(Path.Combine(folder, "TXT"));
-        File.WriteAllBytes(Path.Combine(folder, "zoznam", "documents-5C_1_2024.xlsx"), CoreSamples.EssList(
-            ["filename", "nazov", "datumZaevidovane"], ["20240102_navrh.pdf", "Návrh na začatie konania", "03.01.2024"]));
-        File.WriteAllBytes(Path.Combine(folder, "20240102_navrh.pdf"), [1, 2, 3]);
-        File.WriteAllText(Path.Combine(folder, "TXT", "20240102_navrh.pdf.txt"), "Navrhovateľ žiada zaplatiť.");
-
+        var folder = CoreSamples.EssFolder();
         Assert.Equal(EssFolderKind.Confirmed, EssFolderClassifier.Inspect(new DirectoryInfo(folder)).Kind);
         var project = TxtProject.Open(folder);
         var document = Assert.Single(project.Documents);

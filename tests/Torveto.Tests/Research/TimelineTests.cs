@@ -23,14 +23,7 @@ public sealed class TimelineTests(ModelStandIn stub) : IClassFixture<ModelStandI
     [Fact]
     public void Court_portal_filing_dates_stand_on_the_timeline()
     {
-        var folder = CoreSamples.NewFolder();
-        Directory.CreateDirectory(Path.Combine(folder, "zoznam"));
-        Directory.CreateDirectory(Path.Combine(folder, "TXT"));
-        File.WriteAllBytes(Path.Combine(folder, "zoznam", "documents-5C_1_2024.xlsx"), CoreSamples.EssList(
-            ["filename", "nazov", "datumZaevidovane"], ["20240102_navrh.pdf", "Návrh na začatie konania", "03.01.2024"]));
-        File.WriteAllBytes(Path.Combine(folder, "20240102_navrh.pdf"), [1, 2, 3]);
-        File.WriteAllText(Path.Combine(folder, "TXT", "20240102_navrh.pdf.txt"), "Navrhovateľ žiada zaplatiť.");
-        var (paths, _, _) = ResearchCase.Open(folder);
+        var (paths, _, _) = ResearchCase.Open(CoreSamples.EssFolder());
         var filing = Assert.Single(ResearchWorkflow.ReadTimeline(paths, null).Events, e => e.Origin == "ess");
         Assert.Equal(new DateOnly(2024, 1, 3), filing.Date);
         Assert.Equal("register", filing.EssSource);
