@@ -168,7 +168,20 @@ public sealed class PilotWebTests(PilotServer server) : IClassFixture<PilotServe
             new { model = "qwen3:4b", expectedPlanFingerprint = plan.GetProperty("fingerprint").GetString() }));
         var read = await Send(HttpStatusCode.OK, $"/api/projects/{id}/research/read", new { });
         Assert.Contains(read.GetProperty("documents").EnumerateArray(), d => d.GetProperty("status").GetString() is "ready" or "needs_review");
-        Assert.Equal(2, (await Send(HttpStatusCode.OK, $"/api/projects/{id}/research/timeline", new { })).GetProperty("documents").GetInt32());
+        var timeline = await Send(HttpStatusCode.OK, $"/api/projects/{id}/research/timeline", new { });
+        Assert.Equal(2, timeline.GetProperty("documents").GetInt32());
+        // A saved filter and a named version of the timeline are listed back.
+        await Send(HttpStatusCode.OK, $"/api/projects/{id}/research/timeline/filters", new { name = "Lehoty", type = "deadline" });
+        Assert.Equal("Lehoty", (await Get($"/api/projects/{id}/research/timeline/filters"))[0].GetProperty("name").GetString());
+        var keys = timeline.GetProperty("events").EnumerateArray().Select(e => e.GetProperty("key").GetString()).ToArray();
+        await Send(HttpStatusCode.OK, $"/api/projects/{id}/research/timeline/versions", new
+        {
+            name = "Pred pojednávaním", revision = timeline.GetProperty("revision").GetString(), documents = (object?)null,
+            keys, scopeLabel = "Celý projekt", scopeKey = "all", filterSummary = Array.Empty<string>()
+        });
+        var listed = Assert.Single((await Get($"/api/projects/{id}/research/timeline/versions")).GetProperty("versions").EnumerateArray());
+        Assert.Equal(keys.Length, listed.GetProperty("eventCount").GetInt32());
+        await Get($"/api/projects/{id}/research/timeline/versions/{listed.GetProperty("id").GetString()}");
     }
 
     [Fact]
