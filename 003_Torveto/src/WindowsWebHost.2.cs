@@ -423,7 +423,7 @@ internal static partial class WindowsWebHost
         // Pages, stylesheets, scripts and the logo are outside /api, so the middleware lets them
         // through without a session. They are the wwwroot files served by StaticRoutes.
         var files = new StaticRoutes();
-        app.MapGet("/", () => PageFile("index.html"));
+        app.MapGet("/", () => PageFile("windows.html"));
         app.MapGet("/pilot", () => PageFile("index.html"));
         app.MapGet("/prirucka.html", () => PageFile("prirucka.html"));
         app.MapGet("/prirucka.css", () => PageFile("prirucka.css"));
