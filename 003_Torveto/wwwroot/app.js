@@ -1,21 +1,28 @@
 /*
- * The pilot page: reads the session token, lists and adds projects, prepares a project's
- * documents, asks a question as a background job and shows the answer with its verbatim quotes.
+ * The project part both pages share: lists and adds projects, prepares a project's documents, asks
+ * a question as a background job and shows the answer with its verbatim quotes. On the pilot page
+ * it also reads the session token and starts; the Windows page (windows.js) signs in instead.
  */
 "use strict";
-let token = "", current = null;
+// authHeaders carries the page's credential; askHeaders adds what a question needs besides it.
+let authHeaders = {}, askHeaders = () => ({}), current = null;
 const $ = id => document.getElementById(id);
 
 async function api(path, options = {}) {
   const response = await fetch(path, { ...options, headers: {
-    "Content-Type": "application/json", "X-Torveto-Local-Token": token, ...(options.headers || {}) } });
+    "Content-Type": "application/json", ...authHeaders, ...(options.headers || {}) } });
   const text = await response.text();
-  const body = text ? JSON.parse(text) : null;
-  if (!response.ok) throw new Error(body?.error || `Požiadavka zlyhala (${response.status}).`);
+  let body = null;
+  try { body = text ? JSON.parse(text) : null; } catch { body = { error: text }; }
+  if (!response.ok) {
+    const error = new Error(body?.message || body?.error || `Požiadavka zlyhala (${response.status}).`);
+    error.status = response.status;
+    throw error;
+  }
   return body;
 }
-const post = (path, body) => api(path, { method: "POST", body: JSON.stringify(body ?? {}) });
-const show = (element, text, error) => { element.textContent = text; element.className = error ? "error" : ""; };
+const post = (path, body, headers) => api(path, { method: "POST", body: JSON.stringify(body ?? {}), headers });
+const show = (element, text, error) => { element.textContent = text ?? ""; element.className = error ? "error" : ""; };
 
 async function loadProjects() {
   const list = $("projects");
@@ -103,14 +110,14 @@ $("ask").onsubmit = async event => {
   const form = new FormData(event.target);
   try {
     const job = await follow(await post(`/api/projects/${current.id}/jobs`,
-      { question: form.get("question"), model: form.get("model") || "" }));
+      { question: form.get("question"), model: form.get("model") || "" }, askHeaders()));
     if (job.result) render(job.result.answer);
   } catch (e) { show($("job"), e.message, true); }
 };
 
-(async () => {
+if (document.body.dataset.page !== "windows") (async () => {
   try {
-    token = (await (await fetch("/api/session")).json()).token;
+    authHeaders = { "X-Torveto-Local-Token": (await (await fetch("/api/session")).json()).token };
     show($("status"), "Pripojené.");
     await loadProjects();
     const models = await api("/api/models").catch(() => []);

@@ -3,11 +3,12 @@
  * pairs this Windows user with a Torveto account when no session can be had (the page shows only
  * what the server answers), shows the bound account, lists and adds projects, prepares a project
  * and asks a question as a background job through the project routes with the X-Torveto-Session
- * header, and shows and saves the Ollama connection and the default model.
+ * header, and shows and saves the Ollama connection and the default model. The project part
+ * (projects, preparation, questions, answers) is app.js, loaded before this file.
  */
 "use strict";
-let session = "", current = null, revision = null;
-const $ = id => document.getElementById(id);
+let revision = null;
+askHeaders = () => revision === null ? {} : { "X-Torveto-Ollama-Revision": String(revision) };
 const sleep = ms => new Promise(resolve => setTimeout(resolve, ms));
 // WindowsPairingStatus in the order the server numbers it.
 const pairingStates = ["Pending", "Denied", "Expired", "IdentityConflict", "IdentityUnavailable",
@@ -20,29 +21,13 @@ const pairingMessages = {
   EntitlementUnavailable: "Účet Torveto nemá pre toto zariadenie platnú licenciu."
 };
 
-async function api(path, options = {}) {
-  const headers = { "Content-Type": "application/json", ...(options.headers || {}) };
-  if (session) headers["X-Torveto-Session"] = session;
-  const response = await fetch(path, { ...options, credentials: "include", headers });
-  const text = await response.text();
-  let body = null;
-  try { body = text ? JSON.parse(text) : null; } catch { body = { error: text }; }
-  if (!response.ok) {
-    const error = new Error(body?.message || body?.error || `Požiadavka zlyhala (${response.status}).`);
-    error.status = response.status;
-    throw error;
-  }
-  return body;
-}
-const post = (path, body, headers) => api(path, { method: "POST", body: JSON.stringify(body ?? {}), headers });
-const show = (element, text, error) => { element.textContent = text ?? ""; element.className = error ? "error" : ""; };
 const date = value => value ? new Date(value).toLocaleString("sk-SK") : "";
 
 async function signIn() {
   try {
-    session = (await post("/api/windows/login")).token;
+    authHeaders = { "X-Torveto-Session": (await post("/api/windows/login")).token };
   } catch (e) {
-    session = "";
+    authHeaders = {};
     $("app").hidden = true;
     $("signin").hidden = false;
     show($("status"), e.status === 401
@@ -89,71 +74,9 @@ async function pair() {
     if (state === "Pending") continue;
     $("pairing").hidden = true;
     if (state !== "SignedIn") return show($("pairingStatus"), pairingMessages[state] ?? String(state), true);
-    session = result.sessionToken;
+    authHeaders = { "X-Torveto-Session": result.sessionToken };
     show($("pairingStatus"), "");
     return enter();
-  }
-}
-
-async function loadProjects() {
-  const list = $("projects");
-  list.replaceChildren();
-  for (const project of await api("/api/projects")) {
-    const item = document.createElement("li");
-    item.textContent = `${project.name} — ${project.folder}`;
-    const open = document.createElement("button");
-    open.textContent = "Otvoriť";
-    open.onclick = () => openProject(project).catch(e => show($("status"), e.message, true));
-    item.append(open);
-    list.append(item);
-  }
-}
-
-async function openProject(project) {
-  current = project;
-  $("project").hidden = false;
-  $("projectName").textContent = project.name;
-  $("answer").replaceChildren();
-  show($("job"), "");
-  try {
-    const detail = await api(`/api/projects/${project.id}`);
-    show($("projectInfo"), `Pripravené dokumenty: ${detail.preparedDocuments}, pasáže: ${detail.passages}` +
-      (detail.initialization?.initialized ? "" : " — dokumenty treba pripraviť."));
-  } catch (e) { show($("projectInfo"), e.message, true); }
-}
-
-async function follow(job) {
-  while (!["completed", "failed", "cancelled"].includes(job.status)) {
-    show($("job"), job.message);
-    await sleep(1000);
-    job = await api(`/api/projects/${current.id}/jobs/${job.id}`);
-  }
-  show($("job"), job.message, job.status !== "completed");
-  return job;
-}
-
-function render(answer) {
-  const box = $("answer");
-  box.replaceChildren();
-  const sources = Object.fromEntries(answer.sources.map(source => [source.id, source]));
-  if (answer.statements.length === 0) box.textContent = `Bez odpovede (${answer.status}).`;
-  for (const statement of answer.statements) {
-    const part = document.createElement("div");
-    part.className = "statement";
-    part.append(statement.text);
-    const evidence = statement.evidence?.length ? statement.evidence
-      : statement.sourceIds.map(id => ({ sourceId: id, text: sources[id]?.passage.text ?? "" }));
-    for (const item of evidence) {
-      const quote = document.createElement("blockquote");
-      quote.textContent = item.text;
-      const source = document.createElement("div");
-      source.className = "source";
-      const passage = sources[item.sourceId]?.passage;
-      source.textContent = passage ? `${passage.relativePath}, riadky ${passage.startLine}–${passage.endLine}` : item.sourceId;
-      quote.append(source);
-      part.append(quote);
-    }
-    box.append(part);
   }
 }
 
@@ -180,7 +103,7 @@ $("pair").onclick = pair;
 
 $("logout").onclick = async () => {
   try { await post("/api/windows/logout"); } catch (e) { return show($("status"), e.message, true); }
-  session = "";
+  authHeaders = {};
   current = null;
   $("project").hidden = $("app").hidden = true;
   $("signin").hidden = false;
@@ -192,36 +115,6 @@ $("choose").onclick = async () => {
     const chosen = await post("/api/windows/projects/choose-folder");
     if (chosen) $("add").folder.value = chosen.folder;
   } catch (e) { show($("status"), e.message, true); }
-};
-
-$("add").onsubmit = async event => {
-  event.preventDefault();
-  const form = new FormData(event.target);
-  try {
-    const project = await post("/api/projects", { folder: form.get("folder"), name: form.get("name") || null });
-    event.target.reset();
-    await loadProjects();
-    await openProject(project);
-  } catch (e) { show($("status"), e.message, true); }
-};
-
-$("prepare").onclick = async () => {
-  try {
-    const job = await follow(await post(`/api/projects/${current.id}/preparation`));
-    await openProject(current);
-    show($("job"), job.message, job.status !== "completed");
-  } catch (e) { show($("job"), e.message, true); }
-};
-
-$("ask").onsubmit = async event => {
-  event.preventDefault();
-  const form = new FormData(event.target);
-  try {
-    const job = await follow(await post(`/api/projects/${current.id}/jobs`,
-      { question: form.get("question"), model: form.get("model") || "" },
-      revision === null ? {} : { "X-Torveto-Ollama-Revision": String(revision) }));
-    if (job.result) render(job.result.answer);
-  } catch (e) { show($("job"), e.message, true); }
 };
 
 $("ollama").onsubmit = async event => {

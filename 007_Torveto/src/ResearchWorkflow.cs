@@ -346,17 +346,7 @@ internal static partial class ResearchWorkflow
                 var label = $"{path} · riadky {section.FirstLine}–{section.LastLine}";
                 publish("generating_section", label);
                 var generated = await model.GenerateAsync<JsonElement>(
-                    LocalSectionInstructions, LocalSectionInput(document, section),
-                    """
-                    {"type":"object","additionalProperties":false,"required":["documents"],"properties":{
-                      "documents":{"type":"array","maxItems":4,"items":{"type":"object","additionalProperties":false,
-                        "required":["id","subject","summary","facts"],"properties":{
-                          "id":{"type":"string"},"subject":{"type":"string"},"summary":{"type":"string"},
-                          "facts":{"type":"array","maxItems":12,"items":{"type":"object","additionalProperties":false,
-                            "required":["text","quote"],"properties":{"text":{"type":"string"},"quote":{"type":"string"}}}}
-                        }}}
-                    }}
-                    """, ct);
+                    LocalSectionInstructions, LocalSectionInput(document, section), LocalWholeSchema, ct);
                 publish("reviewing", label);
                 var reviewed = await ReviewLocalWholeAsync(generated, document,
                     reviewModel, context, ct, section);
