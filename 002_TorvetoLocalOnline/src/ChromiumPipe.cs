@@ -3,9 +3,9 @@
  * the browser reads NUL-terminated JSON commands on descriptor 3 and writes NUL-terminated
  * answers and events on descriptor 4. SendAsync numbers each command and waits for the answer
  * with the same id; messages without an id are events and go to EventReceived. Stopped is
- * cancelled when the browser exits or closes its end. The descriptors are placed by bash (plain
- * sh takes only one-digit descriptors), so this runs on Linux and macOS; Windows would need the C
- * runtime's handle table and is refused.
+ * cancelled when the browser exits or closes its end. On Linux and macOS the descriptors are
+ * placed by bash (plain sh takes only one-digit descriptors); on Windows the browser inherits both
+ * pipe handles and is told their numbers with --remote-debugging-io-pipes=<read>,<write>.
  */
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -52,8 +52,6 @@ internal sealed class ChromiumPipe : IDisposable
             throw new ArgumentException("Prehliadač sa nenašiel.", nameof(executable));
         if (string.IsNullOrWhiteSpace(profileDirectory) || !Path.IsPathFullyQualified(profileDirectory))
             throw new ArgumentException("Neplatný priečinok profilu prehliadača.", nameof(profileDirectory));
-        if (OperatingSystem.IsWindows())
-            throw new PlatformNotSupportedException("Prihlásenie cez prehliadač tu nie je podporované.");
         Directory.CreateDirectory(profileDirectory);
         var commands = new AnonymousPipeServerStream(PipeDirection.Out, HandleInheritability.Inheritable);
         var answers = new AnonymousPipeServerStream(PipeDirection.In, HandleInheritability.Inheritable);
@@ -61,18 +59,24 @@ internal sealed class ChromiumPipe : IDisposable
         {
             var read = commands.GetClientHandleAsString();
             var write = answers.GetClientHandleAsString();
-            var start = new ProcessStartInfo("/bin/bash")
+            var start = new ProcessStartInfo(OperatingSystem.IsWindows() ? executable : "/bin/bash")
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
-            // The shell parks the inherited pipe ends on 100 and 101 (either may itself be 3 or 4),
-            // moves them to 3 and 4, closes the rest and becomes the browser.
-            start.ArgumentList.Add("-c");
-            start.ArgumentList.Add($"exec 100<&{read} 101>&{write} {read}<&- {write}>&-; exec \"$0\" \"$@\" 3<&100 4>&101 100<&- 101>&-");
-            start.ArgumentList.Add(executable);
+            // Windows: the handles keep their numbers in the browser, which inherits them.
+            if (OperatingSystem.IsWindows())
+                start.ArgumentList.Add($"--remote-debugging-io-pipes={read},{write}");
+            else
+            {
+                // The shell parks the inherited pipe ends on 100 and 101 (either may itself be 3 or 4),
+                // moves them to 3 and 4, closes the rest and becomes the browser.
+                start.ArgumentList.Add("-c");
+                start.ArgumentList.Add($"exec 100<&{read} 101>&{write} {read}<&- {write}>&-; exec \"$0\" \"$@\" 3<&100 4>&101 100<&- 101>&-");
+                start.ArgumentList.Add(executable);
+            }
             foreach (var argument in new[] { "--remote-debugging-pipe", "--user-data-dir=" + profileDirectory, "--no-first-run", "--no-default-browser-check" })
                 start.ArgumentList.Add(argument);
             if (headless)
