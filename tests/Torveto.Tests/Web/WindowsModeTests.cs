@@ -1,13 +1,17 @@
 /*
  * Windows mode logic that is not bound to Windows: the package file beside the program (and the
  * licence public key it names) is validated before the host starts, and an update release is
- * accepted only with a valid signature over its exact fields.
+ * accepted only with a valid signature over its exact fields; a court-portal sign-in whose browser
+ * cannot start ends with its message.
  */
 extern alias web;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
+using Torveto.Local.Access;
 using web::Torveto.Local.Web;
+using JusticeWebLogins = web::Torveto.Local.Access.JusticeWebLogins;
 using WindowsUpdateFeed = web::WindowsUpdateFeed;
 using WindowsUpdateRelease = web::WindowsUpdateRelease;
 
@@ -88,5 +92,20 @@ public sealed class WindowsModeTests : IDisposable
         // A correctly signed release whose files are not named after its version is refused too.
         var renamed = Signed(key) with { InstallerUrl = WindowsUpdateFeed.DownloadBase + "other.exe" };
         Assert.False(WindowsUpdateFeed.VerifyRelease(renamed, publicKey));
+    }
+
+    [Fact]
+    public async Task JusticeSignInWithoutItsBrowserEndsWithItsMessage()
+    {
+        using var logins = new JusticeWebLogins(new JusticeSessions());
+        logins.Begin("session", EssAccessMode.Full, Path.Combine(dir, "chrome"), () => true);
+        var status = JsonSerializer.SerializeToElement(logins.Status("session", EssAccessMode.Full));
+        for (var i = 0; i < 100 && status.GetProperty("state").GetString() == "pending"; i++)
+        {
+            await Task.Delay(100);
+            status = JsonSerializer.SerializeToElement(logins.Status("session", EssAccessMode.Full));
+        }
+        Assert.Equal("failed", status.GetProperty("state").GetString());
+        Assert.Equal("Prihlásenie do Justice sa nepodarilo. Skúste to znova.", status.GetProperty("message").GetString());
     }
 }

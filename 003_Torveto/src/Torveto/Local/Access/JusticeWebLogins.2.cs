@@ -35,7 +35,8 @@ internal sealed partial class JusticeWebLogins
             Finish(attempt, "cancelled", "Prihlásenie do Justice vypršalo alebo bolo zrušené.");
         }
         catch (Exception ex) when (ex is IOException or InvalidDataException or HttpRequestException
-            or UnauthorizedAccessException or InvalidOperationException or System.ComponentModel.Win32Exception)
+            or UnauthorizedAccessException or InvalidOperationException or System.ComponentModel.Win32Exception
+            or PlatformNotSupportedException or ArgumentException)
         {
             Finish(attempt, "failed", "Prihlásenie do Justice sa nepodarilo. Skúste to znova.");
         }

@@ -44,7 +44,14 @@ internal sealed partial class JusticeWebLogins : IDisposable
         var browser = FindBrowser();
         if (browser is null)
             return Results.Json(new { message = "Nenašiel sa Chrome ani Edge potrebný na prihlásenie do Justice." }, statusCode: StatusCodes.Status503ServiceUnavailable);
+        return Begin(verifiedSession, mode, browser, stillAuthorized);
+    }
 
+    /// <summary>
+    /// Replaces the session's attempt with one that signs in through the given browser.
+    /// </summary>
+    internal IResult Begin(string verifiedSession, EssAccessMode mode, string browser, Func<bool> stillAuthorized)
+    {
         var key = SessionKey(verifiedSession);
         var attempt = new Attempt(mode);
         // The old attempt is cancelled and its Justice session dropped before the new one is
