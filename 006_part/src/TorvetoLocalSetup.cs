@@ -7,6 +7,7 @@
  * into App, keeps the old copy as PreviousApp, and starts the program. Every step runs under an
  * exclusive lock file. Deletion and replacement only touch folders that carry the marker and sit
  * on no reparse point.
+ * Without an App folder beside the setup, the install stages the App from the embedded zip.
  */
 using System;
 using System.Collections.Generic;
@@ -100,7 +101,14 @@ internal static class TorvetoLocalSetup {
                 RequireNewDirectory(stagingRoot);
                 try {
                     string stagedApp = Path.Combine(stagingRoot, "App");
-                    CopyTree(Path.Combine(Path.GetDirectoryName(SetupExe), "App"), stagedApp);
+                    // Without an App folder beside it, the setup stages the App from the package
+                    // it carries (a downloaded update or a setup started alone).
+                    string sourceApp = Path.Combine(Path.GetDirectoryName(SetupExe), "App");
+                    if (Directory.Exists(sourceApp)) {
+                        CopyTree(sourceApp, stagedApp);
+                    } else {
+                        ExtractEmbeddedPackage(stagingRoot);
+                    }
                     ValidateApp(stagedApp);
                     // Only a newer installed build is refused. An equal or older one is replaced,
                     // so re-running the same installer reinstalls.
