@@ -1,7 +1,8 @@
 /*
- * The installer's --extract-only mode, run as a user runs it: the built setup program (net48) under
- * mono, with an App zip and its trailer appended by the build's packing step or, for damaged
- * packages, by the tests themselves in the same layout.
+ * The installer's --extract-only mode, and its upgrade mode with no App beside it, run as a user runs
+ * it: the built setup program (net48) under mono (xvfb-run for the error box), with an App zip and
+ * its trailer appended by the build's packing step or, for damaged packages, by the tests themselves
+ * in the same layout.
  */
 using System.Diagnostics;
 using System.IO.Compression;
@@ -71,6 +72,28 @@ public sealed class SetupExtractionTests : IDisposable
         Assert.False(File.Exists(Path.Combine(dir, "escape.txt")));
     }
 
+    [Theory]
+    [InlineData(false, @"ENTER: TorvetoLocalSetup:ValidateApp \(string\)\(\[STRING:\w+:.*/stage-\w+/App\]\)\n.*LEAVE: TorvetoLocalSetup:ValidateApp")]
+    [InlineData(true, @"MessageBox:Show .*:Inštalačný balík je poškodený\. Stiahnite ho znova\.\]")]
+    public void UpgradeWithNoAppBeside_StagesTheAppFromItsPackage(bool damaged, string seen)
+    {
+        var app = Directory.CreateDirectory(Path.Combine(dir, "pkg", "App", "wwwroot")).Parent!.FullName;
+        File.Copy(Meta("TorvetoWebDll"), Path.Combine(app, "Torveto.Local.Web.dll"));
+        foreach (var file in new[] { "Torveto.Local.Web.exe", "wwwroot/windows.html", "torveto-license-public.pem", "torveto-update-public.pem" })
+            File.WriteAllText(Path.Combine(app, file), "x");
+        File.WriteAllText(Path.Combine(app, "torveto-local.windows.json"), "{\"port\": 8080}");
+        ZipFile.CreateFromDirectory(app, Path.Combine(dir, "app.zip"), CompressionLevel.Fastest, true);
+        var setup = Pack(File.ReadAllBytes(Path.Combine(dir, "app.zip")));
+        var bytes = File.ReadAllBytes(setup);
+        bytes[^1] ^= (byte)(damaged ? 0xff : 0);
+        File.WriteAllBytes(setup, bytes);
+
+        // Intact, the staged App passes its checks and the first Windows-only step (URL access under
+        // mono) shows the error box; damaged, the package is refused. Either way the staging is gone.
+        Assert.Matches(seen, Upgrade(setup));
+        Assert.Equal(["install.lock"], Directory.GetFileSystemEntries(Path.Combine(dir, "data", "Programs", "TorvetoAI Local")).Select(Path.GetFileName));
+    }
+
     private static string Meta(string key) => typeof(SetupExtractionTests).Assembly
         .GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == key).Value!;
 
@@ -91,6 +114,34 @@ public sealed class SetupExtractionTests : IDisposable
         File.WriteAllBytes(setup, [.. File.ReadAllBytes(Meta("TorvetoSetupExe")), .. zip,
             .. Encoding.ASCII.GetBytes("TORVETO-LOCAL-ZIP1"), .. BitConverter.GetBytes((long)zip.Length), .. SHA256.HashData(zip)]);
         return setup;
+    }
+
+    /// <summary>
+    /// Runs the setup alone in upgrade mode (for a process that runs no more) under xvfb-run and mono, its
+    /// user data in this test's folder; returns mono's trace up to the error box, then closes the box by ending mono.
+    /// </summary>
+    private string Upgrade(string setup)
+    {
+        var start = new ProcessStartInfo("xvfb-run") { RedirectStandardOutput = true };
+        start.Environment["XDG_DATA_HOME"] = Path.Combine(dir, "data");
+        foreach (var arg in new[] { "-a", "mono", "--trace=M:TorvetoLocalSetup:ValidateApp,M:System.Windows.Forms.MessageBox:Show", setup, "--upgrade", "999999", "1" })
+            start.ArgumentList.Add(arg);
+        using var process = Process.Start(start)!;
+        var trace = Task.Run(() =>
+        {
+            var text = new StringBuilder();
+            for (var line = process.StandardOutput.ReadLine(); line != null; line = process.StandardOutput.ReadLine())
+                if (text.Append(line).Append('\n').ToString().Contains("MessageBox:Show"))
+                    break;
+            return text.ToString();
+        });
+        Assert.True(trace.Wait(120_000), "no error box");
+        foreach (var id in File.ReadAllText($"/proc/{process.Id}/task/{process.Id}/children").Split(' ', StringSplitOptions.RemoveEmptyEntries))
+            using (var child = Process.GetProcessById(int.Parse(id)))
+                if (child.ProcessName == "mono")
+                    child.Kill();
+        Assert.True(process.WaitForExit(60_000), "xvfb-run did not finish");
+        return trace.Result;
     }
 
     private static (int, string) Extract(string setup, string target) => Run("mono", setup, "--extract-only", target);
