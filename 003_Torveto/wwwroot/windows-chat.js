@@ -17,6 +17,7 @@ async function openChats(project) {
   Object.assign(chat, { project, id: null, before: null });
   $("chatTools").hidden = false;
   $("chatTurns").replaceChildren();
+  $("chatOlder").hidden = true;
   show($("chatInfo"), `Spis ${project.essLabel}`);
   $("essChat").scrollIntoView();
   try {
@@ -50,6 +51,7 @@ function renderTurn(turn) {
     const part = element("div", "", "statement");
     const pick = Object.assign(document.createElement("input"), { type: "checkbox", checked: chat.review.has(key) });
     pick.onchange = () => pick.checked ? select(key, statement, pick) : unselect(key);
+    if (chat.review.has(key)) chat.review.get(key).pick = pick;
     const label = element("label");
     label.append(pick, ` ${statement.text}`);
     part.append(label);

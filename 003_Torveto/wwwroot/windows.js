@@ -405,7 +405,8 @@ const ollamaForm = () => {
   return { mode: form.mode.value, url: form.url.value || null, token: form.token.value || null,
     expectedRevision: revision, officeConsent: form.officeConsent.checked };
 };
-$("ollamaTest").onclick = () => aiOut(() => post("/api/windows/settings/ollama/test", ollamaForm()));
+$("ollamaTest").onclick = () => aiOut(() => post("/api/windows/settings/ollama/test", ollamaForm())
+  .then(() => "Nastavenie je platné, zatiaľ nie je uložené."));
 for (const control of document.querySelectorAll("[data-install]")) control.onclick = () => {
   const action = control.dataset.install;
   if (action === "uninstall" && !confirm("Odinštalovať Ollamu z tohto počítača?")) return;
