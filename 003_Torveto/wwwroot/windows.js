@@ -219,7 +219,6 @@ const project = () => {
   return `/api/projects/${current.id}`;
 };
 const cloud = (work, actions) => run("cloudOut", work, actions);
-let cloudTurn = null;
 $("openFolder").onclick = () => cloud(() => post(`${project()}/open-folder`));
 $("cloudResolve").onclick = () => cloud(() => post(`${project()}/cloud-project/resolve`));
 async function cloudProjects(after) {
@@ -269,8 +268,7 @@ $("cloudAsk").onsubmit = async event => {
   const answer = await cloud(() => post(`${project()}/cloud-answers`, { ...turn, previousResponseId: null,
     question: event.target.question.value, documents: [] }));
   if (!answer) return;
-  cloudTurn = { project: project(), ...turn };
-  const job = `${cloudTurn.project}/cloud-jobs/${turn.chatId}/${turn.turnId}`;
+  const job = `${project()}/cloud-jobs/${turn.chatId}/${turn.turnId}`;
   $("cloudTurn").replaceChildren("Posledná otázka: ", button("Stav úlohy", () => cloud(() => api(job))),
     button("Obnoviť úlohu", () => cloud(() => post(`${job}/recover`))));
 };
