@@ -124,7 +124,7 @@ internal class Program
 
     private static void RunMemory(string folder, bool findings)
     {
-        var memory = ProjectMemory.Open(folder, out _);
+        var memory = ProjectMemory.OpenForValidation(folder, out _);
         var text = new StringBuilder().AppendLine("Projekt: " + memory.ProjectId).AppendLine($"Dokumenty: {memory.Documents.Count}");
         foreach (var d in memory.Documents)
             text.AppendLine($"  {d.Id}\t{d.RelativePath}\t{d.LineCount} riadkov\t{(d.InsertedOn is { } date ? date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : "bez dátumu")}");

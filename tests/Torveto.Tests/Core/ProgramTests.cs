@@ -71,6 +71,18 @@ public sealed class ProgramTests(CaseFolderFixture fixture) : IClassFixture<Case
     }
 
     [Fact]
+    public void Memory_leaves_the_change_report_of_an_edited_file_to_project()
+    {
+        var folder = CoreSamples.NewFolder();
+        File.WriteAllText(Path.Combine(folder, "zaloba.txt"), "Žaloba o zaplatenie 500 EUR.");
+        Run("project", "--folder", folder);
+        File.WriteAllText(Path.Combine(folder, "zaloba.txt"), "Žaloba o zaplatenie 700 EUR.");
+
+        Assert.Equal(0, Run("memory", "--folder", folder).Code);
+        Assert.Contains("Zmenené: 1\n  zaloba.txt", Run("project", "--folder", folder).Out.ReplaceLineEndings("\n"));
+    }
+
+    [Fact]
     public void Search_finds_a_word_of_the_scanned_page_and_source_shows_it()
     {
         var search = InCase("search", "--query", "Bratislava", "--top", "1");
