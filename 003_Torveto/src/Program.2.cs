@@ -93,8 +93,10 @@ builder.Services.AddSingleton<TestAccountSession>();
 var app = builder.Build();
 
 // The client is created before the try so the finally block disposes it whether app.Run returns or
-// throws.
-var supportClient = SupportFeedbackEndpoints.CreateClient(new Uri("https://identity.example"));
+// throws. TORVETO_LOCAL_SUPPORT_URL points support feedback at another receiver (the stand-in in
+// stubs/SupportStub).
+var supportOrigin = Environment.GetEnvironmentVariable("TORVETO_LOCAL_SUPPORT_URL") ?? "https://identity.example";
+var supportClient = SupportFeedbackEndpoints.CreateClient(new Uri(supportOrigin));
 try
 {
 // 32 random bytes become 64 hex characters, regenerated on every start; the page obtains the token
@@ -106,7 +108,7 @@ app.Use(async (context, next) =>
     context.Response.Headers["Referrer-Policy"] = "no-referrer";
     context.Response.Headers["X-Content-Type-Options"] = "nosniff";
     context.Response.Headers.CacheControl = "no-store";
-    context.Response.Headers.ContentSecurityPolicy = $"{LocalWebSecurity.ContentSecurityPolicy} connect-src 'self' https://identity.example; frame-ancestors 'none'";
+    context.Response.Headers.ContentSecurityPolicy = $"{LocalWebSecurity.ContentSecurityPolicy} connect-src 'self' {supportOrigin}; frame-ancestors 'none'";
     if (context.Request.Path.StartsWithSegments("/api", StringComparison.OrdinalIgnoreCase)
         && !(context.Request.Method is "GET" or "HEAD"
             && context.Request.Path.Equals("/api/session", StringComparison.OrdinalIgnoreCase)))
@@ -123,16 +125,19 @@ app.Use(async (context, next) =>
     await next();
 });
 // Bad input, state conflicts and unknown ids thrown by any API route become 400, 409 and 404 with
-// the message, as the project routes' filter does.
+// the message, as the project routes' filter does; a missing folder is bad input (400) and a
+// refusing or unreachable model server is 503.
 app.Use(async (context, next) =>
 {
     try { await next(); }
     catch (Exception ex) when (!context.Response.HasStarted
-        && ex is ArgumentException or InvalidOperationException or KeyNotFoundException)
+        && ex is ArgumentException or InvalidOperationException or KeyNotFoundException
+        or DirectoryNotFoundException or HttpRequestException)
     {
         context.Response.StatusCode = ex switch
         {
-            ArgumentException => StatusCodes.Status400BadRequest,
+            ArgumentException or DirectoryNotFoundException => StatusCodes.Status400BadRequest,
+            HttpRequestException => StatusCodes.Status503ServiceUnavailable,
             KeyNotFoundException => StatusCodes.Status404NotFound,
             _ => StatusCodes.Status409Conflict
         };
@@ -155,8 +160,8 @@ SupportFeedbackEndpoints.Map(app, supportClient, async (ctx, receiverVersion, ct
     var proof = receiverVersion.HasValue ? login?.CurrentProof : null;
     if (receiverVersion == 1 && proof is not null)
     {
-        using var identityClient = new OnlineEntitlementClient(new Uri("https://identity.example"), TimeSpan.FromSeconds(8));
-        var identity = await identityClient.ResolveIdentityAsync(proof, "https://identity.example", ct);
+        using var identityClient = new OnlineEntitlementClient(new Uri(supportOrigin), TimeSpan.FromSeconds(8));
+        var identity = await identityClient.ResolveIdentityAsync(proof, supportOrigin, ct);
         if (identity.Status != TorvetoIdentityStatus.Resolved || !Guid.TryParse(identity.Subject, out var subject)
             || subject != login!.Account.UserId)
         { proof = null; }

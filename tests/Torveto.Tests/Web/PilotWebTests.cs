@@ -1,7 +1,7 @@
 /*
  * The pilot web program (003) as a user reaches it: the program is started as a process on a free
- * loopback port with its own data folder and the model stand-in, and every call goes through its
- * HTTP pipeline with the session token, as the page makes it.
+ * loopback port with its own data folder, the model stand-in and the support stand-in, and every
+ * call goes through its HTTP pipeline with the session token, as the page makes it.
  */
 using System.Diagnostics;
 using System.Net;
@@ -14,6 +14,7 @@ public sealed class PilotServer : IDisposable
 {
     private readonly Process process;
     private readonly ModelStandIn model = new();
+    public SupportStandIn Support { get; } = new();
 
     public PilotServer()
     {
@@ -27,6 +28,7 @@ public sealed class PilotServer : IDisposable
         start.Environment["TORVETO_WEB_PORT"] = Port.ToString();
         start.Environment["TORVETO_LOCAL_DATA_DIR"] = CoreSamples.NewFolder();
         start.Environment["TORVETO_LOCAL_OLLAMA_PORT"] = model.Port.ToString();
+        start.Environment["TORVETO_LOCAL_SUPPORT_URL"] = $"http://127.0.0.1:{Support.Port}";
         process = Process.Start(start)!;
         Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{Port}") };
         for (var attempt = 0; ; attempt++)
@@ -46,6 +48,39 @@ public sealed class PilotServer : IDisposable
         process.Kill(true);
         process.Dispose();
         model.Dispose();
+        Support.Dispose();
+    }
+}
+
+/// <summary>The support stand-in (stubs/SupportStub) on a free loopback port, keeping messages in Folder.</summary>
+public sealed class SupportStandIn : IDisposable
+{
+    private readonly Process process;
+
+    public SupportStandIn()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var dll = typeof(SupportStandIn).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
+            .Single(a => a.Key == "SupportStubDll").Value!;
+        process = Process.Start(new ProcessStartInfo("dotnet", [dll, Port.ToString(), Folder]) { RedirectStandardOutput = true })!;
+        using var http = new HttpClient();
+        for (var attempt = 0; ; attempt++)
+        {
+            try { http.GetAsync($"http://127.0.0.1:{Port}/api/local/v2/support/feedback/capabilities").Wait(); break; }
+            catch (AggregateException) when (attempt < 100) { Thread.Sleep(100); }
+        }
+    }
+
+    public int Port { get; }
+    public string Folder { get; } = CoreSamples.NewFolder();
+
+    public void Dispose()
+    {
+        process.Kill(true);
+        process.Dispose();
     }
 }
 
@@ -196,6 +231,27 @@ public sealed class PilotWebTests(PilotServer server) : IClassFixture<PilotServe
         await Send(HttpStatusCode.OK, $"/api/projects/{id}/knowledge/user-facts", new { text = "Nájomca sľúbil doplatiť nájomné." });
         Assert.Equal(1, (await Get($"/api/projects/{id}/knowledge/user-facts")).GetProperty("facts").GetArrayLength());
         Assert.Equal(0, (await Get($"/api/projects/{id}/knowledge/filters")).GetArrayLength());
+    }
+
+    [Fact]
+    public async Task A_missing_folder_and_a_model_the_server_lacks_answer_with_the_slovak_message()
+    {
+        var folder = await Send(HttpStatusCode.BadRequest, "/api/projects", new { folder = "/nonexistent/torveto" });
+        Assert.Contains("Priečinok neexistuje", folder.GetProperty("error").GetString());
+        var id = await Project();
+        var model = await Send(HttpStatusCode.ServiceUnavailable, $"/api/projects/{id}/research/plan", new { model = "chyba:1b" });
+        Assert.Equal("Lokálna Ollama odmietla požiadavku (HTTP 404).", model.GetProperty("error").GetString());
+    }
+
+    [Fact]
+    public async Task Support_feedback_reaches_the_set_receiver_which_keeps_it_and_an_incomplete_one_is_refused()
+    {
+        var sent = await Send(HttpStatusCode.OK, "/api/support/feedback", new { kind = "chyba", subject = "Odpoveď", message = "Odpoveď nemá citát." });
+        Assert.True(sent.GetProperty("sent").GetBoolean());
+        var kept = JsonDocument.Parse(File.ReadAllText(Assert.Single(Directory.GetFiles(server.Support.Folder)))).RootElement;
+        Assert.Equal("Odpoveď nemá citát.", kept.GetProperty("message").GetString());
+        var refused = await Send(HttpStatusCode.BadRequest, "/api/support/feedback", new { kind = "chyba", subject = "", message = "x" });
+        Assert.Equal("Vyplň druh, predmet a text správy.", refused.GetProperty("error").GetString());
     }
 
     [Fact]
