@@ -237,11 +237,11 @@ internal static partial class WindowsWebHost
             ?? "v2";
         if (pairingMode is not ("v2" or "legacy-test"))
             throw new ArgumentException("Neznámy režim párovania.");
-        // legacy-test is accepted only when both the issuer and the origin equal one fixed test
-        // host. AbsoluteUri of a host-only URI always ends in a slash, so an origin configured
+        // legacy-test is accepted only when both the issuer and the origin equal the one fixed test
+        // host that WindowsPairingService and WindowsDesktopPackage accept too. AbsoluteUri of a host-only URI always ends in a slash, so an origin configured
         // without the slash still yields the slashed form compared here.
         if (pairingMode == "legacy-test" &&
-            (issuer != "https://staging.example" || origin.AbsoluteUri != "https://staging.example/"))
+            (issuer != "https://test-issuer.example" || origin.AbsoluteUri != "https://test-issuer.example/"))
             throw new ArgumentException(
                 "Staršie párovanie je dostupné iba pre izolovaný testovací Torveto.");
         // legacyPairing exists only in legacy-test mode. Whether it is null later decides whether
@@ -386,15 +386,20 @@ internal static partial class WindowsWebHost
                 catch { }
             });
         }
+        // HostScope.OnStarted opens the browser on a packaged first start (openBrowser) once the
+        // host listens; both also set and reset the ready signal of a packaged run.
+        app.Lifetime.ApplicationStarted.Register(scope.OnStarted);
+        app.Lifetime.ApplicationStopping.Register(scope.OnStopping);
         // Authentication runs before the session middleware and the endpoints, so context.User is
         // already filled when the login handler looks for the Windows account.
         app.UseAuthentication();
         // Gate for every path under /api. The segment match ignores case, so /API/x matches while
         // /apiary does not. The caller's Windows identity and its external identity are kept in
         // HttpContext.Items, where the guards of WindowsWebHost.4/.5 read them; a request without
-        // a usable Windows identity gets 401 and never reaches routing. The guards reject by
-        // throwing: UnauthorizedAccessException becomes PartialSessionRequired and
-        // KeyNotFoundException 404. Paths outside /api pass through untouched.
+        // a usable Windows identity gets 401 and never reaches routing. GateAsync then asks for
+        // the session of X-Torveto-Session (all but sign-in and pairing) and turns what the
+        // handlers throw into the first commit's answers (Failure). Paths outside /api pass
+        // through untouched.
         app.Use(async (context, next) =>
         {
             if (!context.Request.Path.StartsWithSegments("/api", StringComparison.OrdinalIgnoreCase))
@@ -410,15 +415,7 @@ internal static partial class WindowsWebHost
             }
             context.Items[typeof(System.Security.Principal.WindowsIdentity)] = windows;
             context.Items[typeof(ExternalIdentity)] = external;
-            try { await next(); }
-            catch (UnauthorizedAccessException) when (!context.Response.HasStarted)
-            {
-                await PartialSessionRequired().ExecuteAsync(context);
-            }
-            catch (KeyNotFoundException) when (!context.Response.HasStarted)
-            {
-                context.Response.StatusCode = StatusCodes.Status404NotFound;
-            }
+            await GateAsync(context, sessions, identities, next);
         });
         // Pages, stylesheets, scripts and the logo are outside /api, so the middleware lets them
         // through without a session. They are the wwwroot files served by StaticRoutes.
@@ -428,8 +425,9 @@ internal static partial class WindowsWebHost
         app.MapGet("/prirucka.html", () => PageFile("prirucka.html"));
         app.MapGet("/prirucka.css", () => PageFile("prirucka.css"));
         app.MapGet("/logo/torveto_ai_local_logo_transparent.png", files.Logo);
-        // The update endpoints are open only to the user who runs this process.
-        WindowsUpdateEndpoints.Map(app, IsCurrentUser);
+        // The update endpoints are open only to the same-origin page of the user who runs this
+        // process.
+        WindowsUpdateEndpoints.Map(app, context => ApplicationRequestSource.IsSameOrigin(context, origin) && IsCurrentUser(context));
         app.MapGet("/app.js", files.AppScript);
         app.MapGet("/app.css", files.AppStyles);
         app.MapGet("/timeline-export.js", files.TimelineExportScript);
@@ -446,7 +444,9 @@ internal static partial class WindowsWebHost
         // Support feedback reads its context (installation, proof, diagnostics, bound account)
         // from the host scope. The HTTP client used for it was created for the backend origin.
         SupportFeedbackEndpoints.Map(app, updateHttpClient,
-            (context, receiverVersion, ct) => scope.SupportContextAsync(context, ct, receiverVersion));
+            (context, receiverVersion, ct) => ApplicationRequestSource.IsSameOrigin(context, origin)
+                ? scope.SupportContextAsync(context, ct, receiverVersion)
+                : throw new UnauthorizedAccessException());
         app.MapGet("/ollama-status.js", files.OllamaStatusScript);
         // Requests from another origin get 401 here even though the middleware has already
         // accepted their Windows identity.
@@ -493,9 +493,10 @@ internal static partial class WindowsWebHost
             // The action segment is forwarded unchanged.
             app.MapPost("/api/projects/{id}/cloud-history/{threadId}/state/{action}",
                 (string id, string threadId, string action, HttpContext context) => Cloud(context, () => scope.ChangeCloudChatState(id, threadId, action, context)));
-            // What the account may ask in the cloud for this project.
+            // The project's saved cloud answers (its history threads), under an answers property.
             app.MapGet("/api/projects/{id}/cloud-answers",
-                (string id, HttpContext context) => Cloud(context, () => scope.GetCloudCapability(id, context)));
+                (string id, HttpContext context) => Cloud(context, () => scope.WithCloudProjectAsync(id, context,
+                    async (session, project, _, ct) => new { answers = await cloudHistory.ListAsync(session, project, null, ct) }, false, true)));
             app.MapPost("/api/projects/{id}/cloud-research/plan",
                 (string id, CloudResearchRequest request, HttpContext context) => Cloud(context, () => scope.PlanCloudResearch(id, request, context)));
             app.MapPost("/api/projects/{id}/cloud-research/jobs",
@@ -524,7 +525,7 @@ internal static partial class WindowsWebHost
         app.MapPost("/api/windows/login",
             (HttpContext context) => !ApplicationRequestSource.IsSameOrigin(context, origin)
                 ? Results.Unauthorized()
-                : Results.Json(new { token = windowsSessions.StartFromVerifiedWindowsToken(GetIdentity(context)) }));
+                : SignIn(context, windowsSessions.StartFromVerifiedWindowsToken(GetIdentity(context))));
         app.MapGet("/api/windows/session", (HttpContext context) => ApplicationRequestSource.IsSameOrigin(context, origin)
             ? Results.Json(scope.SessionInfo(context))
             : Results.Unauthorized());
@@ -565,63 +566,66 @@ internal static partial class WindowsWebHost
                     return Results.BadRequest(Message(error.Message));
                 }
             });
-        app.MapGet("/api/windows/settings/ollama", (HttpContext context) =>
+        app.MapGet("/api/windows/settings/ollama", async (HttpContext context) =>
         {
             if (!ApplicationRequestSource.IsSameOrigin(context, origin)) return Results.Unauthorized();
-            if (WindowsAdminSession(scope, context) is null) return AdminSessionRequired();
-            return Results.Json(ollama.Current);
+            if (WindowsAdminSession(scope, context) is not { } admin) return AdminSessionRequired();
+            return Results.Json(await OllamaStatus.ReadAsync(ollama.Current, true, identities.ReadDefaultModel(admin), null, context.RequestAborted));
         });
         // Built after app.Build because it needs the application lifetime and a logger from the
         // container.
         var ollamaModelManagement = new OllamaModelManagement(
             app.Lifetime,
             app.Services.GetRequiredService<Microsoft.Extensions.Logging.ILogger<OllamaModelManagement>>());
-        // The model endpoints take the session's user and allow changes only to the user who runs
-        // this process.
+        // The model endpoints take the admin's session (Guid.Empty for another user, who gets no
+        // defaults) and allow changes only to a same-origin admin.
         OllamaModelEndpoints.Map(
             app,
             ollama,
             ollamaModelManagement,
             identities,
-            context => scope.RequireSession(context).UserId,
-            IsCurrentUser);
+            context => WindowsAdminSession(scope, context) ?? Guid.Empty,
+            context => ApplicationRequestSource.IsSameOrigin(context, origin) && WindowsAdminSession(scope, context) is not null);
         // Failed saves answer 400 with the settings as currently stored and the error message.
         app.MapPost("/api/windows/settings/ollama",
-            (HttpContext context, OllamaSettingsRequest request) =>
+            async (HttpContext context, OllamaSettingsRequest request) =>
             {
                 if (!ApplicationRequestSource.IsSameOrigin(context, origin)) return Results.Unauthorized();
-                if (WindowsAdminSession(scope, context) is null) return AdminSessionRequired();
-                try { return Results.Json(ollama.Save(request)); }
+                if (WindowsAdminSession(scope, context) is not { } admin) return AdminSessionRequired();
+                WindowsOllamaSettings.Snapshot saved;
+                try { saved = ollama.Save(request); }
                 catch (Exception error)
                 {
-                    return Results.Json(new { settings = ollama.Current, message = error.Message }, statusCode: 400);
+                    return Results.Json(new { settings = OllamaStatus.Profile(ollama.Current, true), message = error.Message }, statusCode: 400);
                 }
+                return Results.Json(await OllamaStatus.ReadAsync(saved, true, identities.ReadDefaultModel(admin), null, context.RequestAborted));
             });
-        // Only check, install and confirm are accepted; other actions get 404 before any installer
-        // work.
+        // Only check, install, uninstall and confirm are accepted; other actions get 404 before any
+        // installer work.
         app.MapPost("/api/windows/settings/ollama/installation/{action}",
-            async (HttpContext context, string action) =>
+            async (HttpContext context, string action, OllamaSettingsRequest request) =>
             {
                 if (!ApplicationRequestSource.IsSameOrigin(context, origin))
                     return Results.Unauthorized();
                 if (WindowsAdminSession(scope, context) is null)
                     return AdminSessionRequired();
-                if (action is not ("check" or "install" or "confirm"))
+                if (action is not ("check" or "install" or "uninstall" or "confirm"))
                     return Results.NotFound();
-                try { return Results.Json(await OllamaInstallationAsync(ollama, action, context.RequestAborted)); }
+                try { return Results.Json(await OllamaInstallationAsync(ollama, action, request.ExpectedRevision, context.RequestAborted)); }
                 catch (Exception error) when (error is InvalidOperationException or System.ComponentModel.Win32Exception)
                 {
-                    return Results.Json(new { settings = ollama.Current, message = error.Message }, statusCode: 400);
+                    return Results.Json(new { settings = OllamaStatus.Profile(ollama.Current, true), message = error.Message }, statusCode: 400);
                 }
             });
-        // Testing previews the submitted settings without saving them. Any failure becomes 400
-        // with only its message.
+        // Testing previews the submitted settings without saving them and reads their model
+        // selection (models, the admin's default, the named model). Any failure becomes 400 with
+        // only its message.
         app.MapPost("/api/windows/settings/ollama/test",
-            (HttpContext context, OllamaSettingsRequest request) =>
+            async (HttpContext context, OllamaSettingsRequest request) =>
             {
                 if (!ApplicationRequestSource.IsSameOrigin(context, origin)) return Results.Unauthorized();
-                if (WindowsAdminSession(scope, context) is null) return AdminSessionRequired();
-                try { return Results.Json(ollama.Preview(request)); }
+                if (WindowsAdminSession(scope, context) is not { } admin) return AdminSessionRequired();
+                try { return Results.Json(await OllamaStatus.ReadAsync(ollama.Preview(request), true, identities.ReadDefaultModel(admin), request.Model, context.RequestAborted)); }
                 catch (Exception error) { return Results.Json(new { message = error.Message }, statusCode: 400); }
             });
         // The default model is kept per local user.
@@ -636,11 +640,17 @@ internal static partial class WindowsWebHost
             {
                 if (!ApplicationRequestSource.IsSameOrigin(context, origin)) return Results.Unauthorized();
                 if (WindowsAdminSession(scope, context) is not { } admin) return AdminSessionRequired();
-                identities.SaveDefaultModel(admin, request.Model);
+                // A null model clears the default, as the model-removal conflict asks.
+                if (request.Model is null) identities.ClearDefaultModel(admin);
+                else identities.SaveDefaultModel(admin, request.Model);
                 return Results.Json(new { model = request.Model });
             });
-        // Cloud devices of the session's account: list, and revoke one device.
-        CloudDeviceEndpoints.Map(app, scope.CloudDevicesAsync);
+        // Cloud devices of the admin's account: list, and revoke one device.
+        CloudDeviceEndpoints.Map(app, (context, revoke) => !ApplicationRequestSource.IsSameOrigin(context, origin)
+            ? Task.FromResult(Results.Unauthorized())
+            : WindowsAdminSession(scope, context) is null
+                ? Task.FromResult(AdminSessionRequired())
+                : scope.CloudDevicesAsync(context, revoke));
         // Retire and logout both require a same-origin request; both end the session of the
         // header token, and logout also drops its court-portal sign-in.
         app.MapPost("/api/windows/session/retire", (HttpContext context) => ApplicationRequestSource.IsSameOrigin(context, origin)
@@ -648,6 +658,14 @@ internal static partial class WindowsWebHost
             : Results.Unauthorized());
         app.MapPost("/api/windows/logout", (HttpContext context) => ApplicationRequestSource.IsSameOrigin(context, origin)
             ? EndSession(scope, context, true)
+            : Results.Unauthorized());
+        // Logout that also drops the cloud connection of the session's user and its saved session.
+        app.MapPost("/api/logout-profile", (HttpContext context) => ApplicationRequestSource.IsSameOrigin(context, origin)
+            ? LogoutProfile(scope, context)
+            : Results.Unauthorized());
+        // The cloud state of a licensed session: online, and the assistant's warnings.
+        app.MapGet("/api/activity", (HttpContext context) => ApplicationRequestSource.IsSameOrigin(context, origin)
+            ? Results.Json(CloudActivity(scope, context))
             : Results.Unauthorized());
         // Pairing links the Windows user who runs this process to a Torveto account, so it is open
         // to that user only, before any local session exists.
@@ -659,7 +677,7 @@ internal static partial class WindowsWebHost
         app.MapPost("/api/windows/pairings/{id:guid}/poll",
             async (Guid id, HttpContext context) => !ApplicationRequestSource.IsSameOrigin(context, origin) || !IsCurrentUser(context)
                 ? Results.Unauthorized()
-                : await attempts.PollAsync(id, context.RequestAborted) is { } result
+                : await attempts.PollAsync(id, context.RequestAborted, Theme(context)) is { } result
                     ? Results.Json(result)
                     : Results.NotFound());
         // Every court-portal route shares this prefix and checks the origin; the session checks

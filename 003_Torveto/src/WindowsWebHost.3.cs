@@ -197,14 +197,14 @@ internal static partial class WindowsWebHost
         {
             // The ready event is set before the browser is opened, so waiters are released even
             // when no browser is launched.
-            this.ready.Set();
+            this.ready?.Set();
             if (this.openBrowser)
                 WindowsDesktopInstance.OpenBrowser(this.port);
         }
 
         public void OnStopping()
         {
-            this.ready.Reset();
+            this.ready?.Reset();
         }
 
         /// <summary>

@@ -231,18 +231,7 @@ internal static partial class WindowsWebHost
         /// for the external issuer and subject; any mismatch or unresolved token throws
         /// UnauthorizedAccessException.
         /// </summary>
-        internal (string Token, Guid UserId) RequireSession(HttpContext ctx)
-        {
-            var token = ctx.Request.Headers[SessionHeader].ToString();
-            var user = sessions.Resolve(token);
-            var external = GetExternal(ctx);
-            if (user.HasValue)
-            {
-                var active = identities.FindActiveUser(external.Issuer, external.Subject);
-                if (active == user) return (token, user.Value);
-            }
-            throw new UnauthorizedAccessException();
-        }
+        internal (string Token, Guid UserId) RequireSession(HttpContext ctx) => ResolveSession(sessions, identities, ctx);
         internal async Task<SupportFeedbackEndpoints.SupportContext> SupportContextAsync(HttpContext ctx, System.Threading.CancellationToken ct, int? receiverVersion = null)
         {
             var external = GetExternal(ctx);

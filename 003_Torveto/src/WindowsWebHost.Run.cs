@@ -5,6 +5,8 @@
  * ESS store, the offline case lists, and the Ollama installation check through winget.
  */
 using System.Diagnostics;
+using Torveto.Local.Identity;
+using Torveto.Local.Identity.Sqlite;
 using Torveto.Local.Online;
 
 internal static partial class WindowsWebHost
@@ -46,6 +48,75 @@ internal static partial class WindowsWebHost
     }, statusCode: StatusCodes.Status403Forbidden);
 
     /// <summary>
+    /// Paths under /api that open without a session: the Windows sign-in, pairing (which links the
+    /// account whose licence a later sign-in needs) and the first commit's /api/session/pairings.
+    /// </summary>
+    private static bool SessionFree(PathString path) =>
+        path.Equals("/api/windows/login", StringComparison.OrdinalIgnoreCase)
+        || path.Equals("/api/session/pairings", StringComparison.OrdinalIgnoreCase)
+        || path.StartsWithSegments("/api/windows/pairings", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// The session of the X-Torveto-Session header: its token must resolve to the active local user
+    /// of the caller's Windows identity; otherwise UnauthorizedAccessException.
+    /// </summary>
+    internal static (string Token, Guid UserId) ResolveSession(SessionRegistry sessions, IdentityStore identities, HttpContext ctx)
+    {
+        var token = ctx.Request.Headers[SessionHeader].ToString();
+        var user = sessions.Resolve(token);
+        var external = GetExternal(ctx);
+        if (user.HasValue && identities.FindActiveUser(external.Issuer, external.Subject) == user)
+            return (token, user.Value);
+        throw new UnauthorizedAccessException();
+    }
+
+    /// <summary>
+    /// Run's /api gate after the Windows identity (the first commit's SessionPath): every path but
+    /// the session-free ones needs a session, whose user becomes the ProjectModeActor the project
+    /// routes record; then a handler's failure gets its answer (Failure) once, here.
+    /// </summary>
+    internal static async Task GateAsync(HttpContext context, SessionRegistry sessions, IdentityStore identities, Func<Task> next)
+    {
+        try
+        {
+            if (!SessionFree(context.Request.Path))
+                context.Items[typeof(ProjectModeActor)] = new ProjectModeActor(ResolveSession(sessions, identities, context).UserId);
+            await next();
+        }
+        catch (Exception error) when (!context.Response.HasStarted
+            && Failure(error, context.Items.ContainsKey(typeof(ProjectModeActor))) is { } answer)
+        {
+            await answer.ExecuteAsync(context);
+        }
+    }
+
+    /// <summary>
+    /// The first commit's answers to a handler's failure: a refusal is "sign in with Windows" only
+    /// while no session stands, else 403 (a court portal or folder that refused); 400 with the
+    /// message for bad input, 409 for a state conflict (a model conflict with its code), 502 for a
+    /// server that failed or answered badly, a problem with Slovak text on cancellation, 404 for an
+    /// unknown id. Other failures stay as they are (null).
+    /// </summary>
+    internal static IResult? Failure(Exception error, bool signedIn) => error switch
+    {
+        UnauthorizedAccessException when !signedIn => PartialSessionRequired(),
+        UnauthorizedAccessException => Results.Json(new
+        {
+            error = "access_denied",
+            message = "Prístup bol odmietnutý: prihlásenie do služby vypršalo alebo chýba oprávnenie."
+        }, statusCode: StatusCodes.Status403Forbidden),
+        OllamaModelConflictException conflict => Results.Conflict(new { error = conflict.Code, message = conflict.Message }),
+        ArgumentException => Results.BadRequest(Message(error.Message)),
+        InvalidOperationException => Results.Conflict(Message(error.Message)),
+        CloudResearchPolicyException => Results.Json(Message(error.Message), statusCode: StatusCodes.Status502BadGateway),
+        InvalidDataException or HttpRequestException => Results.Json(
+            Message("Server odpovedal chybou alebo neplatnými údajmi. Skúste to znova."), statusCode: StatusCodes.Status502BadGateway),
+        OperationCanceledException => Results.Problem("Operácia bola prerušená. Skúste to znova."),
+        KeyNotFoundException => Results.NotFound(),
+        _ => null
+    };
+
+    /// <summary>
     /// The session's user when the caller is the Windows user who runs this process; otherwise
     /// null. A request without a valid session throws UnauthorizedAccessException.
     /// </summary>
@@ -74,6 +145,49 @@ internal static partial class WindowsWebHost
         scope.sessions.Revoke(session.Token);
         return Results.NoContent();
     }
+
+    /// <summary>
+    /// The login answer: the new session's token, after the session's user has its court-portal
+    /// projects provisioned (ProvisionEssAccount) where the licence allows ESS.
+    /// </summary>
+    private static IResult SignIn(HttpContext context, string token)
+    {
+        ProvisionEssAccount(context, Scope.sessions.Resolve(token) ?? throw new UnauthorizedAccessException());
+        return Results.Json(new { token });
+    }
+
+    /// <summary>
+    /// Logout that also drops the user's cloud connection and its saved copy; the court-portal
+    /// sign-in and the session end even when the saved copy cannot be deleted.
+    /// </summary>
+    private static IResult LogoutProfile(HostScope scope, HttpContext context)
+    {
+        lock (scope.sessionGate)
+        {
+            var session = scope.RequireSession(context);
+            scope.cloudSessions.TryRemove(session.UserId, out _);
+            try { scope.savedCloudSessions.Delete(session.UserId); }
+            finally { scope.justiceLogins.Disconnect(session.Token); scope.sessions.Revoke(session.Token); }
+        }
+        return Results.NoContent();
+    }
+
+    /// <summary>
+    /// The cloud state of a licensed session: online while a cloud connection is registered for its
+    /// user; this client's sessions carry no assistant warnings, so the list stays empty.
+    /// </summary>
+    private static object CloudActivity(HostScope scope, HttpContext context)
+    {
+        var user = scope.RequireSession(context).UserId;
+        if (!scope.offline.IsAllowed(user)) throw new UnauthorizedAccessException();
+        return new { serviceOnline = scope.cloudSessions.ContainsKey(user), warnings = Array.Empty<string>() };
+    }
+
+    /// <summary>
+    /// The page's theme from X-Torveto-Theme, "light" or "dark"; any other value is null.
+    /// </summary>
+    private static string? Theme(HttpContext context) =>
+        context.Request.Headers["X-Torveto-Theme"].ToString() is var theme && theme is "light" or "dark" ? theme : null;
 
     /// <summary>
     /// The court-portal account id of the signed-in portal user of the session.
@@ -146,27 +260,30 @@ internal static partial class WindowsWebHost
     }
 
     /// <summary>
-    /// check reports whether the page may manage Ollama and whether winget is present; install
-    /// runs winget for the Ollama package (Windows only); confirm reports the settings again.
-    /// Installing is refused while the settings do not allow management.
+    /// check reports whether the page may manage Ollama and whether winget is present; install and
+    /// uninstall run winget for the Ollama package (Windows only) inside an installation change of
+    /// the expected settings revision; confirm reports the settings again. Changing is refused
+    /// while the settings do not allow management.
     /// </summary>
-    private static async Task<object> OllamaInstallationAsync(WindowsOllamaSettings settings, string action, CancellationToken ct)
+    private static async Task<object> OllamaInstallationAsync(WindowsOllamaSettings settings, string action, long? expectedRevision, CancellationToken ct)
     {
         var snapshot = settings.Current;
         var allowed = WindowsOllamaInstallation.AllowsManagement(snapshot);
-        if (action == "install")
+        if (action is "install" or "uninstall")
         {
             if (!allowed || !WindowsOllamaInstallation.WinGetAvailable)
-                throw new InvalidOperationException("Ollamu nie je možné nainštalovať z tejto stránky.");
-            using var process = Process.Start(new ProcessStartInfo("winget",
-                ["install", "--id", "Ollama.Ollama", "--exact", "--silent",
-                    "--accept-package-agreements", "--accept-source-agreements"]) { UseShellExecute = false })
+                throw new InvalidOperationException("Ollamu nie je možné nainštalovať ani odinštalovať z tejto stránky.");
+            using var change = settings.BeginInstallationChange(expectedRevision);
+            using var process = Process.Start(new ProcessStartInfo("winget", action == "install"
+                ? ["install", "--id", "Ollama.Ollama", "--exact", "--silent",
+                    "--accept-package-agreements", "--accept-source-agreements"]
+                : ["uninstall", "--id", "Ollama.Ollama", "--exact", "--silent"]) { UseShellExecute = false })
                 ?? throw new InvalidOperationException("Inštaláciu Ollamy sa nepodarilo spustiť.");
             await process.WaitForExitAsync(ct);
             if (process.ExitCode != 0)
                 throw new InvalidOperationException("Inštalácia Ollamy zlyhala.");
         }
-        return new { settings = settings.Current, allowed, winget = WindowsOllamaInstallation.WinGetAvailable };
+        return new { settings = OllamaStatus.Profile(settings.Current, true), allowed, winget = WindowsOllamaInstallation.WinGetAvailable };
     }
 }
 

@@ -56,8 +56,15 @@ internal static partial class WindowsWebHost
     private static (ProjectPaths Paths, ArchiveSnapshot Archive) ImportedArchive(EssLocalStore localEss, Guid owner, long justiceId, long caseId, string documentId) =>
         Scope.FindEssArchive(localEss, owner, justiceId, caseId, documentId);
 
-    private static IResult ServeImportedArchive(EssLocalStore localEss, Guid owner, long justiceId, long caseId, string documentId) =>
-        Scope.OpenEssArchive(localEss, owner, justiceId, caseId, documentId);
+    /// <summary>
+    /// The stored original of one court-portal document as a file, from the local ESS store
+    /// (archive preparation is HostScope.OpenEssArchive's own route).
+    /// </summary>
+    internal static IResult ServeImportedArchive(EssLocalStore localEss, Guid owner, long justiceId, long caseId, string documentId)
+    {
+        var (stream, name) = localEss.OpenDocument(owner, justiceId, caseId, documentId);
+        return Results.File(stream, ContentType(name), name);
+    }
 
     private sealed partial class HostScope
     {

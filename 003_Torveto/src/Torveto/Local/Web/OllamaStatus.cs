@@ -41,14 +41,7 @@ internal static class OllamaStatus
             models = diagnostic?.Models,
             invalidConfiguration = connection is null,
             defaultModel,
-            profile = new
-            {
-                mode = connection?.Mode ?? "local",
-                url = connection?.Address?.AbsoluteUri,
-                locked = snapshot.Managed || !canEdit,
-                revision = snapshot.Revision,
-                hasToken = connection?.HasToken ?? false
-            },
+            profile = Profile(snapshot, canEdit),
             diagnostic = new
             {
                 code = diagnostic?.Code ?? "invalid_configuration",
@@ -57,6 +50,19 @@ internal static class OllamaStatus
             }
         };
     }
+
+    /// <summary>
+    /// The settings snapshot as the page reads it; the connection's own members are internal and
+    /// would serialize empty.
+    /// </summary>
+    internal static object Profile(WindowsOllamaSettings.Snapshot snapshot, bool canEdit) => new
+    {
+        mode = snapshot.Connection?.Mode ?? "local",
+        url = snapshot.Connection?.Address?.AbsoluteUri,
+        locked = snapshot.Managed || !canEdit,
+        revision = snapshot.Revision,
+        hasToken = snapshot.Connection?.HasToken ?? false
+    };
 
     internal static long? RequestedRevision(HttpContext context)
     {

@@ -59,9 +59,9 @@ sealed record WindowsDesktopPackage(
         // address. AbsoluteUri normalises the backend to carry its trailing slash before the
         // comparison.
         if (configuration.PairingMode == "legacy-test"
-            && (configuration.Issuer != "https://issuer.example"
-                || origin.AbsoluteUri != "https://issuer.example/"
-                || verification.AbsoluteUri != "https://pairing-test.example/desktop-pair"))
+            && (configuration.Issuer != "https://test-issuer.example"
+                || origin.AbsoluteUri != "https://test-issuer.example/"
+                || verification.AbsoluteUri != "https://pairing-web.example/desktop-pair"))
             throw new InvalidDataException("Staršie párovanie je dostupné iba pre izolovaný testovací Torveto.");
         var keys = WindowsLicenseKeys.Read(Path.Combine(directory, PublicKeyFile), configuration.KeyId);
         return new WindowsDesktopPackage(configuration.Issuer, origin, verification, configuration.PairingMode, configuration.Port, keys);
