@@ -153,6 +153,11 @@ internal static partial class WindowsWebHost
 
     private sealed record CloudProjectConfirmRequest(string PreviewId);
 
+    /// <summary>
+    /// The cloud project key a resolve names; none resolves the project's own history project.
+    /// </summary>
+    private sealed record ForeignKeyRequest(Guid? ExternalKey);
+
     private sealed record EssChatRequest(Guid TurnId, string Question, string Model);
     private static readonly TimeSpan SessionLifetime = TimeSpan.FromHours(2);
     /// <summary>

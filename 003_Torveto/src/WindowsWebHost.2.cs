@@ -263,10 +263,10 @@ internal static partial class WindowsWebHost
             sessions = sessions, savedCloudSessions = savedCloudSessions, projects = projects,
             chats = chats
         };
-        // Both branches pass the same entitlement refresh, Windows session service and scope
-        // callbacks (licence-refresh usage report, cloud connection). The v2 branch uses the
-        // pairing client, while the legacy branch uses the legacy client plus the online
-        // entitlement client.
+        // Both branches pass the same entitlement refresh, Windows session service and usage
+        // report. The v2 branch uses the pairing client and opens the cloud session at once; the
+        // legacy branch uses the legacy client plus the online entitlement client and only keeps
+        // the proof (SaveCloudSession), since legacy-test maps no cloud routes.
         var desktopPairing = legacyPairing is null
             ? new WindowsPairingService(
                 pairing,
@@ -280,7 +280,7 @@ internal static partial class WindowsWebHost
                 entitlementRefresh,
                 windowsSessions,
                 reportUsage: scope.ReportLicenseRefreshAsync,
-                connectCloud: scope.ConnectCloudAsync);
+                connectCloud: scope.SaveCloudSession);
         // attempts wraps the chosen pairing service with the installation value and both URIs. The
         // /api/windows/pairings start and poll endpoints go through it.
         var attempts = new WindowsWebPairings(
@@ -471,8 +471,11 @@ internal static partial class WindowsWebHost
             // already.
             app.MapPost("/api/projects/{id}/cloud-history/project",
                 (string id, HttpContext context) => Cloud(context, () => scope.ResolveCloudProject(id, context)));
+            // With an external key, resolving reads the account's cloud project of that key.
             app.MapPost("/api/projects/{id}/cloud-project/resolve",
-                (string id, HttpContext context) => Cloud(context, () => scope.ResolveCloudProject(id, context)));
+                (string id, ForeignKeyRequest? request, HttpContext context) => Cloud(context, () => request?.ExternalKey is { } key
+                    ? scope.WithCloudOwnerAsync(id, context, (session, owner, _, ct) => cloudProjects.GetAsync(session, owner, key, ct))
+                    : scope.ResolveCloudProject(id, context)));
             // One page of the account's online projects, starting after the given cursor.
             app.MapGet("/api/projects/{id}/cloud-projects",
                 (string id, string? after, HttpContext context) => Cloud(context, () => scope.ListCloudProjects(id, after, context)));

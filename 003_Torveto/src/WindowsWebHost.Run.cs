@@ -217,8 +217,16 @@ internal static partial class WindowsWebHost
         var session = scope.RequireJusticeSession(context);
         var justiceId = JusticeUserId(scope, context);
         var documents = await scope.justiceSessions.DocumentsAsync(session.Token, caseId, context.RequestAborted);
-        return Results.Json(EssStorage(context).Local.SaveDocuments(
-            session.UserId, justiceId, caseId, documents.Items, documents.FirstPageCount));
+        var local = EssStorage(context).Local;
+        var saved = local.SaveDocuments(session.UserId, justiceId, caseId, documents.Items, documents.FirstPageCount);
+        // The portal's total is kept beside the list, and the answer names the case folder's
+        // project state, as version C's documents route did.
+        local.SaveDocumentCount(session.UserId, justiceId, caseId, documents.Total);
+        return Results.Json(new
+        {
+            saved.Folder, saved.Documents, saved.UpdatedUtc, saved.HasDocumentList, saved.FirstPageAvailable,
+            documents.Total, project = EssFolderProjectState(context, session.UserId, justiceId, caseId, saved.Folder)
+        });
     }
 
     /// <summary>

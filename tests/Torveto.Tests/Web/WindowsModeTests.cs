@@ -1,15 +1,26 @@
 /*
  * Windows mode logic that is not bound to Windows: the package file beside the program (and the
- * licence public key it names) is validated before the host starts, and an update release is
- * accepted only with a valid signature over its exact fields.
+ * licence public key it names) is validated before the host starts, legacy-test pairing starts
+ * with its one set of test addresses, an update release is accepted only with a valid signature
+ * over its exact fields, the /api gate asks for the session of X-Torveto-Session and gives a
+ * handler's failures their answers, and a court-portal original is served from the local store.
  */
 extern alias web;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Http.HttpResults;
+using Microsoft.Extensions.DependencyInjection;
+using Torveto.Local.Access;
+using Torveto.Local.Identity;
+using Torveto.Local.Identity.Sqlite;
+using Torveto.Local.Online;
 using web::Torveto.Local.Web;
 using WindowsUpdateFeed = web::WindowsUpdateFeed;
 using WindowsUpdateRelease = web::WindowsUpdateRelease;
+using WindowsWebHost = web::WindowsWebHost;
+using ProjectModeActor = web::ProjectModeActor;
 
 namespace Torveto.Tests.Web;
 
@@ -51,6 +62,84 @@ public sealed class WindowsModeTests : IDisposable
     {
         WritePackage(json);
         Assert.ThrowsAny<Exception>(() => WindowsDesktopPackage.Read(dir));
+    }
+
+    [Fact]
+    public void LegacyTestPairingStartsWithItsOneSetOfTestAddresses()
+    {
+        WritePackage("""{"issuer":"https://test-issuer.example","backendOrigin":"https://test-issuer.example","verificationUri":"https://pairing-web.example/desktop-pair","keyId":"k-1","pairingMode":"legacy-test"}""");
+        var package = WindowsDesktopPackage.Read(dir)!;
+        var identities = IdentityStore.CreateNew(Path.Combine(dir, "identity.sqlite"));
+        using var online = new OnlineEntitlementClient(package.BackendOrigin, TimeSpan.FromSeconds(5));
+        var refresh = new OnlineEntitlementRefresh(identities, SqliteEntitlementCache.CreateNew(Path.Combine(dir, "entitlements.sqlite")),
+            online, new Torveto.Tests.Online.MemoryCheckpoint(), package.PublicKeys, package.Issuer, "inst-1");
+        var offline = new OfflineProductAccess(identities, SqliteEntitlementCache.OpenExisting(Path.Combine(dir, "entitlements.sqlite")),
+            new Torveto.Tests.Online.MemoryCheckpoint(), package.PublicKeys, package.Issuer, "inst-1");
+        // The pairing service accepts the package's issuer and origin, and the legacy client's
+        // links lead to the package's verification origin that WindowsWebPairings checks.
+        _ = new WindowsPairingService(new LegacyDesktopPairingClient(), online, refresh,
+            new WindowsSessionService(new SessionRegistry(TimeSpan.FromHours(1), 4), identities, offline, TimeSpan.FromHours(1)));
+        Assert.Equal("https://pairing-web.example", package.VerificationUri.GetLeftPart(UriPartial.Authority));
+    }
+
+    [Fact]
+    public async Task ApiGateAsksForTheSessionOfItsHeaderAndAnswersHandlerFailures()
+    {
+        var identities = IdentityStore.CreateNew(Path.Combine(dir, "identity.sqlite"));
+        var windows = new ExternalIdentity(ExternalIdentityKinds.WindowsSidIssuer, "S-1-5-21-1000-2000-3000-1001");
+        var user = identities.PrepareVerifiedWindowsPairing(new("https://test-issuer.example", "subject-1"), windows)!.Value;
+        Assert.True(identities.CommitVerifiedWindowsPairing(user, new("https://test-issuer.example", "subject-1"), windows));
+        var sessions = new SessionRegistry(TimeSpan.FromHours(1), 4);
+        var services = new ServiceCollection().AddLogging().BuildServiceProvider();
+        async Task<(int Status, string Body, object? Actor)> Call(string path, string? token, Func<Task>? handler = null)
+        {
+            var context = new DefaultHttpContext { RequestServices = services };
+            context.Request.Path = path;
+            if (token is not null) context.Request.Headers["X-Torveto-Session"] = token;
+            context.Items[typeof(ExternalIdentity)] = windows;
+            context.Response.Body = new MemoryStream();
+            await WindowsWebHost.GateAsync(context, sessions, identities, handler ?? (() => Task.CompletedTask));
+            context.Items.TryGetValue(typeof(ProjectModeActor), out var actor);
+            return (context.Response.StatusCode, Encoding.UTF8.GetString(((MemoryStream)context.Response.Body).ToArray()), actor);
+        }
+        // No session, a forged one, or one of another user: "sign in with Windows"; sign-in itself
+        // needs none. (WindowsSessionService issues none without a valid entitlement: AccessTests.)
+        Assert.Contains("session_required", (await Call("/api/projects", null)).Body);
+        Assert.Equal(401, (await Call("/api/projects/p-1/preparation", "forged")).Status);
+        Assert.Equal(401, (await Call("/api/projects", sessions.Issue(Guid.NewGuid(), TimeSpan.FromMinutes(5)))).Status);
+        Assert.Equal(200, (await Call("/api/windows/login", null)).Status);
+        var token = sessions.Issue(user, TimeSpan.FromMinutes(5));
+        var allowed = await Call("/api/projects", token);
+        Assert.Equal((200, new ProjectModeActor(user)), (allowed.Status, allowed.Actor));
+        // A handler's failure gets its answer once, in the gate.
+        Assert.Contains("Neplatný projekt.", (await Call("/api/projects", token, () => throw new ArgumentException("Neplatný projekt."))).Body);
+        Assert.Equal(409, (await Call("/api/projects", token, () => throw new InvalidOperationException("Projekt sa pripravuje."))).Status);
+        Assert.Equal(502, (await Call("/api/projects", token, () => throw new HttpRequestException("down"))).Status);
+        Assert.Equal(502, (await Call("/api/projects", token, () => throw new InvalidDataException("bad"))).Status);
+        Assert.Equal(404, (await Call("/api/projects", token, () => throw new KeyNotFoundException())).Status);
+        Assert.Contains("prerušená", (await Call("/api/projects", token, () => throw new OperationCanceledException())).Body);
+        // A refusal behind a valid session (court portal, folder) is 403, not "sign in".
+        Assert.Equal(403, (await Call("/api/projects", token, () => throw new UnauthorizedAccessException())).Status);
+        Assert.Equal(401, (await Call("/api/windows/pairings", null, () => throw new UnauthorizedAccessException())).Status);
+    }
+
+    [Fact]
+    public async Task CourtPortalOriginalIsTheStoredFile()
+    {
+        var owner = Guid.NewGuid();
+        var store = new web::EssLocalStore(Path.Combine(dir, "ess"));
+        var id = new string('a', 64);
+        store.SaveCases(owner, new JusticeUser(7, "Ján Novák"), [new JusticeCase(5, "1C/1/2024", "Nájom", "OSBA1", "Okresný súd", "2024-01-01")]);
+        store.SaveDocuments(owner, 7, 5, [new JusticeDocument(id, 5, "zaloba.pdf", "Súd", "2024-01-02", "pdf", "Podanie", "Návrh", 3)]);
+        await store.SaveDocumentAsync(owner, 7, 5, id, (stream, ct) => stream.WriteAsync(new byte[] { 1, 2, 3 }, ct).AsTask(), () => { }, default);
+
+        var file = Assert.IsType<FileStreamHttpResult>(WindowsWebHost.ServeImportedArchive(store, owner, 7, 5, id));
+        using var content = new MemoryStream();
+        await file.FileStream.CopyToAsync(content);
+        file.FileStream.Dispose();
+        Assert.Equal(new byte[] { 1, 2, 3 }, content.ToArray());
+        Assert.Equal("application/pdf", file.ContentType);
+        Assert.EndsWith(".pdf", file.FileDownloadName);
     }
 
     [Fact]
