@@ -238,8 +238,9 @@ internal static partial class WindowsWebHost
         if (pairingMode is not ("v2" or "legacy-test"))
             throw new ArgumentException("Neznámy režim párovania.");
         // legacy-test is accepted only when both the issuer and the origin equal the one fixed test
-        // host that WindowsPairingService and WindowsDesktopPackage accept too. AbsoluteUri of a host-only URI always ends in a slash, so an origin configured
-        // without the slash still yields the slashed form compared here.
+        // host that WindowsPairingService and WindowsDesktopPackage accept too. AbsoluteUri of a
+        // host-only URI always ends in a slash, so an origin configured without the slash still
+        // yields the slashed form compared here.
         if (pairingMode == "legacy-test" &&
             (issuer != "https://test-issuer.example" || origin.AbsoluteUri != "https://test-issuer.example/"))
             throw new ArgumentException(
