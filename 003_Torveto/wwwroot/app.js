@@ -128,3 +128,341 @@ if (document.body.dataset.page !== "windows") (async () => {
     }
   } catch (e) { show($("status"), e.message, true); }
 })();
+
+/*
+ * Research, timeline, knowledge and user facts of the open project (both pages). Casework holds
+ * what the other parts (citation-review.js, timeline-export.js, timeline-compare.js,
+ * knowledge-filters.js, knowledge-topics.js) share; opening a project also shows this section.
+ */
+const Casework = (() => {
+  const base = (p = "") => `/api/projects/${current.id}${p}`;
+  const mk = (tag, text, props) => Object.assign(document.createElement(tag), { textContent: text ?? "" }, props);
+  const button = (text, action, status) => mk("button", text, { type: "button", onclick: () =>
+    Promise.resolve().then(action).catch(e => show(status || $("xStatus"), e.message, true)) });
+  const model = () => $("xModel").value || "qwen3:4b";
+  const state = { files: [], timeline: null, shown: [], research: null, facts: null, knowledge: null };
+  const docName = id => state.files.find(f => f.id === id)?.relativePath ?? id;
+  const when = d => d ? new Date(d).toLocaleString("sk-SK") : "";
+  const STATES = { ready: "hotové", stale: "zastarané (zdroj sa zmenil)", missing: "chýba", partial: "neúplné",
+    needs_review: "na kontrolu", changed: "zdroj sa zmenil", profile: "zistenie rešeršu", proposed: "návrh", verify: "overené", edit: "upravené", dispute: "sporné" };
+  const word = s => STATES[s] ?? s;
+
+  // Follows a job with its own progress line; the cancel button stays usable while it runs.
+  async function track(job, status) {
+    const cancel = $("xCancel");
+    cancel.disabled = false;
+    cancel.onclick = () => post(base(`/jobs/${job.id}/cancel`)).catch(e => show(status, e.message, true));
+    while (!["completed", "failed", "cancelled"].includes(job.status)) {
+      const p = job.researchProgress ?? job.knowledgeProgress;
+      show(status, job.message + (p?.passagesTotal ? ` — dokumenty ${p.documentsCompleted}/${p.documentsTotal}, pasáže ${p.passagesCompleted}/${p.passagesTotal}`
+        : p?.unitsTotal ? ` — časti ${p.unitsCompleted}/${p.unitsTotal}` : "") + (p?.documentPath ? ` (${p.documentPath})` : ""));
+      await new Promise(resolve => setTimeout(resolve, 1000));
+      job = await api(base(`/jobs/${job.id}`));
+    }
+    cancel.disabled = true;
+    show(status, job.message, job.status !== "completed");
+    return job;
+  }
+
+  // Lists an object's plain values as "name: value" (plans and metadata).
+  const facts = (obj, keys) => keys.filter(k => obj?.[k] != null).map(k => `${k}: ${obj[k]}`).join(", ");
+
+  // ---- research
+  let plan = null;
+  async function planResearch() {
+    plan = await post(base("/research/plan"), { model: model() });
+    const box = $("rOut");
+    box.replaceChildren(mk("p", `Plán: dokumenty ${plan.includedDocuments}/${plan.eligibleDocuments}, hotové ${plan.readyDocuments}, ` +
+      `volania modelu ${plan.modelRequests}, odhad vstupu ${plan.estimatedInputTokens} tokenov, výstup do ${plan.outputTokenBudget} tokenov.`),
+      mk("p", plan.estimateNote ?? ""), mk("p", `Odtlačok plánu: ${plan.fingerprint}`, { className: "source" }));
+    for (const d of plan.documents) box.append(mk("div", `${d.relativePath}: ${word(d.status)}, časti ${d.completedUnits}/${d.totalUnits}` + (d.reason ? ` — ${d.reason}` : "")));
+    $("rRun").disabled = false;
+  }
+  async function runResearch() {
+    const job = await track(await post(base("/research/jobs"), { model: model(), expectedPlanFingerprint: plan?.fingerprint }), $("rStatus"));
+    $("rRun").disabled = true;
+    if (job.status === "completed") await readResearch();
+  }
+  async function readResearch() {
+    const read = state.research = await post(base("/research/read"), {});
+    const box = $("rOut");
+    box.replaceChildren();
+    for (const d of read.documents) {
+      const part = mk("div", "", { className: "statement" });
+      part.append(mk("strong", d.relativePath), ` — ${word(d.status)}, pasáže ${d.processedPassages}/${d.totalPassages}`,
+        d.sourceWarning ? mk("div", d.sourceWarning, { className: "error" }) : "",
+        button("Súhrn", () => summary(d.documentId, part)));
+      for (const f of d.summary?.facts ?? []) part.append(finding(d, f));
+      box.append(part);
+    }
+    if (!read.documents.length) box.textContent = "Rešerš zatiaľ nemá výsledky.";
+  }
+  // A finding with its quote; it leads to its timeline events and can become a user fact.
+  function finding(d, f) {
+    const ref = { documentId: d.documentId, sourceSha256: d.sourceSha256, preparedTextSha256: d.preparedTextSha256,
+      text: f.text, citation: { quote: f.quote, startOffset: f.startOffset } };
+    const row = mk("blockquote", f.text);
+    const out = mk("div", "", { className: "source" });
+    row.append(mk("div", `„${f.quote}“ (riadky ${f.firstLine}–${f.lastLine})`, { className: "source" }),
+      button("Udalosti na časovej osi", async () => {
+        const r = await post(base("/research/timeline/from-finding"), ref);
+        out.replaceChildren(...(r.events.length ? r.events.map(e => mk("div", `${e.date}: ${e.finding}`)) : [mk("div", "Zistenie nemá udalosť na časovej osi.")]));
+      }, out),
+      button("Prevziať do vlastných poznatkov", async () => {
+        await post(base("/knowledge/user-facts/from-research"), { groupId: $("uGroup").value, finding: ref });
+        show(out, "Zistenie je medzi vlastnými poznatkami.");
+        await loadFacts();
+      }, out), out);
+    return row;
+  }
+  async function summary(documentId, part) {
+    const { profile } = await api(base(`/documents/${documentId}/summary`));
+    part.append(mk("p", profile ? `Súhrn: ${profile.summary?.summary ?? ""} (model ${profile.summary?.model ?? ""}, ${when(profile.summary?.createdUtc)})`
+      : "Dokument zatiaľ nemá súhrn.", { className: "source" }));
+  }
+
+  // ---- timeline
+  const change = async body => {
+    state.timeline = await post(base("/research/timeline/change"), { revision: state.timeline.revision, ...body });
+    drawTimeline();
+  };
+  async function readTimeline() {
+    state.timeline = await post(base("/research/timeline"), {});
+    drawTimeline();
+  }
+  // The filter fields narrow what is shown; saved filters fill them.
+  function filterTimeline(events) {
+    const f = Object.fromEntries(new FormData($("tFilter")));
+    const q = (f.query || "").toLowerCase();
+    const shown = events.filter(e => (f.type === "all" || (f.type === "manual" ? e.origin === "manual" : e.kinds.includes(f.type)))
+      && (!f.from || e.date >= f.from) && (!f.to || e.date <= f.to)
+      && (!q || `${e.finding} ${e.quote} ${e.relativePath}`.toLowerCase().includes(q)));
+    return f.groupByDeadline ? shown.sort((a, b) => b.kinds.includes("deadline") - a.kinds.includes("deadline")) : shown;
+  }
+  function drawTimeline() {
+    const t = state.timeline, box = $("tOut");
+    if (!t) return;
+    state.shown = filterTimeline([...t.events]);
+    box.replaceChildren(mk("p", `Dokumenty ${t.documents}, so zisteniami ${t.withFindings}, s chybou ${t.withErrors}, zobrazené udalosti ${state.shown.length}/${t.events.length}` +
+      (t.pendingPreparation ? `, čaká na prípravu ${t.pendingPreparation}` : "")));
+    for (const e of state.shown) {
+      const row = mk("div", "", { className: "event" });
+      const out = mk("div", "", { className: "source" });
+      row.append(mk("input", "", { type: "checkbox", value: e.key, className: "tPick" }), mk("strong", ` ${e.date} `), e.finding,
+        e.termGroup ? mk("em", ` [${e.termGroup.label}]`) : "", e.edited ? mk("em", " (opravené)") : "",
+        e.sourceCurrent ? "" : mk("span", " zdroj sa zmenil", { className: "error" }),
+        mk("div", `${e.origin === "manual" ? "vlastná udalosť" : `„${e.quote}“`} — ${e.relativePath || "bez dokumentu"}${e.firstLine ? `, riadok ${e.firstLine}` : ""}`, { className: "source" }),
+        button("Skryť", () => change({ operation: "hide", key: e.key }), out),
+        button("Opraviť", () => {
+          const date = prompt("Dátum (RRRR-MM-DD)", e.date), text = date && prompt("Opis udalosti", e.finding);
+          if (text) return change({ operation: "edit", key: e.key, date, finding: text });
+        }, out),
+        e.edited ? button("Zrušiť opravu", () => change({ operation: "reset", key: e.key }), out) : "",
+        e.origin === "manual" ? "" : button("Zistenie", async () => {
+          const r = await post(base("/research/timeline/to-finding"), { key: e.key, documentId: e.documentId, sourceSha256: e.sourceSha256 });
+          out.replaceChildren(...(r.findings?.length ? r.findings.map(f => mk("div", `Zistenie: ${f.text} „${f.citation.quote}“`)) : [mk("div", "Udalosť nemá zistenie v rešerši.")]));
+        }, out), out);
+      box.append(row);
+    }
+    for (const e of t.hiddenEvents) {
+      const row = mk("div", `Skryté: ${e.date} ${e.finding} `, { className: "source" });
+      row.append(button("Obnoviť", () => change({ operation: "restore", key: e.key })));
+      box.append(row);
+    }
+    const groups = $("tGroups");
+    groups.replaceChildren();
+    for (const h of t.groupHistory) {
+      const row = mk("div", `${when(h.changedUtc)} ${h.operation} „${h.groupName}“: ${h.eventLabels.join("; ")}` + (h.undoneUtc ? " (vrátené)" : ""));
+      if (h.canUndo) row.append(button("Vrátiť", () => change({ operation: "group-undo", historyId: h.id })));
+      else if (!h.undoneUtc && h.undoBlockedReason) row.append(mk("span", ` ${h.undoBlockedReason}`, { className: "source" }));
+      groups.append(row);
+    }
+    $("tDoc").replaceChildren(mk("option", "bez dokumentu", { value: "" }),
+      ...state.files.map(f => mk("option", f.relativePath, { value: f.id })));
+  }
+  const picked = () => [...document.querySelectorAll(".tPick:checked")].map(c => c.value);
+  const filterSummary = () => [...new FormData($("tFilter"))].filter(([, v]) => v && v !== "all").map(([k, v]) => `${k}: ${v}`);
+
+  // ---- knowledge
+  async function readKnowledge() {
+    const [read, detail] = await Promise.all([post(base("/knowledge/read"), { model: model() }), api(base())]);
+    state.knowledge = read;
+    const c = detail.knowledgeCoverage;
+    show($("kStatus"), c ? `Pokrytie: pripravené ${c.readyDocuments}, hotové ${c.completedDocuments}, neúplné ${c.partialDocuments}, ` +
+      `zastarané ${c.staleDocuments}, chýba ${c.missingDocuments}, neplatné záznamy ${c.invalidRecords}` : detail.knowledgeCoverageIssue);
+    drawProposals();
+  }
+  function drawProposals() {
+    const box = $("kOut"), list = state.knowledge?.reviews?.proposals ?? [];
+    box.replaceChildren();
+    for (const p of KnowledgeFilters.apply(list)) {
+      const row = mk("div", "", { className: "statement" });
+      const out = mk("div", "", { className: "source" });
+      const decide = async (action, editedText) => {
+        state.knowledge.reviews = await post(base("/knowledge/decisions"),
+          { model: model(), proposalId: p.proposalId, expectedRevision: p.revision, action, editedText });
+        drawProposals();
+      };
+      row.append(mk("strong", `${word(p.status)} `), p.currentText, mk("div", docName(p.documentId), { className: "source" }),
+        button("Overiť", () => decide("verify"), out),
+        button("Upraviť", () => { const text = prompt("Upravený text poznatku", p.currentText); if (text) return decide("edit", text); }, out),
+        button("Sporné", () => decide("dispute"), out), out);
+      for (const a of p.actions) row.append(mk("div", `${when(a.createdUtc)}: ${word(a.action)}${a.reviewedText ? ` — ${a.reviewedText}` : ""} (${a.actor.kind})`, { className: "source" }));
+      box.append(row);
+    }
+    if (!list.length) box.textContent = "Žiadne návrhy poznatkov.";
+  }
+
+  // ---- user facts
+  let editing = null, link = null;
+  async function loadFacts() {
+    const view = state.facts = await api(base("/knowledge/user-facts"));
+    $("uGroup").replaceChildren(mk("option", "bez skupiny", { value: "" }), ...view.groups.map(g => mk("option", g.name, { value: g.id })));
+    drawFacts();
+  }
+  function drawFacts() {
+    const box = $("uOut"), group = $("uShowGroup").value;
+    const groups = Object.fromEntries(state.facts.groups.map(g => [g.id, g.name]));
+    $("uShowGroup").replaceChildren(mk("option", "všetky skupiny", { value: "" }), ...state.facts.groups.map(g => mk("option", g.name, { value: g.id, selected: g.id === group })));
+    box.replaceChildren();
+    for (const f of KnowledgeFilters.facts(state.facts.facts).filter(f => !group || f.groupId === group)) {
+      const row = mk("div", "", { className: "statement" });
+      const out = mk("div", "", { className: "source" });
+      row.append(ProductKnowledgeReView.Selection.box(f), ` ${f.currentText}`,
+        mk("em", ` (revízia ${f.revision}${f.archived ? ", archivovaný" : ""}${f.groupId ? `, skupina ${groups[f.groupId]}` : ""})`),
+        f.link ? mk("div", `${f.link.relation === "contradicts" ? "odporuje" : "súvisí"}: „${f.link.quote}“ — ${f.link.relativePath}` +
+          (f.sourceCurrent ? "" : " (zdroj sa zmenil)"), { className: "source" }) : "",
+        button("Upraviť", () => { editing = f; $("uText").value = f.currentText; show($("uStatus"), `Upravuješ revíziu ${f.revision}.`); }, out),
+        button(f.archived ? "Obnoviť" : "Archivovať", () => saveFact(f, f.archived ? "restore" : "archive"), out),
+        button("Revízie", async () => {
+          const items = await Promise.all(Array.from({ length: f.revision }, (_, i) => api(base(`/knowledge/user-facts/${f.id}/revisions/${i + 1}`))));
+          out.replaceChildren(...items.map(r => mk("div", `${r.revision.revision}. ${when(r.revision.createdUtc)} ${r.revision.action}: ${r.revision.text} (${r.revision.actor.kind})`)));
+        }, out), out);
+      box.append(row);
+    }
+  }
+  async function saveFact(fact, action, text) {
+    await api(base(`/knowledge/user-facts/${fact.id}`), { method: "PATCH", body: JSON.stringify(
+      { expectedRevision: fact.revision, action, text, link: action === "edit" ? link ?? fact.link : undefined }) });
+    await loadFacts();
+  }
+  const groupChange = body => post(base("/knowledge/user-facts/groups/change"), { expectedRevision: state.facts.groupsRevision, ...body })
+    .then(view => { state.facts = view; loadFacts(); });
+  const factPicks = () => ProductKnowledgeReView.Selection.ids();
+  // Shows the chosen document's passages; the text marked in one of them becomes the fact's quote.
+  async function passages() {
+    const id = $("uDoc").value, sha = state.files.find(f => f.id === id)?.sha256;
+    const { passages } = await api(base(`/documents/${id}`));
+    $("uPassages").replaceChildren(...passages.map(p => mk("div", "", {}).appendChild(mk("div", p.text, { className: "passage" })).parentNode));
+    [...$("uPassages").children].forEach((row, i) => row.append(button("Citovať označený text", () => {
+      const p = passages[i], chosen = String(getSelection()).trim() || p.text, start = p.text.indexOf(chosen);
+      if (start < 0) throw new Error("Označ text v jednej pasáži.");
+      link = { documentId: id, sourceSha256: sha, passageId: p.id, startIndex: start, quote: chosen, relation: $("uRelation").value };
+      show($("uStatus"), `Citácia: „${chosen}“ (${p.relativePath}, riadky ${p.startLine}–${p.endLine})`);
+    }, $("uStatus"))));
+  }
+
+  // Opening a project shows this section and reads what is there.
+  async function open() {
+    $("work").hidden = false;
+    for (const id of ["rOut", "tOut", "tGroups", "kOut", "uOut", "uPassages", "rReviewOut", "tCompareOut"]) $(id).replaceChildren();
+    state.timeline = state.facts = state.knowledge = null;
+    editing = link = plan = null;
+    ProductKnowledgeReView.Selection.marked.clear();
+    $("rRun").disabled = true;
+    const source = document.querySelector("#models, .models:not(#xModel)");
+    if (source && !$("xModel").options.length) for (const o of source.options) $("xModel").append(mk("option", o.textContent));
+    const detail = await api(base());
+    state.files = detail.files.filter(f => f.status === "Ready");
+    $("uDoc").replaceChildren(...state.files.map(f => mk("option", f.relativePath, { value: f.id })));
+    await Promise.all([loadFacts(), TimelineCompare.list(), KnowledgeFilters.load(), timelineFilters()]);
+  }
+
+  // ---- saved timeline filters
+  let savedFilters = [];
+  async function timelineFilters() {
+    savedFilters = await api(base("/research/timeline/filters"));
+    $("tSaved").replaceChildren(...savedFilters.map(f => mk("option", f.name)));
+  }
+
+  function wire() {
+    const on = (id, action, status) => $(id).onclick = () => Promise.resolve().then(action).catch(e => show(status, e.message, true));
+    on("rPlan", planResearch, $("rStatus"));
+    on("rRun", runResearch, $("rStatus"));
+    on("rRead", readResearch, $("rStatus"));
+    on("rReview", () => CitationReview.load($("rReviewOut")), $("rStatus"));
+    on("tRead", readTimeline, $("tStatus"));
+    $("tFilter").oninput = drawTimeline;
+    $("tFilter").onsubmit = $("kFilter").onsubmit = event => event.preventDefault();
+    on("tGroup", () => change({ operation: "group-create", keys: picked(), groupName: $("tGroupName").value }), $("tStatus"));
+    on("tAdd", () => {
+      const file = state.files.find(f => f.id === $("tDoc").value);
+      return change({ operation: "add", date: $("tDate").value, finding: $("tFinding").value,
+        document: file ? { id: file.id, sha256: file.sha256 } : null });
+    }, $("tStatus"));
+    on("tSave", async () => {
+      const f = Object.fromEntries(new FormData($("tFilter")));
+      const old = savedFilters.find(s => s.name.toLowerCase() === $("tName").value.trim().toLowerCase());
+      await post(base("/research/timeline/filters"), { name: $("tName").value, type: f.type, from: f.from || null, to: f.to || null,
+        query: f.query, groupByDeadline: !!f.groupByDeadline, expectedRevision: old?.revision });
+      await timelineFilters();
+      show($("tStatus"), "Filter je uložený.");
+    }, $("tStatus"));
+    on("tApply", () => {
+      const f = savedFilters[$("tSaved").selectedIndex], form = $("tFilter");
+      if (!f) return;
+      form.type.value = f.type; form.from.value = f.from ?? ""; form.to.value = f.to ?? ""; form.query.value = f.query;
+      form.groupByDeadline.checked = f.groupByDeadline;
+      drawTimeline();
+    }, $("tStatus"));
+    on("tRemove", async () => {
+      const f = savedFilters[$("tSaved").selectedIndex];
+      if (f) await post(base("/research/timeline/filters/remove"), { name: f.name, expectedRevision: f.revision });
+      await timelineFilters();
+    }, $("tStatus"));
+    on("tVersion", async () => {
+      if (!state.timeline) throw new Error("Najprv načítaj časovú os.");
+      const summary = filterSummary();
+      await post(base("/research/timeline/versions"), { name: $("tVersionName").value, revision: state.timeline.revision, documents: null,
+        keys: state.shown.map(e => e.key), scopeLabel: "Celý projekt", scopeKey: "all", filterSummary: summary });
+      await TimelineCompare.list();
+      show($("tStatus"), "Verzia je uložená.");
+    }, $("tStatus"));
+    on("tExport", () => TimelineExport.download(state.shown, current.name), $("tStatus"));
+    on("kMeta", async () => {
+      const r = await post(base("/knowledge/metadata"), {});
+      $("kOut").replaceChildren(...r.documents.map(d => mk("div", facts(d, ["relativePath", "extension", "sizeBytes", "status", "lastWriteUtc", "documentVersionSha256"]))),
+        ...r.scanIssues.map(i => mk("div", `${i.relativePath ?? ""} ${i.reason}`, { className: "error" })));
+    }, $("kStatus"));
+    on("kBuild", async () => { await track(await post(base("/knowledge/jobs"), { model: model() }), $("kStatus")); await readKnowledge(); }, $("kStatus"));
+    on("kRead", readKnowledge, $("kStatus"));
+    on("kPlan", async () => {
+      const p = await post(base("/knowledge/rebuild-plan"), { model: model(), rebuildWhole: true });
+      $("kOut").replaceChildren(mk("p", `Plán prestavby: ${facts(p, Object.keys(p).filter(k => typeof p[k] !== "object"))}`));
+      $("kRebuild").hidden = false;
+    }, $("kStatus"));
+    on("kRebuild", async () => {
+      await track(await post(base("/knowledge/jobs"), { model: model(), rebuildWhole: true }), $("kStatus"));
+      $("kRebuild").hidden = true;
+      await readKnowledge();
+    }, $("kStatus"));
+    on("uSave", async () => {
+      const text = $("uText").value;
+      if (editing) await saveFact(editing, "edit", text);
+      else { await post(base("/knowledge/user-facts"), { text, link }); await loadFacts(); }
+      editing = link = null;
+      $("uText").value = "";
+      show($("uStatus"), "Poznatok je uložený.");
+    }, $("uStatus"));
+    on("uPassagesLoad", passages, $("uStatus"));
+    $("uShowGroup").onchange = drawFacts;
+    on("uGroupNew", () => groupChange({ operation: "create", name: $("uGroupName").value, factIds: factPicks() }), $("uStatus"));
+    on("uGroupRename", () => groupChange({ operation: "rename", groupId: $("uGroup").value || null, name: $("uGroupName").value }), $("uStatus"));
+    on("uGroupAssign", () => groupChange({ operation: "assign", groupId: $("uGroup").value || null, factIds: factPicks() }), $("uStatus"));
+    on("uGroupRemove", () => groupChange({ operation: "remove", groupId: $("uGroup").value || null }), $("uStatus"));
+  }
+  wire();
+  const opened = openProject;
+  openProject = async project => { await opened(project); await open().catch(e => show($("xStatus"), e.message, true)); };
+  return { mk, button, base, model, track, state, docName, when, word, facts, drawTimeline, drawProposals, drawFacts, loadFacts };
+})();
