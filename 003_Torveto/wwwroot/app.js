@@ -144,7 +144,9 @@ const Casework = (() => {
   const docName = id => state.files.find(f => f.id === id)?.relativePath ?? id;
   const when = d => d ? new Date(d).toLocaleString("sk-SK") : "";
   const STATES = { ready: "hotové", stale: "zastarané (zdroj sa zmenil)", missing: "chýba", partial: "neúplné",
-    needs_review: "na kontrolu", changed: "zdroj sa zmenil", profile: "zistenie rešeršu", proposed: "návrh", verify: "overené", edit: "upravené", dispute: "sporné" };
+    needs_review: "na kontrolu", changed: "zdroj sa zmenil", profile: "zistenie rešeršu",
+    manual: "vlastná", research: "rešerš", "group-create": "nová skupina", "group-assign": "priradenie", "group-rename": "premenovanie",
+    "group-split": "rozdelenie", "group-detach": "vyňatie zo skupiny", "group-reset": "automatická skupina", proposed: "návrh", verify: "overené", edit: "upravené", dispute: "sporné" };
   const word = s => STATES[s] ?? s;
 
   // Follows a job with its own progress line; the cancel button stays usable while it runs.
@@ -224,6 +226,7 @@ const Casework = (() => {
   // ---- timeline
   const change = async body => {
     state.timeline = await post(base("/research/timeline/change"), { revision: state.timeline.revision, ...body });
+    show($("tStatus"), "Časová os je upravená.");
     drawTimeline();
   };
   async function readTimeline() {
@@ -252,12 +255,12 @@ const Casework = (() => {
         e.termGroup ? mk("em", ` [${e.termGroup.label}]`) : "", e.edited ? mk("em", " (opravené)") : "",
         e.sourceCurrent ? "" : mk("span", " zdroj sa zmenil", { className: "error" }),
         mk("div", `${e.origin === "manual" ? "vlastná udalosť" : `„${e.quote}“`} — ${e.relativePath || "bez dokumentu"}${e.firstLine ? `, riadok ${e.firstLine}` : ""}`, { className: "source" }),
-        button("Skryť", () => change({ operation: "hide", key: e.key }), out),
+        button("Skryť", () => change({ operation: "hide", key: e.key }), $("tStatus")),
         button("Opraviť", () => {
           const date = prompt("Dátum (RRRR-MM-DD)", e.date), text = date && prompt("Opis udalosti", e.finding);
           if (text) return change({ operation: "edit", key: e.key, date, finding: text });
-        }, out),
-        e.edited ? button("Zrušiť opravu", () => change({ operation: "reset", key: e.key }), out) : "",
+        }, $("tStatus")),
+        e.edited ? button("Zrušiť opravu", () => change({ operation: "reset", key: e.key }), $("tStatus")) : "",
         e.origin === "manual" ? "" : button("Zistenie", async () => {
           const r = await post(base("/research/timeline/to-finding"), { key: e.key, documentId: e.documentId, sourceSha256: e.sourceSha256 });
           out.replaceChildren(...(r.findings?.length ? r.findings.map(f => mk("div", `Zistenie: ${f.text} „${f.citation.quote}“`)) : [mk("div", "Udalosť nemá zistenie v rešerši.")]));
@@ -266,14 +269,14 @@ const Casework = (() => {
     }
     for (const e of t.hiddenEvents) {
       const row = mk("div", `Skryté: ${e.date} ${e.finding} `, { className: "source" });
-      row.append(button("Obnoviť", () => change({ operation: "restore", key: e.key })));
+      row.append(button("Obnoviť", () => change({ operation: "restore", key: e.key }), $("tStatus")));
       box.append(row);
     }
     const groups = $("tGroups");
     groups.replaceChildren();
     for (const h of t.groupHistory) {
-      const row = mk("div", `${when(h.changedUtc)} ${h.operation} „${h.groupName}“: ${h.eventLabels.join("; ")}` + (h.undoneUtc ? " (vrátené)" : ""));
-      if (h.canUndo) row.append(button("Vrátiť", () => change({ operation: "group-undo", historyId: h.id })));
+      const row = mk("div", `${when(h.changedUtc)} ${word(h.operation)} „${h.groupName}“: ${h.eventLabels.join("; ")}` + (h.undoneUtc ? " (vrátené)" : ""));
+      if (h.canUndo) row.append(button("Vrátiť", () => change({ operation: "group-undo", historyId: h.id }), $("tStatus")));
       else if (!h.undoneUtc && h.undoBlockedReason) row.append(mk("span", ` ${h.undoBlockedReason}`, { className: "source" }));
       groups.append(row);
     }

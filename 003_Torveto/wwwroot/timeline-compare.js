@@ -22,7 +22,7 @@ const TimelineCompare = {
   },
   async compare() {
     const { mk } = Casework;
-    const [a, b] = await Promise.all([this.get($("tA").value), this.get($("tB").value)]);
+    const [a, b] = (await Promise.all([this.get($("tA").value), this.get($("tB").value)])).sort((x, y) => x.exportedAt.localeCompare(y.exportedAt));
     const before = new Map(a.events.map(e => [e.key, e])), after = new Map(b.events.map(e => [e.key, e]));
     const added = b.events.filter(e => !before.has(e.key)), removed = a.events.filter(e => !after.has(e.key));
     const changed = b.events.filter(e => before.has(e.key) && this.line(before.get(e.key)) !== this.line(e));

@@ -8,7 +8,7 @@ const TimelineExport = {
     if (!events.length) throw new Error("Časová os nemá zobrazené udalosti na export.");
     const cell = value => `"${String(value ?? "").replaceAll('"', '""')}"`;
     const rows = [["Dátum", "Udalosť", "Citácia", "Dokument", "Riadok", "Pôvod"],
-      ...events.map(e => [e.date, e.finding, e.origin === "manual" ? "" : e.quote, e.relativePath, e.firstLine || "", e.edited ? "opravené" : e.origin])];
+      ...events.map(e => [e.date, e.finding, e.origin === "manual" ? "" : e.quote, e.relativePath, e.firstLine || "", e.edited ? "opravené" : Casework.word(e.origin)])];
     const blob = new Blob(["\ufeff" + rows.map(row => row.map(cell).join(";")).join("\r\n")], { type: "text/csv;charset=utf-8" });
     const link = Object.assign(document.createElement("a"), { href: URL.createObjectURL(blob),
       download: `casova-os-${projectName.replace(/[^\p{L}\p{N}]+/gu, "-")}.csv` });
