@@ -140,13 +140,14 @@ const Casework = (() => {
   const button = (text, action, status) => mk("button", text, { type: "button", onclick: () =>
     Promise.resolve().then(action).catch(e => show(status || $("xStatus"), e.message, true)) });
   const model = () => $("xModel").value || "qwen3:4b";
-  const state = { files: [], timeline: null, shown: [], research: null, facts: null, knowledge: null };
+  const state = { files: [], timeline: null, shown: [], facts: null, knowledge: null };
   const docName = id => state.files.find(f => f.id === id)?.relativePath ?? id;
   const when = d => d ? new Date(d).toLocaleString("sk-SK") : "";
   const STATES = { ready: "hotové", stale: "zastarané (zdroj sa zmenil)", missing: "chýba", partial: "neúplné",
-    needs_review: "na kontrolu", changed: "zdroj sa zmenil", profile: "zistenie rešeršu",
+    needs_review: "na kontrolu", completed: "hotové", changed: "zdroj sa zmenil", profile: "zistenie rešeršu",
     manual: "vlastná", research: "rešerš", "group-create": "nová skupina", "group-assign": "priradenie", "group-rename": "premenovanie",
-    "group-split": "rozdelenie", "group-detach": "vyňatie zo skupiny", "group-reset": "automatická skupina", proposed: "návrh", verify: "overené", edit: "upravené", dispute: "sporné" };
+    "group-split": "rozdelenie", "group-detach": "vyňatie zo skupiny", "group-reset": "automatická skupina",
+    local_unverified: "neoverený autor", verified_local: "overený používateľ", proposed: "návrh", verify: "overené", edit: "upravené", dispute: "sporné" };
   const word = s => STATES[s] ?? s;
 
   // Follows a job with its own progress line; the cancel button stays usable while it runs.
@@ -166,9 +167,6 @@ const Casework = (() => {
     return job;
   }
 
-  // Lists an object's plain values as "name: value" (plans and metadata).
-  const facts = (obj, keys) => keys.filter(k => obj?.[k] != null).map(k => `${k}: ${obj[k]}`).join(", ");
-
   // ---- research
   let plan = null;
   async function planResearch() {
@@ -186,7 +184,7 @@ const Casework = (() => {
     if (job.status === "completed") await readResearch();
   }
   async function readResearch() {
-    const read = state.research = await post(base("/research/read"), {});
+    const read = await post(base("/research/read"), {});
     const box = $("rOut");
     box.replaceChildren();
     for (const d of read.documents) {
@@ -310,7 +308,7 @@ const Casework = (() => {
         button("Overiť", () => decide("verify"), out),
         button("Upraviť", () => { const text = prompt("Upravený text poznatku", p.currentText); if (text) return decide("edit", text); }, out),
         button("Sporné", () => decide("dispute"), out), out);
-      for (const a of p.actions) row.append(mk("div", `${when(a.createdUtc)}: ${word(a.action)}${a.reviewedText ? ` — ${a.reviewedText}` : ""} (${a.actor.kind})`, { className: "source" }));
+      for (const a of p.actions) row.append(mk("div", `${when(a.createdUtc)}: ${word(a.action)}${a.reviewedText ? ` — ${a.reviewedText}` : ""} (${word(a.actor.kind)})`, { className: "source" }));
       box.append(row);
     }
     if (!list.length) box.textContent = "Žiadne návrhy poznatkov.";
@@ -339,7 +337,7 @@ const Casework = (() => {
         button(f.archived ? "Obnoviť" : "Archivovať", () => saveFact(f, f.archived ? "restore" : "archive"), out),
         button("Revízie", async () => {
           const items = await Promise.all(Array.from({ length: f.revision }, (_, i) => api(base(`/knowledge/user-facts/${f.id}/revisions/${i + 1}`))));
-          out.replaceChildren(...items.map(r => mk("div", `${r.revision.revision}. ${when(r.revision.createdUtc)} ${r.revision.action}: ${r.revision.text} (${r.revision.actor.kind})`)));
+          out.replaceChildren(...items.map(r => mk("div", `${r.revision.revision}. ${when(r.revision.createdUtc)} ${r.revision.action}: ${r.revision.text} (${word(r.revision.actor.kind)})`)));
         }, out), out);
       box.append(row);
     }
@@ -350,7 +348,7 @@ const Casework = (() => {
     await loadFacts();
   }
   const groupChange = body => post(base("/knowledge/user-facts/groups/change"), { expectedRevision: state.facts.groupsRevision, ...body })
-    .then(view => { state.facts = view; loadFacts(); });
+    .then(() => { show($("uStatus"), "Skupiny sú uložené."); return loadFacts(); });
   const factPicks = () => ProductKnowledgeReView.Selection.ids();
   // Shows the chosen document's passages; the text marked in one of them becomes the fact's quote.
   async function passages() {
@@ -434,14 +432,19 @@ const Casework = (() => {
     on("tExport", () => TimelineExport.download(state.shown, current.name), $("tStatus"));
     on("kMeta", async () => {
       const r = await post(base("/knowledge/metadata"), {});
-      $("kOut").replaceChildren(...r.documents.map(d => mk("div", facts(d, ["relativePath", "extension", "sizeBytes", "status", "lastWriteUtc", "documentVersionSha256"]))),
-        ...r.scanIssues.map(i => mk("div", `${i.relativePath ?? ""} ${i.reason}`, { className: "error" })));
+      show($("kStatus"), "");
+      $("kOut").replaceChildren(...Object.values(r.documents).map(d => mk("div", `${d.relativePath}: ${d.sizeBytes} B, zmenené ${when(d.lastWriteUtc)} ` +
+        `(${d.lastWriteSource}), stav ${d.status}, odtlačok ${d.documentVersionSha256.slice(0, 12)}…${d.ess ? ", ESS" : ""} ${d.sourceWarning}`)),
+        ...[...r.metadataIssues, ...r.scanIssues].map(i => mk("div", `${i.relativePath ?? ""} ${i.reason ?? i.message ?? ""}`, { className: "error" })));
     }, $("kStatus"));
     on("kBuild", async () => { await track(await post(base("/knowledge/jobs"), { model: model() }), $("kStatus")); await readKnowledge(); }, $("kStatus"));
     on("kRead", readKnowledge, $("kStatus"));
     on("kPlan", async () => {
       const p = await post(base("/knowledge/rebuild-plan"), { model: model(), rebuildWhole: true });
-      $("kOut").replaceChildren(mk("p", `Plán prestavby: ${facts(p, Object.keys(p).filter(k => typeof p[k] !== "object"))}`));
+      show($("kStatus"), "");
+      $("kOut").replaceChildren(mk("p", `Plán prestavby: dokumenty ${p.requestedDocuments}, spracovateľné ${p.eligibleDocuments}, ` +
+        `na prestavbu ${p.readyDocuments}, hotové ${p.completedDocuments}, vynechané ${p.skippedDocuments}`),
+        ...p.documents.map(d => mk("div", `${d.relativePath}: ${word(d.status)}${d.reason ? ` — ${d.reason}` : ""}`)));
       $("kRebuild").hidden = false;
     }, $("kStatus"));
     on("kRebuild", async () => {
@@ -467,5 +470,5 @@ const Casework = (() => {
   wire();
   const opened = openProject;
   openProject = async project => { await opened(project); await open().catch(e => show($("xStatus"), e.message, true)); };
-  return { mk, button, base, model, track, state, docName, when, word, facts, drawTimeline, drawProposals, drawFacts, loadFacts };
+  return { mk, base, model, track, state, when, word, drawProposals, drawFacts };
 })();
