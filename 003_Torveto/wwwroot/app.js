@@ -147,7 +147,7 @@ const Casework = (() => {
     needs_review: "na kontrolu", completed: "hotové", changed: "zdroj sa zmenil", profile: "zistenie rešeršu",
     manual: "vlastná", research: "rešerš", "group-create": "nová skupina", "group-assign": "priradenie", "group-rename": "premenovanie",
     "group-split": "rozdelenie", "group-detach": "vyňatie zo skupiny", "group-reset": "automatická skupina",
-    local_unverified: "neoverený autor", verified_local: "overený používateľ", proposed: "návrh", verify: "overené", edit: "upravené", dispute: "sporné" };
+    local_unverified: "neoverený autor", create: "vytvorený", archive: "archivovaný", restore: "obnovený", verified_local: "overený používateľ", proposed: "návrh", verify: "overené", edit: "upravené", dispute: "sporné" };
   const word = s => STATES[s] ?? s;
 
   // Follows a job with its own progress line; the cancel button stays usable while it runs.
@@ -337,7 +337,7 @@ const Casework = (() => {
         button(f.archived ? "Obnoviť" : "Archivovať", () => saveFact(f, f.archived ? "restore" : "archive"), out),
         button("Revízie", async () => {
           const items = await Promise.all(Array.from({ length: f.revision }, (_, i) => api(base(`/knowledge/user-facts/${f.id}/revisions/${i + 1}`))));
-          out.replaceChildren(...items.map(r => mk("div", `${r.revision.revision}. ${when(r.revision.createdUtc)} ${r.revision.action}: ${r.revision.text} (${word(r.revision.actor.kind)})`)));
+          out.replaceChildren(...items.map(r => mk("div", `${r.revision.revision}. ${when(r.revision.createdUtc)} ${word(r.revision.action)}: ${r.revision.text} (${word(r.revision.actor.kind)})`)));
         }, out), out);
       box.append(row);
     }

@@ -16,7 +16,7 @@ const CitationReview = {
       for (const f of item.findings) {
         const quote = mk("blockquote", f.text);
         for (const q of f.quotes) quote.append(mk("div", `„${q}“`, { className: "source" }));
-        quote.append(mk("div", f.factId ? `vlastný poznatok, revízia ${f.revision}` : f.kind, { className: "source" }));
+        quote.append(mk("div", f.factId ? `vlastný poznatok, revízia ${f.revision}` : word(f.kind), { className: "source" }));
         part.append(quote);
       }
       box.append(part);
