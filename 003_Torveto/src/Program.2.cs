@@ -122,17 +122,17 @@ app.Use(async (context, next) =>
     }
     await next();
 });
-// Bad input, state conflicts and unknown ids thrown by any API route become 400, 409 and 404 with
-// the message, as the project routes' filter does.
+// Bad input, a missing folder, state conflicts and unknown ids thrown by any API route become 400,
+// 409 and 404 with the message, as the project routes' filter does.
 app.Use(async (context, next) =>
 {
     try { await next(); }
     catch (Exception ex) when (!context.Response.HasStarted
-        && ex is ArgumentException or InvalidOperationException or KeyNotFoundException)
+        && ex is ArgumentException or DirectoryNotFoundException or InvalidOperationException or KeyNotFoundException)
     {
         context.Response.StatusCode = ex switch
         {
-            ArgumentException => StatusCodes.Status400BadRequest,
+            ArgumentException or DirectoryNotFoundException => StatusCodes.Status400BadRequest,
             KeyNotFoundException => StatusCodes.Status404NotFound,
             _ => StatusCodes.Status409Conflict
         };
