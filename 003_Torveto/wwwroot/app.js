@@ -281,7 +281,7 @@ projectAction("mode", "submit", form => post(projectPath("/mode"), { mode: Numbe
   cloudConsent: form.cloudConsent.checked, cloudConsentVersion: form.cloudConsent.checked ? "local-cloud-v2" : null }), "Režim projektu je zmenený.");
 projectAction("archive", "click", () => post(projectPath("/archive")).then(() => null), "Projekt je archivovaný.");
 projectAction("detach", "click", () => post(projectPath("/detach")).then(() => null), "Projekt je odpojený.");
-projectAction("initialize", "click", async () => { show($("job"), "Inicializujem dokumenty…"); await post(projectPath("/initialize")); show($("job"), "Dokumenty sú inicializované."); return current; }, "");
+projectAction("initialize", "click", async () => { show($("job"), "Inicializujem dokumenty…"); await post(projectPath("/initialize")); return current; }, "Dokumenty sú inicializované.");
 projectAction("sourceConfirm", "click", () => post(projectPath("/source"), sourcePreview), "Priečinok projektu je zmenený.");
 
 on("source", "submit", async event => {

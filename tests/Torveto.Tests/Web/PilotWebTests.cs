@@ -199,6 +199,13 @@ public sealed class PilotWebTests(PilotServer server) : IClassFixture<PilotServe
     }
 
     [Fact]
+    public async Task A_folder_that_does_not_exist_is_refused_with_its_message()
+    {
+        var error = await Send(HttpStatusCode.BadRequest, "/api/projects", new { folder = Path.Combine(CoreSamples.NewFolder(), "chyba") });
+        Assert.Contains("Priečinok neexistuje", error.GetProperty("error").GetString());
+    }
+
+    [Fact]
     public async Task A_zip_becomes_a_project_and_account_login_stays_refused_without_a_licence_key()
     {
         using var zip = new MemoryStream();
