@@ -46,6 +46,7 @@ async function enter() {
   $("signin").hidden = true;
   $("app").hidden = false;
   show($("status"), "Prihlásené účtom Windows.");
+  markReady();
   await Promise.all([loadAccount(), loadProjects(), loadSettings(), loadEssRoot()])
     .catch(e => show($("status"), e.message, true));
 }
