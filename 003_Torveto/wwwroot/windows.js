@@ -107,14 +107,17 @@ async function loadSettings() {
 $("login").onclick = signIn;
 $("pair").onclick = pair;
 
-$("logout").onclick = async () => {
-  try { await post("/api/windows/logout"); } catch (e) { return show($("status"), e.message, true); }
+/** Ends the session through the route (logout, logout with the cloud connection, retire). */
+const endSession = (path, message) => async () => {
+  try { await post(path); } catch (e) { return show($("status"), e.message, true); }
   authHeaders = {};
   current = null;
   $("project").hidden = $("app").hidden = true;
   $("signin").hidden = false;
-  show($("status"), "Odhlásené.");
+  show($("status"), message);
 };
+$("logout").onclick = endSession("/api/windows/logout", "Odhlásené.");
+$("logoutProfile").onclick = endSession("/api/logout-profile", "Odhlásené aj z cloudu.");
 
 $("choose").onclick = async () => {
   try {
@@ -405,7 +408,8 @@ const ollamaForm = () => {
     expectedRevision: revision, officeConsent: form.officeConsent.checked };
 };
 $("ollamaTest").onclick = () => aiOut(() => post("/api/windows/settings/ollama/test", ollamaForm())
-  .then(() => "Nastavenie je platné, zatiaľ nie je uložené."));
+  .then(status => `Skúška (neuložené): Ollama ${status.running ? "beží" : "nebeží"} (${status.diagnostic.code}), ` +
+    `modelov: ${status.modelCount ?? 0}.`));
 for (const control of document.querySelectorAll("[data-install]")) control.onclick = () => {
   const action = control.dataset.install;
   if (action === "uninstall" && !confirm("Odinštalovať Ollamu z tohto počítača?")) return;
@@ -462,13 +466,8 @@ $("deviceList").onclick = () => deviceOut(() => api("/api/windows/cloud-devices"
   list.devices.map(device => ({ ...device, current: device.deviceId === list.currentDeviceId }))),
   [["Zrušiť", item => confirm(`Zrušiť prístup zariadenia ${item.name}?`) &&
     deviceOut(() => post(`/api/windows/cloud-devices/${item.deviceId}/revoke`))]]);
-$("retire").onclick = async () => {
-  try { await post("/api/windows/session/retire"); } catch (e) { return show($("status"), e.message, true); }
-  authHeaders = {};
-  current = null;
-  $("project").hidden = $("app").hidden = true;
-  $("signin").hidden = false;
-  show($("status"), "Relácia je ukončená.");
-};
+$("retire").onclick = endSession("/api/windows/session/retire", "Relácia je ukončená.");
+$("activity").onclick = () => deviceOut(() => api("/api/activity").then(state =>
+  `Cloud ${state.serviceOnline ? "je pripojený" : "nie je pripojený"}.` + (state.warnings.length ? " " + state.warnings.join(" ") : "")));
 
 signIn();
