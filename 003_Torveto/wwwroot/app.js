@@ -272,7 +272,7 @@ const projectAction = (id, event, action, message) => on(id, event, async e => {
   try {
     const project = await action(e?.target);
     await loadProjects();
-    if (project) await openProject(project); else { $("project").hidden = true; current = null; }
+    if (project) await openProject(project); else { $("project").hidden = $("work").hidden = true; current = null; }
     show($("status"), message);
   } catch (error) { show($("projectMessage"), error.message, true); }
 });

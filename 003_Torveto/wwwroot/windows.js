@@ -112,7 +112,7 @@ const endSession = (path, message) => async () => {
   try { await post(path); } catch (e) { return show($("status"), e.message, true); }
   authHeaders = {};
   current = null;
-  $("project").hidden = $("app").hidden = true;
+  $("project").hidden = $("app").hidden = $("work").hidden = true;
   $("signin").hidden = false;
   show($("status"), message);
 };
