@@ -18,6 +18,7 @@ const ProductKnowledgeReView = { Selection: {
     const job = await Casework.track(await post(Casework.base("/chats/first-question"),
       { question, model: Casework.model(), chatId, knowledge: { facts } }), $("uStatus"));
     if (job.result) { render(job.result.answer); $("answer").scrollIntoView(); }
+    await loadChats();
   }
 } };
 $("uAsk").onclick = () => ProductKnowledgeReView.Selection.ask($("uQuestion").value).catch(e => show($("uStatus"), e.message, true));
