@@ -146,28 +146,40 @@ internal static partial class WindowsWebHost
                 ValidateCloudSession(ctx, user, cloud, session);
                 return Results.Ok(result);
             }
-            catch (CloudSessionSupersededException) { return CloudRetryResult(); }
-            catch (CloudSessionExpiredException)
+            catch (Exception error) when (error is CloudSessionSupersededException or CloudSessionExpiredException
+                or CloudPermissionException or CloudAccessException or HttpRequestException or InvalidDataException)
             {
-                // An expired session gets one renewal attempt: if none is obtained the connection
-                // status is reported, otherwise the client is told to retry.
-                return await EnsureCloudSessionAsync(user.UserId, cloud, ctx.RequestAborted) is null ? CloudStatusResult(cloud.Status) : CloudRetryResult();
+                return await CloudFailureAsync(error, user.UserId, cloud, session, ctx.RequestAborted);
             }
-            catch (CloudPermissionException) { return CloudStatusResult(CloudConnectionStatus.AccessDenied); }
-            catch (CloudAccessException)
+        }
+        /// <summary>
+        /// The answer to an expected cloud failure: a retry for a superseded session, one renewal
+        /// attempt for an expired one, and a connection status for the rest.
+        /// </summary>
+        private async Task<IResult> CloudFailureAsync(Exception error, Guid userId, CloudAccountConnection cloud,
+            LocalCloudSession session, CancellationToken ct)
+        {
+            switch (error)
             {
-                // While a refresh token is still valid, the failing session is passed for refresh;
-                // otherwise the session is rejected and `Rejected` is reported.
-                if (session.RefreshToken is not null && session.RefreshExpiresAtUtc > DateTimeOffset.UtcNow)
-                    return await EnsureCloudSessionAsync(user.UserId, cloud, ctx.RequestAborted, false, session) is null ? CloudStatusResult(cloud.Status) : CloudRetryResult();
-                if (await cloud.TryRejectSessionAsync(session, ctx.RequestAborted))
-                    lock (sessionGate)
-                        if (cloudSessions.TryGetValue(user.UserId, out var active) && ReferenceEquals(active, cloud) && active.Session is null)
-                            savedCloudSessions.Delete(user.UserId);
-                return CloudStatusResult(CloudConnectionStatus.Rejected);
+                case CloudSessionSupersededException: return CloudRetryResult();
+                case CloudSessionExpiredException:
+                    // An expired session gets one renewal attempt: if none is obtained the connection
+                    // status is reported, otherwise the client is told to retry.
+                    return await EnsureCloudSessionAsync(userId, cloud, ct) is null ? CloudStatusResult(cloud.Status) : CloudRetryResult();
+                case CloudPermissionException: return CloudStatusResult(CloudConnectionStatus.AccessDenied);
+                case CloudAccessException:
+                    // While a refresh token is still valid, the failing session is passed for refresh;
+                    // otherwise the session is rejected and `Rejected` is reported.
+                    if (session.RefreshToken is not null && session.RefreshExpiresAtUtc > DateTimeOffset.UtcNow)
+                        return await EnsureCloudSessionAsync(userId, cloud, ct, false, session) is null ? CloudStatusResult(cloud.Status) : CloudRetryResult();
+                    if (await cloud.TryRejectSessionAsync(session, ct))
+                        lock (sessionGate)
+                            if (cloudSessions.TryGetValue(userId, out var active) && ReferenceEquals(active, cloud) && active.Session is null)
+                                savedCloudSessions.Delete(userId);
+                    return CloudStatusResult(CloudConnectionStatus.Rejected);
+                case HttpRequestException: return CloudStatusResult(CloudConnectionStatus.Unavailable);
+                default: return CloudStatusResult(CloudConnectionStatus.InvalidResponse);
             }
-            catch (HttpRequestException) { return CloudStatusResult(CloudConnectionStatus.Unavailable); }
-            catch (InvalidDataException) { return CloudStatusResult(CloudConnectionStatus.InvalidResponse); }
         }
         /// <summary>
         /// Checks run in this order: the same local token and user, then the same registered

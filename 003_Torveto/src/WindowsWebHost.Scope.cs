@@ -96,25 +96,11 @@ internal static partial class WindowsWebHost
                 Validate();
                 return Results.Ok(result);
             }
-            catch (CloudSessionSupersededException) { return CloudRetryResult(); }
-            catch (CloudSessionExpiredException)
+            catch (Exception error) when (error is CloudSessionSupersededException or CloudSessionExpiredException
+                or CloudPermissionException or CloudAccessException or HttpRequestException or InvalidDataException)
             {
-                return await EnsureCloudSessionAsync(user.UserId, cloud, ctx.RequestAborted) is null ? CloudStatusResult(cloud.Status) : CloudRetryResult();
+                return await CloudFailureAsync(error, user.UserId, cloud, session, ctx.RequestAborted);
             }
-            catch (CloudPermissionException) { return CloudStatusResult(CloudConnectionStatus.AccessDenied); }
-            catch (CloudAccessException)
-            {
-                // Same as CloudDevicesAsync: refresh while the refresh token lasts, else reject.
-                if (session.RefreshToken is not null && session.RefreshExpiresAtUtc > DateTimeOffset.UtcNow)
-                    return await EnsureCloudSessionAsync(user.UserId, cloud, ctx.RequestAborted, false, session) is null ? CloudStatusResult(cloud.Status) : CloudRetryResult();
-                if (await cloud.TryRejectSessionAsync(session, ctx.RequestAborted))
-                    lock (sessionGate)
-                        if (cloudSessions.TryGetValue(user.UserId, out var active) && ReferenceEquals(active, cloud) && active.Session is null)
-                            savedCloudSessions.Delete(user.UserId);
-                return CloudStatusResult(CloudConnectionStatus.Rejected);
-            }
-            catch (HttpRequestException) { return CloudStatusResult(CloudConnectionStatus.Unavailable); }
-            catch (InvalidDataException) { return CloudStatusResult(CloudConnectionStatus.InvalidResponse); }
         }
 
         /// <summary>
