@@ -124,7 +124,7 @@ async function follow(job) {
 function render(answer, box = $("answer")) {
   box.replaceChildren();
   const sources = Object.fromEntries(answer.sources.map(source => [source.id, source]));
-  if (answer.statements.length === 0) box.textContent = `Bez odpovede (${answer.status}).`;
+  if (answer.statements.length === 0) box.textContent = `Bez odpovede (${Casework.word(answer.status)}).`;
   if (answer.warning) box.append(Object.assign(document.createElement("p"), { className: "error", textContent: answer.warning }));
   for (const statement of answer.statements) {
     const part = document.createElement("div");
@@ -416,7 +416,7 @@ const Casework = (() => {
   const mk = (tag, text, props) => Object.assign(document.createElement(tag), { textContent: text ?? "" }, props);
   const button = (text, action, status) => mk("button", text, { type: "button", onclick: () =>
     Promise.resolve().then(action).catch(e => show(status || $("xStatus"), e.message, true)) });
-  const model = () => $("xModel").value || "qwen3:4b";
+  const model = () => $("xModel").value;
   const state = { files: [], timeline: null, shown: [], facts: null, knowledge: null };
   const docName = id => state.files.find(f => f.id === id)?.relativePath ?? id;
   const when = d => d ? new Date(d).toLocaleString("sk-SK") : "";
@@ -424,7 +424,9 @@ const Casework = (() => {
     needs_review: "na kontrolu", completed: "hotové", changed: "zdroj sa zmenil", profile: "zistenie rešeršu",
     manual: "vlastná", research: "rešerš", "group-create": "nová skupina", "group-assign": "priradenie", "group-rename": "premenovanie",
     "group-split": "rozdelenie", "group-detach": "vyňatie zo skupiny", "group-reset": "automatická skupina",
-    local_unverified: "neoverený autor", create: "vytvorený", archive: "archivovaný", restore: "obnovený", verified_local: "overený používateľ", proposed: "návrh", verify: "overené", edit: "upravené", dispute: "sporné" };
+    local_unverified: "neoverený autor", skipped: "vynechané", missing_profile: "bez rešeršu", pending_preparation: "čaká na prípravu",
+    unverified: "neoverené", answered: "zodpovedané", no_supported_answer: "bez podloženej odpovede", no_matches: "bez zhody v dokumentoch",
+    no_text: "bez textu", context_limit: "prekročený rozsah modelu", type: "typ", from: "od", to: "do", query: "text", create: "vytvorený", archive: "archivovaný", restore: "obnovený", verified_local: "overený používateľ", proposed: "návrh", verify: "overené", edit: "upravené", dispute: "sporné" };
   const word = s => STATES[s] ?? s;
 
   // Follows a job with its own progress line; the cancel button stays usable while it runs.
@@ -500,6 +502,7 @@ const Casework = (() => {
 
   // ---- timeline
   const change = async body => {
+    if (!state.timeline) throw new Error("Najprv načítaj časovú os.");
     state.timeline = await post(base("/research/timeline/change"), { revision: state.timeline.revision, ...body });
     show($("tStatus"), "Časová os je upravená.");
     drawTimeline();
@@ -533,7 +536,7 @@ const Casework = (() => {
         button("Skryť", () => change({ operation: "hide", key: e.key }), $("tStatus")),
         button("Opraviť", () => {
           const date = prompt("Dátum (RRRR-MM-DD)", e.date), text = date && prompt("Opis udalosti", e.finding);
-          if (text) return change({ operation: "edit", key: e.key, date, finding: text });
+          if (text) return change({ operation: "edit", key: e.key, date: isoDate(date), finding: text });
         }, $("tStatus")),
         e.edited ? button("Zrušiť opravu", () => change({ operation: "reset", key: e.key }), $("tStatus")) : "",
         e.origin === "manual" ? "" : button("Zistenie", async () => {
@@ -559,7 +562,10 @@ const Casework = (() => {
       ...state.files.map(f => mk("option", f.relativePath, { value: f.id })));
   }
   const picked = () => [...document.querySelectorAll(".tPick:checked")].map(c => c.value);
-  const filterSummary = () => [...new FormData($("tFilter"))].filter(([, v]) => v && v !== "all").map(([k, v]) => `${k}: ${v}`);
+  const filterSummary = () => [...new FormData($("tFilter"))].filter(([, v]) => v && v !== "all").map(([k, v]) =>
+    k === "groupByDeadline" ? "lehoty najprv" : `${word(k)}: ${k === "type" ? $("tFilter").type.selectedOptions[0].text : v}`);
+  // A date the route can bind (yyyy-MM-dd of a real day), else null, which the program answers with its message.
+  const isoDate = d => /^\d{4}-\d\d-\d\d$/.test(d) && !isNaN(new Date(d)) && new Date(d).toISOString().startsWith(d) ? d : null;
 
   // ---- knowledge
   async function readKnowledge() {
@@ -645,6 +651,8 @@ const Casework = (() => {
     $("work").hidden = false;
     for (const id of ["rOut", "tOut", "tGroups", "kOut", "uOut", "uPassages", "rReviewOut", "tCompareOut"]) $(id).replaceChildren();
     state.timeline = state.facts = state.knowledge = null;
+    state.shown = [];
+    for (const id of ["xStatus", "rStatus", "tStatus", "kStatus", "uStatus"]) show($(id), "");
     editing = link = plan = null;
     ProductKnowledgeReView.Selection.marked.clear();
     $("rRun").disabled = true;
@@ -675,7 +683,7 @@ const Casework = (() => {
     on("tGroup", () => change({ operation: "group-create", keys: picked(), groupName: $("tGroupName").value }), $("tStatus"));
     on("tAdd", () => {
       const file = state.files.find(f => f.id === $("tDoc").value);
-      return change({ operation: "add", date: $("tDate").value, finding: $("tFinding").value,
+      return change({ operation: "add", date: isoDate($("tDate").value), finding: $("tFinding").value,
         document: file ? { id: file.id, sha256: file.sha256 } : null });
     }, $("tStatus"));
     on("tSave", async () => {
@@ -721,7 +729,7 @@ const Casework = (() => {
       show($("kStatus"), "");
       $("kOut").replaceChildren(mk("p", `Plán prestavby: dokumenty ${p.requestedDocuments}, spracovateľné ${p.eligibleDocuments}, ` +
         `na prestavbu ${p.readyDocuments}, hotové ${p.completedDocuments}, vynechané ${p.skippedDocuments}`),
-        ...p.documents.map(d => mk("div", `${d.relativePath}: ${word(d.status)}${d.reason ? ` — ${d.reason}` : ""}`)));
+        ...p.documents.map(d => mk("div", `${d.relativePath}: ${d.status === "ready" ? "na prestavbu" : word(d.status)}${d.reason ? ` — ${d.reason}` : ""}`)));
       $("kRebuild").hidden = false;
     }, $("kStatus"));
     on("kRebuild", async () => {
@@ -731,6 +739,7 @@ const Casework = (() => {
     }, $("kStatus"));
     on("uSave", async () => {
       const text = $("uText").value;
+      if (link) link.relation = $("uRelation").value;
       if (editing) await saveFact(editing, "edit", text);
       else { await post(base("/knowledge/user-facts"), { text, link }); await loadFacts(); }
       editing = link = null;
