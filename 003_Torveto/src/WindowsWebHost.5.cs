@@ -30,10 +30,12 @@ internal static partial class WindowsWebHost
         /// <summary>
         /// Returns 400 for a non-archive document, 422 when initialization did not produce a
         /// successful entry for this document's name, and otherwise 200 with the failures of the
-        /// case's other archives.
+        /// case's other archives. In Trial mode the document must be on the first page, as for
+        /// its sibling archive routes (RequireEssDocument).
         /// </summary>
         internal IResult OpenEssArchive(EssLocalStore localEss, Guid owner, long justiceId, long caseId, string documentId)
         {
+            RequireEssDocument(localEss, owner, justiceId, caseId, documentId);
             var (stream, name) = localEss.OpenDocument(owner, justiceId, caseId, documentId);
             // Only the document name is needed here, so the stream is disposed at once; the
             // extension test is case-insensitive, so "Spis.ZIP" gives ".zip" and passes.

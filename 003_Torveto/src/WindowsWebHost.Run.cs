@@ -93,9 +93,10 @@ internal static partial class WindowsWebHost
     /// <summary>
     /// The first commit's answers to a handler's failure: a refusal is "sign in with Windows" only
     /// while no session stands, else 403 (a court portal or folder that refused); 400 with the
-    /// message for bad input, 409 for a state conflict (a model conflict with its code), 502 for a
-    /// server that failed or answered badly, a problem with Slovak text on cancellation, 404 for an
-    /// unknown id. Other failures stay as they are (null).
+    /// message for bad input (a missing folder too, as in pilot mode), 409 for a state conflict (a
+    /// model conflict with its code), 502 for a server that failed or answered badly, a problem
+    /// with Slovak text on cancellation, 404 for an unknown id. Other failures stay as they are
+    /// (null).
     /// </summary>
     internal static IResult? Failure(Exception error, bool signedIn) => error switch
     {
@@ -106,7 +107,7 @@ internal static partial class WindowsWebHost
             message = "Prístup bol odmietnutý: prihlásenie do služby vypršalo alebo chýba oprávnenie."
         }, statusCode: StatusCodes.Status403Forbidden),
         OllamaModelConflictException conflict => Results.Conflict(new { error = conflict.Code, message = conflict.Message }),
-        ArgumentException => Results.BadRequest(Message(error.Message)),
+        ArgumentException or DirectoryNotFoundException => Results.BadRequest(Message(error.Message)),
         InvalidOperationException => Results.Conflict(Message(error.Message)),
         CloudResearchPolicyException => Results.Json(Message(error.Message), statusCode: StatusCodes.Status502BadGateway),
         InvalidDataException or HttpRequestException => Results.Json(

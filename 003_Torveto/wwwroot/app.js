@@ -3,8 +3,9 @@
  * purges projects, changes their mode and source folder, initializes and prepares their documents,
  * filters them and shows a document's passages, its original and a quoted passage, keeps the
  * project's chats and asks questions (alone, as a new chat, as a follow-up, as a batch) as
- * background jobs that can be stopped, showing each answer with its verbatim quotes. On the pilot
- * page it also reads the session token and starts; the Windows page (windows.js) signs in instead.
+ * background jobs that can be stopped (as can a job still running when its project opens),
+ * showing each answer with its verbatim quotes. On the pilot page it also reads the session
+ * token and starts; the Windows page (windows.js) signs in instead.
  */
 "use strict";
 // authHeaders carries the page's credential; askHeaders adds what a question needs besides it.
@@ -22,7 +23,8 @@ async function api(path, options = {}) {
   let body = null;
   try { body = text ? JSON.parse(text) : null; } catch { body = { error: text }; }
   if (!response.ok) {
-    const error = new Error(body?.message || body?.error || `Požiadavka zlyhala (${response.status}).`);
+    // A problem answer (a cancelled operation) carries its text in detail.
+    const error = new Error(body?.message || body?.error || body?.detail || `Požiadavka zlyhala (${response.status}).`);
     error.status = response.status;
     throw error;
   }
@@ -395,7 +397,13 @@ for (const [id, action, message] of [["archiveChat", "archive", "Chat je archivo
 
 projectHooks.push(() => { if ($("chat")) closeChat(); },
   () => filterDocuments().catch(e => show($("documentsInfo"), e.message, true)),
-  () => loadChats().catch(e => show($("chatStatus"), e.message, true)));
+  () => loadChats().catch(e => show($("chatStatus"), e.message, true)),
+  // A job of the project that still runs (after a reload) is followed and can be stopped.
+  project => api(`/api/projects/${project.id}/jobs`).then(async ([job]) => {
+    if (!job || runningJob) return;
+    job = await follow(job);
+    if (job.status === "completed" && job.result) render(job.result.answer);
+  }).catch(e => show($("job"), e.message, true)));
 
 if (document.body.dataset.page !== "windows") (async () => {
   try {

@@ -93,10 +93,13 @@ async function loadSettings() {
   show($("ollamaInfo"), `Ollama ${status.running ? "beží" : "nebeží"}` +
     (status.diagnostic.version ? ` (verzia ${status.diagnostic.version})` : "") +
     `, modelov: ${status.modelCount ?? 0}, predvolený model: ${status.defaultModel || "žiadny"}` +
+    (profile.hasToken ? ", prístupový token je uložený" : "") +
     (profile.locked ? " — nastavenia môže meniť iba používateľ, ktorý aplikáciu spustil." : ""));
   const form = $("ollama");
   form.mode.value = profile.mode;
   form.url.value = profile.url ?? "";
+  form.port.value = profile.mode === "local" && profile.url ? new URL(profile.url).port : "";
+  form.clearToken.checked = false;
   for (const field of form.elements) field.disabled = profile.locked;
   const models = await api("/api/models").catch(e => { show($("settingsStatus"), e.message, true); return []; });
   for (const select of document.querySelectorAll(".models")) {
@@ -130,8 +133,7 @@ $("ollama").onsubmit = async event => {
   event.preventDefault();
   const form = event.target;
   try {
-    await post("/api/windows/settings/ollama", { mode: form.mode.value, url: form.url.value || null,
-      token: form.token.value || null, expectedRevision: revision, officeConsent: form.officeConsent.checked });
+    await post("/api/windows/settings/ollama", ollamaForm());
     form.token.value = "";
     await loadSettings();
     show($("settingsStatus"), "Nastavenie Ollamy je uložené.");
@@ -204,7 +206,7 @@ async function openFile(path) {
   const response = await fetch(path, { headers: authHeaders });
   if (!response.ok) {
     const body = await response.json().catch(() => ({}));
-    throw new Error(body.message || body.error || `Súbor sa nepodarilo otvoriť (${response.status}).`);
+    throw new Error(body.message || body.error || body.detail || `Súbor sa nepodarilo otvoriť (${response.status}).`);
   }
   const link = document.createElement("a");
   link.href = URL.createObjectURL(await response.blob());
@@ -375,7 +377,8 @@ function essDocuments(caseId) {
     const detail = await api(`${path}/documents`);
     const box = document.createElement("div");
     if (detail.link) box.append(`Spis je prepojený s projektom ${detail.link.label} (${detail.link.projectId}).`);
-    else if (detail.targets.length) {
+    else box.append(button("Vytvoriť projekt so spisom", () => essOut(() => post(`${path}/project`, { projectId: null }))), " ");
+    if (!detail.link && detail.targets.length) {
       const select = document.createElement("select");
       select.append(...detail.targets.map(id => new Option(id, id)));
       box.append("Prepojiť s projektom ", select, button("Prepojiť",
@@ -400,16 +403,22 @@ function essSearch(projectId) {
     `/api/windows/projects/${projectId}/ess/documents/${encodeURIComponent(item.id)}/original`)(), item => item.id]]);
 }
 
-// Ollama: testing the unsaved form, installation, the default model and the models.
+// Ollama: the form's settings (the port of a local connection, the office server's address and
+// token), testing the unsaved form with the chosen default model, installation, the default model
+// and the models.
 const aiOut = (work, actions) => run("aiOut", work, actions);
 const ollamaForm = () => {
   const form = $("ollama");
-  return { mode: form.mode.value, url: form.url.value || null, token: form.token.value || null,
-    expectedRevision: revision, officeConsent: form.officeConsent.checked };
+  return { mode: form.mode.value, url: form.url.value || null, port: form.port.value ? Number(form.port.value) : null,
+    token: form.token.value || null, clearToken: form.clearToken.checked, expectedRevision: revision,
+    officeConsent: form.officeConsent.checked };
 };
-$("ollamaTest").onclick = () => aiOut(() => post("/api/windows/settings/ollama/test", ollamaForm())
-  .then(status => `Skúška (neuložené): Ollama ${status.running ? "beží" : "nebeží"} (${status.diagnostic.code}), ` +
-    `modelov: ${status.modelCount ?? 0}.`));
+$("ollamaTest").onclick = () => aiOut(() => post("/api/windows/settings/ollama/test",
+  { ...ollamaForm(), model: $("defaultModel").model.value || null }).then(({ running, diagnostic, modelCount }) =>
+  `Skúška (neuložené): Ollama ${running ? "beží" : "nebeží"} (${diagnostic.code}), modelov: ${modelCount ?? 0}.` +
+  (diagnostic.test ? ` Test modelu ${diagnostic.test.model}: ${diagnostic.test.elapsedMs} ms` +
+    (diagnostic.test.contextTokens ? `, kontext ${diagnostic.test.contextTokens} tokenov` : "") +
+    (diagnostic.test.processor ? `, ${diagnostic.test.processor}` : "") + "." : "")));
 for (const control of document.querySelectorAll("[data-install]")) control.onclick = () => {
   const action = control.dataset.install;
   if (action === "uninstall" && !confirm("Odinštalovať Ollamu z tohto počítača?")) return;

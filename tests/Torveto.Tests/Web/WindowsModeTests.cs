@@ -3,8 +3,9 @@
  * licence public key it names) is validated before the host starts, legacy-test pairing starts
  * with its one set of test addresses, an update release is accepted only with a valid signature
  * over its exact fields, the /api gate asks for the session of X-Torveto-Session and gives a
- * handler's failures their answers, a court-portal original is served from the local store, and a
- * court-portal sign-in whose browser cannot start ends with its message.
+ * handler's failures their answers (a missing project folder too), a court-portal original is
+ * served from the local store, and a court-portal sign-in whose browser cannot start ends with its
+ * message.
  */
 extern alias web;
 using System.Globalization;
@@ -117,6 +118,10 @@ public sealed class WindowsModeTests : IDisposable
         // A handler's failure gets its answer once, in the gate.
         Assert.Contains("Neplatný projekt.", (await Call("/api/projects", token, () => throw new ArgumentException("Neplatný projekt."))).Body);
         Assert.Equal(409, (await Call("/api/projects", token, () => throw new InvalidOperationException("Projekt sa pripravuje."))).Status);
+        // A mistyped folder is bad input with its message, as in pilot mode.
+        var missing = await Call("/api/projects", token, () => { new web::LocalStore(Path.Combine(dir, "store")).Add(Path.Combine(dir, "chyba")); return Task.CompletedTask; });
+        Assert.Equal(400, missing.Status);
+        Assert.Contains("Priečinok neexistuje", missing.Body);
         Assert.Equal(502, (await Call("/api/projects", token, () => throw new HttpRequestException("down"))).Status);
         Assert.Equal(502, (await Call("/api/projects", token, () => throw new InvalidDataException("bad"))).Status);
         Assert.Equal(404, (await Call("/api/projects", token, () => throw new KeyNotFoundException())).Status);
