@@ -399,11 +399,8 @@ projectHooks.push(() => { if ($("chat")) closeChat(); },
   () => filterDocuments().catch(e => show($("documentsInfo"), e.message, true)),
   () => loadChats().catch(e => show($("chatStatus"), e.message, true)),
   // A job of the project that still runs (after a reload) is followed and can be stopped.
-  project => api(`/api/projects/${project.id}/jobs`).then(async ([job]) => {
-    if (!job || runningJob) return;
-    job = await follow(job);
-    if (job.status === "completed" && job.result) render(job.result.answer);
-  }).catch(e => show($("job"), e.message, true)));
+  project => api(`/api/projects/${project.id}/jobs`).then(([job]) => job && !runningJob && ask(() => job))
+    .catch(e => show($("job"), e.message, true)));
 
 if (document.body.dataset.page !== "windows") (async () => {
   try {
@@ -432,9 +429,10 @@ const Casework = (() => {
     needs_review: "na kontrolu", completed: "hotové", changed: "zdroj sa zmenil", profile: "zistenie rešeršu",
     manual: "vlastná", research: "rešerš", "group-create": "nová skupina", "group-assign": "priradenie", "group-rename": "premenovanie",
     "group-split": "rozdelenie", "group-detach": "vyňatie zo skupiny", "group-reset": "automatická skupina",
-    local_unverified: "neoverený autor", skipped: "vynechané", missing_profile: "bez rešeršu", pending_preparation: "čaká na prípravu",
-    unverified: "neoverené", answered: "zodpovedané", no_supported_answer: "bez podloženej odpovede", no_matches: "bez zhody v dokumentoch",
-    no_text: "bez textu", context_limit: "prekročený rozsah modelu", type: "typ", from: "od", to: "do", query: "text", create: "vytvorený", archive: "archivovaný", restore: "obnovený", verified_local: "overený používateľ", proposed: "návrh", verify: "overené", edit: "upravené", dispute: "sporné" };
+    local_unverified: "neoverený autor", create: "vytvorený", archive: "archivovaný", restore: "obnovený", verified_local: "overený používateľ", proposed: "návrh", verify: "overené", edit: "upravené", dispute: "sporné",
+    skipped: "vynechané", missing_profile: "bez rešeršu", pending_preparation: "čaká na prípravu", unverified: "neoverené", answered: "zodpovedané",
+    no_supported_answer: "bez podloženej odpovede", no_matches: "bez zhody v dokumentoch", no_text: "bez textu", context_limit: "prekročený rozsah modelu",
+    type: "typ", from: "od", to: "do", query: "text" };
   const word = s => STATES[s] ?? s;
 
   // Follows a job with its own progress line; the cancel button stays usable while it runs.
