@@ -114,10 +114,12 @@ async function follow(job) {
       show($("job"), job.message + (progress?.total ? ` (${progress.processed}/${progress.total}${progress.relativePath ? ", " + progress.relativePath : ""})` : ""));
       await new Promise(resolve => setTimeout(resolve, 1000));
       job = await api(`/api/projects/${job.projectId}/jobs/${job.id}`);
+      // Another project is open: the job stays with its own project (opening it again follows it).
+      if (job.projectId !== current?.id) return;
     }
   } finally {
-    runningJob = null;
-    if ($("cancel")) $("cancel").hidden = true;
+    if (runningJob?.projectId === job.projectId) runningJob = null;
+    if ($("cancel") && !runningJob) $("cancel").hidden = true;
   }
   show($("job"), job.message, job.status !== "completed");
   return job;
@@ -233,7 +235,7 @@ async function ask(start) {
   $("answer").replaceChildren();
   try {
     const job = await follow(await start());
-    if (job.status === "completed" && job.result) render(job.result.answer);
+    if (job?.status === "completed" && job.result) render(job.result.answer);
     return job;
   } catch (e) { show($("job"), e.message, true); }
 }
@@ -263,6 +265,7 @@ on("importZip", "submit", async event => {
 $("prepare").onclick = async () => {
   try {
     const job = await follow(await post(`/api/projects/${current.id}/preparation`));
+    if (!job) return;
     await openProject(current);
     show($("job"), job.message, job.status !== "completed");
   } catch (e) { show($("job"), e.message, true); }
@@ -399,7 +402,7 @@ projectHooks.push(() => { if ($("chat")) closeChat(); },
   () => filterDocuments().catch(e => show($("documentsInfo"), e.message, true)),
   () => loadChats().catch(e => show($("chatStatus"), e.message, true)),
   // A job of the project that still runs (after a reload) is followed and can be stopped.
-  project => api(`/api/projects/${project.id}/jobs`).then(([job]) => job && !runningJob && ask(() => job))
+  project => api(`/api/projects/${project.id}/jobs`).then(([job]) => job && runningJob?.projectId !== project.id && ask(() => job))
     .catch(e => show($("job"), e.message, true)));
 
 if (document.body.dataset.page !== "windows") (async () => {
@@ -445,7 +448,8 @@ const Casework = (() => {
       show(status, job.message + (p?.passagesTotal ? ` — dokumenty ${p.documentsCompleted}/${p.documentsTotal}, pasáže ${p.passagesCompleted}/${p.passagesTotal}`
         : p?.unitsTotal ? ` — časti ${p.unitsCompleted}/${p.unitsTotal}` : "") + (p?.documentPath ? ` (${p.documentPath})` : ""));
       await new Promise(resolve => setTimeout(resolve, 1000));
-      job = await api(base(`/jobs/${job.id}`));
+      job = await api(`/api/projects/${job.projectId}/jobs/${job.id}`);
+      if (job.projectId !== current?.id) return void (cancel.disabled = true);
     }
     cancel.disabled = true;
     show(status, job.message, job.status !== "completed");
@@ -466,7 +470,7 @@ const Casework = (() => {
   async function runResearch() {
     const job = await track(await post(base("/research/jobs"), { model: model(), expectedPlanFingerprint: plan?.fingerprint }), $("rStatus"));
     $("rRun").disabled = true;
-    if (job.status === "completed") await readResearch();
+    if (job?.status === "completed") await readResearch();
   }
   async function readResearch() {
     const read = await post(base("/research/read"), {});
@@ -728,7 +732,7 @@ const Casework = (() => {
         `(${d.lastWriteSource}), stav ${d.status}, odtlačok ${d.documentVersionSha256.slice(0, 12)}…${d.ess ? ", ESS" : ""} ${d.sourceWarning}`)),
         ...[...r.metadataIssues, ...r.scanIssues].map(i => mk("div", `${i.relativePath ?? ""} ${i.reason ?? i.message ?? ""}`, { className: "error" })));
     }, $("kStatus"));
-    on("kBuild", async () => { await track(await post(base("/knowledge/jobs"), { model: model() }), $("kStatus")); await readKnowledge(); }, $("kStatus"));
+    on("kBuild", async () => { if (await track(await post(base("/knowledge/jobs"), { model: model() }), $("kStatus"))) await readKnowledge(); }, $("kStatus"));
     on("kRead", readKnowledge, $("kStatus"));
     on("kPlan", async () => {
       const p = await post(base("/knowledge/rebuild-plan"), { model: model(), rebuildWhole: true });
@@ -739,7 +743,7 @@ const Casework = (() => {
       $("kRebuild").hidden = false;
     }, $("kStatus"));
     on("kRebuild", async () => {
-      await track(await post(base("/knowledge/jobs"), { model: model(), rebuildWhole: true }), $("kStatus"));
+      if (!await track(await post(base("/knowledge/jobs"), { model: model(), rebuildWhole: true }), $("kStatus"))) return;
       $("kRebuild").hidden = true;
       await readKnowledge();
     }, $("kStatus"));

@@ -17,7 +17,7 @@ const ProductKnowledgeReView = { Selection: {
     const facts = [...this.marked].map(([id, revision]) => ({ id, revision }));
     const job = await Casework.track(await post(Casework.base("/chats/first-question"),
       { question, model: Casework.model(), chatId, knowledge: { facts } }), $("uStatus"));
-    if (job.result) { render(job.result.answer); $("answer").scrollIntoView(); }
+    if (job?.result) { render(job.result.answer); $("answer").scrollIntoView(); }
     await loadChats();
   }
 } };

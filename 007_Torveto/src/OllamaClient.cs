@@ -55,7 +55,7 @@ internal sealed class OllamaClient : ILocalModel, IDisposable
         if (string.IsNullOrWhiteSpace(model) || model.Length > 256)
         {
             if (ownsHttp) http.Dispose();
-            throw new ArgumentException("Zadaj názov lokálneho modelu.", nameof(model));
+            throw new ArgumentException("Zadaj názov lokálneho modelu.");
         }
         ModelName = model;
         outputTokens = maxOutputTokens;
