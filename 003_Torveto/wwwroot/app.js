@@ -401,7 +401,7 @@ for (const [id, action, message] of [["archiveChat", "archive", "Chat je archivo
 projectHooks.push(() => { if ($("chat")) closeChat(); },
   () => filterDocuments().catch(e => show($("documentsInfo"), e.message, true)),
   () => loadChats().catch(e => show($("chatStatus"), e.message, true)),
-  // A job of the project that still runs (after a reload) is followed and can be stopped.
+  // A job of the project that still runs (after a reload, or left while another project was open) is followed and can be stopped.
   project => api(`/api/projects/${project.id}/jobs`).then(([job]) => job && runningJob?.projectId !== project.id && ask(() => job))
     .catch(e => show($("job"), e.message, true)));
 
