@@ -258,7 +258,7 @@ internal sealed class EssLocalStore(string root, object? storageGate = null)
                 old.TryGetValue(id, out var previous);
                 // The first firstPageCount ids, or the first 50 when null, are taken in incoming
                 // order.
-                if (firstIds.Count < (firstPageCount ?? 50)) firstIds.Add(id);
+                if (firstIds.Count < (firstPageCount ?? 50) && !firstIds.Contains(id, StringComparer.Ordinal)) firstIds.Add(id);
                 old[id] = new(
                     id,
                     string.IsNullOrWhiteSpace(item.Name) ? "Dokument" : item.Name,

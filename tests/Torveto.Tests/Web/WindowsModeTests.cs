@@ -138,8 +138,11 @@ public sealed class WindowsModeTests : IDisposable
         var store = new web::EssLocalStore(Path.Combine(dir, "ess"));
         var id = new string('a', 64);
         store.SaveCases(owner, new JusticeUser(7, "Ján Novák"), [new JusticeCase(5, "1C/1/2024", "Nájom", "OSBA1", "Okresný súd", "2024-01-01")]);
-        store.SaveDocuments(owner, 7, 5, [new JusticeDocument(id, 5, "zaloba.pdf", "Súd", "2024-01-02", "pdf", "Podanie", "Návrh", 3)]);
+        var document = new JusticeDocument(id, 5, "zaloba.pdf", "Súd", "2024-01-02", "pdf", "Podanie", "Návrh", 3);
+        store.SaveDocuments(owner, 7, 5, [document]);
         await store.SaveDocumentAsync(owner, 7, 5, id, (stream, ct) => stream.WriteAsync(new byte[] { 1, 2, 3 }, ct).AsTask(), () => { }, default);
+        // A refreshed list that names the same document twice keeps the case readable.
+        store.SaveDocuments(owner, 7, 5, [document, document]);
 
         var file = Assert.IsType<FileStreamHttpResult>(WindowsWebHost.ServeImportedArchive(store, owner, 7, 5, id));
         using var content = new MemoryStream();
