@@ -1261,9 +1261,9 @@ sealed partial class JobQueue(LocalStore store, ChatStore chats,
         }
         finally { cancellation.Dispose(); }
         // Reads what was saved, best effort and bounded to ten seconds. Whole-input runs read the
-        // whole-document results and all other runs read the profiles. A read failure of the
-        // listed kinds only appends a note, so the original cancelled or failed state is still
-        // recorded, with a null result.
+        // whole-document results and all other runs read the profiles. A read failure other than
+        // the three excluded fatal exceptions only appends a note, so the original cancelled or
+        // failed state is still recorded, with a null result.
         void Complete(string state, string message)
         {
             // Cancellation/model failures after earlier unit commits still need
@@ -1280,9 +1280,9 @@ sealed partial class JobQueue(LocalStore store, ChatStore chats,
                         store.PathsFor(project), documents, resultTimeout.Token);
             }
             catch (Exception checkException)
-                when (checkException is IOException or UnauthorizedAccessException
-                    or InvalidOperationException or ArgumentException
-                    or OperationCanceledException)
+                when (checkException is not OutOfMemoryException
+                    and not StackOverflowException
+                    and not AccessViolationException)
             {
                 message += " Uložený súhrn sa nepodarilo overiť; skontroluj zdroje.";
             }
