@@ -177,9 +177,11 @@ static class ResearchEndpoints
                 throw new InvalidOperationException("Projekt sa počas načítania zmenil. Obnov prehľad citácií.");
             return Results.Ok(result);
         }).AddEndpointFilter<ProjectOperationFilter>();
-        routes.MapGet("/api/projects/{id}/documents/{documentId}/summary", (string id, string documentId, LocalStore store, CancellationToken ct) =>
+        routes.MapGet("/api/projects/{id}/documents/{documentId}/summary", (string id, string documentId, LocalStore store, JobQueue queue, CancellationToken ct) =>
         {
             var project = store.Get(id);
+            if (queue.IsInitializing(id))
+                throw new InvalidOperationException("Prebieha príprava dokumentov. Počkaj na dokončenie.");
             // A valid id is exactly 66 characters: "d-" followed by 64 hex digits, lowercase only.
             // For example, "d-" plus 64 lowercase hex digits passes, while the same id with an
             // uppercase 'A' fails.
@@ -194,6 +196,8 @@ static class ResearchEndpoints
             var profile = project.Mode == ProjectMode.OnlineWholeFiles
                 ? ResearchWorkflow.ReadLatest(paths, project.CoreProjectId, documentId, ct)
                 : ResearchWorkflow.ReadLatestLocal(paths, project.CoreProjectId, documentId, ct);
+            if (queue.IsInitializing(id))
+                throw new InvalidOperationException("Projekt sa počas načítania zmenil. Obnov prehľad.");
             return Results.Ok(new { profile });
         }).AddEndpointFilter<ProjectOperationFilter>();
         routes.MapPost("/api/projects/{id}/research/plan", async Task<IResult> (string id, ResearchRequest request, JobQueue queue, HttpContext ctx, CancellationToken ct) =>
