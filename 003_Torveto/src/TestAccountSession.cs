@@ -245,7 +245,7 @@ internal sealed class TestAccountSession : IDisposable
         {
             Finish(current, new AccountView("error", "Čas na prihlásenie vypršal. Skús to znova."));
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or CryptographicException or HttpRequestException or InvalidOperationException)
+        catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or ArgumentException or CryptographicException or HttpRequestException or InvalidOperationException)
         {
             Finish(current, new AccountView("error", "Prihlásenie sa nepodarilo dokončiť. Skontroluj pripojenie a nastavenie BE."));
         }
