@@ -93,6 +93,7 @@ internal sealed class AskJob
     {
         lock (gate)
         {
+            if (cancellationRequested) return;
             message = text;
         }
     }
