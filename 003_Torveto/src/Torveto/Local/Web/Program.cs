@@ -153,11 +153,13 @@ internal static partial class WindowsWebHost
         // query string. The job-creating delegate is handed to Ensure rather than called here, so
         // Ensure decides whether the cloud call runs.
         host.MapPost("/api/projects", (string id, Guid questionId, Guid turnId, HttpContext ctx) =>
-            cloudQuestions.Ensure(
-                id,
-                (questionId, turnId),
-                () => cloudHistory.CreatePendingJobAsync(
-                    GetCloudSession(id), questionId, turnId, ctx.RequestAborted)));
+            cloudCall(
+                id, ctx,
+                (session, project, _, ct) => cloudQuestions.Ensure(
+                    id,
+                    (questionId, turnId),
+                    () => cloudHistory.CreatePendingJobAsync(
+                        session, questionId, turnId, ct))));
         // cloudCall supplies the session, project and token; the job status is fetched for the
         // chat and turn taken from the route.
         host.MapGet("/api/projects/{id}/jobs/{chatId:guid}/{turnId:guid}", (
