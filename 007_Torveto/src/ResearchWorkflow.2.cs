@@ -175,9 +175,11 @@ internal static partial class ResearchWorkflow
             }
         }
         // When there are more checkpoints than limit, it picks limit of them spread evenly and
-        // keeps the first and last. With 10 checkpoints and limit 4 the indices are 0, 3, 6 and 9.
+        // keeps the first and last, or only the first when limit is 1. With 10 checkpoints and
+        // limit 4 the indices are 0, 3, 6 and 9.
         var selected = best.Count <= limit ? best : Enumerable.Range(0, limit)
-            .Select(index => best[(int)((long)index * (best.Count - 1) / (limit - 1))]).ToList();
+            .Select(index => best[limit == 1 ? 0
+                : (int)((long)index * (best.Count - 1) / (limit - 1))]).ToList();
         var findings = new List<ResearchChatFinding>();
         // Takes the first fact from each selected checkpoint, then the second, and so on, for at
         // most 12 rounds. Every section therefore gets represented before any section gives a
