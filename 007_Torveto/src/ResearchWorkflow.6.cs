@@ -434,7 +434,7 @@ internal static partial class ResearchWorkflow
         var plan = new ResearchPlan(fingerprint, memory.ProjectId, model, documents.Length,
             documents.Count(d => d.Individual), documents.Count(d => IsComplete(d, retry)), documents.Count(d => !d.Individual),
             units.Count(u => u.Documents.Length == 1), units.Count(u => u.Documents.Length > 1), 0, units.Count, 0, 0,
-            checked((int)units.Sum(u => (long)u.EstimatedInputTokens)), 0, 0, checked(units.Sum(u => u.EstimatedInputTokens) * WholePromptReserve),
+            checked((int)units.Sum(u => (long)u.EstimatedInputTokens)), 0, 0, units.Sum(u => (long)u.ReservedOutputTokens),
             "Odhad používa celý pripravený text. Server overí počet tokenov pred plateným volaním.",
             documents.Select(d => new ResearchPlanDocument(d.Document.Id, d.Document.RelativePath, d.Individual, IsComplete(d, retry), d.TextBytes)).ToArray(),
             planUnits, units.Count, documents.Sum(d => IsComplete(d, retry) ? d.TextBytes : 0L), savedBytes, outstanding);

@@ -33,6 +33,7 @@ public sealed class ResearchTests(ModelStandIn stub) : IClassFixture<ModelStandI
         var selection = ResearchCase.All(project);
         using var model = stub.Model();
         var plan = ResearchWorkflow.PlanWhole(paths, selection, model.ModelName, 32_000, false);
+        Assert.Equal(plan.Units.Sum(unit => (long)unit.EstimatedOutputTokens), plan.OutputTokenBudget);
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => ResearchWorkflow.BuildWholeAsync(
             paths, selection, model, 32_000, new string('0', 64), default, _ => { }, false));
