@@ -601,7 +601,7 @@ internal static class UserKnowledge
             }
             else return false;
         }
-        return !fact.History[^1].Archived || fact.History.Count < MaxRevisions;
+        return fact.History[^1].Archived || fact.History.Count < MaxRevisions;
     }
 
     /// <summary>

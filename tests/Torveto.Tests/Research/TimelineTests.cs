@@ -92,5 +92,11 @@ public sealed class TimelineTests(ModelStandIn stub) : IClassFixture<ModelStandI
             ResearchWorkflow.ReadTimeline(paths, null).Events[0] is var e ? new(e.Key!, e.DocumentId, e.SourceSha256) : null, true).Findings[0];
         var taken = UserKnowledge.ImportResearchFinding(paths, group.Id, finding, Local, true, default);
         Assert.Equal(finding.Citation.Quote, taken.Link.Quote);
+
+        // The last free revision archives the fact, and the facts file stays readable.
+        for (var revision = 2; revision < UserKnowledge.MaxRevisions - 1; revision++)
+            UserKnowledge.Update(paths, fact.Id, revision, "edit", Local, $"Zmluva, revízia {revision}.");
+        UserKnowledge.Update(paths, fact.Id, UserKnowledge.MaxRevisions - 1, "archive", Local);
+        Assert.True(UserKnowledge.Read(paths).Facts.Single(item => item.Id == fact.Id).Archived);
     }
 }
