@@ -47,7 +47,7 @@ internal static class WholeDocumentSupportReview
             // The fit test includes the candidate claim. On overflow the current batch is reviewed
             // and cleared, and a claim too large even on its own is skipped, so it is never
             // accepted.
-            if (!context.Fits(Instructions, Payload([.. batch, claim]), Schema))
+            if (batch.Count >= 8 || !context.Fits(Instructions, Payload([.. batch, claim]), Schema))
             {
                 await ReviewBatchAsync();
                 batch.Clear();
