@@ -267,19 +267,19 @@ internal sealed class OllamaModelManagement
                 _ => "Ollama nepotvrdila sťahovanie modelu. Skontroluj službu a pripojenie."
             };
         }
-        catch (Exception error2) when (error2 is InvalidOperationException
+        catch (Exception exception) when (exception is InvalidOperationException
             or JsonException or IOException)
         {
             status = "failed";
             error = "Ollama nepotvrdila dokončenie. Skontroluj spojenie, voľné miesto na disku a skús to znova.";
         }
-        catch (Exception error2)
+        catch (Exception exception)
         {
             // Unexpected errors are logged by type name only and keep the generic failure text set
             // at the start.
             logger?.LogWarning(
                 "Ollama model download {JobId} failed with {ErrorType}.",
-                job.View.Id, error2.GetType().Name);
+                job.View.Id, exception.GetType().Name);
         }
         finally
         {
