@@ -90,8 +90,7 @@ internal sealed class EssProjectChats
                 // semaphore and the model run can both be long.
                 reauthorize();
                 var history = identities.ReadPrivateChatTurnsAs(user, project, chat, 2);
-                var verified = ess.OpenProject(account, caseId, ct);
-                var projectRoot = verified.Project;
+                var projectRoot = ess.OpenProject(account, caseId, ct).Project;
                 if (projectRoot is null || projectRoot.Documents.Count == 0)
                     throw new ArgumentException("Spis zatiaľ nemá listinu s vyhľadateľným textom.");
 

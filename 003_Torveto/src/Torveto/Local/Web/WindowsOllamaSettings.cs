@@ -213,7 +213,7 @@ internal sealed partial class WindowsOllamaSettings
             return CreateConnection(request.Mode, request.Url, null, request.Port);
         // The URL is parsed first without a token, only so its address can be compared with the
         // current one.
-        var previewed = OllamaConnection.Office(request.Url ?? "", (string?)null);
+        var previewed = OllamaConnection.Office(request.Url ?? "", null);
         // Asking to clear the token and supplying a new one at the same time is ambiguous, so the
         // request is rejected.
         if (request.ClearToken && !string.IsNullOrEmpty(request.Token))
