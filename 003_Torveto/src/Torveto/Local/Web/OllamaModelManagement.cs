@@ -171,7 +171,7 @@ internal sealed class OllamaModelManagement
         string model, string expectedDigest, Func<string, IDisposable> reserve, CancellationToken ct)
     {
         var connection = RequireEditableLocal(profile);
-        if (model is null || model.Length > MaxTrackedLayers
+        if (model is null || model.Length > 256
             || !OllamaClient.IsSupportedLocalModelName(model))
             throw new ArgumentException("Vyber nainštalovaný model.");
         IDisposable lease;
