@@ -13,7 +13,7 @@ using Torveto.Local.Online;
 
 namespace Torveto.Local.Access;
 
-// ID 1.2.2-1.2.4: sequential Justice sessions and browse inventories, no disk leases.
+// Sequential Justice sessions and browse inventories, no disk leases.
 public sealed class JusticeSessions : IDisposable
 {
     /// <summary>
@@ -92,7 +92,7 @@ public sealed class JusticeSessions : IDisposable
             entries.Remove(key, out old);
             entries.Add(key, current);
         }
-        // ID 1.2.4: retire any older HTTP bearer immediately.
+        // Retire any older HTTP bearer immediately.
         Retire(old);
         IJusticeClient? client = null;
         var published = false;
