@@ -211,8 +211,8 @@ public sealed class WindowsPairingService {
         // The session service looks the Windows identity up again and requires it to resolve to
         // this user with product access; if not, it throws UnauthorizedAccessException instead of
         // returning a result.
-        var protect = sessions.StartFromVerifiedIdentity(windows, userId.Value);
-        return new(WindowsPairingStatus.SignedIn, protect, profileStatus: profileStatus,
+        var sessionToken = sessions.StartFromVerifiedIdentity(windows, userId.Value);
+        return new(WindowsPairingStatus.SignedIn, sessionToken, profileStatus: profileStatus,
             usageStatusCode: usage);
     }
 

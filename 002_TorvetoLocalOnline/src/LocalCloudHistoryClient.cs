@@ -244,9 +244,9 @@ public sealed class LocalCloudHistoryClient : IDisposable
                 || thread.CreatedVia != "local"
                 || thread.Archived != archived
                 || !LocalCloudThreadId.TryParse(
-                    thread.ThreadId, out var threadProject, out var thread_chat)
+                    thread.ThreadId, out var threadProject, out var threadChat)
                 || threadProject != project
-                || thread_chat != thread.ChatId)
+                || threadChat != thread.ChatId)
             || page.Threads.Select(thread => thread.ThreadId).Distinct(StringComparer.Ordinal).Count()
                 != page.Threads.Length
             || (after != null

@@ -740,11 +740,11 @@ public sealed class IdentityStore
     /// </summary>
     private static void RequireProjectOwner(SqliteConnection c, SqliteTransaction tx, Guid project, Guid actor)
     {
-        using var o = Command(c, tx, """
+        using var command = Command(c, tx, """
             SELECT 1 FROM memberships m JOIN users u ON u.id=m.user_id JOIN projects p ON p.id=m.project_id
             WHERE m.project_id=$project AND m.user_id=$user AND m.role=3 AND u.active=1 AND p.archived=0
             """, ("$project", Id(project)), ("$user", Id(actor)));
-        if (o.ExecuteScalar() is null) throw new UnauthorizedAccessException("Project not available.");
+        if (command.ExecuteScalar() is null) throw new UnauthorizedAccessException("Project not available.");
     }
 
     /// <summary>
