@@ -14,7 +14,7 @@ public static class WindowsIdentityBinding
             if (!identity.IsAuthenticated || identity.IsAnonymous || identity.IsSystem || identity.IsGuest)
                 return null;
             SecurityIdentifier? sid = identity.User;
-            return sid is null ? null : new ExternalIdentity("urn:torveto-local:windows-sid:v1", sid.Value);
+            return sid is null ? null : new ExternalIdentity(ExternalIdentityKinds.WindowsSidIssuer, sid.Value);
         }
         catch (Exception exception) when (exception is System.Security.SecurityException or UnauthorizedAccessException or InvalidOperationException)
         {
