@@ -104,7 +104,7 @@ public sealed class LegacyDesktopPairingClient : IDisposable
         if (response.StatusCode != HttpStatusCode.OK) throw new HttpRequestException("Testovací server odmietol párovanie.", null, response.StatusCode);
         // This rejects an oversized declared length before any bytes are read; the loop below
         // still enforces the cap when the header is missing.
-        long? length = response.Content.Headers.ContentLength; if (length > MaxResponse) throw new InvalidDataException("Odpoveď párovania je príliš veľká.");
+        if (response.Content.Headers.ContentLength > MaxResponse) throw new InvalidDataException("Odpoveď párovania je príliš veľká.");
         await using var stream = await response.Content.ReadAsStreamAsync(ct);
         using var buffer = new MemoryStream();
         byte[] chunk = new byte[4096];
