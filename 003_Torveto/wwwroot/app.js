@@ -622,7 +622,7 @@ const Casework = (() => {
     for (const f of KnowledgeFilters.facts(state.facts.facts).filter(f => !group || f.groupId === group)) {
       const row = mk("div", "", { className: "statement" });
       const out = mk("div", "", { className: "source" });
-      row.append(ProductKnowledgeReView.Selection.box(f), ` ${f.currentText}`,
+      row.append(KnowledgeReview.Selection.box(f), ` ${f.currentText}`,
         mk("em", ` (revízia ${f.revision}${f.archived ? ", archivovaný" : ""}${f.groupId ? `, skupina ${groups[f.groupId]}` : ""})`),
         f.link ? mk("div", `${f.link.relation === "contradicts" ? "odporuje" : "súvisí"}: „${f.link.quote}“ — ${f.link.relativePath}` +
           (f.sourceCurrent ? "" : " (zdroj sa zmenil)"), { className: "source" }) : "",
@@ -642,7 +642,7 @@ const Casework = (() => {
   }
   const groupChange = body => post(base("/knowledge/user-facts/groups/change"), { expectedRevision: state.facts.groupsRevision, ...body })
     .then(() => { show($("uStatus"), "Skupiny sú uložené."); return loadFacts(); });
-  const factPicks = () => ProductKnowledgeReView.Selection.ids();
+  const factPicks = () => KnowledgeReview.Selection.ids();
   // Shows the chosen document's passages; the text marked in one of them becomes the fact's quote.
   async function passages() {
     const id = $("uDoc").value, sha = state.files.find(f => f.id === id)?.sha256;
@@ -664,7 +664,7 @@ const Casework = (() => {
     state.shown = [];
     for (const id of ["xStatus", "rStatus", "tStatus", "kStatus", "uStatus"]) show($(id), "");
     editing = link = plan = null;
-    ProductKnowledgeReView.Selection.marked.clear();
+    KnowledgeReview.Selection.marked.clear();
     $("rRun").disabled = true;
     const source = document.querySelector("#models, .models:not(#xModel)");
     if (source && !$("xModel").options.length) for (const o of source.options) $("xModel").append(mk("option", o.textContent));

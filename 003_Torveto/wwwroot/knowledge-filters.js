@@ -14,7 +14,7 @@ const KnowledgeFilters = {
   keep(f, kind, text, state, id) {
     const q = (f.query || "").toLowerCase();
     return (f.type === "all" || f.type === kind) && (f.state === "all" || f.state === state)
-      && (f.scope === "all" || ProductKnowledgeReView.Selection.has(id)) && (!q || text.toLowerCase().includes(q));
+      && (f.scope === "all" || KnowledgeReview.Selection.has(id)) && (!q || text.toLowerCase().includes(q));
   },
   apply(proposals) {
     const f = this.form();

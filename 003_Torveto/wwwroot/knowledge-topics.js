@@ -4,7 +4,7 @@
  * them asked as the first message of a new local chat.
  */
 "use strict";
-const ProductKnowledgeReView = { Selection: {
+const KnowledgeReview = { Selection: {
   marked: new Map(),
   box(fact) {
     return Object.assign(document.createElement("input"), { type: "checkbox", checked: this.marked.has(fact.id),
@@ -21,4 +21,4 @@ const ProductKnowledgeReView = { Selection: {
     await loadChats();
   }
 } };
-$("uAsk").onclick = () => ProductKnowledgeReView.Selection.ask($("uQuestion").value).catch(e => show($("uStatus"), e.message, true));
+$("uAsk").onclick = () => KnowledgeReview.Selection.ask($("uQuestion").value).catch(e => show($("uStatus"), e.message, true));
