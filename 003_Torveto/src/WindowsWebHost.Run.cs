@@ -1,8 +1,9 @@
 /*
- * Helpers of the Windows host's Run (WindowsWebHost.2.cs) that its routes call besides the
- * handlers of the host scope (WindowsWebHost.3/.4/.5): pages from wwwroot, session and admin
- * answers, the account profile, the end of a session, the court-portal reads that fill the local
- * ESS store, the offline case lists, and the Ollama installation check through winget.
+ * Helpers of the Windows host's Run (WindowsWebHost.Startup.cs) that its routes call besides the
+ * handlers of the host scope (WindowsWebHost.ScopeHandlers/.EssHandlers/.ScopeGuards): pages from
+ * wwwroot, session and admin answers, the account profile, the end of a session, the court-portal
+ * reads that fill the local ESS store, the offline case lists, and the Ollama installation check
+ * through winget.
  */
 using System.Diagnostics;
 using Torveto.Local.Identity;

@@ -1,9 +1,9 @@
 /*
- * Joins the handlers of WindowsWebHost.4 to the host scope of the running Windows host and adds
- * the scope's cloud steps its endpoints call. The ESS handlers are static: they reach the scope
- * that Run stores in activeScope through the members below, each of which reads it, so a handler
- * called before Run has set it fails with InvalidOperationException. Cloud work checks the project,
- * gets a session for the caller's cloud account and validates the local session and the
+ * Joins the handlers of WindowsWebHost.EssHandlers to the host scope of the running Windows host
+ * and adds the scope's cloud steps its endpoints call. The ESS handlers are static: they reach the
+ * scope that Run stores in activeScope through the members below, each of which reads it, so a
+ * handler called before Run has set it fails with InvalidOperationException. Cloud work checks the
+ * project, gets a session for the caller's cloud account and validates the local session and the
  * registered connection before and after the remote call; a replaced, expired or refused session
  * becomes a retry or status reply, as in CloudDevicesAsync.
  */

@@ -36,7 +36,7 @@ public sealed class PageFilesTests
             names.Add(Path.GetRelativePath(served, file.FileName).Replace('\\', '/'));
         Assert.Contains("dialogs.js", names);
         // The pages the host's routes serve through PageFile, as its Run maps them.
-        var run = File.ReadAllText(Path.Combine(output, "..", "..", "..", "src", "WindowsWebHost.2.cs"));
+        var run = File.ReadAllText(Path.Combine(output, "..", "..", "..", "src", "WindowsWebHost.Startup.cs"));
         foreach (Match match in Regex.Matches(run, "PageFile\\(\"([^\"]+)\"\\)"))
             names.Add(match.Groups[1].Value);
         Assert.Contains("prirucka.html", names);

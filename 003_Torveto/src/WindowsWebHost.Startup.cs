@@ -250,8 +250,9 @@ internal static partial class WindowsWebHost
         using var legacyPairing = pairingMode == "legacy-test"
             ? new LegacyDesktopPairingClient()
             : null;
-        // The shared state of this run (HostScope, WindowsWebHost.3.cs): its usage report and cloud
-        // connection become the pairing callbacks, and the handlers of WindowsWebHost.4/.5 read it.
+        // The shared state of this run (HostScope, WindowsWebHost.ScopeHandlers.cs): its usage
+        // report and cloud connection become the pairing callbacks, and the handlers of
+        // WindowsWebHost.EssHandlers/.ScopeGuards read it.
         var scope = new HostScope
         {
             pilotOwnership = pilotOwnership, localProjects = localProjects, essSettings = essSettings,
@@ -348,7 +349,8 @@ internal static partial class WindowsWebHost
             origin);
         (scope.cloudQuestions, scope.cloudResearch, scope.cloudConnections) =
             (cloudQuestions, cloudResearch, cloudConnections);
-        // The static ESS handlers of WindowsWebHost.4 reach this run's state through activeScope.
+        // The static ESS handlers of WindowsWebHost.EssHandlers reach this run's state through
+        // activeScope.
         activeScope = scope;
         // A ready handle exists only in a packaged serving instance, so unpackaged runs skip this
         // signaling entirely.
@@ -396,11 +398,11 @@ internal static partial class WindowsWebHost
         app.UseAuthentication();
         // Gate for every path under /api. The segment match ignores case, so /API/x matches while
         // /apiary does not. The caller's Windows identity and its external identity are kept in
-        // HttpContext.Items, where the guards of WindowsWebHost.4/.5 read them; a request without
-        // a usable Windows identity gets 401 and never reaches routing. GateAsync then asks for
-        // the session of X-Torveto-Session (all but sign-in and pairing) and turns what the
-        // handlers throw into the first commit's answers (Failure). Paths outside /api pass
-        // through untouched.
+        // HttpContext.Items, where the guards of WindowsWebHost.EssHandlers/.ScopeGuards read them;
+        // a request without a usable Windows identity gets 401 and never reaches routing. GateAsync
+        // then asks for the session of X-Torveto-Session (all but sign-in and pairing) and turns
+        // what the handlers throw into the first commit's answers (Failure). Paths outside /api
+        // pass through untouched.
         app.Use(async (context, next) =>
         {
             if (!context.Request.Path.StartsWithSegments("/api", StringComparison.OrdinalIgnoreCase))
