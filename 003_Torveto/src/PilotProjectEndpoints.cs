@@ -26,9 +26,8 @@ static class PilotProjectEndpoints
         // between ResearchEndpoints and the first-question handler further down.
         UserKnowledgeEndpoints.Map(app);
         ResearchEndpoints.Map(app, essTimelineRegistry);
-        // Named document sets from the brief's required document filter are
-        // project data, not browser preferences: every client must see the same
-        // saved selections for one Core project.
+        // Named document sets are project data, not browser preferences: every
+        // client must see the same saved selections for one Core project.
         var selections = app.MapGroup("/api/projects/{id}/document-selections").AddEndpointFilter<ProjectOperationFilter>();
         selections.MapGet("", (string id, LocalStore store) => store.DocumentSelections(id));
         // ExpectedRevision and the request's cancellation token go to SaveSelection unchanged, and

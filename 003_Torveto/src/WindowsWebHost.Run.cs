@@ -50,7 +50,7 @@ internal static partial class WindowsWebHost
 
     /// <summary>
     /// Paths under /api that open without a session: the Windows sign-in, pairing (which links the
-    /// account whose licence a later sign-in needs) and the first commit's /api/session/pairings.
+    /// account whose licence a later sign-in needs) and /api/session/pairings.
     /// </summary>
     private static bool SessionFree(PathString path) =>
         path.Equals("/api/windows/login", StringComparison.OrdinalIgnoreCase)
@@ -72,9 +72,9 @@ internal static partial class WindowsWebHost
     }
 
     /// <summary>
-    /// Run's /api gate after the Windows identity (the first commit's SessionPath): every path but
-    /// the session-free ones needs a session, whose user becomes the ProjectModeActor the project
-    /// routes record; then a handler's failure gets its answer (Failure) once, here.
+    /// Run's /api gate after the Windows identity: every path but the session-free ones needs a
+    /// session, whose user becomes the ProjectModeActor the project routes record; then a handler's
+    /// failure gets its answer (Failure) once, here.
     /// </summary>
     internal static async Task GateAsync(HttpContext context, SessionRegistry sessions, IdentityStore identities, Func<Task> next)
     {
@@ -92,12 +92,11 @@ internal static partial class WindowsWebHost
     }
 
     /// <summary>
-    /// The first commit's answers to a handler's failure: a refusal is "sign in with Windows" only
-    /// while no session stands, else 403 (a court portal or folder that refused); 400 with the
-    /// message for bad input (a missing folder too, as in pilot mode), 409 for a state conflict (a
-    /// model conflict with its code), 502 for a server that failed or answered badly, a problem
-    /// with Slovak text on cancellation, 404 for an unknown id. Other failures stay as they are
-    /// (null).
+    /// The answers to a handler's failure: a refusal is "sign in with Windows" only while no
+    /// session stands, else 403 (a court portal or folder that refused); 400 with the message for
+    /// bad input (a missing folder too, as in pilot mode), 409 for a state conflict (a model
+    /// conflict with its code), 502 for a server that failed or answered badly, a problem with
+    /// Slovak text on cancellation, 404 for an unknown id. Other failures stay as they are (null).
     /// </summary>
     internal static IResult? Failure(Exception error, bool signedIn) => error switch
     {

@@ -216,7 +216,7 @@ internal static partial class WindowsWebHost
         }
         internal Task<IResult> WithCloudProjectAsync<T>(string id, HttpContext ctx, Func<Torveto.Local.Online.LocalCloudSession, Guid, Action, System.Threading.CancellationToken, Task<T>> read, bool capability = false, bool historyOnly = false)
         {
-            // Forwards to CloudReadAsync with binding required, and replaces the second callback
+            // Forwards to WithCloudOwnerAsync with binding required, and replaces the second callback
             // argument with the history project id of the local project `id`.
             return WithCloudOwnerAsync(id, ctx, (session, _, validate, token) => read(session, localProjects.Get(id).HistoryProjectId, validate, token), requireBinding: true, capability: capability, historyOnly: historyOnly);
         }

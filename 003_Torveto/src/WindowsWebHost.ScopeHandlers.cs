@@ -233,9 +233,8 @@ internal static partial class WindowsWebHost
                 return null;
             var actorId = RequireSession(ctx).Item2;
             var actorMode = this.offline!.EssMode(actorId);
-            // The ESS account is looked up only when the actor's access mode is not Unavailable.
-            // With no account the result is null, and the mode being Authenticated is passed on as
-            // a flag.
+            // The ESS account is looked up only when the actor's access mode is not None. With no
+            // account the result is null, and the mode being FirstPage is passed on as a flag.
             var actorAccount = actorMode != Torveto.Local.Access.EssAccessMode.None
                 ? this.offline.EssAccount(actorId) : null;
             return actorAccount is { } account

@@ -401,8 +401,8 @@ internal static partial class WindowsWebHost
         // HttpContext.Items, where the guards of WindowsWebHost.EssHandlers/.ScopeGuards read them;
         // a request without a usable Windows identity gets 401 and never reaches routing. GateAsync
         // then asks for the session of X-Torveto-Session (all but sign-in and pairing) and turns
-        // what the handlers throw into the first commit's answers (Failure). Paths outside /api
-        // pass through untouched.
+        // what the handlers throw into their answers (Failure). Paths outside /api pass through
+        // untouched.
         app.Use(async (context, next) =>
         {
             if (!context.Request.Path.StartsWithSegments("/api", StringComparison.OrdinalIgnoreCase))
