@@ -68,7 +68,7 @@ internal sealed class CloudProjectResearch(LocalStore store,JobQueue jobs,CloudR
    policy.OutputPricePerMillion<0||policy.SecondsPerCallMin<1||policy.SecondsPerCallMax<policy.SecondsPerCallMin||policy.SecondsPerCallMax>120)
    throw new InvalidDataException("Neplatné parametre cloudového odhadu.");
   decimal input=0,output=0;
-  long docBytesMax=plan.Units.Sum(u=>u.InputBytes);
+  long documentBytes=plan.Units.Sum(u=>u.InputBytes);
   foreach(ResearchPlanUnit u in plan.Units)
   {long sent=Math.Min(policy.WholeMaxInputTokens,u.InputBytes+4096L);int summaryTokens=u.DocumentIds.Count*4096;bool longRate=sent>272000;
    input+=(decimal)u.EstimatedInputTokens*policy.InputPricePerMillion;
@@ -78,10 +78,10 @@ internal sealed class CloudProjectResearch(LocalStore store,JobQueue jobs,CloudR
   }
   // The with expression copies the plan, so setting Cloud leaves PlanResearch's result untouched.
   // Totals are divided by a million and rounded to six decimals. The byte ceiling is
-  // min(2×docBytesMax + 8192×calls, 9437184×calls), the time range is calls × min or max seconds,
+  // min(2×documentBytes + 8192×calls, 9437184×calls), the time range is calls × min or max seconds,
   // and the quote expires in 15 minutes.
   ResearchPlan quoted=plan with{};quoted.Cloud=new(policy.PolicyId,policy.Model,policy.Currency,decimal.Round(input/1000000,6),decimal.Round(output/1000000,6),
-   docBytesMax,Math.Min(docBytesMax*2+plan.GenerationCalls*8192,plan.GenerationCalls*9437184L),plan.GenerationCalls*(long)policy.SecondsPerCallMin,
+   documentBytes,Math.Min(documentBytes*2+plan.GenerationCalls*8192,plan.GenerationCalls*9437184L),plan.GenerationCalls*(long)policy.SecondsPerCallMin,
    plan.GenerationCalls*(long)policy.SecondsPerCallMax,DateTime.UtcNow.AddMinutes(15),policy.SecondsPerCallMin,policy.SecondsPerCallMax,policy.StoreResponses,policy.PromptVersion);
   quoted.EstimateNote="Po potvrdení sa odošle celý pripravený text dokumentov zaradených do plánu. Horný odhad zahŕňa rezervu na výstup a dlhý kontext nad 272 000 vstupných tokenov. Torveto účtuje skutočnú spotrebu podľa tarify. Čas sa pri dlhých dokumentoch môže predĺžiť.";return quoted;}
 }

@@ -305,7 +305,7 @@ internal sealed class EssLocalStore(string root, object? storageGate = null)
             var existing = ReadDocuments(folder, caseId).SingleOrDefault(item => item.Id == documentId) ?? throw new KeyNotFoundException();
             // Fast path: a recorded name that still resolves to an existing regular file is reused
             // without downloading.
-            if (existing.FileName is { } fileName && RegularFile(folder, fileName) is { } existinginFile) return existinginFile.FullName;
+            if (existing.FileName is { } fileName && RegularFile(folder, fileName) is { } existingFile) return existingFile.FullName;
         }
         // The temp file sits in the account directory, next to the case folder, so the final
         // File.Move is a rename on the same volume.

@@ -1201,7 +1201,7 @@ sealed partial class JobQueue(LocalStore store, ChatStore chats,
                     // snapshot.
                     var generationModel = (cloudFactory?.Invoke() ??
                         ResearchModelFactory?.Invoke(modelName) ?? CreateOllama(modelName, profile));
-                    using var reviewModel = generationModel as IDisposable;
+                    using var ownedGenerationModel = generationModel as IDisposable;
                     result = wholeInputLimit is { } wholeLimit
                         ? await ResearchWorkflow.BuildWholeAsync(
                             paths, documents, generationModel, wholeLimit,

@@ -159,14 +159,14 @@ static class PilotProjectEndpoints
             // OpenPrepared returns the memory and also outputs the prepared project. The memory
             // supplies the project id, Changes and PreviousSnapshotPreserved; the prepared project
             // supplies files, metadata, scan issues and document counts.
-            var memory = ProjectMemory.OpenPrepared(paths, out var project2);
+            var memory = ProjectMemory.OpenPrepared(paths, out var prepared);
             var status = ProjectInitializer.GetStatus(paths);
             KnowledgeCoverage? coverage = null;
             string? knowledgeCoverageWarning = null;
             // Only IO and access failures are turned into a warning; coverage then stays null and
             // the warning is sent beside it, while any other exception still fails the whole
             // request.
-            try { coverage = KnowledgeWorkflow.GetCoverage(paths, project2, memory.ProjectId); }
+            try { coverage = KnowledgeWorkflow.GetCoverage(paths, prepared, memory.ProjectId); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 knowledgeCoverageWarning =
@@ -180,8 +180,8 @@ static class PilotProjectEndpoints
                 // Whole-document reports read the complete approved document
                 // profiles; profile reports read the profile index.
                 researchCoverage = ResearchCoverage.From(project.Mode == 3
-                    ? ResearchWorkflow.ReadWhole(project2, memory.ProjectId)
-                    : ResearchWorkflow.ReadProfiles(project2, memory.ProjectId));
+                    ? ResearchWorkflow.ReadWhole(prepared, memory.ProjectId)
+                    : ResearchWorkflow.ReadProfiles(prepared, memory.ProjectId));
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
@@ -193,18 +193,18 @@ static class PilotProjectEndpoints
             {
                 project,
                 initialization = status,
-                readiness = ProjectReadiness.From(project2, status),
+                readiness = ProjectReadiness.From(prepared, status),
                 knowledgeCoverage = coverage,
                 knowledgeCoverageIssue = knowledgeCoverageWarning,
                 researchCoverage,
                 researchCoverageIssue = researchCoverageWarning,
-                files = project2.Files,
-                metadata = project2.Metadata,
-                scanIssues = project2.ScanIssues,
+                files = prepared.Files,
+                metadata = prepared.Metadata,
+                scanIssues = prepared.ScanIssues,
                 changes = memory.Changes,
                 memory.PreviousSnapshotPreserved,
-                preparedDocuments = project2.Documents.Count,
-                passages = project2.PassageCount
+                preparedDocuments = prepared.Documents.Count,
+                passages = prepared.PassageCount
             });
         });
         // Initialization is queued with object as its result type and JobQueue.Prepare as the
@@ -380,8 +380,8 @@ static class PilotProjectEndpoints
             // The same check before and after the filter brackets the read of prepared data, so
             // results from a project that began reinitializing are never returned.
             if (queue.IsInitializing(id)) throw new InvalidOperationException("Projekt sa inicializuje. Počkaj na dokončenie.");
-            var memory = TxtProject.OpenPrepared(paths);
-            var filtered = DocumentFiltering.Apply(memory, filter);
+            var prepared = TxtProject.OpenPrepared(paths);
+            var filtered = DocumentFiltering.Apply(prepared, filter);
             ResearchCoverage? researchCoverage = null;
             string? researchCoverageWarning = null;
             try
@@ -389,8 +389,8 @@ static class PilotProjectEndpoints
                 // Whole-document reports read the complete approved profiles;
                 // profile reports read the index. Both are plain reads.
                 researchCoverage = ResearchCoverage.From(project.Mode == 3
-                    ? ResearchWorkflow.ReadWhole(memory, project.CoreProjectId)
-                    : ResearchWorkflow.ReadProfiles(memory, project.CoreProjectId));
+                    ? ResearchWorkflow.ReadWhole(prepared, project.CoreProjectId)
+                    : ResearchWorkflow.ReadProfiles(prepared, project.CoreProjectId));
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
@@ -403,15 +403,15 @@ static class PilotProjectEndpoints
             return Results.Ok(new
             {
                 files = filtered,
-                allFiles = memory.Files,
-                metadata = memory.Metadata,
+                allFiles = prepared.Files,
+                metadata = prepared.Metadata,
                 initialization = status,
                 researchCoverage,
                 researchCoverageIssue = researchCoverageWarning,
-                readiness = ProjectReadiness.From(memory, status),
-                totalFiles = memory.Files.Count,
-                searchableDocuments = memory.Documents.Count,
-                scanIssues = memory.ScanIssues
+                readiness = ProjectReadiness.From(prepared, status),
+                totalFiles = prepared.Files.Count,
+                searchableDocuments = prepared.Documents.Count,
+                scanIssues = prepared.ScanIssues
             });
         });
         // Three optional query values pick the response shape: none returns passages only;

@@ -232,10 +232,10 @@ internal static partial class WindowsWebHost
         }
         if (LocalStore.PathExists(idPath))
         {
-            using FileStream identityFile = File.OpenRead(idPath);
-            using StreamReader reader = new(identityFile);
+            using FileStream idFile = File.OpenRead(idPath);
+            using StreamReader reader = new(idFile);
             // The file size is bounded to 1–1024 bytes before any content is read.
-            if (identityFile.Length <= 0 || identityFile.Length > 1024)
+            if (idFile.Length <= 0 || idFile.Length > 1024)
             {
                 throw new InvalidDataException("Neplatná veľkosť ID inštalácie.");
             }
@@ -258,14 +258,14 @@ internal static partial class WindowsWebHost
         {
             throw new IOException("Existujúce úložisko nemá installation.id.");
         }
-        string identity = Guid.NewGuid().ToString("N");
+        string installationId = Guid.NewGuid().ToString("N");
         // Writes to a uniquely named temp file and then moves it, so installation.id never appears
         // half-written. The finally block removes the temp file if the write or move fails.
         string pending = Path.Combine(directory,
             $"installation-{Guid.NewGuid():N}.tmp");
         try
         {
-            File.WriteAllText(pending, identity);
+            File.WriteAllText(pending, installationId);
             File.Move(pending, idPath);
         }
         finally
@@ -273,6 +273,6 @@ internal static partial class WindowsWebHost
             if (File.Exists(pending)) File.Delete(pending);
         }
         InitializeState(identityPath, cachePath);
-        return identity;
+        return installationId;
     }
 }

@@ -23,7 +23,7 @@ internal static class ProjectEssProvenance
         var origin = project.EssOrigin;
         // NumberStyles.None accepts digits only, so "42" parses but " 42" or "-42" fails and
         // yields null.
-        if (origin is not { Kind: "justice", JusticeId: { } userCase }
+        if (origin is not { Kind: "justice", JusticeId: { } justiceId }
             || origin.AccountId != account
             || !long.TryParse(origin.CaseId, NumberStyles.None, CultureInfo.InvariantCulture,
                 out var caseId))
@@ -33,9 +33,9 @@ internal static class ProjectEssProvenance
             // With a first-page-only listing, the case must appear on that page;
             // otherwise nothing is returned.
             if (firstPageOnly
-                    && !local.CaseList(owner, userCase, true).Cases.Any(c => c.Id == caseId))
+                    && !local.CaseList(owner, justiceId, true).Cases.Any(c => c.Id == caseId))
                 return null;
-            var page = local.Documents(owner, userCase, caseId, firstPageOnly);
+            var page = local.Documents(owner, justiceId, caseId, firstPageOnly);
             if (string.IsNullOrWhiteSpace(page.Folder)
                 || !SameFolder(project.Folder, page.Folder))
                 return null;

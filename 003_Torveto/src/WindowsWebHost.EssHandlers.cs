@@ -67,10 +67,10 @@ internal static partial class WindowsWebHost
 
     private static IResult CreateCurrentUserProject(long caseId, HttpContext ctx)
     {
-        (string Pairing, Guid Owner) info = RequireJusticeSession(ctx);
+        (string Token, Guid Owner) info = RequireJusticeSession(ctx);
         // A pairing with no current justice user is treated as unauthorized; the user's Id then
         // fills the justiceId position for the Trial check and for project creation.
-        var user = justiceSessions!.CurrentUser(info.Pairing) ?? throw new UnauthorizedAccessException();
+        var user = justiceSessions!.CurrentUser(info.Token) ?? throw new UnauthorizedAccessException();
         RequireProject(EssStorage(ctx).Local, info.Owner, user.Id, caseId);
         return CreateEssProject(ctx, info.Owner, user.Id, caseId);
     }
@@ -95,9 +95,9 @@ internal static partial class WindowsWebHost
 
     private static IResult ListWorkspaceProjects(HttpContext ctx)
     {
-        (string Pairing, Guid Owner) info = RequireOfflineSession(ctx);
+        (string Token, Guid Owner) info = RequireOfflineSession(ctx);
         // Every listed project appears in the result; the links only add a label.
-        var active = projects!.ListProjects(info.Pairing, false);
+        var active = projects!.ListProjects(info.Token, false);
         // Without an ESS account the dictionary stays empty, so every essLabel is null;
         // ToDictionary throws if two links share a ProjectId.
         var links = offline!.EssAccount(info.Owner) is { } accountId
@@ -236,7 +236,7 @@ internal static partial class WindowsWebHost
 
     private static IResult ReadEssStatus(HttpContext ctx)
     {
-        (string Pairing, Guid Owner) info = RequireOfflineSession(ctx);
+        (string Token, Guid Owner) info = RequireOfflineSession(ctx);
         // Every outcome returns 200 with a state field, so clients branch on state; checks run in
         // the order licence, ESS account, Trial mode, then export listing.
         if (!offline!.IsAllowed(info.Owner))
@@ -333,7 +333,7 @@ internal static partial class WindowsWebHost
             null, ctx.RequestAborted));
     }
 
-    private static (string Pairing, Guid Owner) RequireAuthorizedClient(HttpContext ctx)
+    private static (string Token, Guid Owner) RequireAuthorizedClient(HttpContext ctx)
     {
         // Adds the Authorized check on top of RequireClient's licence check.
         var info = RequireClient(ctx);
@@ -341,9 +341,9 @@ internal static partial class WindowsWebHost
         return info;
     }
 
-    private static (string Pairing, Guid Owner) RequireClient(HttpContext ctx)
+    private static (string Token, Guid Owner) RequireClient(HttpContext ctx)
     {
-        (string Pairing, Guid Owner) info = RequireOfflineSession(ctx);
+        (string Token, Guid Owner) info = RequireOfflineSession(ctx);
         if (!offline!.IsAllowed(info.Owner)) throw new UnauthorizedAccessException();
         return info;
     }
@@ -360,7 +360,7 @@ internal static partial class WindowsWebHost
         }
         // The session is checked again after the modal wait, so a selected path cannot cross to another account.
         var current = RequireAuthorizedClient(ctx);
-        // Tuple equality compares both Pairing and Owner, so a session that changed during the
+        // Tuple equality compares both Token and Owner, so a session that changed during the
         // dialog is rejected.
         if (current != session) throw new UnauthorizedAccessException();
         return selected is null ? Results.NoContent() : Results.Ok(new { folder = selected });
@@ -383,9 +383,9 @@ internal static partial class WindowsWebHost
 
     private static Guid RequireEssAccount(HttpContext ctx) => RequireEssAccountInfo(ctx).Item2;
 
-    private static (string Pairing, Guid Owner) RequireEssSession(HttpContext ctx)
+    private static (string Token, Guid Owner) RequireEssSession(HttpContext ctx)
     {
-        (string Pairing, Guid Owner) info = RequireOfflineSession(ctx);
+        (string Token, Guid Owner) info = RequireOfflineSession(ctx);
         // Only mode None is rejected here; Trial gets its narrower checks in RequireProject and
         // RequireEssDocument.
         if (offline!.EssMode(info.Owner) == EssAccessMode.None) throw new UnauthorizedAccessException();

@@ -37,9 +37,9 @@ internal static partial class WindowsWebHost
     /// <summary>
     /// The session token and the local user of the request (HostScope.RequireSession).
     /// </summary>
-    private static (string Pairing, Guid Owner) RequireOfflineSession(HttpContext ctx) => Scope.RequireSession(ctx);
+    private static (string Token, Guid Owner) RequireOfflineSession(HttpContext ctx) => Scope.RequireSession(ctx);
 
-    private static (string Pairing, Guid Owner) RequireJusticeSession(HttpContext ctx) => Scope.RequireJusticeSession(ctx);
+    private static (string Token, Guid Owner) RequireJusticeSession(HttpContext ctx) => Scope.RequireJusticeSession(ctx);
 
     /// <summary>
     /// The local user and the ESS account linked to it (HostScope.RequireEssAccount).

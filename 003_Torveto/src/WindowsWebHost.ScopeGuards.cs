@@ -96,7 +96,7 @@ internal static partial class WindowsWebHost
         /// Throws UnauthorizedAccessException when ESS is disabled for the user or no account is
         /// linked; otherwise returns the session user together with the linked account.
         /// </summary>
-        internal (Guid UserId, Guid LocalUserId) RequireEssAccount(HttpContext ctx)
+        internal (Guid LocalUserId, Guid CloudUserId) RequireEssAccount(HttpContext ctx)
         {
             var session = RequireSession(ctx);
             if (offline.EssMode(session.UserId) == Torveto.Local.Access.EssAccessMode.None)

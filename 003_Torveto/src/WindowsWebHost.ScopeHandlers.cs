@@ -160,7 +160,7 @@ internal static partial class WindowsWebHost
         /// Synchronous despite the Task signature; it stores the session with the owner, proof and
         /// expiry, and null for the other two fields.
         /// </summary>
-        public Task SaveCloudSession(Guid localUser, Guid owner, string proof, DateTimeOffset expires, CancellationToken c)
+        public Task SaveCloudSession(Guid localUser, Guid owner, string proof, DateTimeOffset expires, CancellationToken ct)
         {
             lock (this.sessionGate)
                 this.cloudSessions[localUser] = new(owner, null, proof, expires, null);
@@ -212,11 +212,11 @@ internal static partial class WindowsWebHost
         /// matches the external issuer and subject, and may be null. Otherwise the session is
         /// required and its user id is returned.
         /// </summary>
-        public Guid? FindSignedInUser(ref ExternalSignIn c)
+        public Guid? FindSignedInUser(ref ExternalSignIn signIn)
         {
-            if (!c.ctx.Request.Headers.ContainsKey(SessionHeader))
-                return this.identities!.FindActiveUser(c.external.Issuer, c.external.Subject);
-            return RequireSession(c.ctx).Item2;
+            if (!signIn.ctx.Request.Headers.ContainsKey(SessionHeader))
+                return this.identities!.FindActiveUser(signIn.external.Issuer, signIn.external.Subject);
+            return RequireSession(signIn.ctx).Item2;
         }
 
         public object SessionInfo(Microsoft.AspNetCore.Http.HttpContext ctx)
