@@ -73,7 +73,7 @@ static class PilotProjectEndpoints
             }
             catch (ArgumentException ex)
             {
-                return Results.Json(new { error = ex.Message }, statusCode: 503);
+                return Results.Json(new { error = ex.Message }, statusCode: StatusCodes.Status503ServiceUnavailable);
             }
             catch (Exception ex) when (ex is HttpRequestException or InvalidOperationException
                 or System.Text.Json.JsonException or OperationCanceledException && !ct.IsCancellationRequested)
@@ -83,7 +83,7 @@ static class PilotProjectEndpoints
                 return Results.Json(new
                 {
                     error = "Ollama je nedostupná. Skontroluj nastavenú službu a obnov zoznam modelov."
-                }, statusCode: 503);
+                }, statusCode: StatusCodes.Status503ServiceUnavailable);
             }
         });
         app.MapGet("/api/projects", (LocalStore store) => store.List());
@@ -109,7 +109,7 @@ static class PilotProjectEndpoints
                 // The consent version is compared only when CloudConsent is true. A request that
                 // grants consent with any version other than the exact expected string gets 409
                 // before the queue is touched; a request without consent skips the check.
-                if (request.CloudConsent && request.CloudConsentVersion != "local-cloud-v2")
+                if (request.CloudConsent && request.CloudConsentVersion != LocalStore.CloudConsentPolicyVersion)
                 {
                     return Results.Conflict(new { error = "Rozsah cloudového spracovania sa zmenil. Obnov aplikáciu a potvrď aktuálne znenie súhlasu." });
                 }

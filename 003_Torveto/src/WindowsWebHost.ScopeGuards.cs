@@ -52,7 +52,7 @@ internal static partial class WindowsWebHost
                 // initialize the shared preview folders at the same time.
                 var result = ProjectInitializer.Initialize(paths);
                 var current = ProjectInitializer.CurrentArchives(paths).Any(item => item.RelativePath == name && item.Success);
-                return current ? Results.Ok(new { ready = true, otherFailedArchives = result.FailedArchives }) : Results.Json(new { error = "Archív sa nepodarilo bezpečne spracovať." }, statusCode: 422);
+                return current ? Results.Ok(new { ready = true, otherFailedArchives = result.FailedArchives }) : Results.Json(new { error = "Archív sa nepodarilo bezpečne spracovať." }, statusCode: StatusCodes.Status422UnprocessableEntity);
             }
         }
         /// <summary>

@@ -445,7 +445,7 @@ internal static partial class WindowsWebHost
         {
             // Answers with status 410 and a JSON error message instead of accepting a manually
             // typed code.
-            return Results.Json(new { error = "Voľné zadávanie kódu bolo nahradené overeným pripojením projektu. Obnov aplikáciu." }, statusCode: 410);
+            return Results.Json(new { error = "Voľné zadávanie kódu bolo nahradené overeným pripojením projektu. Obnov aplikáciu." }, statusCode: StatusCodes.Status410Gone);
         }
 
         internal IResult WindowsScript()

@@ -602,7 +602,7 @@ internal static partial class WindowsWebHost
                 try { saved = ollama.Save(request); }
                 catch (Exception error)
                 {
-                    return Results.Json(new { settings = OllamaStatus.Profile(ollama.Current, true), message = error.Message }, statusCode: 400);
+                    return Results.Json(new { settings = OllamaStatus.Profile(ollama.Current, true), message = error.Message }, statusCode: StatusCodes.Status400BadRequest);
                 }
                 return Results.Json(await OllamaStatus.ReadAsync(saved, true, identities.ReadDefaultModel(admin), null, context.RequestAborted));
             });
@@ -620,7 +620,7 @@ internal static partial class WindowsWebHost
                 try { return Results.Json(await OllamaInstallationAsync(ollama, action, request.ExpectedRevision, context.RequestAborted)); }
                 catch (Exception error) when (error is InvalidOperationException or System.ComponentModel.Win32Exception)
                 {
-                    return Results.Json(new { settings = OllamaStatus.Profile(ollama.Current, true), message = error.Message }, statusCode: 400);
+                    return Results.Json(new { settings = OllamaStatus.Profile(ollama.Current, true), message = error.Message }, statusCode: StatusCodes.Status400BadRequest);
                 }
             });
         // Testing previews the submitted settings without saving them and reads their model
@@ -632,7 +632,7 @@ internal static partial class WindowsWebHost
                 if (!ApplicationRequestSource.IsSameOrigin(context, origin)) return Results.Unauthorized();
                 if (WindowsAdminSession(scope, context) is not { } admin) return AdminSessionRequired();
                 try { return Results.Json(await OllamaStatus.ReadAsync(ollama.Preview(request), true, identities.ReadDefaultModel(admin), request.Model, context.RequestAborted)); }
-                catch (Exception error) { return Results.Json(new { message = error.Message }, statusCode: 400); }
+                catch (Exception error) { return Results.Json(new { message = error.Message }, statusCode: StatusCodes.Status400BadRequest); }
             });
         // The default model is kept per local user.
         app.MapGet("/api/windows/settings/default-model", (HttpContext context) =>
