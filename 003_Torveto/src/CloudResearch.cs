@@ -71,10 +71,10 @@ internal sealed class CloudProjectResearch(LocalStore store,JobQueue jobs,CloudR
   long documentBytes=plan.Units.Sum(u=>u.InputBytes);
   foreach(ResearchPlanUnit u in plan.Units)
   {long sent=Math.Min(policy.WholeMaxInputTokens,u.InputBytes+4096L);int summaryTokens=u.DocumentIds.Count*4096;bool longRate=sent>272000;
-   input+=(decimal)u.EstimatedInputTokens*policy.InputPricePerMillion;
+   input+=u.EstimatedInputTokens*policy.InputPricePerMillion;
    // The upper total prices the capped sent amount at the input rate plus the summary allowance at
    // the output rate.
-   output+=(decimal)sent*policy.InputPricePerMillion*(longRate?2m:1)+(decimal)summaryTokens*policy.OutputPricePerMillion*(longRate?1.5m:1m);
+   output+=sent*policy.InputPricePerMillion*(longRate?2m:1)+summaryTokens*policy.OutputPricePerMillion*(longRate?1.5m:1m);
   }
   // The with expression copies the plan, so setting Cloud leaves PlanResearch's result untouched.
   // Totals are divided by a million and rounded to six decimals. The byte ceiling is

@@ -209,9 +209,8 @@ static class ResearchEndpoints
         routes.MapPost("/api/projects/{id}/research/jobs", async Task<IResult> (string id, ResearchRequest request, JobQueue queue, HttpContext ctx, CancellationToken ct) =>
         {
             var snapshot = await queue.StartLocalResearchAsync(id, request, ct, OllamaStatus.RequestedRevision(ctx));
-            // The job started, so the route answers 202 with a snapshot of it. The null is cast to
-            // string to pick the Accepted overload without a location URI.
-            return Results.Accepted((string?)null, snapshot.Snapshot());
+            // The job started, so the route answers 202 with a snapshot of it and no location URI.
+            return Results.Accepted(null, snapshot.Snapshot());
         }).AddEndpointFilter<ProjectOperationFilter>();
     }
 }

@@ -84,12 +84,11 @@ internal static partial class SupportFeedbackEndpoints
     {
         // Redirects and cookies are off, pooled connections are recycled every five minutes, and
         // buffered response bodies over 4096 bytes fail with HttpRequestException.
-        var client=new HttpClient(new SocketsHttpHandler
+        return new HttpClient(new SocketsHttpHandler
         {
             AllowAutoRedirect=false,UseCookies=false,PooledConnectionLifetime=TimeSpan.FromMinutes(5)
         })
         {BaseAddress=origin,Timeout=TimeSpan.FromSeconds(35),MaxResponseContentBufferSize=4096};
-        return client;
     }
     internal static void Map(IEndpointRouteBuilder app,HttpClient client,ReadContext readContext)
     {

@@ -311,7 +311,7 @@ internal static partial class WindowsWebHost
                 app,
                 pc,
                 usage,
-                new SupportFeedbackEndpoints.DiagnosticSettings(user is null ? null : identities.ReadDefaultModel(user.Value), runtime.Connection?.Mode, runtime.Managed, runtime.Revision, runtime.Connection is null ? (bool?)null : runtime.Connection.Mode != "disabled", Directory.Exists(essSettings.Current.Folder), pairingMode));
+                new SupportFeedbackEndpoints.DiagnosticSettings(user is null ? null : identities.ReadDefaultModel(user.Value), runtime.Connection?.Mode, runtime.Managed, runtime.Revision, runtime.Connection is null ? null : runtime.Connection.Mode != "disabled", Directory.Exists(essSettings.Current.Folder), pairingMode));
             // Rechecked after all the awaits, so the context is not returned if the signed-in
             // user, or that user's bound cloud subject, changed while diagnostics were gathered.
             if (CurrentUser(ctx, external) != user) throw new UnauthorizedAccessException();
