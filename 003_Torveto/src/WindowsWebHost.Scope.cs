@@ -1,9 +1,9 @@
 /*
- * Joins the handlers of WindowsWebHost.4 to the host scope of the running Windows host and adds
- * the scope's cloud steps its endpoints call. The ESS handlers are static: they reach the scope
- * that Run stores in activeScope through the members below, each of which reads it, so a handler
- * called before Run has set it fails with InvalidOperationException. Cloud work checks the project,
- * gets a session for the caller's cloud account and validates the local session and the
+ * Joins the handlers of WindowsWebHost.EssHandlers to the host scope of the running Windows host
+ * and adds the scope's cloud steps its endpoints call. The ESS handlers are static: they reach the
+ * scope that Run stores in activeScope through the members below, each of which reads it, so a
+ * handler called before Run has set it fails with InvalidOperationException. Cloud work checks the
+ * project, gets a session for the caller's cloud account and validates the local session and the
  * registered connection before and after the remote call; a replaced, expired or refused session
  * becomes a retry or status reply, as in CloudDevicesAsync.
  */
@@ -37,9 +37,9 @@ internal static partial class WindowsWebHost
     /// <summary>
     /// The session token and the local user of the request (HostScope.RequireSession).
     /// </summary>
-    private static (string Pairing, Guid Owner) RequireOfflineSession(HttpContext ctx) => Scope.RequireSession(ctx);
+    private static (string Token, Guid Owner) RequireOfflineSession(HttpContext ctx) => Scope.RequireSession(ctx);
 
-    private static (string Pairing, Guid Owner) RequireJusticeSession(HttpContext ctx) => Scope.RequireJusticeSession(ctx);
+    private static (string Token, Guid Owner) RequireJusticeSession(HttpContext ctx) => Scope.RequireJusticeSession(ctx);
 
     /// <summary>
     /// The local user and the ESS account linked to it (HostScope.RequireEssAccount).

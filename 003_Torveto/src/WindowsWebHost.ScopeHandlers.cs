@@ -160,7 +160,7 @@ internal static partial class WindowsWebHost
         /// Synchronous despite the Task signature; it stores the session with the owner, proof and
         /// expiry, and null for the other two fields.
         /// </summary>
-        public Task SaveCloudSession(Guid localUser, Guid owner, string proof, DateTimeOffset expires, CancellationToken c)
+        public Task SaveCloudSession(Guid localUser, Guid owner, string proof, DateTimeOffset expires, CancellationToken ct)
         {
             lock (this.sessionGate)
                 this.cloudSessions[localUser] = new(owner, null, proof, expires, null);
@@ -212,11 +212,11 @@ internal static partial class WindowsWebHost
         /// matches the external issuer and subject, and may be null. Otherwise the session is
         /// required and its user id is returned.
         /// </summary>
-        public Guid? FindSignedInUser(ref ExternalSignIn c)
+        public Guid? FindSignedInUser(ref ExternalSignIn signIn)
         {
-            if (!c.ctx.Request.Headers.ContainsKey(SessionHeader))
-                return this.identities!.FindActiveUser(c.external.Issuer, c.external.Subject);
-            return RequireSession(c.ctx).Item2;
+            if (!signIn.ctx.Request.Headers.ContainsKey(SessionHeader))
+                return this.identities!.FindActiveUser(signIn.external.Issuer, signIn.external.Subject);
+            return RequireSession(signIn.ctx).Item2;
         }
 
         public object SessionInfo(Microsoft.AspNetCore.Http.HttpContext ctx)
@@ -233,9 +233,8 @@ internal static partial class WindowsWebHost
                 return null;
             var actorId = RequireSession(ctx).Item2;
             var actorMode = this.offline!.EssMode(actorId);
-            // The ESS account is looked up only when the actor's access mode is not Unavailable.
-            // With no account the result is null, and the mode being Authenticated is passed on as
-            // a flag.
+            // The ESS account is looked up only when the actor's access mode is not None. With no
+            // account the result is null, and the mode being FirstPage is passed on as a flag.
             var actorAccount = actorMode != Torveto.Local.Access.EssAccessMode.None
                 ? this.offline.EssAccount(actorId) : null;
             return actorAccount is { } account
@@ -446,7 +445,7 @@ internal static partial class WindowsWebHost
         {
             // Answers with status 410 and a JSON error message instead of accepting a manually
             // typed code.
-            return Results.Json(new { error = "Voľné zadávanie kódu bolo nahradené overeným pripojením projektu. Obnov aplikáciu." }, statusCode: 410);
+            return Results.Json(new { error = "Voľné zadávanie kódu bolo nahradené overeným pripojením projektu. Obnov aplikáciu." }, statusCode: StatusCodes.Status410Gone);
         }
 
         internal IResult WindowsScript()

@@ -52,7 +52,7 @@ internal static partial class WindowsWebHost
                 // initialize the shared preview folders at the same time.
                 var result = ProjectInitializer.Initialize(paths);
                 var current = ProjectInitializer.CurrentArchives(paths).Any(item => item.RelativePath == name && item.Success);
-                return current ? Results.Ok(new { ready = true, otherFailedArchives = result.FailedArchives }) : Results.Json(new { error = "Archív sa nepodarilo bezpečne spracovať." }, statusCode: 422);
+                return current ? Results.Ok(new { ready = true, otherFailedArchives = result.FailedArchives }) : Results.Json(new { error = "Archív sa nepodarilo bezpečne spracovať." }, statusCode: StatusCodes.Status422UnprocessableEntity);
             }
         }
         /// <summary>
@@ -96,7 +96,7 @@ internal static partial class WindowsWebHost
         /// Throws UnauthorizedAccessException when ESS is disabled for the user or no account is
         /// linked; otherwise returns the session user together with the linked account.
         /// </summary>
-        internal (Guid UserId, Guid LocalUserId) RequireEssAccount(HttpContext ctx)
+        internal (Guid LocalUserId, Guid CloudUserId) RequireEssAccount(HttpContext ctx)
         {
             var session = RequireSession(ctx);
             if (offline.EssMode(session.UserId) == Torveto.Local.Access.EssAccessMode.None)
@@ -216,7 +216,7 @@ internal static partial class WindowsWebHost
         }
         internal Task<IResult> WithCloudProjectAsync<T>(string id, HttpContext ctx, Func<Torveto.Local.Online.LocalCloudSession, Guid, Action, System.Threading.CancellationToken, Task<T>> read, bool capability = false, bool historyOnly = false)
         {
-            // Forwards to CloudReadAsync with binding required, and replaces the second callback
+            // Forwards to WithCloudOwnerAsync with binding required, and replaces the second callback
             // argument with the history project id of the local project `id`.
             return WithCloudOwnerAsync(id, ctx, (session, _, validate, token) => read(session, localProjects.Get(id).HistoryProjectId, validate, token), requireBinding: true, capability: capability, historyOnly: historyOnly);
         }
@@ -311,7 +311,7 @@ internal static partial class WindowsWebHost
                 app,
                 pc,
                 usage,
-                new SupportFeedbackEndpoints.DiagnosticSettings(user is null ? null : identities.ReadDefaultModel(user.Value), runtime.Connection?.Mode, runtime.Managed, runtime.Revision, runtime.Connection is null ? (bool?)null : runtime.Connection.Mode != "disabled", Directory.Exists(essSettings.Current.Folder), pairingMode));
+                new SupportFeedbackEndpoints.DiagnosticSettings(user is null ? null : identities.ReadDefaultModel(user.Value), runtime.Connection?.Mode, runtime.Managed, runtime.Revision, runtime.Connection is null ? null : runtime.Connection.Mode != "disabled", Directory.Exists(essSettings.Current.Folder), pairingMode));
             // Rechecked after all the awaits, so the context is not returned if the signed-in
             // user, or that user's bound cloud subject, changed while diagnostics were gathered.
             if (CurrentUser(ctx, external) != user) throw new UnauthorizedAccessException();
