@@ -166,9 +166,9 @@ internal static partial class ResearchWorkflow
 
         // Duplicate references are removed. If none remain, the profile is dropped too, so callers
         // get either both or neither.
-        var local = FindAnchoredProfileReferences(project, profile, projected, source, ct).Distinct().ToArray();
-        return local.Length != 0
-            ? new(profile, local)
+        var references = FindAnchoredProfileReferences(project, profile, projected, source, ct).Distinct().ToArray();
+        return references.Length != 0
+            ? new(profile, references)
             : new(null, Array.Empty<ResearchFindingReference>());
     }
 

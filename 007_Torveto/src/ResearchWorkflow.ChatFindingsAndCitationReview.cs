@@ -9,23 +9,23 @@ internal static partial class ResearchWorkflow
         TxtProject project, string projectId, ProjectDocument document, string text,
         string preparedHash, int limit, CancellationToken cancellationToken, Action warn)
     {
-        IReadOnlyList<ResearchChatFinding> immutable = RejectMissingProfileEvidence(
+        IReadOnlyList<ResearchChatFinding> wholeFindings = RejectMissingProfileEvidence(
             () => CurrentWholeChatFindings(project.Paths, projectId, document, preparedHash, text));
         // Section checkpoints are read only when the whole-document profile gave no findings, so a
         // valid whole profile replaces them.
-        IReadOnlyList<ResearchChatFinding> generations = immutable.Count == 0
+        IReadOnlyList<ResearchChatFinding> sectionFindings = wholeFindings.Count == 0
             ? RejectMissingProfileEvidence(() => CurrentSectionChatFindings(
                 project.Paths, projectId, document, preparedHash, text, limit,
                 cancellationToken, warn))
             : [];
-        IReadOnlyList<ResearchChatFinding> current = RejectMissingProfileEvidence(
+        IReadOnlyList<ResearchChatFinding> passageFindings = RejectMissingProfileEvidence(
             () => CurrentPassageChatFindings(project, projectId, document, preparedHash, text,
                 limit, cancellationToken));
         // The order is whole-profile findings first, then passage, then section. DistinctBy keeps
         // the first copy, so a whole-profile finding wins over an equal one from a later source.
         // The key is the finding text plus its sorted, de-duplicated (offset, quote length) pairs,
         // so the same citations in another order still count as duplicates.
-        return immutable.Concat(current).Concat(generations)
+        return wholeFindings.Concat(passageFindings).Concat(sectionFindings)
             .DistinctBy(finding => (finding.Text, string.Join(",", finding.Citations
                 .Select(citation => (citation.StartOffset, citation.Quote.Length))
                 .Distinct().Order())))
@@ -338,14 +338,14 @@ internal static partial class ResearchWorkflow
                 : null;
             // Only a profile with status "stale" gives saved findings. A profile that existed but
             // failed to read counts as unreadable.
-            ResearchProfile? readableProfile = profile?.Status == "stale" ? profile : null;
+            ResearchProfile? staleProfile = profile?.Status == "stale" ? profile : null;
             bool unreadable = hasProfile && profile is null;
             string path = file?.RelativePath ?? profile?.RelativePath ??
                 notes.FirstOrDefault()?.Link?.RelativePath ?? id;
             // With nothing to review, an existing file is still listed as omitted if it awaits
             // preparation, or if it has a document but no saved profile, or a profile with status
             // "missing".
-            if (readableProfile is null && !unreadable &&
+            if (staleProfile is null && !unreadable &&
                 !notes.Any())
             {
                 if (file is null || (!AwaitsCitationPreparation(file) &&
@@ -361,7 +361,7 @@ internal static partial class ResearchWorkflow
             // truncation flag reflect them.
             usableItems++;
             if (reviewed.Count == CitationReviewRowLimit) continue;
-            string? sourceHash = readableProfile?.SourceSha256 ?? notes.FirstOrDefault()?.Link?.SourceSha256;
+            string? sourceHash = staleProfile?.SourceSha256 ?? notes.FirstOrDefault()?.Link?.SourceSha256;
             // A path such as "a.zip!/b.pdf" is checked against archiveMembers using the part
             // before the separator.
             int separator = path.IndexOf("!/", StringComparison.Ordinal);
@@ -373,12 +373,12 @@ internal static partial class ResearchWorkflow
             // document's. Every other case is "unverified".
             string status = file is null && project is not null &&
                 project.ScanIssues.Count == 0 && !hiddenArchiveMember ? "missing"
-                : document is not null && (readableProfile is not null ||
+                : document is not null && (staleProfile is not null ||
                     sourceHash is not null && document.Sha256 != sourceHash)
                 ? "changed" : "unverified";
             IEnumerable<ResearchCitationReviewFinding> findings =
                 LinkedCitationFindings(notes)
-                    .Concat(SavedCitationFindings(readableProfile));
+                    .Concat(SavedCitationFindings(staleProfile));
             reviewed.Add(new ResearchCitationReviewItem(
                 id, path, status,
                 LimitCitationFindings(findings, ref previewBudget, ref truncated)));

@@ -168,7 +168,7 @@ internal static partial class ResearchWorkflow
         var realModelCalls = checked(wholeCount + sectionCount + sectionsByDocument.Values.Sum(static value => value.Length));
         // Chooses the per-call prompt reserve used in the output estimate: WholePromptReserve for
         // models named gpt-oss:, otherwise 2048.
-        var prompt = context.ModelName.StartsWith("gpt-oss:", StringComparison.OrdinalIgnoreCase)
+        var promptReserve = context.ModelName.StartsWith("gpt-oss:", StringComparison.OrdinalIgnoreCase)
             ? WholePromptReserve : 2048;
         // Example for the output-token figure: 8 calls with OutputTokens 4096 and 120 pending at a
         // 2048 reserve give 32768 + 245760 = 278528.
@@ -185,7 +185,7 @@ internal static partial class ResearchWorkflow
             plannedUnits.Sum(static unit => unit.EstimatedInputTokens),
             0,
             (long)pendingSectionCount * Tokens(13800),
-            (long)realModelCalls * context.OutputTokens + (long)pendingSectionCount * prompt,
+            (long)realModelCalls * context.OutputTokens + (long)pendingSectionCount * promptReserve,
             "Odhad zahŕňa spracovanie textu a kontrolu citácií. Pri nadlimitnom dokumente sa výsledky sekcií spoja do jedného profilu. Počet volaní syntézy závisí od počtu overených zistení.",
             plans,
             plannedUnits, realModelCalls,
@@ -230,7 +230,7 @@ internal static partial class ResearchWorkflow
             ? document.Text
             : document.Text.Substring(section.Offset, section.Length);
         var candidates = new List<LocalReviewCandidate>();
-        foreach (var (summary, quote) in facts)
+        foreach (var (statement, quote) in facts)
         {
             ct.ThrowIfCancellationRequested();
             var matched = quote;
@@ -241,14 +241,14 @@ internal static partial class ResearchWorkflow
             {
                 // As a fallback, the statement text itself is accepted only if it appears once and
                 // fills whole lines, meaning it is bounded by line breaks or the text edges.
-                offset = UniqueQuoteOffset(text, summary);
+                offset = UniqueQuoteOffset(text, statement);
                 if (offset < 0 || offset > 0 && text[offset - 1] is not '\n' and not '\r'
-                    || offset + summary.Length < text.Length
-                        && text[offset + summary.Length] is not '\n' and not '\r')
+                    || offset + statement.Length < text.Length
+                        && text[offset + statement.Length] is not '\n' and not '\r')
                 {
                     continue;
                 }
-                matched = summary;
+                matched = statement;
             }
             var end = offset + matched.Length;
             var windowStart = Math.Max(0, offset - ReviewSurroundingCharacters);
@@ -260,7 +260,7 @@ internal static partial class ResearchWorkflow
             if (windowEnd < text.Length && char.IsLowSurrogate(text[windowEnd]))
                 windowEnd++;
             candidates.Add(new LocalReviewCandidate(
-                summary, offset, end, windowStart, windowEnd));
+                statement, offset, end, windowStart, windowEnd));
         }
         // Duplicate statements are dropped so that each group holds at most one candidate per
         // text, which the Single lookups below depend on.
@@ -423,10 +423,10 @@ internal static partial class ResearchWorkflow
                      .Where(item => included.Contains(item.Id)))
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var key = project.ReadFullText(document.Id);
-            var hash = Hash(key);
+            var text = project.ReadFullText(document.Id);
+            var hash = Hash(text);
             findings.AddRange(ReadVerifiedDocumentFindings(
-                project, projectId, document, key, hash, MaxChatFindingsPerDocument,
+                project, projectId, document, text, hash, MaxChatFindingsPerDocument,
                 cancellationToken, () =>
                 {
                     if (warned) return;

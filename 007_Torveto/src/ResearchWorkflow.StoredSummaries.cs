@@ -117,7 +117,7 @@ internal static partial class ResearchWorkflow
         // v1 stores. They are deduplicated so that a document present in both is read once.
         var ids = selection?.Select(item => item.Id).Distinct(StringComparer.Ordinal).ToArray()
             ?? SavedIds("v2").Concat(SavedIds("v1")).Distinct(StringComparer.Ordinal).ToArray();
-        var parts = new List<ResearchProfile>();
+        var profiles = new List<ResearchProfile>();
         foreach (var id in ids)
         {
             ct.ThrowIfCancellationRequested();
@@ -127,10 +127,10 @@ internal static partial class ResearchWorkflow
             var profile = saved is null
                 ? LatestLegacy(paths, projectId, id, null, null)
                 : WholeProfile(saved, null, null);
-            if (profile is not null) parts.Add(profile);
+            if (profile is not null) profiles.Add(profile);
         }
         // Ordinal ordering by path keeps the output order stable.
-        return new(projectId, parts.OrderBy(p => p.RelativePath, StringComparer.Ordinal).ToArray());
+        return new(projectId, profiles.OrderBy(p => p.RelativePath, StringComparer.Ordinal).ToArray());
 
         IEnumerable<string> SavedIds(string version)
         {

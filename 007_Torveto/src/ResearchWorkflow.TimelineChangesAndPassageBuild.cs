@@ -422,18 +422,18 @@ internal static partial class ResearchWorkflow
     /// </summary>
     private static bool ValidTimelineEntry(TimelineEntry e)
     {
-        var origin = e.Origin == "manual";
+        var manual = e.Origin == "manual";
         bool ValidValue(TimelineValue v) =>
             !string.IsNullOrWhiteSpace(v.Finding) && v.Finding.Length <= 4000;
         return e.DocumentId is not null && e.SourceSha256 is not null && e.RelativePath is not null
             && e.Key is not null && e.Source is not null
             && (e.DocumentId.Length == 0
-                ? origin && e.SourceSha256.Length == 0 && e.RelativePath.Length == 0
+                ? manual && e.SourceSha256.Length == 0 && e.RelativePath.Length == 0
                 : e.DocumentId.StartsWith("d-", StringComparison.Ordinal) && ValidHash(e.DocumentId[2..])
                     && (ValidHash(e.SourceSha256) || e.Origin == "ess" && e.SourceSha256.Length == 0)
                     && !string.IsNullOrWhiteSpace(e.RelativePath))
             && ValidValue(e.Source) && (e.Correction is null || ValidValue(e.Correction))
-            && (origin ? Guid.TryParseExact(e.Key, "N", out _) && e.Correction is null
+            && (manual ? Guid.TryParseExact(e.Key, "N", out _) && e.Correction is null
                 : e.Origin is "research" or "ess" && ValidHash(e.Key)
                     && (e.Hidden || e.Correction is not null || e.Group is not null));
     }

@@ -63,11 +63,11 @@ internal static partial class ResearchWorkflow
     /// </summary>
     private static bool FitsLocalSynthesis(OllamaResearchContext context)
     {
-        var largestId = string.Concat(Enumerable.Repeat("📄", 40));
+        var largestText = string.Concat(Enumerable.Repeat("📄", 40));
         var dummy = new[]
         {
-            new LocalSynthesisFact("F2147483646", largestId, int.MaxValue, int.MaxValue),
-            new LocalSynthesisFact("F2147483647", largestId, int.MaxValue, int.MaxValue)
+            new LocalSynthesisFact("F2147483646", largestText, int.MaxValue, int.MaxValue),
+            new LocalSynthesisFact("F2147483647", largestText, int.MaxValue, int.MaxValue)
         };
         return context.Fits(LocalSynthesisInstructions, LocalSynthesisInput(dummy, 1),
             LocalSynthesisSchema);
