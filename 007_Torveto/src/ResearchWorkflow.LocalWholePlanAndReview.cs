@@ -36,21 +36,21 @@ internal static partial class ResearchWorkflow
         var plans = new List<ResearchPlanDocument>();
         var sectionsByDocument = new Dictionary<string, LocalResearchSection[]>(StringComparer.Ordinal);
         var sectionCheckpoints = new Dictionary<string, LocalSectionCheckpoint>(StringComparer.Ordinal);
-        foreach (var savedDocument in documents)
+        foreach (var document in documents)
         {
             ct.ThrowIfCancellationRequested();
-            var existingWhole = IsLocalWholeSummary(savedDocument.Saved);
+            var existingWhole = IsLocalWholeSummary(document.Saved);
             var existingStatus = existingWhole
-                ? SummaryStatus(savedDocument.Saved!) : "missing";
+                ? SummaryStatus(document.Saved!) : "missing";
             // A complete saved result is reported as done without any new units. Its pass count is
             // its synthesized sections plus one, so 3 sections give 4 of 4 passes.
-            if (IsLocalWholeComplete(savedDocument.Saved, retry))
+            if (IsLocalWholeComplete(document.Saved, retry))
             {
-                var analysisUnits = LocalSynthesizedSectionCount(savedDocument.Saved);
+                var analysisUnits = LocalSynthesizedSectionCount(document.Saved);
                 var savedPasses = analysisUnits + 1;
                 plans.Add(new ResearchPlanDocument(
-                    savedDocument.Document.Id,
-                    savedDocument.Document.RelativePath,
+                    document.Document.Id,
+                    document.Document.RelativePath,
                     existingStatus,
                     analysisUnits > 0 ? LocalSectionSynthesisMode : "whole_document",
                     savedPasses, savedPasses, null));
@@ -60,48 +60,48 @@ internal static partial class ResearchWorkflow
             // hash, prepared text or model context changes, so stale unit ids cannot collide with
             // new ones.
             var revision = Hash($"{LocalWholePromptVersion}\n{memory.ProjectId}\n" +
-                                $"{savedDocument.Document.Id}\n{savedDocument.Document.Sha256}\n" +
-                                $"{savedDocument.PreparedHash}\n{context.Fingerprint}");
+                                $"{document.Document.Id}\n{document.Document.Sha256}\n" +
+                                $"{document.PreparedHash}\n{context.Fingerprint}");
             // A cheap byte check comes first, and only then is the full prompt, input and output
             // schema measured against the context.
-            var input = context.FitsTextBytes(savedDocument.TextBytes)
-                ? WholeInput([savedDocument]) : null;
+            var input = context.FitsTextBytes(document.TextBytes)
+                ? WholeInput([document]) : null;
             if (input is not null && context.Fits(LocalWholeInstructions, input,
                 "{\"type\":\"object\",\"additionalProperties\":false,\"required\":[\"documents\"],\"properties\":{\n  \"documents\":{\"type\":\"array\",\"maxItems\":4,\"items\":{\"type\":\"object\",\"additionalProperties\":false,\n    \"required\":[\"id\",\"subject\",\"summary\",\"facts\"],\"properties\":{\n      \"id\":{\"type\":\"string\"},\"subject\":{\"type\":\"string\"},\"summary\":{\"type\":\"string\"},\n      \"facts\":{\"type\":\"array\",\"maxItems\":12,\"items\":{\"type\":\"object\",\"additionalProperties\":false,\n        \"required\":[\"text\",\"quote\"],\"properties\":{\"text\":{\"type\":\"string\"},\"quote\":{\"type\":\"string\"}}}}\n    }}}\n}}"))
             {
                 // The unit id mixes in the saved summary's creation ticks, so each new save of the
                 // document produces a different whole-document unit id.
-                units.Add(new LocalWholeUnit(savedDocument, MakeLocalResearchUnit(
-                    Hash($"{revision}\nwhole\n{savedDocument.Saved?.Summary.CreatedUtc.Ticks}"),
-                    "whole_document", savedDocument, input, context, null), null));
-                plans.Add(new ResearchPlanDocument(savedDocument.Document.Id,
-                    savedDocument.Document.RelativePath, existingStatus,
+                units.Add(new LocalWholeUnit(document, MakeLocalResearchUnit(
+                    Hash($"{revision}\nwhole\n{document.Saved?.Summary.CreatedUtc.Ticks}"),
+                    "whole_document", document, input, context, null), null));
+                plans.Add(new ResearchPlanDocument(document.Document.Id,
+                    document.Document.RelativePath, existingStatus,
                     "whole_document", 1, existingWhole ? 1 : 0, null));
                 continue;
             }
             // Sectioning is attempted only when a synthesis pass itself fits the context. If it
             // does not fit, or no sections come back, the document is marked too large.
-            var sections = FitsLocalSynthesis(context) ? PlanLocalSections(savedDocument, context, revision, ct)
+            var sections = FitsLocalSynthesis(context) ? PlanLocalSections(document, context, revision, ct)
                                 : Array.Empty<LocalResearchSection>();
             if (sections.Length == 0)
             {
                 plans.Add(new ResearchPlanDocument(
-                    savedDocument.Document.Id,
-                    savedDocument.Document.RelativePath,
+                    document.Document.Id,
+                    document.Document.RelativePath,
                     "too_large", LocalSectionSynthesisMode, 0, 0,
                     "Kontext lokálneho modelu je príliš malý na spracovanie sekcií a vytvorenie súhrnu."));
                 continue;
             }
-            sectionsByDocument.Add(savedDocument.Document.Id, sections);
+            sectionsByDocument.Add(document.Document.Id, sections);
             var expectedLayoutId = LocalSectionLayoutId(
-                LocalSectionRevision(memory.ProjectId, savedDocument.Document, savedDocument.PreparedHash),
+                LocalSectionRevision(memory.ProjectId, document.Document, document.PreparedHash),
                 sections);
             var reusableForPlan = 0;
             foreach (var section in sections)
             {
                 ct.ThrowIfCancellationRequested();
                 var checkpoint = LoadLocalSectionCheckpoint(
-                    paths, memory.ProjectId, savedDocument, section);
+                    paths, memory.ProjectId, document, section);
                 // A stored checkpoint built for a different section layout is treated as an error,
                 // not silently rerun, because its offsets would not match the current sections.
                 if (checkpoint is not null && checkpoint.LayoutId != expectedLayoutId)
@@ -112,9 +112,9 @@ internal static partial class ResearchWorkflow
                     reusableForPlan++;
                     continue;
                 }
-                var sectionInput = LocalSectionInput(savedDocument, section);
-                units.Add(new LocalWholeUnit(savedDocument, MakeLocalResearchUnit(
-                    section.Id, "section", savedDocument, sectionInput, context, section),
+                var sectionInput = LocalSectionInput(document, section);
+                units.Add(new LocalWholeUnit(document, MakeLocalResearchUnit(
+                    section.Id, "section", document, sectionInput, context, section),
                     section));
             }
             // The synthesis id depends on the layout id, so any change to how the document was
@@ -122,14 +122,14 @@ internal static partial class ResearchWorkflow
             var synthesisRevision = Hash($"{revision}\nsynthesis\n{expectedLayoutId}");
             // The synthesis unit carries 0 and the context size minus the output reserve as its
             // token figures.
-            units.Add(new LocalWholeUnit(savedDocument, new ResearchPlanUnit(
-                synthesisRevision, "synthesis", [savedDocument.Document.Id],
+            units.Add(new LocalWholeUnit(document, new ResearchPlanUnit(
+                synthesisRevision, "synthesis", [document.Document.Id],
                 0, context.ContextTokens - context.OutputTokens, null, null), null));
             // If any section was reused, the document reports partial. Total passes are the
             // section count plus one for synthesis.
             plans.Add(new ResearchPlanDocument(
-                savedDocument.Document.Id,
-                savedDocument.Document.RelativePath,
+                document.Document.Id,
+                document.Document.RelativePath,
                 reusableForPlan > 0 ? "partial" : existingStatus,
                 LocalSectionSynthesisMode,
                 sections.Length + 1, reusableForPlan, null));
