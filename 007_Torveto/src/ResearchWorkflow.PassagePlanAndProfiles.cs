@@ -125,7 +125,7 @@ internal static partial class ResearchWorkflow {
         try {
             using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete);
             // Empty files and files over 64 MiB are rejected before they are parsed.
-            if (stream.Length is <= 0 or > 64 * 1024 * 1024) throw new IOException("Uložený profil rešerše prekračuje bezpečný rozsah.");
+            if (stream.Length is <= 0 or > MaxStoredBytes) throw new IOException("Uložený profil rešerše prekračuje bezpečný rozsah.");
             return JsonSerializer.Deserialize<StoredProfile>(stream, Json) ?? throw new IOException("Profil rešerše je prázdny.");
         } catch (FileNotFoundException) { return null; }
         catch (DirectoryNotFoundException) { return null; }

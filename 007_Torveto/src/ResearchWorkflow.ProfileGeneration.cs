@@ -127,7 +127,7 @@ internal static partial class ResearchWorkflow {
           saved.Add(produced[item.Document.Document.Id]);
           // The definition and passage totals let later reads compare completed units against the
           // plan.
-          var stored = new StoredProfile(1, snapshot.ProjectId, item.Document.Document.Id, item.Document.Document.RelativePath,
+          var stored = new StoredProfile(Version, snapshot.ProjectId, item.Document.Document.Id, item.Document.Document.RelativePath,
             item.Document.Document.Sha256, item.Document.PreparedHash, item.Document.Definitions.Count,
             item.Document.Definitions.Sum(d => d.Passages.Count), OrderParts(item.Document, saved));
           // The assembled profile is validated before the write, so an inconsistent one never

@@ -216,7 +216,7 @@ internal static partial class ResearchWorkflow
             // FileShare.Delete lets another process remove the file while it is being read.
             using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete);
             // Empty files and files over 64 MiB are rejected before parsing.
-            if (stream.Length is <= 0 or > 64L * 1024 * 1024) throw new IOException("Neplatná veľkosť zhrnutia rešeršu.");
+            if (stream.Length is <= 0 or > MaxStoredBytes) throw new IOException("Neplatná veľkosť zhrnutia rešeršu.");
             var saved = JsonSerializer.Deserialize<WholeStoredSummary>(stream, Json);
             // Ids and hashes must match, and CreatedUtc must be UTC so that timestamps compare
             // alike in MaxBy. Section-synthesis summaries need more than one section, no more
@@ -254,7 +254,7 @@ internal static partial class ResearchWorkflow
                 // Legacy files get the same identity rule: version 1, matching ids, valid hashes,
                 // non-null parts and the file name FileFor derives.
                 var parsed = ReadFile(path);
-                if (parsed is not null && (parsed.Version != 1 || parsed.ProjectId != projectId
+                if (parsed is not null && (parsed.Version != Version || parsed.ProjectId != projectId
                     || parsed.DocumentId != documentId || parsed.Parts is null
                     || !ValidHash(parsed.SourceSha256) || !ValidHash(parsed.PreparedTextSha256)
                     || !string.Equals(path, FileFor(directory, projectId,

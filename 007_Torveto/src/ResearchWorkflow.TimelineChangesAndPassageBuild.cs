@@ -383,7 +383,7 @@ internal static partial class ResearchWorkflow
             using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete);
             // An empty file is treated as an error rather than an empty timeline; missing files
             // are handled by the catch below. Files over 64 MiB are refused before parsing.
-            if (stream.Length <= 0L || stream.Length > 64L * 1024L * 1024L)
+            if (stream.Length <= 0L || stream.Length > MaxStoredBytes)
             {
                 throw new IOException("Neplatná veľkosť súboru časovej osi.");
             }

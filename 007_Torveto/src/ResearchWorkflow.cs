@@ -33,7 +33,7 @@ internal static partial class ResearchWorkflow
             using var stream = new FileStream(path, FileMode.Open, FileAccess.Read,
                 FileShare.Read | FileShare.Delete);
             var length = stream.Length;
-            if (length <= 0 || length > 64L * 1024 * 1024)
+            if (length <= 0 || length > MaxStoredBytes)
             {
                 throw new IOException("Uložené údaje o sekciách majú neplatnú veľkosť.");
             }
