@@ -33,7 +33,7 @@ internal static partial class ResearchWorkflow
             using var stream = new FileStream(path, FileMode.Open, FileAccess.Read,
                 FileShare.Read | FileShare.Delete);
             var length = stream.Length;
-            if (length <= 0 || length > 64L * 1024 * 1024)
+            if (length <= 0 || length > MaxStoredBytes)
             {
                 throw new IOException("Uložené údaje o sekciách majú neplatnú veľkosť.");
             }
@@ -63,11 +63,11 @@ internal static partial class ResearchWorkflow
     /// </summary>
     private static bool FitsLocalSynthesis(OllamaResearchContext context)
     {
-        var largestId = string.Concat(Enumerable.Repeat("📄", 40));
+        var largestText = string.Concat(Enumerable.Repeat("📄", 40));
         var dummy = new[]
         {
-            new LocalSynthesisFact("F2147483646", largestId, int.MaxValue, int.MaxValue),
-            new LocalSynthesisFact("F2147483647", largestId, int.MaxValue, int.MaxValue)
+            new LocalSynthesisFact("F2147483646", largestText, int.MaxValue, int.MaxValue),
+            new LocalSynthesisFact("F2147483647", largestText, int.MaxValue, int.MaxValue)
         };
         return context.Fits(LocalSynthesisInstructions, LocalSynthesisInput(dummy, 1),
             LocalSynthesisSchema);
