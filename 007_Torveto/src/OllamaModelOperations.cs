@@ -106,7 +106,7 @@ internal static class OllamaModelOperations
                 };
                 var digest = OllamaClient.NormalizeDigest(progress.Digest);
                 // A total is reported only for events with a digest and a positive total.
-                var total = digest is null || progress.Total is not > 0 ? (long?)null : progress.Total;
+                var total = digest is null || progress.Total is not > 0 ? null : progress.Total;
                 // If the total is null, the lifted comparison is false, so completed is null as
                 // well. Total 100 with completed 150 also gives null.
                 var completed = progress.Completed is >= 0 and var value && value <= total ? (long?)value : null;

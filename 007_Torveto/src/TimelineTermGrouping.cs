@@ -226,7 +226,7 @@ internal static class TimelineTermGrouping
     {
         var text = instrument.Text;
         var list = new List<Clause>();
-        var context = (string?)null;
+        string? context = null;
         var verified = false;
         for (var index = 0; index < text.Length;)
         {
