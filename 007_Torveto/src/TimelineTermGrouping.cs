@@ -279,9 +279,7 @@ internal static class TimelineTermGrouping
         && (candidate.Subject.Length == 0 || requested.Subject.Length == 0 || candidate.Subject == requested.Subject);
     private static string ClauseKey(Clause item)
     {
-        string[] values = [item.Article??"",item.Topic,item.Subject];
-        Span<string> parts = values;
-        return string.Join('|', parts);
+        return string.Join('|', item.Article ?? "", item.Topic, item.Subject);
     }
     private static string Normalize(string text) => string.Join(' ', TxtProject.Tokenize(text));
     /// <summary>

@@ -91,8 +91,7 @@ internal static class UserKnowledge
             ct.ThrowIfCancellationRequested();
             var current = fact.History[^1];
             if (current.Archived || current.Link is null) continue;
-            var source = current.Link;
-            if (!IsCurrent(source, project, checkPath: true))
+            if (!IsCurrent(current.Link, project, checkPath: true))
             {
                 result.Add(View(fact, project: null));
             }

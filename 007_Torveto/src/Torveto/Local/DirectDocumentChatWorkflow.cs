@@ -630,8 +630,7 @@ internal static partial class DirectDocumentChatWorkflow
     /// </summary>
     private static string ExactWitnessText(WitnessClause clause)
     {
-        var words = clause.Words;
-        var first = words[^1];
+        var first = clause.Words[^1];
         int end = first.Index + first.Length;
         int stop = clause.Source.Passage.Text.AsSpan(clause.Words[0].Index, end - clause.Words[0].Index).IndexOfAny(",.;!?");
         if (stop >= 0)

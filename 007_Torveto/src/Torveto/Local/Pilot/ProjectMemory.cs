@@ -66,10 +66,6 @@ internal sealed class ProjectMemory
         // only when FilingTimeline can derive one from the relative path; otherwise it is null.
         Documents = Array.AsReadOnly(project.Documents.Select(document =>
         {
-            string id = document.Id;
-            string relativePath = document.RelativePath;
-            string sha256 = document.Sha256;
-            int lineCount = document.LineCount;
             DateOnly filedAt;
             DateOnly? filingDate;
             if (FilingTimeline.TryGetDate(document.RelativePath, out filedAt))
@@ -78,11 +74,9 @@ internal sealed class ProjectMemory
             }
             else
             {
-                DateOnly? nullable;
-                nullable = null;
-                filingDate = nullable;
+                filingDate = null;
             }
-            return new MemoryDocument(id, relativePath, sha256, lineCount, filingDate);
+            return new MemoryDocument(document.Id, document.RelativePath, document.Sha256, document.LineCount, filingDate);
         }).ToArray());
         // Uses ordinal keys, so IDs differing only in case are separate entries. A duplicate ID
         // makes ToDictionary throw.
@@ -282,8 +276,7 @@ internal sealed class ProjectMemory
                                            document.RelativePath, ".txt", null, null, document.Sha256,
                                            ProjectFileStatus.Ready, null, null, null, null, null, null, false))
                                            .ToArray() ?? [];
-        ProjectFile[] files = previousFiles ?? [];
-        memory.Changes = ProjectChanges.Compare(files, project.Files);
+        memory.Changes = ProjectChanges.Compare(previousFiles, project.Files);
         // The current scan counts as incomplete if it reported any issue or found any unreadable
         // file.
         bool incompleteCurrentHistory = project.ScanIssues.Count != 0 ||
