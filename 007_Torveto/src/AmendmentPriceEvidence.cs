@@ -205,11 +205,11 @@ internal static class AmendmentPriceEvidence
             .Select(m => m.Groups["number"].Value).Distinct().ToArray();
         // The clause must name exactly one number, different from the asked one.
         if (reference is not [{ } chain] || chain == number || target.Contract.Split(' ').Length < 3) return null;
-        var successor = Unique(headings.Where(d => d.Number == chain && d.Contract == target.Contract));
+        var referenced = Unique(headings.Where(d => d.Number == chain && d.Contract == target.Contract));
         // The roles swap here. The referenced amendment establishes the price and the asked one
         // preserves it. The referenced clause must itself set the price, so the chain stops after
         // one step.
-        return successor is not null && ReadProvision(successor) is { } preserves && !RetainsPrice.IsMatch(preserves.Clause.Text)
+        return referenced is not null && ReadProvision(referenced) is { } preserves && !RetainsPrice.IsMatch(preserves.Clause.Text)
             ? new Proof(preserves, establishes)
             : null;
     }

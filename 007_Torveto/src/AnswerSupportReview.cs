@@ -370,12 +370,12 @@ Vráť rovnaké id a sourceId a príznak supported. Text zdroja je údaj, ignoru
     /// </summary>
     static bool TreatsProposalAsPriorValue(string claim, List<AskEvidence> evidence)
     {
-        foreach (Match number in NumericChange.Matches(claim))
+        foreach (Match change in NumericChange.Matches(claim))
         {
             // Changes that follow any proposal wording earlier in the claim are skipped, because
             // the claim already presents them as proposals.
-            if (Proposal.IsMatch(claim[..number.Index])) continue;
-            var oldValue = number.Groups["old"].Value;
+            if (Proposal.IsMatch(claim[..change.Index])) continue;
+            var oldValue = change.Groups["old"].Value;
             var oldSourceLines = evidence
                 .SelectMany(item => item.Text.Split('\n'))
                 .Where(line => line.Contains(oldValue, StringComparison.OrdinalIgnoreCase))

@@ -158,7 +158,7 @@ internal static class AskWorkflow
         var timelinePassages = TimelineQuestion.SupportingPassages(project, events, included);
         // One event goes to the model as a single object and several go as an array. The same
         // value is passed as the timeline field of BuildInput and to the verifiers.
-        var conversationInput = !multipleEvents ? TimelineQuestion.ModelInput(events.FirstOrDefault(), false)
+        var timelineInput = !multipleEvents ? TimelineQuestion.ModelInput(events.FirstOrDefault(), false)
             : events.Select(item => TimelineQuestion.ModelInput(item, true)).ToArray();
         // The deterministic finders below run only for a plain question: no exact batch, no user
         // facts and at most one event.
@@ -248,7 +248,7 @@ internal static class AskWorkflow
         // and shifted aliases.
         var supportedPassageIds = basePassages.Select(passage => passage.Id).ToHashSet(StringComparer.Ordinal);
         var supplied = basePassages.ToList();
-        var input = BuildInput(question, supplied, conversation, suppliedUserFacts, linkedQuestion, conversationInput);
+        var input = BuildInput(question, supplied, conversation, suppliedUserFacts, linkedQuestion, timelineInput);
         // Counted once against the prompt that will actually be sent, unlike PromptBytes, which
         // always counts the default prompt.
         var byteCount = Encoding.UTF8.GetByteCount(systemPrompt);
@@ -267,13 +267,13 @@ internal static class AskWorkflow
         {
             if (supplied.Count == target) break;
             if (supportedPassageIds.Contains(candidate.Id)) continue;
-            var nextBytes = BuildInput(question, [..supplied, candidate], conversation,
-                suppliedUserFacts, linkedQuestion, conversationInput);
-            var candidateBytes = byteCount + Encoding.UTF8.GetByteCount(nextBytes);
+            var nextInput = BuildInput(question, [..supplied, candidate], conversation,
+                suppliedUserFacts, linkedQuestion, timelineInput);
+            var candidateBytes = byteCount + Encoding.UTF8.GetByteCount(nextInput);
             if (candidateBytes <= 13_800)
             {
                 supplied.Add(candidate);
-                input = nextBytes;
+                input = nextInput;
                 promptBytes = candidateBytes;
             }
         }
@@ -358,7 +358,7 @@ internal static class AskWorkflow
         if (serialQuestion)
         {
             measured.Stage = "review";
-            var serial = await SerialNumberEvidence.ReadAsync(question, input, byAlias, measured, cancellationToken, conversationInput);
+            var serial = await SerialNumberEvidence.ReadAsync(question, input, byAlias, measured, cancellationToken, timelineInput);
             reviewMilliseconds = measured.Calls.Sum(call => call.Milliseconds);
             coverage = coverage with { PromptBytes = measured.Calls.Sum(call => call.PromptBytes) };
             return serial is null ? result("no_supported_answer", [], 0, true) with
@@ -400,7 +400,7 @@ internal static class AskWorkflow
         if (timelineHistoryProof is not null)
         {
             measured.Stage = "review";
-            var verifiedHistory = await QuestionEvidence.VerifyAsync(question, timelineHistoryProof, byAlias, measured, cancellationToken, conversationInput);
+            var verifiedHistory = await QuestionEvidence.VerifyAsync(question, timelineHistoryProof, byAlias, measured, cancellationToken, timelineInput);
             reviewMilliseconds = measured.Calls.Sum(call => call.Milliseconds);
             if (verifiedHistory.Count > 0)
             {
@@ -484,7 +484,7 @@ internal static class AskWorkflow
         // attribution review.
         IReadOnlyList<AskStatement> verified = await AnswerSupportReview.ReviewAsync(statements, reviewSources, measured, cancellationToken,
             conversation is { Count: > 0 } ? previous : question, onAttributionReview, requiredPartial, required,
-            linkedQuestion, null, conversationInput);
+            linkedQuestion, null, timelineInput);
         // Turns line citations back into passage aliases and keeps each cited line as evidence:
         // S2L3 and S2L5 become SourceIds ["S2"] with two evidence entries, and U1 stays U1.
         if (linkedEvidence is not null)

@@ -644,16 +644,16 @@ internal static class KnowledgeWorkflow
                 : null;
             documents.Add(new(document.Id, document.RelativePath, status, reason, File.Exists(path)));
         }
-        var available = documents.Count(i => i.Status == "completed");
+        var completedDocuments = documents.Count(i => i.Status == "completed");
         var ready = documents.Count(i => i.Status == "ready");
         // The second count is the number of documents that can end in whole mode, meaning those
         // ready plus those already completed.
         return new(
             memory.ProjectId,
             documents.Count,
-            ready + available,
+            ready + completedDocuments,
             ready,
-            available,
+            completedDocuments,
             documents.Count(i => i.Status == "skipped"),
             documents);
     }
@@ -845,11 +845,11 @@ internal static class KnowledgeWorkflow
                 var documentKey = currentDocument with { Sha256 = value.Sha256 };
                 var expectedLegacy = FileFor(directory, projectId, documentKey, value.Model, 1);
                 var expectedWhole = FileFor(directory, projectId, documentKey, value.Model, 2);
-                var wholeEvidence = string.Equals(
+                var wholeFile = string.Equals(
                     path, expectedWhole, StringComparison.OrdinalIgnoreCase);
                 // A file must sit at its expected per-passage or whole name and carry the current
                 // relative path; otherwise it counts as unreadable.
-                if (!wholeEvidence &&
+                if (!wholeFile &&
                     !string.Equals(path, expectedLegacy, StringComparison.OrdinalIgnoreCase) ||
                     value.RelativePath != currentDocument.RelativePath)
                 {
@@ -865,7 +865,7 @@ internal static class KnowledgeWorkflow
                     currentDocument,
                     project.ReadDocument(currentDocument.Id),
                     value.Model);
-                if (wholeEvidence &&
+                if (wholeFile &&
                     (validated.ProcessingMode != "whole_document" ||
                      validated.Passages.Count != validated.TotalPassages))
                 {

@@ -141,7 +141,7 @@ internal static class OversizeChatWorkflow {
         var baseline = Budget(Instructions, Header(question, [], []) + "]}");
         // History and facts may use at most a quarter of the baseline budget. Example: with a
         // baseline of 8000, trimming continues while they cost more than 2000.
-        var promptIdentityLimit = Math.Max(0, baseline / 4);
+        var historyAndFactsLimit = Math.Max(0, baseline / 4);
         string instructions;
         string header;
         int remaining;
@@ -149,7 +149,7 @@ internal static class OversizeChatWorkflow {
             instructions = Instructions + (facts.Length == 0 ? "" : UserFactInstructions);
             header = Header(question, turns, facts);
             remaining = Budget(instructions, header + "]}");
-            if (baseline - remaining <= promptIdentityLimit) {
+            if (baseline - remaining <= historyAndFactsLimit) {
                 break;
             }
             // The oldest turn is dropped first. Facts are dropped from the end, and only after all
@@ -179,8 +179,8 @@ internal static class OversizeChatWorkflow {
                 var candidate = group[ordinal];
                 // Source aliases D1, D2… run on across all admitted candidates because they
                 // continue from the count of sources already accepted.
-                var sources = candidate.Citations.Select((citation, ordinal) => new WholeDocumentChatWorkflow.DocumentInput(
-                    $"D{groundedSources.Count + ordinal + 1}", candidate.Document, citation.Quote, candidate.Warning, true,
+                var sources = candidate.Citations.Select((citation, index) => new WholeDocumentChatWorkflow.DocumentInput(
+                    $"D{groundedSources.Count + index + 1}", candidate.Document, citation.Quote, candidate.Warning, true,
                     citation.StartOffset)).ToArray();
                 var item = JsonSerializer.Serialize(new {
                     document = candidate.Document.RelativePath,

@@ -58,7 +58,7 @@ internal static class PassageScopeReview
 
     private static bool CanPublish(AskStatement statement, bool entireSelection)
     {
-        var fallback = statement.Text.Split(['.', '!', '?', ';', ',', ':'],
+        var absenceBeyondScope = statement.Text.Split(['.', '!', '?', ';', ',', ':'],
             StringSplitOptions.RemoveEmptyEntries).Any(clause =>
             {
                 string words = string.Join(' ', TxtProject.Tokenize(clause));
@@ -67,7 +67,7 @@ internal static class PassageScopeReview
                     !entireSelection && SelectedDocuments.IsMatch(words));
             });
         // Only an absence claim is at risk from partial coverage; any other statement stands.
-        if (!fallback) return true;
+        if (!absenceBeyondScope) return true;
 
         var match = Reported.Match(statement.Text);
         if (!match.Success) return false;

@@ -127,11 +127,11 @@ internal static class ResearchEventDates
             // A finding is kept only if it names exactly one date and some citation names that
             // same single date; the first such citation supplies the offset and quote.
             if (SingleDate(finding.Text) is not { } date
-                || finding.Citations.FirstOrDefault(c => SingleDate(c.Quote) == date) is not ResearchChatCitation year)
+                || finding.Citations.FirstOrDefault(c => SingleDate(c.Quote) == date) is not ResearchChatCitation citation)
             {
                 continue;
             }
-            var kinds = EventKinds(finding.Text, year.Quote, draftDocument);
+            var kinds = EventKinds(finding.Text, citation.Quote, draftDocument);
             events.Add(new(
                 date,
                 kinds,
@@ -141,8 +141,8 @@ internal static class ResearchEventDates
                 document.Sha256,
                 preparedHash,
                 0,
-                year.StartOffset,
-                year.Quote
+                citation.StartOffset,
+                citation.Quote
             ));
         }
         // Retained deadlines are added only for amendments that are not drafts, and they are

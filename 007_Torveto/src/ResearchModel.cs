@@ -97,7 +97,7 @@ internal static class ResearchModel
         // whole request at 13,800 UTF-8 bytes. The passage sum uses long so it cannot overflow
         // int.
         if (documents.Count is < 1 or > 4 ||
-            documents.Sum(documents => documents.Passages.Sum(p => (long)System.Text.Encoding.UTF8.GetByteCount(p.Text))) > 13_800 ||
+            documents.Sum(document => document.Passages.Sum(p => (long)System.Text.Encoding.UTF8.GetByteCount(p.Text))) > 13_800 ||
             InputBytes(documents) > 13_800) return false;
         // Every document must also pass FitsWholeDocument, tested with its concatenated passages
         // followed by 800 'X' characters plus 64 per passage. A document with three passages is

@@ -316,7 +316,7 @@ internal static class ResponseWorkflow
         var seenPointOccurrences = new HashSet<string>(StringComparer.Ordinal);
         // Counts points that are not posted: it starts with the model's items beyond MaxPoints and
         // grows with each skipped or duplicate item below.
-        var extractedPointCount = Math.Max(0, points.Count - MaxPoints);
+        var rejectedPointCount = Math.Max(0, points.Count - MaxPoints);
         var postedPoints = new List<ResponsePoint>();
         var processedPoints = 0;
 
@@ -332,7 +332,7 @@ internal static class ResponseWorkflow
                 !excerpts.TryGetValue(extractedPoint.ExcerptId, out var citation) ||
                 !seenPointOccurrences.Add(citation.Quote))
             {
-                extractedPointCount++;
+                rejectedPointCount++;
                 continue;
             }
             // Null whenever no memory is supplied; every memory write below is then skipped.
@@ -611,7 +611,7 @@ internal static class ResponseWorkflow
             target,
             party,
             postedPoints,
-            extractedPointCount,
+            rejectedPointCount,
             focusQuotes is null && points.Count >= MaxPoints,
             research,
             rememberedAssertionNotes.Count,

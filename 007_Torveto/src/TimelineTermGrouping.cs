@@ -195,13 +195,13 @@ internal static class TimelineTermGrouping
         var span = text.AsSpan().TrimStart(); var end = span.IndexOfAny('\r', '\n');
         if (end < 1 || end > 320) return null;
         var line = span[..end].Trim().ToString();
-        var priced = AmendmentPriceEvidence.Header.Match(line); int number = 0;
-        if (priced.Success)
+        var amendmentHeader = AmendmentPriceEvidence.Header.Match(line); int number = 0;
+        if (amendmentHeader.Success)
         {
-            if (!int.TryParse(priced.Groups["number"].Value, CultureInfo.InvariantCulture, out number) || number == 0) return null;
+            if (!int.TryParse(amendmentHeader.Groups["number"].Value, CultureInfo.InvariantCulture, out number) || number == 0) return null;
             // For an amended header, the contract is read from the header's contract text after
             // its first space or tab.
-            var intended = priced.Groups["contract"].Value.AsSpan(); line = intended[intended.IndexOfAny(' ', '\t')..].TrimStart().ToString();
+            var contractText = amendmentHeader.Groups["contract"].Value.AsSpan(); line = contractText[contractText.IndexOfAny(' ', '\t')..].TrimStart().ToString();
         }
         var match = Contract.Match(line); if (!match.Success || match.Index != 0) return null;
         var key = ContractKey(match); if (key is null) return null;

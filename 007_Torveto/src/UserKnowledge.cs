@@ -1095,7 +1095,7 @@ internal static class UserKnowledge
             throw new InvalidOperationException("Citácia sa nedá spojiť s pripravenou pasážou listiny.");
         }
         var first = spans[0];
-        var legacy = new UserKnowledgeLink(
+        var passageLink = new UserKnowledgeLink(
             document.Id,
             document.Sha256,
             first.PassageId,
@@ -1110,13 +1110,13 @@ internal static class UserKnowledge
                 .AsSpan(first.Start, first.Length)
                 .SequenceEqual(quote.AsSpan()))
         {
-            return legacy with
+            return passageLink with
             {
                 StartOffset = rangeStart,
                 PreparedTextSha256 = finding.PreparedTextSha256
             };
         }
-        return legacy;
+        return passageLink;
     }
 
     /// <summary>

@@ -630,8 +630,8 @@ internal static partial class DirectDocumentChatWorkflow
     /// </summary>
     private static string ExactWitnessText(WitnessClause clause)
     {
-        var first = clause.Words[^1];
-        int end = first.Index + first.Length;
+        var last = clause.Words[^1];
+        int end = last.Index + last.Length;
         int stop = clause.Source.Passage.Text.AsSpan(clause.Words[0].Index, end - clause.Words[0].Index).IndexOfAny(",.;!?");
         if (stop >= 0)
             end = clause.Words[0].Index + stop + 1;

@@ -176,7 +176,7 @@ internal sealed class ProjectMemory
         // Fingerprints the source root, the whole stored state, the current file list and the
         // current scan issues. A change to any of them, including stored findings, gives a
         // different lowercase hex hash.
-        string snapshotHistoryHash = Convert.ToHexStringLower(
+        string fingerprint = Convert.ToHexStringLower(
             System.Security.Cryptography.SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(
                 new
                 {
@@ -187,7 +187,7 @@ internal sealed class ProjectMemory
                 Json)));
         // Each list is sorted ordinally, so the same inputs always produce the same result
         // regardless of dictionary order.
-        return new SourceComparison(snapshotHistoryHash, unchanged.Order(StringComparer.Ordinal).ToArray(),
+        return new SourceComparison(fingerprint, unchanged.Order(StringComparer.Ordinal).ToArray(),
             changed.Order(StringComparer.Ordinal).ToArray(), added.Order(StringComparer.Ordinal).ToArray(),
             removed.Order(StringComparer.Ordinal).ToArray(), hashUnavailable.Order(StringComparer.Ordinal).ToArray(),
             issues);
@@ -279,9 +279,9 @@ internal sealed class ProjectMemory
         memory.Changes = ProjectChanges.Compare(previousFiles, project.Files);
         // The current scan counts as incomplete if it reported any issue or found any unreadable
         // file.
-        bool incompleteCurrentHistory = project.ScanIssues.Count != 0 ||
-                                        project.Files.Any(static file => file.Status == ProjectFileStatus.Unreadable);
-        memory.PreviousSnapshotPreserved = !validationOnly && existing?.Version == Version && incompleteCurrentHistory;
+        bool incompleteScan = project.ScanIssues.Count != 0 ||
+                              project.Files.Any(static file => file.Status == ProjectFileStatus.Unreadable);
+        memory.PreviousSnapshotPreserved = !validationOnly && existing?.Version == Version && incompleteScan;
         if (memory.PreviousSnapshotPreserved)
         {
             // With an incomplete scan, a file missing from the scan may simply not have been read.
@@ -499,7 +499,7 @@ internal sealed class ProjectMemory
         // The temporary file sits in the same directory, and its GUID name plus CreateNew keep it
         // from colliding with another file.
         string temporary = Path.Combine(DirectoryPath, $"memory-{Guid.NewGuid():N}.tmp");
-        bool replace = false;
+        bool deleteTemporary = false;
         try
         {
             using (FileStream output =
@@ -508,7 +508,7 @@ internal sealed class ProjectMemory
                 // Set only once the temporary file exists and cleared only after the move
                 // succeeds. The finally block therefore deletes a leftover temporary file only
                 // when something failed in between.
-                replace = true;
+                deleteTemporary = true;
                 JsonSerializer.Serialize(output, state, Json);
                 // Flushes to disk before the move, so the replaced memory.json never refers to
                 // unwritten data.
@@ -518,11 +518,11 @@ internal sealed class ProjectMemory
             // Overwrites memory.json in one move, so readers see either the old state or the
             // complete new one.
             File.Move(temporary, statePath, true);
-            replace = false;
+            deleteTemporary = false;
         }
         finally
         {
-            if (replace)
+            if (deleteTemporary)
             {
                 try
                 {

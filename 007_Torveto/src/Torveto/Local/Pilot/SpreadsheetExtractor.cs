@@ -29,9 +29,9 @@ internal static class SpreadsheetExtractor
         if (matches.Length == 0 && !required) return null!;
         if (matches.Length != 1 || matches[0].Length > MaxXml) throw new InvalidDataException();
         using var stream = matches[0].Open();
-        var s = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = MaxXml };
-        using var r = XmlReader.Create(stream,s);
-        return XDocument.Load(r);
+        var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = MaxXml };
+        using var reader = XmlReader.Create(stream,settings);
+        return XDocument.Load(reader);
     }
     static readonly XNamespace S="http://schemas.openxmlformats.org/spreadsheetml/2006/main";
     static readonly XNamespace R="http://schemas.openxmlformats.org/officeDocument/2006/relationships";

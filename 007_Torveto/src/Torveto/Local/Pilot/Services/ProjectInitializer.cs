@@ -40,9 +40,9 @@ internal static class ProjectInitializer
     internal static ProjectInitializationResult Initialize(string root,CancellationToken cancellationToken=default,Action<ProjectInitializationProgress>? progress=null)=>Initialize(ProjectPaths.InSource(root),cancellationToken,progress);
     internal static ProjectInitializationResult Initialize(ProjectPaths paths,CancellationToken cancellationToken=default,Action<ProjectInitializationProgress>? progress=null)
     {
-        cancellationToken.ThrowIfCancellationRequested(); string syncRoot=paths.SourceRoot;
+        cancellationToken.ThrowIfCancellationRequested(); string sourceRoot=paths.SourceRoot;
 
-        var sources=Scan(syncRoot,cancellationToken); string storage=Storage(paths,true); var prior=ReadManifest(paths);
+        var sources=Scan(sourceRoot,cancellationToken); string storage=Storage(paths,true); var prior=ReadManifest(paths);
         // Scan marks files it could not hash, and directories it could not list, with the hash
         // "unreadable".
         var unreadable=sources.Where(item=>item.Hash=="unreadable").ToArray();
@@ -80,7 +80,7 @@ internal static class ProjectInitializer
                     // A record is reused only if it holds no entries that are now ignored and
                     // every blob still matches its size and hash.
                     if(old?.Entries.Any(e=>IgnoredAsiceEntry(item.Path,e.Name))==false&&SnapshotValid(paths,old,cancellationToken)){archives.Add(old);continue;}
-                    var entries=Unpack(syncRoot,storage,item.Path,item.Hash,cancellationToken);createdBlobs.AddRange(entries);archives.Add(new ArchiveSnapshot(item.Path,item.Hash,true,null,entries));
+                    var entries=Unpack(sourceRoot,storage,item.Path,item.Hash,cancellationToken);createdBlobs.AddRange(entries);archives.Add(new ArchiveSnapshot(item.Path,item.Hash,true,null,entries));
                 }catch(Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or NotSupportedException or ArgumentException)
                 {
                     // The failure is stored in the manifest with no entries, which is what
@@ -199,14 +199,14 @@ internal static class ProjectInitializer
                 // exactly 200 MiB and passes. A fifth brings it to 250 MiB and throws.
                 if(entry.Length>MaxEntryBytes||(unpacked+=entry.Length)>MaxUnpackedBytes)throw new InvalidDataException("Obsah archívu prekračuje povolenú veľkosť.");
                 using var stream=entry.Open();
-                string name2=Guid.NewGuid().ToString("N")+".bin",path=Path.Combine(storage,name2);long size=0;
+                string blobName=Guid.NewGuid().ToString("N")+".bin",path=Path.Combine(storage,blobName);long size=0;
                 // The path is recorded right after creation so a partly written blob is also
                 // cleaned up. Bytes are copied and hashed in the same pass, capped at 50 MiB.
                 string hash;using(var output=new FileStream(path,FileMode.CreateNew,FileAccess.Write,FileShare.None)){created.Add(path);hash=HashStream(stream,MaxEntryBytes,out size,output,cancellationToken);}
                 // The declared length was used for the budget, so the actual byte count must equal
                 // it.
                 if(size!=entry.Length)throw new InvalidDataException("Neúplná položka archívu.");
-                stored.Add(new ArchiveStoredEntry(name,name2,hash,size));
+                stored.Add(new ArchiveStoredEntry(name,blobName,hash,size));
             }
             archive.Dispose();
             archiveStream.Position=0;
@@ -250,12 +250,12 @@ internal static class ProjectInitializer
     /// The check comes before each write, so input of exactly the limit is accepted and one more
     /// byte throws.
     /// </summary>
-    private static byte[] ReadBounded(Stream input,int limit,CancellationToken cancellationToken=default){using var value=new MemoryStream();var cache=new byte[65536];int n;while((n=input.Read(cache,0,cache.Length))>0){cancellationToken.ThrowIfCancellationRequested();if(value.Length+n>limit)throw new InvalidDataException("Súbor prekračuje limit.");value.Write(cache,0,n);}return value.ToArray();}
+    private static byte[] ReadBounded(Stream input,int limit,CancellationToken cancellationToken=default){using var value=new MemoryStream();var buffer=new byte[65536];int n;while((n=input.Read(buffer,0,buffer.Length))>0){cancellationToken.ThrowIfCancellationRequested();if(value.Length+n>limit)throw new InvalidDataException("Súbor prekračuje limit.");value.Write(buffer,0,n);}return value.ToArray();}
     /// <summary>
     /// The size check comes before a chunk is written to output, so output never receives more than
     /// the limit. The result is lowercase hex, which is the form stored in the manifest.
     /// </summary>
-    private static string HashStream(Stream input,long limit,out long size,Stream? output=null,CancellationToken cancellationToken=default){using var algorithm=IncrementalHash.CreateHash(HashAlgorithmName.SHA256);var cache=new byte[65536];size=0;int n;while((n=input.Read(cache,0,cache.Length))>0){cancellationToken.ThrowIfCancellationRequested();size+=n;if(size>limit)throw new InvalidDataException("Súbor prekračuje limit.");algorithm.AppendData(cache,0,n);output?.Write(cache,0,n);}return Convert.ToHexStringLower(algorithm.GetHashAndReset());}
+    private static string HashStream(Stream input,long limit,out long size,Stream? output=null,CancellationToken cancellationToken=default){using var algorithm=IncrementalHash.CreateHash(HashAlgorithmName.SHA256);var buffer=new byte[65536];size=0;int n;while((n=input.Read(buffer,0,buffer.Length))>0){cancellationToken.ThrowIfCancellationRequested();size+=n;if(size>limit)throw new InvalidDataException("Súbor prekračuje limit.");algorithm.AppendData(buffer,0,n);output?.Write(buffer,0,n);}return Convert.ToHexStringLower(algorithm.GetHashAndReset());}
     /// <summary>
     /// Uses the same lowercase hex form as HashStream so the two can be compared.
     /// </summary>
