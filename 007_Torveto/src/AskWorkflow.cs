@@ -579,7 +579,7 @@ internal static class AskWorkflow
         var baseBytes = Encoding.UTF8.GetByteCount(BuildInput(question, [], conversation));
         foreach (var fact in userFacts)
         {
-            if (fact is null || string.IsNullOrWhiteSpace(fact.Text) || fact.Text.Length > 2_000 ||
+            if (fact is null || string.IsNullOrWhiteSpace(fact.Text) || fact.Text.Length > UserKnowledge.MaxTextLength ||
                 fact.Revision < 1 || limited.Any(other => other.Id == fact.Id))
                 throw new ArgumentException("Neplatný poznatok v kontexte otázky.");
             // Facts without a link, or questions without a selection, skip the scope check.
