@@ -195,13 +195,13 @@ internal static class TimelineTermGrouping
         var span = text.AsSpan().TrimStart(); var end = span.IndexOfAny('\r', '\n');
         if (end < 1 || end > 320) return null;
         var line = span[..end].Trim().ToString();
-        var priced = AmendmentPriceEvidence.Header.Match(line); int number = 0;
-        if (priced.Success)
+        var amendmentHeader = AmendmentPriceEvidence.Header.Match(line); int number = 0;
+        if (amendmentHeader.Success)
         {
-            if (!int.TryParse(priced.Groups["number"].Value, CultureInfo.InvariantCulture, out number) || number == 0) return null;
+            if (!int.TryParse(amendmentHeader.Groups["number"].Value, CultureInfo.InvariantCulture, out number) || number == 0) return null;
             // For an amended header, the contract is read from the header's contract text after
             // its first space or tab.
-            var intended = priced.Groups["contract"].Value.AsSpan(); line = intended[intended.IndexOfAny(' ', '\t')..].TrimStart().ToString();
+            var contractText = amendmentHeader.Groups["contract"].Value.AsSpan(); line = contractText[contractText.IndexOfAny(' ', '\t')..].TrimStart().ToString();
         }
         var match = Contract.Match(line); if (!match.Success || match.Index != 0) return null;
         var key = ContractKey(match); if (key is null) return null;
@@ -226,7 +226,7 @@ internal static class TimelineTermGrouping
     {
         var text = instrument.Text;
         var list = new List<Clause>();
-        var context = (string?)null;
+        string? context = null;
         var verified = false;
         for (var index = 0; index < text.Length;)
         {
@@ -279,9 +279,7 @@ internal static class TimelineTermGrouping
         && (candidate.Subject.Length == 0 || requested.Subject.Length == 0 || candidate.Subject == requested.Subject);
     private static string ClauseKey(Clause item)
     {
-        string[] values = [item.Article??"",item.Topic,item.Subject];
-        Span<string> parts = values;
-        return string.Join('|', parts);
+        return string.Join('|', item.Article ?? "", item.Topic, item.Subject);
     }
     private static string Normalize(string text) => string.Join(' ', TxtProject.Tokenize(text));
     /// <summary>

@@ -91,8 +91,7 @@ internal static class UserKnowledge
             ct.ThrowIfCancellationRequested();
             var current = fact.History[^1];
             if (current.Archived || current.Link is null) continue;
-            var source = current.Link;
-            if (!IsCurrent(source, project, checkPath: true))
+            if (!IsCurrent(current.Link, project, checkPath: true))
             {
                 result.Add(View(fact, project: null));
             }
@@ -1096,7 +1095,7 @@ internal static class UserKnowledge
             throw new InvalidOperationException("Citácia sa nedá spojiť s pripravenou pasážou listiny.");
         }
         var first = spans[0];
-        var legacy = new UserKnowledgeLink(
+        var passageLink = new UserKnowledgeLink(
             document.Id,
             document.Sha256,
             first.PassageId,
@@ -1111,13 +1110,13 @@ internal static class UserKnowledge
                 .AsSpan(first.Start, first.Length)
                 .SequenceEqual(quote.AsSpan()))
         {
-            return legacy with
+            return passageLink with
             {
                 StartOffset = rangeStart,
                 PreparedTextSha256 = finding.PreparedTextSha256
             };
         }
-        return legacy;
+        return passageLink;
     }
 
     /// <summary>
