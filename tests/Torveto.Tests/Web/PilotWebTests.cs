@@ -1,5 +1,5 @@
 /*
- * The pilot web program (003) as a user reaches it: the program is started as a process on a free
+ * The pilot web program (Torveto.Local.Web) as a user reaches it: the program is started as a process on a free
  * loopback port with its own data folder, the model stand-in and the support stand-in, and every
  * call goes through its HTTP pipeline with the session token, as the page makes it.
  */

@@ -14,7 +14,7 @@ internal class Program
     private const string Usage = """
         Torveto – lokálny asistent k spisu
 
-        Použitie: Torveto <príkaz> [parametre]   (alebo: dotnet run --project 007_Torveto -- <príkaz> …)
+        Použitie: Torveto <príkaz> [parametre]   (alebo: dotnet run --project Torveto -- <príkaz> …)
 
           project  --folder F [--summary]         načíta priečinok, vytvorí alebo obnoví pamäť projektu
           list     [--folder F] [--summary]       zoznam pripravených dokumentov a preskočených súborov
